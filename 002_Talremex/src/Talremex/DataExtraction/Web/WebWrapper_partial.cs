@@ -1,0 +1,192 @@
+using HtmlAgilityPack;
+using Talremex.DataExtraction.WebDriver;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using Talremex.DataExtraction.Wrapper;
+using Microsoft.Toolkit.Uwp.Notifications;
+using OpenQA.Selenium;
+
+namespace Talremex.DataExtraction.Web
+{
+    public partial class WebWrapper
+    {
+        /// <summary>
+        /// Walks one element and its children, adding cells to row. Children get depth - 1.
+        /// depth_first_Leaf keeps the depth of the first leaf that added a value, with 0 meaning
+        /// not set yet. Any exception ends the walk of this subtree.
+        /// </summary>
+        private void find_datarowcells_inNonTables_WebDrive(IWebElement ele, ref WrapperTableRow row, int depth, ref WrapperTableCell pcell, ref int depth_first_Leaf)
+        {
+            // Text nodes are wrapped as elements for the walk. The finally block unwraps them even
+            // after an early return or exception.
+            ele.ElementifyTextNodes();
+            try
+            {
+                if (!ele.IsElementifiedTextNode())
+                {
+                    if (ele.isHidden(onlyStyle: true))
+                        return;
+                    string s = ele.TagName.ToLower();
+                    if (s == "table")
+                    {
+                        ReadOnlyCollection<IWebElement> rows = ele.FindElements(By.TagName("tr"));
+                        // Exactly two rows with a multi-cell first row also counts as a real
+                        // table. The exception is caught below, so the whole subtree is skipped
+                        // and nothing from it is added.
+                        if (rows.Count > 2 || (rows.Count > 1 && rows.Count <= 2 && rows[0].FindElements(By.TagName("td,th")).Count>1))
+                            throw new Exception("tableFound");
+                    }
+                    if (s == "placeholder-directive")
+                        return;
+                    string text = ele.GetVisibleInnerText();
+                    // If the whole visible text reads as a date or amount, it becomes one cell and
+                    // the children are not walked.
+                    if (find_datarowcells_inNonTables_add_amount_or_date(text, ref row, depth, ref pcell, text))
+                    {
+                        if (depth_first_Leaf == 0)
+                            depth_first_Leaf = depth;
+                        return;
+                    }
+
+                    IReadOnlyCollection<IWebElement> eles = ele.GetChildren(); 
+                    if (eles.Count > 0)
+                    {
+                        int visibleEleCount = 0, visibleValidTextNodeCount = 0;
+                        foreach (IWebElement cele in eles)
+                        {
+                            if (!cele.IsElementifiedTextNode())
+                            {
+                                if (!cele.isHidden(onlyStyle: true))
+                                    visibleEleCount++;
+                            }
+                            else
+                            {
+                                string t = cele.GetText();
+                                t = t.Trim(trimChars);
+                                if (t.Length > 0)
+                                    visibleValidTextNodeCount++;
+                            }
+                        }
+                        if (visibleEleCount >= 0 && visibleValidTextNodeCount > 0)
+                        {
+                            // A visible non-empty text child makes the whole element's visible
+                            // text a single cell.
+                            find_datarowcells_inNonTables_add_text(text, ref row, depth, ref pcell);
+                            if (depth_first_Leaf == 0)
+                                depth_first_Leaf = depth;
+                            return;
+                        }
+                        else if (eles.Count > 0 && !(depth < MAX_DEPTH && Math.Abs(depth - depth_first_Leaf) < 4))
+                        {
+                            //   We're important - but lets not get too deep, as it may "lock" and take all the hardware memory
+                        
+                            if (pcell == null)
+                                pcell = new WrapperTableCell();
+
+                            int oldRowCount = row.cells.Count;
+                            bool valueAdded = false;
+
+                            foreach (IWebElement cele in eles)
+                            {
+                                if (!cele.IsElementifiedTextNode())
+                                { find_datarowcells_inNonTables_WebDrive(cele, ref row, depth - 1, ref pcell, ref depth_first_Leaf);
+                                    // Once the row goes from empty to one cell, every later child
+                                    // starts a new group cell, so its values are not merged into
+                                    // the previous group.
+                                    if (oldRowCount == 0 && row.cells.Count==1)
+                                        valueAdded = true;    
+                                    if (valueAdded)
+                                        pcell = new WrapperTableCell();
+                                }
+                            }
+
+                        }
+                    }
+                    else
+                    {   find_datarowcells_inNonTables_add_text(text, ref row, depth, ref pcell);
+                        if (depth_first_Leaf == 0)
+                            depth_first_Leaf = depth;
+                        return;
+                    }
+                }
+                else
+                {
+                    string text = ele.GetText();
+                    text = text.Trim(trimChars);
+                    // Text nodes that are empty after trimming add no cell.
+                    if (text.Length > 0)
+                    {
+                        find_datarowcells_inNonTables_add_text(text, ref row, depth, ref pcell);
+                        if (depth_first_Leaf == 0)
+                            depth_first_Leaf = depth;
+                      }
+                }
+            }
+            catch { return; }
+            finally { ele.UnelementifyTextNodes(); }
+        }
+        private bool find_datarowcells_inNonTables_add_amount_or_date(string text, ref WrapperTableRow row, int depth, ref WrapperTableCell pcell, string innerText = "")
+        {
+            WrapperTableCell cell = new WrapperTableCell(text);
+            if ((cell.wdate != null && cell.wdate.isDate) || (cell.wnumber != null && cell.wnumber.isNumber))
+            {
+                WrapperDate wdate = cell.wdate;
+                // A date without a year is replaced only when innerText gives a date with a year.
+                // The cell text then becomes that date's jsonDate.
+                if (wdate != null && wdate.isDate && wdate.isYearUndefined() && !string.IsNullOrEmpty(innerText))
+                {
+                    //   Some stupid date doesn't have a year by default - let's extract it:
+                    WrapperDate tryerdate = WrapperDate.extractDate(innerText);
+                    if (tryerdate != null && tryerdate.isDate && !tryerdate.isYearUndefined())
+                    {
+                        cell.wdate = tryerdate;
+                        cell.text = tryerdate.jsonDate;
+                    }
+                }
+                if (pcell == null)
+                    row.addCell(cell);
+                else
+                { pcell.addSubCell(cell);
+                       find_datarowcells_inNonTables_add_pcell_torow_if_needed(ref row, ref pcell);
+                 }
+                return true;
+            }
+            return false;
+        }
+        
+        
+        private void find_datarowcells_inNonTables_add_text(string text, ref WrapperTableRow row, int depth, ref WrapperTableCell pcell)
+        {
+            WrapperTableCell cell = new WrapperTableCell(text);
+            if (pcell == null)
+                row.addCell(cell);
+            else
+            {   pcell.addSubCell(cell);
+                find_datarowcells_inNonTables_add_pcell_torow_if_needed(ref row, ref pcell);
+            }
+        }
+        /// <summary>
+        /// Adds the group cell only when it has sub cells and is not already the last cell. This
+        /// means an empty group is never added and the same group is not added twice in a row.
+        /// Returns true only when it was added.
+        /// </summary>
+        private bool find_datarowcells_inNonTables_add_pcell_torow_if_needed(ref WrapperTableRow row, ref WrapperTableCell pcell)
+        {
+            if (pcell != null)
+            {
+                if (row.cells.Count == 0 || row.cells[row.cells.Count - 1]!=pcell)
+                {
+                    List<WrapperTableCell> subCells = pcell.getSubCells();
+                    if (subCells != null && subCells.Count > 0)
+                    {
+                        row.addCell(pcell);
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+    }
+}
