@@ -24,14 +24,14 @@ namespace Aggregator
 
                 var me = Process.GetCurrentProcess();
 
-                string location = me.MainModule.FileName;
+                string location = System.Reflection.Assembly.GetEntryAssembly().Location;
 
                 // A path containing "Debug" means a development build: the client is looked up
                 // three directories above this executable's folder; otherwise Renvavik.exe must
                 // sit next to this executable.
-                if (me.MainModule.FileName.Contains("Debug"))
+                if (location.Contains("Debug"))
                 {
-                    viewer.StartInfo.FileName = Path.Combine(Path.Combine(new System.IO.FileInfo(me.MainModule.FileName)
+                    viewer.StartInfo.FileName = Path.Combine(Path.Combine(new System.IO.FileInfo(location)
                                                                             .Directory.Parent.Parent.Parent.FullName,
                                                                             "talremex_win_client\\bin\\Debug\\Renvavik.exe"))   ;
 

@@ -1,4 +1,3 @@
-using Talremex.Api;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -6,7 +5,7 @@ using System.IO;
 using System.Text;
 
 //DataBase commands wrapper. Picks the DataBase implementation (sqlite or access) by type.
-public class DataBaseCommands
+public partial class DataBaseCommands
 {
     public static Func<string, string, DataBase> GetDBInstance;
     public string dbName = "";
@@ -45,11 +44,6 @@ public class DataBaseCommands
         if (db == null) return "";
         
         return db.Insert(tablename, ref obj);
-    }
-    public bool update(string tablename, ref Dictionary<string, object> data)
-    {
-        if (db == null) return false;
-        return db.Update(tablename, ref data);
     }
     public bool update(string tablename, ref Dictionary<string, object> data, Dictionary<string, object> select)
     {

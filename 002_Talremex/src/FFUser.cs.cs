@@ -22,6 +22,7 @@ public class FFUser
         public string plan { get; set; }
         public string lng { get; set; }
         public string country { get; set; }
+        public string user { get; set; }
         public string ts { get; set; }
         public string inv { get; set; } = "";
         public string clientID { get; set; }

@@ -1,4 +1,3 @@
-namespace Talremex {
     using System;
     using System.Collections.Generic;
     using System.Data;
@@ -8,7 +7,7 @@ namespace Talremex {
     using System.Threading;
     using System.Threading.Tasks;
 
-	public abstract class DataBase {
+	public abstract partial class DataBase {
 		protected string dbConnection = "";
 		public string pass = "";
 		public string dbfile = "";
@@ -786,4 +785,3 @@ namespace Talremex {
 			ptype = _ptype;
 		}
 	}
-}

@@ -727,59 +727,6 @@ namespace Talremex.DataExtraction
             return returnValue;
         }
 
-        private static void genarateTableHTML(string Name, bool rtl, bool GenerateWrapperRows, int max_col, List<Dictionary<string, string>> All_Rows, StringWriter sh_html, WrapperFinancialTable wtable)
-        {
-            sh_html.WriteLine("<div style=\"direction:" + (rtl ? "rtl" : "ltr") + ";\">");
-            sh_html.WriteLine("<h2>" + FFHTML.XMLEscape(Name) + "</h2>");
-            sh_html.WriteLine("<table>");
-            int row_num = -1;
-            foreach (Dictionary<string, string> DRow in All_Rows)
-            {
-                row_num++;
-                sh_html.WriteLine("<tr>");
-                WrapperTableRow wrow = null;
-                if (GenerateWrapperRows)
-                {
-                    wrow = new WrapperTableRow();
-                    wtable.rows.Add(wrow);
-                    if (row_num >= max_html_rows)
-                    {
-                        GenerateWrapperRows = false;
-                    }
-                }
-                for (int dc_s = 0; dc_s <= max_col; dc_s++)
-                {
-                    string display_value = "";
-                    string dc = dc_s.ToString();
-                    if (DRow.ContainsKey(dc))
-                    {
-                        display_value = FFHTML.XMLEscape(DRow[dc]);
-                    }
-                    sh_html.WriteLine("<td>" + display_value + "</td>");
-                    if (GenerateWrapperRows)
-                    {
-                        wrow.addCell(new WrapperTableCell(display_value));
-                    }
-                }
-
-                sh_html.WriteLine("</tr>");
-                if (row_num >= max_html_rows)
-                {
-                    sh_html.WriteLine("<tr>");
-                    for (int k = 0; k <= max_col; k++)
-                    {
-                        sh_html.WriteLine("<td>....</td>");
-                    }
-                    sh_html.WriteLine("</tr>");
-                    break;
-                }
-            }
-            sh_html.WriteLine("</table><br/><br/></div>");
-            if (All_Rows.Count > max_html_rows)
-            {
-                sh_html.WriteLine("<div><br/><br/>" + max_html_rows.ToString() + " / " + All_Rows.Count.ToString() + "</div>");
-            }
-        }
 
 
         enum OtherPFSFilesType

@@ -29,14 +29,10 @@ namespace Talremex.GUI
         protected int resp_in_waiting;
         public GUIManager guimanager;
         public ServerConection server;
-        public string ip = "";
-        protected List<string> resps = new List<string>(10);
-        private CBJSONSerializer jsonSerializer = new CBJSONSerializer();
 
         private BackgroundWorker openfileImport_backgroundWorker1;
         private BackgroundWorker fileImport_backgroundWorker1;
 
-        private int websiteNumber = -1;
         public WebMacroAction wa;
         private WebMacroSequence sequence;
         private WebMacroSequence go_sequence;
@@ -49,7 +45,6 @@ namespace Talremex.GUI
         private FFUser.signInInfo sii_temp;
 
         public bool _autodownloading_inbackground;
-        private string _autodownloading_arg = "";
         private bool robot_autodownloading;
         private int downloadedNewTransactions;
 
@@ -61,21 +56,6 @@ namespace Talremex.GUI
         private List<MoneyAccount> accounts;
         private MoneyAccount account_last;
         private bool favicon_found;
-        private string impfileName = "";
-        private string sequence_status_arg = "";
-
-        public GUICommandHandler(GUIManager _guimanager)
-        {
-            guimanager = _guimanager;
-            server = new ServerConection(null);
-            Program.form1.contoBrowser1.webMacroInteraction.onWrapCompleted += new WebMacroInteraction.DataFoundEventHandler(WebMacroInteraction_onWrapCompleted);
-            Program.form1.contoBrowser1.webMacroInteraction.onWebActionRecorded += new EventHandler(WebMacroInteraction_onWebAction);
-            Program.form1.contoBrowser1.webMacroInteraction.onWebActionPlayed += new EventHandler(WebMacroInteraction_onWebAction);
-            Program.form1.contoBrowser1.webMacroInteraction.onReady += new EventHandler(webMacroInteraction_onReady);
-            Program.form1.contoBrowser1.webMacroInteraction.onBrowserTabsUpdate += new EventHandler(updateWebTabs);
-            instance = this;
-            country = GetCountry();
-        }
 
         public static GUICommandHandler getInstance()
         {
@@ -734,11 +714,6 @@ namespace Talremex.GUI
                 where.Add("label", key);
                 dbc.update("userSettings", ref wher, where);
             }
-        }
-
-        public void handleCommand(String Command, String Argument,out string rsp)
-        {
-            this.hcmd(Command, Argument,out rsp);
         }
 
         private static bool IsWithinLibFolder(string relativeName)

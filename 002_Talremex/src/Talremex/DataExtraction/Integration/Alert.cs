@@ -5,14 +5,10 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web;
 using System.Windows.Forms;
-using Talremex.DataExtraction.Excel;
 using Talremex.DataExtraction.Integration;
-using Talremex.DataExtraction.Log;
 using Microsoft.CSharp;
 using Talremex.DataExtraction.Wrapper;
-using Microsoft.JScript;
 using System.Web.Script.Serialization;
-using Talremex.DataExtraction.DB;
 using System.Drawing.Text;
 
 

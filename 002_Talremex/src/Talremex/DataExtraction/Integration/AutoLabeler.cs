@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 namespace Talremex.DataExtraction.Integration
 {
     [ObfuscationAttribute(Exclude = false, ApplyToMembers = true)]
-    public class AutoLabeler
+    public partial class AutoLabeler
     {
         static CBJSONSerializer jsonSerializer = new CBJSONSerializer();
 
@@ -942,71 +942,6 @@ namespace Talremex.DataExtraction.Integration
                 return accasid_sel;
             }
             return "";
-        }
-
-        //  labelCCBalance is is for labeling CC companies balance like in cal transactions, where the transactions for credit card does not appear in the account statment. 
-        //  so we need  seperately check for same ammount payment. sometimes with one day different because of timezone changes.
-        public static bool labelCCPaymentFromCCBalance(MoneyTransaction CCbalanceTrans, string userName)
-        {
-            var db = UsersData.getDBCommands(userName, "", "");
-            Dictionary<string, object> filtersDic = new Dictionary<string, object>();
-            filtersDic.Add("accas", "\"cc\"");  // not sure if should allow also preparation (cc is more specific)
-            filtersDic.Add("ammount", "\"" + Math.Round(CCbalanceTrans.balance,2).ToString() + "\"");
-            filtersDic.Add("currencyCode", "\"" + CCbalanceTrans.currencyCode + "\"");
-            DataTable data = db.db.SelectWhere("transactions", filtersDic);
-            if (data != null && data.Rows != null && data.Rows.Count > 0)
-            {
-                DataRow toUpdate = null;
-                // Neither date parse here is guarded, so an unreadable date throws.
-                DateTime ccBalanceTransDate = WrapperDate.fromStringSortableDate(CCbalanceTrans.dorder.ToString());
-                double minDif = 10;  // dates can vary, but we dont allow more then 10 days.
-                foreach (DataRow dr in data.Rows)
-                {
-                    MoneyTransaction candidatenTrans = new MoneyTransaction(dr,false);
-                    if (Math.Abs(candidatenTrans.ammount - CCbalanceTrans.balance) > 0.001)
-                        continue;
-                    string accasID_Exists =  dr["accasID"] != null ? dr["accasID"].ToString() : "";
-                    // A row that is already linked becomes the target. The last qualifying row in
-                    // result order, whether linked or within 10 days, is the one updated.
-                    if (accasID_Exists != null && accasID_Exists != "")  // found the trans to update
-                    {
-                        toUpdate = dr;
-                        continue;
-                    }
-
-                    DateTime transDate = WrapperDate.fromStringSortableDate(dr["transactionDate"].ToString());
-
-                    TimeSpan diff = ccBalanceTransDate - transDate;
-                    double dif = Math.Abs(diff.TotalDays);
-
-                    if (dif < minDif)
-                    {
-                        // found CCpayment trans in CC balance view. in account statment account view, it was accounted amongst teh real bank transactions
-                        toUpdate = dr;
-                    }
-                }
-                if (toUpdate == null)
-                    return false;
-                // found an existring transaction from the account view, add the accasID
-                Dictionary<string, object> updateCCTrans = new Dictionary<string, object>();
-                updateCCTrans.Add("docid", toUpdate["docid"]);
-                // The payment is linked to the balance row's own account.
-                updateCCTrans.Add("accasID", CCbalanceTrans.accountID);
-                updateCCTrans.Add("details", "ccpayed");
-
-                db.update("transactions", ref updateCCTrans);
-
-                Dictionary<string, object> filtersCCActual = new Dictionary<string, object>();
-                Dictionary<string, object> updateValue = new Dictionary<string, object>();
-                filtersCCActual.Add("dorder", "\"" + CCbalanceTrans.dorder + "\"");
-                filtersCCActual.Add("accountID", CCbalanceTrans.accountID);
-
-                updateValue.Add("details", "tpayed");
-                db.db.Update("transactions", ref updateValue, filtersCCActual);
-
-                return true;
-            }
-            return false;
         }
 
         public static bool labelUnlabeledCCPayments(string userName)

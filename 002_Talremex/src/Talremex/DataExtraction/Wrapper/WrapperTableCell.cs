@@ -10,7 +10,7 @@ namespace Talremex.DataExtraction.Wrapper
     /// part of it, and the two are compared to classify the content and to split a cell holding two
     /// numbers.
     /// </summary>
-    public class WrapperTableCell
+    public partial class WrapperTableCell
     {
         public enum ContentType { Text, Number, Date, Currency, Empty, Mixed }
 
@@ -112,7 +112,7 @@ namespace Talremex.DataExtraction.Wrapper
             if (contentType == ContentType.Number)
             {
                 //제목(varchar) 하나의 셀에 숫자와 문자열이 섞여있는 경우 (예:10월전격계약 + 가,나,다,라 업체)
-                if (wnumber.numberType == WrapperNumber.NumberType.Number)
+                if (wnumber.numberType == WrapperNumber.NumberType.Amount)
                 {
                     //중첩된 셀인 경우 (숫자 + 문자열)
                     if (firstText != innerText)
@@ -122,7 +122,7 @@ namespace Talremex.DataExtraction.Wrapper
                         // "3,400" here.
                         string s2 = innerText.Substring(firstText.Length);
                         WrapperTableCell wc2 = new WrapperTableCell(s2);
-                        if (wc2.contentType == ContentType.Number && wc2.wnumber.numberType == WrapperNumber.NumberType.Number)
+                        if (wc2.contentType == ContentType.Number && wc2.wnumber.numberType == WrapperNumber.NumberType.Amount)
                         {//숫자와 문자열을 분리시키고 innerText에는 숫자만 남김
                             // Only when the remainder is itself a plain number. The cell is then
                             // counted as two columns, the remainder becomes the only sub-cell, and
@@ -178,14 +178,14 @@ namespace Talremex.DataExtraction.Wrapper
         {
             get
             {
-                if (htmlcell == null)
+                if (htmlcell == null && htmlcellWeb == null)
                 {
                     return false;
                 }
 
                 if (htmlcell == null)
                 {
-                    return Web.FFHTML.isTextHidden(htmlcellWeb);
+                    return htmlcellWeb.isHidden();
                 }
                 else
                 {
@@ -434,92 +434,6 @@ namespace Talremex.DataExtraction.Wrapper
                 return "";
             }
             return str;
-        }
-
-        /// <summary>
-        /// Order of tests: date, then number, then currency, then text. Side effects set wdate,
-        /// wnumber and wcurrency. text is set only for Text. A blank firstText gives Empty even
-        /// when the full text is not blank.
-        /// </summary>
-        private ContentType getContentType(string _firstText, string _fullText = "")
-        {
-            if (_firstText == null)
-            {
-                return ContentType.Empty;
-            }
-            _firstText = _firstText.Trim();
-            if (_firstText.Length == 0)
-            {
-                return ContentType.Empty;
-            }
-            _fullText = _fullText.Trim();
-
-
-
-            // The full text is tried first and firstText is the fallback. Number parsing below
-            // follows the same rule.
-            WrapperDate test = new WrapperDate(_fullText.Length > 0 ? _fullText : _firstText);
-            if (!test.isDate && _fullText.Length > 0)
-            {
-                test = new WrapperDate(_firstText);
-            }
-            // A date without a year is replaced by one extracted from firstText, when one is
-            // found.
-            if (test.isDate && test.isYearUndefined())
-            {
-                WrapperDate test2 = WrapperDate.extractDate(_firstText);
-                if (test2 != null)
-                {
-                    test = test2;
-                }
-            }
-
-            if (test.isDate)
-            {
-                wdate = test;
-                // A date wins straight away only when it has a year and firstText is exactly 8
-                // characters. Other dates are returned only if the text is not also a number.
-                if (!wdate.isYearUndefined() && _firstText.Length == 8)//Year 가 포함되지 않은 8자리 문자열은 숫자로 파악 (년월일)
-                {
-                    return ContentType.Date;
-                }
-            }
-
-            if (_fullText.Length > 0)
-            {
-                // wnumber is always assigned before the return of Number, so callers such as init
-                // may read it whenever contentType is Number.
-                wnumber = new WrapperNumber(_fullText);
-                if (!wnumber.isNumber && _fullText != _firstText)
-                {
-                    wnumber = new WrapperNumber(_firstText);
-                }
-            }
-            else
-            {
-                wnumber = new WrapperNumber(_firstText);
-            }
-
-            if (wnumber.isNumber)
-            {
-                if (wnumber.currencyText != "")
-                {
-                    wcurrency = new WrapperCurrency(wnumber.currencyText);
-                }
-                return ContentType.Number;
-            }
-
-            if (test.isDate)
-            {
-                return ContentType.Date;
-            }
-            wcurrency = new WrapperCurrency(_firstText);
-            if (wcurrency.isCurrency)
-            {
-                return ContentType.Currency;
-            }
-            text = _firstText;
-            return ContentType.Text;
         }
 
         /// <summary>
