@@ -24,7 +24,7 @@ namespace Aggregator
 
                 var me = Process.GetCurrentProcess();
 
-                string location = System.Reflection.Assembly.GetEntryAssembly().Location;
+                string location = typeof(Program).Assembly.Location;
 
                 // A path containing "Debug" means a development build: the client is looked up
                 // three directories above this executable's folder; otherwise Renvavik.exe must

@@ -1,6 +1,5 @@
 using Talremex.Database;
 using Talremex.GUI;
-using CompBook;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -172,12 +171,12 @@ namespace Talremex.Cloud
         protected string encrypt_syncdata(string data, string secret = "")
         {
             string cdata = CompressString.StringCompressor.CompressString(data);
-            return CompBook.Crypto.EncryptStringAES(cdata, secret);
+            return Crypto.EncryptStringAES(cdata, secret);
         }
 
         public string decrypt_syncdata(string data, string secret = "")
         {
-            string aes_data = CompBook.Crypto.DecryptStringAES(data, secret);
+            string aes_data = Crypto.DecryptStringAES(data, secret);
             return CompressString.StringCompressor.DecompressString(aes_data);
         }
         /// <summary>
@@ -186,7 +185,7 @@ namespace Talremex.Cloud
         /// gets "error", "locked", "syncStopped", "resync" or the new timestamp. The return value
         /// is true only when sync was allowed, a resync was requested, or the call completed.
         /// </summary>
-        public virtual bool ClientSyncDeltaUD(FFUser.signInInfo sii, string syncData, ResponseHandlerDelegate SyncDeltaUDResponseHandler, bool resync = false)
+        public virtual bool ClientSyncDeltaUD(FFUser.signInInfo sii, string syncData, responseHandler SyncDeltaUDResponseHandler, bool resync = false)
         {
             try
             {
@@ -346,7 +345,7 @@ namespace Talremex.Cloud
                                 // Open the file to read from.
                                 try
                                 {
-                                    CompBook.CBJSONSerializer cbjs2 = new CompBook.CBJSONSerializer();
+                                    CBJSONSerializer cbjs2 = new CBJSONSerializer();
 
 
                                     using (System.IO.StreamReader sr = System.IO.File.OpenText(localpath))
@@ -524,7 +523,7 @@ namespace Talremex.Cloud
         /// lastindex.txt and index.json. Unlike the sync walk, this one does not stop at any
         /// timestamp.
         /// </summary>
-        public virtual void DestroyAllSyncData(FFUser.signInInfo sii, ResponseHandlerDelegate DestroyAllSyncDataResponseHandler)
+        public virtual void DestroyAllSyncData(FFUser.signInInfo sii, responseHandler DestroyAllSyncDataResponseHandler)
         {
 
 

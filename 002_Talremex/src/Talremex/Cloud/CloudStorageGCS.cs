@@ -1,5 +1,5 @@
 using Firebase.Storage;
-using FFUser;
+using static FFUser;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -117,7 +117,7 @@ namespace Talremex.Cloud
         /// ConfigureAwait(false) keeps the continuations off the caller's context. Failures here
         /// propagate unwrapped.
         /// </summary>
-        public override async Task<byte[]> downloadFileAsync(string srcpath, signInInfo sii, string dstpath = "")
+        public async Task<byte[]> downloadFileAsync(string srcpath, signInInfo sii, string dstpath = "")
         {
             byte[] myDataBuffer = null;
 

@@ -25,7 +25,7 @@ namespace Talremex.Cloud
         /// instead. Results go to the handler, and the return value is false on error or while sync
         /// is stopped.
         /// </summary>
-        override public bool ClientSyncDeltaUD(FFUser.signInInfo sii, string syncData, GUI.ResponseHandlerDelegate SyncDeltaUDResponseHandler, bool resync = false)
+        override public bool ClientSyncDeltaUD(FFUser.signInInfo sii, string syncData, GUI.responseHandler SyncDeltaUDResponseHandler, bool resync = false)
         {
             List<string> newFilesList;
             try
@@ -203,7 +203,7 @@ namespace Talremex.Cloud
         /// <summary>
         /// Deletes the sync folder. The handler is not called.
         /// </summary>
-        override public void DestroyAllSyncData(FFUser.signInInfo sii, GUI.ResponseHandlerDelegate DestroyAllSyncDataResponseHandler)
+        override public void DestroyAllSyncData(FFUser.signInInfo sii, GUI.responseHandler DestroyAllSyncDataResponseHandler)
         {
             storage.deleteFolder(syncFolderName, sii);
         }

@@ -14,7 +14,6 @@ using Talremex.Scheduler;
 using System.Diagnostics;
 using Talremex.Tools.PDF;
 using CompressString;
-using Talremex.Tools.Json;
 using System.Threading.Tasks;
 using Talremex.DataExtraction.Web;
 using Talremex.DataExtraction.Wrapper;
@@ -22,7 +21,6 @@ using Talremex.Cloud;
 using System.Net.Mail;
 using Talremex.MoneyManager;
 using System.Globalization;
-using CBJSONSerializer = Talremex.Tools.Json.JsonSerializer;
 
 
 namespace Talremex.GUI

@@ -1,6 +1,5 @@
 namespace Talremex.GUI
 {
-    using Google.Apis.Drive.v3;
     using Google.Apis.Services;
     using System;
     using System.Collections;

@@ -14,21 +14,17 @@ namespace Talremex.GUI
     using System.Web.UI;
     using System.Linq;
 
-    using Talremex.Database.HTTP;
     using Talremex.MoneyManager;
     using Talremex.Database;
     using Talremex.Scheduler;
     using Talremex.DataExtraction;
     using Talremex.DataExtraction.Web;
     using Talremex.DataExtraction.Wrapper;
-    using Talremex.DataExtraction.WebFinancialTransactionRecognizer;
 
-    using Tesseract;
     using Google.Apis.Auth.OAuth2;
     using Google.Apis.Services;
     using Google.Apis.Util.Store;
 
-    using Firebase.Storage;
 
     using System.CodeDom.Compiler;
 

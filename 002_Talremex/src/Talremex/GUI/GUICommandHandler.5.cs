@@ -13,11 +13,9 @@ using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using mshtml;
-using Talremex.CommonFunction;
 using Talremex.Database;
 using Talremex.DataExtraction.Integration;
 using Talremex.DataExtraction.Web;
-using Talremex.DataImport;
 using Talremex.MoneyManager;
 using Talremex.Scheduler;
 using Microsoft.Win32;
@@ -25,12 +23,10 @@ using System.Management;
 using Talremex.DataExtraction.Wrapper;
 using System.Linq.Expressions;
 using CompressString;
-using GarnevanModule;
 using System.Net.Http;
 using System.Web.UI;
 using System.Web;
 using System.Web.Script.Serialization;
-using Talremex.MoneyManager.currency;
 #endregion
 
 namespace Talremex.GUI

@@ -1,16 +1,10 @@
 using Talremex.Database;
-using FF;
-using FFUser;
-using FileConverter;
-using GoogleBackUp;
-using HTMLRenderer;
-using imptransutils;
+using static FFUser;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using Utils;
 
 namespace Talremex.GUI
 {

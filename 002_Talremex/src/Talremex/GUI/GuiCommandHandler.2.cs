@@ -7,8 +7,6 @@ using System.Xml.Serialization;
 using System.Management;
 using System.Data;
 
-using LdsEncode.encryption;
-using LdsEncode;
 
 using Microsoft.Win32;
 using System.Diagnostics;
@@ -22,7 +20,6 @@ using System.Web.UI.WebControls;
 using sql = Talremex.Database.UsersData;
 using quasania.api2;
 using Talremex.Agg;
-using RenvavikPluginBase;
 using System.Security.Policy;
 using System.Reflection.Emit;
 

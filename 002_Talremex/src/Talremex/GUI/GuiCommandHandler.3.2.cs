@@ -3,22 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using Talremex.DataExtraction.Web;
 using Talremex.MoneyManager;
-using Talremex.Database.Service;
-using Talremex.Utilities;
 using Talremex.DataExtraction;
 using Talremex.DataExtraction.Wrapper;
 using Talremex.Scheduler;
-using Talremex.Database.Service.ListSync;
 using System.Net.Mail;
 using System.Net.Mime;
 using System.ComponentModel;
-using Google.Apis.Drive.v3;
-using Google.Apis.Plus.v1.Data;
 using Talremex.GUI;
-using Talremex.DataExtraction.Web.Api;
 using Talremex.Database;
 using Talremex.Agg;
-using Microsoft.JScript;
 using System.Web;
 
 namespace Talremex.GUI

@@ -1,12 +1,10 @@
 using Talremex.Database;
 using Talremex.GUI;
-using FFUser;
-using HTMLRenderer;
+using static FFUser;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Utils;
 
 namespace Talremex.GUI
 {
