@@ -30,20 +30,20 @@ namespace mshtml
         bool removeAttribute(string strAttributeName, int lFlags = 1);
         void click();
         void insertAdjacentHTML(string where, string html);
-        void scrollIntoView(object varargStart = null);
     }
 
     public interface IHTMLElement2
     {
         IHTMLCurrentStyle currentStyle { get; }
         void focus();
-        void blur();
         string getAdjacentText(string where);
+        bool attachEvent(string @event, object pdisp);
+        void detachEvent(string @event, object pdisp);
     }
 
     public interface IHTMLElement3
     {
-        bool FireEvent(string bstrEventName, ref object pvarEventObject);
+        bool FireEvent(string bstrEventName, object pvarEventObject = null);
     }
 
     public interface IHTMLCurrentStyle
@@ -54,13 +54,13 @@ namespace mshtml
         dynamic height { get; }
         dynamic color { get; }
         dynamic fontSize { get; }
+        string position { get; }
     }
 
     public interface IHTMLElementCollection : IEnumerable
     {
-        int length { get; set; }
+        int length { get; }
         dynamic item(object name = null, object index = null);
-        dynamic tags(object tagName);
     }
 
     public interface IHTMLDOMChildrenCollection : IEnumerable
@@ -72,26 +72,17 @@ namespace mshtml
     public interface IHTMLDOMNode
     {
         int nodeType { get; }
-        string nodeName { get; }
         dynamic nodeValue { get; set; }
         dynamic childNodes { get; }
         IHTMLDOMNode parentNode { get; }
         IHTMLDOMNode previousSibling { get; }
-        IHTMLDOMNode nextSibling { get; }
-        IHTMLDOMNode firstChild { get; }
         IHTMLDOMNode lastChild { get; }
         bool hasChildNodes();
         IHTMLDOMNode removeChild(IHTMLDOMNode oldChild);
-        IHTMLDOMNode appendChild(IHTMLDOMNode newChild);
     }
 
     public interface IHTMLEventObj
     {
-        IHTMLElement srcElement { get; }
-        string type { get; }
-        int keyCode { get; set; }
-        dynamic returnValue { get; set; }
-        bool cancelBubble { get; set; }
     }
 
     public interface IHTMLDocument2
@@ -99,15 +90,11 @@ namespace mshtml
         string url { get; set; }
         string title { get; set; }
         string readyState { get; }
-        string cookie { get; set; }
         IHTMLElementCollection all { get; }
         IHTMLElement body { get; }
-        IHTMLElement activeElement { get; }
         IHTMLWindow2 parentWindow { get; }
-        IHTMLFramesCollection2 frames { get; }
-        IHTMLElementCollection forms { get; }
-        IHTMLElementCollection images { get; }
         IHTMLElement elementFromPoint(int x, int y);
+        bool execCommand(string cmdID, bool showUI = false, object value = null);
     }
 
     public interface IHTMLDocument3
@@ -115,12 +102,16 @@ namespace mshtml
         IHTMLElement documentElement { get; }
         IHTMLElement getElementById(string v);
         IHTMLElementCollection getElementsByTagName(string v);
-        IHTMLElementCollection getElementsByName(string v);
     }
 
     /// <summary>The document coclass interface: every document interface in one.</summary>
     public interface HTMLDocument : IHTMLDocument2, IHTMLDocument3
     {
+    }
+
+    public partial interface IHTMLTableRow
+    {
+        int rowIndex { get; }
     }
 
     public interface HTMLTable : IHTMLTable, IHTMLElement

@@ -1,10 +1,8 @@
 using System.Data;
 using System.Data.OleDb;
 using Talremex;
-using Database;
-using Talremex.FileEmbedder;
+using static Talremex.FileEmbedder;
 using System.IO;
-using Talremex.Admin;
 using System;
 using Talremex.Database;
 using System.Collections.Generic;
@@ -345,7 +343,7 @@ public class AccessDataBase : DataBase, IDisposable
                             where += (isOR ? " OR " : " AND ");
 
                         if (okey == "max")
-                            where = where + " [" + val + "]=(SELECT MAX([" + val + "]) FROM" + tableName + ")";
+                            where = where + " [" + val + "]=(SELECT MAX([" + val + "]) FROM " + tableName + ")";
                         else
                         {
                             var vals = val.Split(new string[] { " OR " }, StringSplitOptions.None);

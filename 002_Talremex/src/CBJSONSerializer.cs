@@ -54,6 +54,11 @@ public class CBJSONSerializer
 		return ser.Deserialize(input, targetType);
 	}
 
+	public T ToType<T>(object obj)
+	{
+		return ser.ConvertToType<T>(obj);
+	}
+
 	public string DataTableToJson(DataTable table, string includeColumns = "")
 	{
 		return ser.Serialize(DataTableToList(table, includeColumns));

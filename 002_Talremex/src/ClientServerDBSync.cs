@@ -11,11 +11,8 @@ using System.IO;
 using System.Web.Script.Serialization;
 
 using Talremex.Cloud;
-using Talremex.CBServers;
 
-using TalremexService;
 
-using Talremex.Core;
 using Talremex.GUI;
 using System.Dynamic;
 
@@ -1094,5 +1091,25 @@ public class ClientServerDBSync
         // timestamps of all clouds only when the reply is "ok".
         c.DestroyAllSyncData(this.sii, new responseHandler(this.SyncDeltaUDResponseHandler));
 
+    }
+
+    /// <summary>
+    /// Sends "stopSync" to the cloud: it leaves the stop marker there, and the reply "syncStopped" turns the local syncchk off.
+    /// </summary>
+    public void StopSync(string cloudType, FFUser.signInInfo _sii)
+    {
+        this.sii = _sii;
+        CloudService c = Talremex.Cloud.CloudService.getNewServiceInstance(cloudType);
+        c.ClientSyncDeltaUD(this.sii, "stopSync", new responseHandler(this.SyncDeltaUDResponseHandler));
+    }
+
+    /// <summary>
+    /// Sends "allowSync" to the cloud, which removes its stop marker so later delta syncs run again.
+    /// </summary>
+    public void AllowSync(string cloudType, FFUser.signInInfo _sii)
+    {
+        this.sii = _sii;
+        CloudService c = Talremex.Cloud.CloudService.getNewServiceInstance(cloudType);
+        c.ClientSyncDeltaUD(this.sii, "allowSync", new responseHandler(this.SyncDeltaUDResponseHandler));
     }
 }

@@ -251,7 +251,7 @@ public class Crypto
                 end -= 2;
 
                 string this_encrypted_val = all_segments[i].Substring(0, end);
-                string this_unencrypted_val = Microsoft.JScript.GlobalObject.unescape(this_encrypted_val);
+                string this_unencrypted_val = new Jint.Engine().Invoke("unescape", this_encrypted_val).ToString();
                 this_unencrypted_val = this_unencrypted_val.Replace("\\t", "\t").Replace("\\\"", "\"").Replace("\\\\", "\\");
 
                 string first = "";

@@ -18,7 +18,7 @@ using Talremex.DataExtraction.Wrapper;
 using System.Net.Security;
 using Talremex.Database;
 
-public class Email
+public partial class Email
 {
     public Email()
     {
@@ -75,7 +75,7 @@ public class Email
                     {
                         continue;
                     }
-                    WrapperDate d = WrapperDate.fromStringSortableDate(signup);
+                    DateTime d = WrapperDate.fromStringSortableDate(signup);
                     int diffDays = (int)((curr - d).TotalDays);
 
                     lng = row["language"].ToString();

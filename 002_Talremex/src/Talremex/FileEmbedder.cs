@@ -50,7 +50,7 @@ namespace Talremex
             sw.WriteLine("////Embedded files - automatically generated-code");
             sw.WriteLine("using System;");
             sw.WriteLine("using System.Collections.Generic;");
-            sw.WriteLine("namespace Talremex { public static class EmbeddedFiles{");
+            sw.WriteLine("namespace Talremex { public static partial class FileEmbedder{");
             sw.WriteLine("static public List<EmbeddedFile> embedded_files = new List<EmbeddedFile>(100);");
 
 
@@ -63,13 +63,13 @@ namespace Talremex
                 String name = ef.fileName.Replace(di.FullName, "");
                 name = name.Replace("\\", "_").Replace("/", "_").Replace("/", "_").Replace("-", "_").Replace(".", "_");
 
-                String fileName = ef.fileName.Replace(di.FullName, "");
+                String fileName = ef.fileName.Replace(di.FullName, "").Replace("/", "\\");
                 // Backslashes are doubled so the relative path survives inside a generated C#
                 // string literal.
                 fileName = fileName.Replace("\\", "\\\\");
 
                 // bool.ToString gives "True" or "False"; C# literals must be lowercase.
-                sw.WriteLine("static public EmbeddedFile " + name + "= new EmbeddedFile(\"" + fileName + "\"," + ef.isText.ToString().ToLower() + ",\"" + ef.contentString + "\");");
+                sw.WriteLine("static public EmbeddedFile " + name + "= new EmbeddedFile(\"" + fileName + "\"," + ef.isText.ToString().ToLower() + ",\"" + ef.encodedString + "\");");
 
                 sb.AppendLine("embedded_files.Add(" + name + ");");
                 sw.Flush();
@@ -77,13 +77,8 @@ namespace Talremex
 
             // The generated fields are added to the list in the static constructor, which runs
             // after all field initializers.
-            sw.WriteLine("static EmbeddedFiles(){");
+            sw.WriteLine("static FileEmbedder(){");
             sw.WriteLine(sb.ToString());
-            sw.WriteLine("}");
-
-            sw.WriteLine("public static void extractEmbeddedFiles(String dstPath){");
-            sw.WriteLine("  foreach (EmbeddedFile efile in embedded_files)");
-            sw.WriteLine("      efile.DecodeFile(dstPath);");
             sw.WriteLine("}");
 
             sw.WriteLine("}}");

@@ -103,7 +103,7 @@ namespace mshtml {
         /// reach the options.
         /// </summary>
         [DispId(1005)]
-        object options { [DispId(1005), MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.IDispatch)] get; }
+        dynamic options { [DispId(1005), MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.IDispatch)] get; }
         #region _VtblGap2
         [SpecialName]
         void _VtblGap2_2();
@@ -209,7 +209,7 @@ namespace mshtml {
     [Guid("3050F23C-98B5-11CF-BB82-00AA00BDCE0B")]
     [InterfaceType(ComInterfaceType.InterfaceIsDual)]
     [TypeIdentifier]
-    public interface IHTMLTableRow
+    public partial interface IHTMLTableRow
     {
         #region _VtblGap1
         [SpecialName]
@@ -224,7 +224,7 @@ namespace mshtml {
         [DispId(0x3eb)]
         [MethodImpl(MethodImplOptions.InternalCall)]
         [return: MarshalAs(UnmanagedType.IDispatch)]
-        object insertCell([In, Optional, DefaultParameterValue(-1)] int index);
+        dynamic insertCell([In, Optional, DefaultParameterValue(-1)] int index);
     }
 
     [ComImport]
@@ -250,7 +250,7 @@ namespace mshtml {
         /// </summary>
         [DispId(0x408), MethodImpl(MethodImplOptions.InternalCall)]
         [return: MarshalAs(UnmanagedType.IDispatch)]
-        object insertRow([In, Optional, DefaultParameterValue(-1)] int index);
+        dynamic insertRow([In, Optional, DefaultParameterValue(-1)] int index);
     }
 
     [ComImport]

@@ -1,6 +1,5 @@
 using Talremex.Database;
 using Talremex.GUI;
-using CompBook;
 
 using System;
 using System.Collections.Generic;

@@ -51,7 +51,8 @@ namespace Talremex.Agg
                 Stream stdout = Console.OpenStandardOutput();
                 _stdOutWriter = new StreamWriter(stdout);
                 _stdOutWriter.AutoFlush = true;
-                AttachConsole(ATTACH_PARENT_PROCESS);
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    AttachConsole(ATTACH_PARENT_PROCESS);
             }
 
             /// <summary>

@@ -18,7 +18,8 @@ namespace Talremex.Cloud
             RenvavikCloud,
             GoogleDrive,
             GoogleCloud,
-            SyncFolder
+            SyncFolder,
+            GoogleDriveV2
         }
 
         public class SyncTimeStamps
@@ -322,6 +323,7 @@ namespace Talremex.Cloud
                     //read all new files downloading simultaneousy as parallel
 
                     var exceptions = new ConcurrentQueue<Exception>();
+                    var downloaded = new ConcurrentDictionary<string, string>();
 
 
                     // Every listed file must end up in the local cache. A single exception from
@@ -358,7 +360,7 @@ namespace Talremex.Cloud
                                             string[] newsyncdata = decrypt_syncdata(ss).Split(new string[] { sep }, System.StringSplitOptions.RemoveEmptyEntries);
 
                                             object filedata = cbjs2.Deserialize<object>(newsyncdata[1]);
-                                            
+                                            downloaded[fname] = ss;
                                         }
                                         dlSuccess = true;
                                     }
@@ -381,6 +383,8 @@ namespace Talremex.Cloud
 
 
                                 dlSuccess = (data != null);
+                                if (dlSuccess)
+                                    downloaded[fname] = Encoding.UTF8.GetString(data);
                             }
 
                         }
@@ -402,7 +406,21 @@ namespace Talremex.Cloud
                         return false;
                     }
 
-
+                    // The changes go back in log order after the stamp, each as
+                    // "**,**" + its decrypted "stamp**,**{...}", the layout the response handler applies.
+                    foreach (string fname in toRead)
+                    {
+                        string filedata;
+                        if (downloaded.TryGetValue(fname, out filedata))
+                        {
+                            string changes = decrypt_syncdata(filedata);
+                            if (changes.Length > 0)
+                            {
+                                clientLastTime.Append(sep);
+                                clientLastTime.Append(changes);
+                            }
+                        }
+                    }
                 }
                 else if (!resync)
                 {

@@ -95,7 +95,7 @@ namespace Talremex.DataExtraction
                 iwt++;
 
                 if (wtable == null || wtable.rows.Count <= 0)
-                    return;
+                    continue;
 
                 if (progress != null)
                     progressBack = progress.getNextPart();

@@ -5,7 +5,6 @@ using System;
 using System.IO;
 using System.Management;
 using System.Reflection;
-using talremex_utils;
 
 namespace Talremex.Database
 {

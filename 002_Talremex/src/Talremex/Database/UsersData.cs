@@ -51,6 +51,21 @@ namespace Talremex.Database
             if (!di.Exists) di.Create();
         }
 
+        /// <summary>
+        /// Recomputes the users and global data folders from GlobalData.AppDataDir (after it changed) and creates them.
+        /// </summary>
+        public static void init()
+        {
+            uddirpath = Path.Combine(GlobalData.AppDataDir, "ud");
+            gddirpath = Path.Combine(GlobalData.AppDataDir, "gd");
+
+            DirectoryInfo di = new DirectoryInfo(uddirpath);
+            if (!di.Exists) di.Create();
+
+            di = new DirectoryInfo(gddirpath);
+            if (!di.Exists) di.Create();
+        }
+
         public static string getUserLocalDir(string userName,bool create=true)
         {
             string z = userName.Substring(0, 2);
@@ -119,7 +134,7 @@ namespace Talremex.Database
             return true;
         }
 
-        public static bool DeleteFile(string fileName, string userName)
+        public static bool DeleteFile(string fileName, string userName = "")
         {
             string basedirpath = "";
             if (userName != null && userName.Length > 0)
@@ -145,7 +160,7 @@ namespace Talremex.Database
             return true;
         }
 
-        public static bool saveData(string objectName,string data,string userName)
+        public static bool saveData(string objectName,string data,string userName = "")
         {
             try
             {
@@ -157,19 +172,19 @@ namespace Talremex.Database
                 if (oispath)
                 {
                     absolutePath = objectName;
-                    keyval = TalremexCryptography.Crypto.CryptoString_Decrypt("");
+                    keyval = Crypto.CryptoString_Decrypt("");
                 }
                 else
                 {
                     absolutePath = getObjectFilePath(objectName, userName);
-                    keyval = objectName + TalremexCryptography.Crypto.CryptoString_Decrypt("");
+                    keyval = objectName + Crypto.CryptoString_Decrypt("");
                 }
 
                 using (StreamWriter outputFile = new StreamWriter(absolutePath,false, System.Text.Encoding.Unicode))
                 {
                     if (data != null && data.Length > 0)
                     {
-                        data = TalremexCryptography.Crypto.EncryptStringAES(data, keyval);
+                        data = Crypto.EncryptStringAES(data, keyval);
                     }
                     outputFile.Write(data);
                     outputFile.Flush();
@@ -183,7 +198,7 @@ namespace Talremex.Database
             return true;
         }
 
-        public static bool loadData(string objectName, out string data, string userName, string objectNamekey="")
+        public static bool loadData(string objectName, out string data, string userName = "", string objectNamekey="")
         {
             string absolutePath = "";
             string keyval = "";
@@ -195,17 +210,17 @@ namespace Talremex.Database
                 if (objectNamekey.Length > 0)
                 {
                     absolutePath = objectName;
-                    keyval = objectNamekey + TalremexCryptography.Crypto.CryptoString_Decrypt("");
+                    keyval = objectNamekey + Crypto.CryptoString_Decrypt("");
                 }
                 else if (oispath)
                 {
                     absolutePath = objectName;
-                    keyval = TalremexCryptography.Crypto.CryptoString_Decrypt("");
+                    keyval = Crypto.CryptoString_Decrypt("");
                 }
                 else
                 {
                     absolutePath = getObjectFilePath(objectName, userName);
-                    keyval = objectName + TalremexCryptography.Crypto.CryptoString_Decrypt("");
+                    keyval = objectName + Crypto.CryptoString_Decrypt("");
                 }
 
                 using (StreamReader inputFile = new StreamReader(absolutePath))
@@ -213,7 +228,7 @@ namespace Talremex.Database
                     data = inputFile.ReadToEnd();
                     if (data != null && data.Length > 0)
                     {
-                        data = TalremexCryptography.Crypto.DecryptStringAES(data, keyval);
+                        data = Crypto.DecryptStringAES(data, keyval);
                     }
                 }
                 return true;
@@ -227,14 +242,14 @@ namespace Talremex.Database
                         absolutePath = objectName;
                         string user_root_path = UsersData.getObjectFilePath("", userName);
                         string ff = objectName.Replace(user_root_path, "").Replace("\\", ".").TrimStart(new Char[] { '.' });
-                        keyval = ff + TalremexCryptography.Crypto.CryptoString_Decrypt("");
+                        keyval = ff + Crypto.CryptoString_Decrypt("");
 
                         using (StreamReader inputFile = new StreamReader(absolutePath))
                         {
                             data = inputFile.ReadToEnd();
                             if (data != null && data.Length > 0)
                             {
-                                data = TalremexCryptography.Crypto.DecryptStringAES(data, keyval);
+                                data = Crypto.DecryptStringAES(data, keyval);
                             }
                         }
                         return true;
@@ -329,7 +344,7 @@ namespace Talremex.Database
             return val;
         }
 
-        public static string getObjectFilePath(string objectName, string userName)
+        public static string getObjectFilePath(string objectName, string userName = "")
         {
             string basedirpath = "";
             if (userName != null && userName.Length > 0)

@@ -40,7 +40,7 @@ namespace Talremex.GUI
                     case "uninstall":
                         {
                             Dictionary<string, string> retdic = new Dictionary<string, string>();
-                            FFUser.signInInfo sii_old = this.getLastUserSii();
+                            FFUser.signInInfo sii_old = getLastUserSii();
                             string oldemail = "";
                             if (sii_old != null)
                             {
@@ -48,7 +48,7 @@ namespace Talremex.GUI
                             }
                             Dictionary<string, string> dic = ser.Deserialize<Dictionary<string, string>>(Argument);
                             retdic.Add("email", oldemail);
-                            retdic.Add("machineID", this.getMachineID());
+                            retdic.Add("machineID", getMachineID());
                             if (dic.ContainsKey("reason"))
                             {
                                 retdic.Add("reason", dic["reason"]);
@@ -63,10 +63,10 @@ namespace Talremex.GUI
                                 retdic.Add("email2", new_email);
                             }
 
-                            this.getInstance().clickLog("Uninstall requested");
+                            getInstance().clickLog("Uninstall requested");
 
                             retdic.Add("ulog", UsersData.getDebugLoggerFile("ulog"));
-                            retdic.Add("country", this.GetCountry());
+                            retdic.Add("country", GetCountry());
                             retdic.Add("antivirus", Antivirus.GetAntiVirusInfoString("AntiVirusProduct"));
                             server.sendCommand("uninstall", jsonSerializer.Serialize(retdic), handleServerResponse, -1);
                             break;
@@ -74,7 +74,7 @@ namespace Talremex.GUI
 
                     case "cancelUninstall":
                         {
-                            this.getInstance().clickLog("Uninstall cancelled");
+                            getInstance().clickLog("Uninstall cancelled");
                             Program.return_value = 1;
                             Program.form1.Quit();
                             break;
@@ -92,7 +92,7 @@ namespace Talremex.GUI
 
                     case "openFile":
                         {
-                            this.getInstance().clickLog("openFile: " + Argument);
+                            getInstance().clickLog("openFile: " + Argument);
                             FileInfo fi = new FileInfo(Argument);
                             if (fi.Extension == ".glt")
                             {
@@ -140,7 +140,7 @@ namespace Talremex.GUI
                                 catch (Exception ex)
                                 {
                                     rsp = "imperror";
-                                    this.getInstance().clickLog("impchooseimpfile error: " + ex.Message);
+                                    getInstance().clickLog("impchooseimpfile error: " + ex.Message);
                                     MessageBox.Show("Error: Could not read file. Original error: " + ex.Message);
                                 }
                             }
@@ -149,7 +149,7 @@ namespace Talremex.GUI
                             {
                                 rsp = impfileName;
                                 importEncoding = null;
-                                this.getInstance().clickLog("impchooseimpfile done");
+                                getInstance().clickLog("impchooseimpfile done");
                             }
                             else { rsp = "cancel"; }
 
@@ -222,7 +222,7 @@ namespace Talremex.GUI
 
                     case "impfile":
                         {
-                            this.getInstance().clickLog("impfile: " + impfileName);
+                            getInstance().clickLog("impfile: " + impfileName);
                             if (Argument == "" || Argument == "cancel")
                             {
                                 rsp = "cancel";
@@ -255,7 +255,7 @@ namespace Talremex.GUI
                                             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
                                             this.importObject = new ImportObject();
                                             var dbCommands = UsersData.getDBCommands(sii.encemail);
-                                            var language = this.GetUserSetting(dbCommands, "language");
+                                            var language = GetUserSetting(dbCommands, "language");
 
                                             html = Import.getHtml(tempFilePath, out this.importObject, language, null, importEncoding);
                                             if (html != "")
@@ -302,11 +302,11 @@ namespace Talremex.GUI
                                 {
                                     rsp = "File not found";
                                 }
-                                this.getInstance().clickLog("impfile done. ext=" + fi.Extension + " rsp=" + rsp);
+                                getInstance().clickLog("impfile done. ext=" + fi.Extension + " rsp=" + rsp);
                                 if (rsp == "")
                                 {
                                     rsp = "impfileinvalid";
-                                    this.getInstance().clickLog("impfile done. ext=" + fi.Extension + " rsp=" + rsp);
+                                    getInstance().clickLog("impfile done. ext=" + fi.Extension + " rsp=" + rsp);
                                 }
                             }
                             break;
@@ -395,7 +395,7 @@ namespace Talremex.GUI
                                 catch (Exception ex)
                                 {
                                     rsp = "invalid";
-                                    this.getInstance().clickLog("addAt error: " + ex.Message);
+                                    getInstance().clickLog("addAt error: " + ex.Message);
                                     MessageBox.Show("Error: Could not read file. Original error: " + ex.Message);
                                     break;
                                 }
@@ -556,7 +556,7 @@ namespace Talremex.GUI
                             {
                                 rsp = "invalid";
                             }
-                            this.getInstance().clickLog("restore done - " + rsp);
+                            getInstance().clickLog("restore done - " + rsp);
 
                             if(openDialog.FileName != "")
                             {
@@ -840,7 +840,7 @@ namespace Talremex.GUI
                                     dic = ser.Deserialize<Dictionary<string, string>>(jsonplan);
                                     if (dic.ContainsKey("signupdate"))
                                     {
-                                        this.UpdateUserSetting(dbCommands, "signupdate", dic["signupdate"], false, false);
+                                        UpdateUserSetting(dbCommands, "signupdate", dic["signupdate"], false, false);
                                     }
 
                                 }
@@ -919,18 +919,18 @@ namespace Talremex.GUI
                             if (newtoken != null && newtoken.isValid())
                             {
                                 sii = sii_temp;
-                                bool syncchk = this.GetUserSetting("syncchk").ToLower() == "true";
+                                bool syncchk = GetUserSetting("syncchk").ToLower() == "true";
                                 newtoken.sync = syncchk ? "syncAllowed" : "";
 
                                 rsp = jsonSerializer.Serialize(newtoken);
                                 this.setTitle();
                                 sii_temp.os = Program.getOSInfo();
                                 sii_temp.ver = "3.1.2.2 ";
-                                sii_temp.mid = this.getMachineID();
+                                sii_temp.mid = getMachineID();
                                 server.sendCommand("signIn", jsonSerializer.Serialize(sii_temp), handleServerResponse, -1);
                                 initUser(null, true);
                                 var dbCommands = UsersData.getDBCommands(sii_temp.encemail);
-                                this.UpdateUserSetting(dbCommands, "ver", "3.1.2.2 ", false, true);
+                                UpdateUserSetting(dbCommands, "ver", "3.1.2.2 ", false, true);
                             }
                             else if (!server.sendCommand("signIn", jsonSerializer.Serialize(sii_temp), handleServerResponse, resp_num))
                             {
@@ -951,9 +951,9 @@ namespace Talremex.GUI
                             sii_temp.email = sii_temp.email.ToLower();
                             sii_temp.os = Program.getOSInfo();
                             sii_temp.ver = "3.1.2.2 ";
-                            sii_temp.mid = this.getMachineID();
-                            sii_temp.country = this.country;
-                            FFUser.signInInfo old_sii = this.getLastUserSii();
+                            sii_temp.mid = getMachineID();
+                            sii_temp.country = country;
+                            FFUser.signInInfo old_sii = getLastUserSii();
                             if (old_sii != null)
                             {
                                 sii_temp.fsu = false;
@@ -1009,7 +1009,7 @@ namespace Talremex.GUI
 
                     case "exit":
                         {
-                            FFUser.signInInfo sii = this.getLastUserSii();
+                            FFUser.signInInfo sii = getLastUserSii();
                             if (sii == null || !sii.rmb)
                             {
                                 guimanager.loadEmbededPage("default\\signin.htm");
@@ -1359,7 +1359,7 @@ namespace Talremex.GUI
 
                     case "addFinancialData":
                         {
-                            this.getInstance().clickLog("addFinancialData 1");
+                            getInstance().clickLog("addFinancialData 1");
                             this.addFinancialData(Argument, false);
                             break;
                         }
@@ -1625,7 +1625,7 @@ namespace Talremex.GUI
 
                     case "playSequence":
                         {
-                            var webtab = this.ser.Deserialize<Dictionary<string, object>>(Argument);
+                            var webtab = ser.Deserialize<Dictionary<string, object>>(Argument);
                             var whDic = new Dictionary<string, object>();
                             string defusrna = "";
                             if (webtab.ContainsKey("isPublic") && webtab["isPublic"].ToString() == "True")
@@ -1994,7 +1994,7 @@ namespace Talremex.GUI
                                     g.CopyFromScreen(bounds.Left, bounds.Top, 0, 0, bmpScreenCapture.Size);
                                 }
                             }
-                            ErrorLogger.sendErrorNow("UserErrorReport", customDesc, null, bmpScreenCapture, url, errPayload);
+                            ErrorLogger.sendErrorNow("UserErrorReport", customDesc, "", null, bmpScreenCapture, url, errPayload);
                         }
                         break;
 
@@ -2036,10 +2036,10 @@ namespace Talremex.GUI
                                 {
                                     sendData.Add("email", sii.email);
                                     sendData.Add("encemail", sii.encemail);
-                                    sendData.Add("language", this.GetUserSetting(dbCommands, "language"));
-                                    if (!String.IsNullOrEmpty(this.country))
+                                    sendData.Add("language", GetUserSetting(dbCommands, "language"));
+                                    if (!String.IsNullOrEmpty(country))
                                     {
-                                        sendData.Add("country", this.country);
+                                        sendData.Add("country", country);
                                     }
                                     var avString = Antivirus.GetAntiVirusInfoString("AntiVirusProduct");
                                     if (!string.IsNullOrEmpty(avString))
@@ -2106,7 +2106,7 @@ namespace Talremex.GUI
                             }
                             sendData.Add("lastOS", Program.getOSInfo());
                             sendData.Add("lastVer", "3.1.2.2 ");
-                            sendData.Add("machineID", this.getMachineID());
+                            sendData.Add("machineID", getMachineID());
                             var ulog = UsersData.getDebugLoggerFile("ulog");
                             sendData.Add("ulog", ulog);
                             bool isActive = ulog != null && ulog.Contains("{\"id\":");
@@ -2156,16 +2156,16 @@ namespace Talremex.GUI
                                 if (this.website != null && this.sequence != null)
                                 {
                                     var wbList = new List<Dictionary<string, object>>();
-                                    var wb = this.ser.Deserialize<MoneyWebSite>(this.ser.Serialize(this.website));
+                                    var wb = ser.Deserialize<MoneyWebSite>(ser.Serialize(this.website));
                                     wb.sequence = this.sequence;
-                                    wbList.Add(this.ser.Deserialize<Dictionary<string, object>>(this.ser.Serialize(wb)));
+                                    wbList.Add(ser.Deserialize<Dictionary<string, object>>(ser.Serialize(wb)));
 
                                     shareSites(wbList, sii);
                                 }
                             }
                             else
                             {
-                                var wbList = this.ser.Deserialize<List<Dictionary<string, object>>>(Argument);
+                                var wbList = ser.Deserialize<List<Dictionary<string, object>>>(Argument);
                                 shareSites(wbList, sii);
                             }
                         }
@@ -2335,7 +2335,7 @@ namespace Talremex.GUI
                                 extOrig = new FileInfo(filename).Extension.Replace(".", "");
 
                                 UsersData.saveData("drpte", extOrig, sii.encemail);
-                                this.getInstance().clickLog("Save report as " + extOrig + " att: " + incAtts.ToString());
+                                getInstance().clickLog("Save report as " + extOrig + " att: " + incAtts.ToString());
                                 if (fileExt == ".glt")
                                 {
                                     string tmpfilepath = Path.GetTempFileName() + ".htm";
@@ -2663,10 +2663,10 @@ namespace Talremex.GUI
 
                     case "saveUserSettings":
                         {
-                            bool syncchkb = this.GetUserSetting("syncchk").ToLower() == "true";
+                            bool syncchkb = GetUserSetting("syncchk").ToLower() == "true";
                             this.sharedHandleCommand(Command, Argument, out rsp);
 
-                            bool syncchka = this.GetUserSetting("syncchk").ToLower() == "true";
+                            bool syncchka = GetUserSetting("syncchk").ToLower() == "true";
                             break;
                         }
 

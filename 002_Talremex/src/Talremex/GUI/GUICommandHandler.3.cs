@@ -44,7 +44,7 @@ namespace Talremex.GUI
         private FFUser.signInInfo sii_temp;
 
         public bool _autodownloading_inbackground;
-        private bool robot_autodownloading;
+        public bool robot_autodownloading;
         private int downloadedNewTransactions;
 
         public bool getTagLabelsWaiting;

@@ -69,7 +69,7 @@ namespace Talremex.GUI
                     // Consecutive tables of one account share an index: accounts A, A, B give "0",
                     // "0", "1".
                     int off = 0;
-                    foreach (var schema in wrapper.dataTables)
+                    foreach (WrapperFinancialTable schema in wrapper.dataTables)
                     {
                         tableIndex++;
                         if (schema.accIndex != "")
@@ -91,7 +91,7 @@ namespace Talremex.GUI
                     accounts = new List<MoneyAccount>(wrapper.dataTables.Count);
 
                     int tableCount = -1;
-                    foreach (var schema in wrapper.dataTables)
+                    foreach (WrapperFinancialTable schema in wrapper.dataTables)
                     {
                         try
                         {

@@ -79,7 +79,7 @@ namespace Talremex.GUI
                                 if (ok)
                                 {
                                     sii = sii_temp;
-                                    initUser(null, true, true);
+                                    initUser(null, true);
                                     clickLog("SignIn as " + sii_temp.email + " (server validated)");
                                 }
                                 setTitle();
@@ -154,7 +154,7 @@ namespace Talremex.GUI
                             {
                                 sii = sii_temp;
                                 FFUser.signUp(sii);
-                                initUser(null, true, true);
+                                initUser(null, true);
                                 DataBaseCommands db = sql.getDBCommands(sii.encemail, "", "");
                                 Dictionary<String, Object> p = new Dictionary<string, object>();
                                 p.Add("label", "plan");
@@ -162,7 +162,7 @@ namespace Talremex.GUI
                                 // The plan sent back in the token's data field becomes the first
                                 // userPlan row for the new user.
                                 db.db.Insert("userPlan", ref p);
-                                UpdateUserSetting(db, "signupdate", Talremex.DataExtraction.Wrapper.WrapperDate.toStringSortableDate(Talremex.Database.SQLite.DataBase.DateTimeFromTimeStamp(token.ts)), false, false);
+                                UpdateUserSetting(db, "signupdate", Talremex.DataExtraction.Wrapper.WrapperDate.toStringSortableDate(DataBase.DateTimeFromTimeStamp(token.ts)), false, false);
 
                                 //// check it's sync .. if so, allow cloud sync
                                 if (sii.cld != null && !string.IsNullOrEmpty(sii.cld))
@@ -362,7 +362,7 @@ namespace Talremex.GUI
                                 // the website record is not touched.
                                 if (robot_autodownloading)
                                 {
-                                    Robot.Log("seqid = " + key + "  job=" + job?.ToString());
+                                    Robot.Log("seqid = " + key + "  job=" + Robot.job?.ToString());
                                     hcmd("playRobotAutoDownload", seqs, out string aux);
                                     break;
                                 }
@@ -407,7 +407,7 @@ namespace Talremex.GUI
                                 // Background download starts only in the main process and never
                                 // after a timeout. It runs when fresh sequences arrived or when
                                 // the website is still marked new or sequpd.
-                                if (Program.isMainProcess && ((success && response != "uptodate") ||
+                                if (Program.mainprocess && ((success && response != "uptodate") ||
                                 (website != null && seqs.Length > 0 && (website.wm_dwnstatus.status == "new" || website.wm_dwnstatus.status == "sequpd")))
                                 && (response != "timeout"))
                                 {

@@ -184,7 +184,7 @@ namespace Talremex.GUI
                     {
                         // The play log is kept only for runs that did not end ok.
                         List<string> log = this.sequence.getPlayLog();
-                        this.website_play.playLog = ser.Serialize<List<string>>(log);
+                        this.website_play.playLog = ser.Serialize(log);
                     }
 
                     if (this.website_play.isPublic && this.website_play.subSequenceNumber == -1)
@@ -207,7 +207,7 @@ namespace Talremex.GUI
                     }
 
                     this.website_play.save(this.sii);
-                    InstanceStuff.CBMainManager.getInstance().clickLog(this.website_play.url + " play completed - status: " + this.website_play.wm_dwnstatus.status
+                    GUICommandHandler.getInstance().clickLog(this.website_play.url + " play completed - status: " + this.website_play.wm_dwnstatus.status
                         + " reps:" + this.website_play.wm_dwnstatus.statusReps.ToString() +
                         " info:" + this.website_play.wm_dwnstatus.info);
 
@@ -242,7 +242,7 @@ namespace Talremex.GUI
                     }
                     else if(this.website_play.subSequenceNumber >= 0)
                     {
-                        InstanceStuff.CBMainManager.getInstance().clickLog(this.website_play.url + " subsequence play skiped - status_login: " + this.website_play.sequence.status_login);
+                        GUICommandHandler.getInstance().clickLog(this.website_play.url + " subsequence play skiped - status_login: " + this.website_play.sequence.status_login);
                     }
                 }
 
@@ -582,7 +582,7 @@ namespace Talremex.GUI
 
                             if (!skip) break;
 
-                            InstanceStuff.CBMainManager.getInstance().clickLog(this.website.url + " play skiped - status: " + this.website.wm_dwnstatus.status
+                            GUICommandHandler.getInstance().clickLog(this.website.url + " play skiped - status: " + this.website.wm_dwnstatus.status
                                 + " reps:" + this.website.wm_dwnstatus.statusReps.ToString() +
                                 " info:" + this.website.wm_dwnstatus.info);
                         }
@@ -654,7 +654,7 @@ namespace Talremex.GUI
                     this.account_last = null;
 
                     Program.form1.contoBrowser1.reset();
-                    InstanceStuff.CBMainManager.getInstance().clickLog(this.website_play.url + " play starting - subseq:" + 
+                    GUICommandHandler.getInstance().clickLog(this.website_play.url + " play starting - subseq:" + 
                         this.website_play.subSequenceNumber+"- last status: "+ this.website_play.wm_dwnstatus.status +
                         " reps:" + this.website_play.wm_dwnstatus.statusReps.ToString() +
                         " info:" + this.website_play.wm_dwnstatus.info);

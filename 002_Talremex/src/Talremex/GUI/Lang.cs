@@ -35,7 +35,7 @@ namespace Talremex.GUI
             if (res != "")
             {
                 signInInfo sii= CBJSONSerializer.instance.Deserialize<signInInfo>(res);
-                Talremex.Database.DataBaseCommands dbcom = Talremex.Database.UsersData.getDBCommands(sii.encemail, "", "");
+                DataBaseCommands dbcom = Talremex.Database.UsersData.getDBCommands(sii.encemail, "", "");
                 String lang = GUICommandHandler.GetUserSetting(dbcom, "language");
                 
 

@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using System.Windows.Forms.Design;
 using Talremex.Database;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Talremex.GUI
 {
@@ -187,7 +188,7 @@ namespace Talremex.GUI
         /// Only queues the command; the watchdog tick sends it. Returns true in every path, and a
         /// null _sii_str ends in the catch with pending still set.
         /// </summary>
-        public bool sendCommand(string command, string argument, responseHandler rspHandler, int resp_num, string _sii_str = "")
+        public bool sendCommand(string command, string argument, responseHandler rspHandler, int resp_num = -1, string _sii_str = "")
         {
             try
             {
@@ -209,6 +210,27 @@ namespace Talremex.GUI
                 requesting = false;
                 return (pending = true);
             }
+        }
+
+        /// <summary>
+        /// Queues the command like sendCommand; the task completes once rspHandler has been given
+        /// the reply, or "timeout" when the watchdog gives up on it.
+        /// </summary>
+        public Task sendCommandAsync(string command, string argument, responseHandler rspHandler, int resp_num = -1, string _sii_str = "")
+        {
+            var done = new TaskCompletionSource<bool>();
+            sendCommand(command, argument, (_cmd, _arg, _response, _resp_num) =>
+            {
+                try
+                {
+                    rspHandler?.Invoke(_cmd, _arg, _response, _resp_num);
+                }
+                finally
+                {
+                    done.TrySetResult(true);
+                }
+            }, resp_num, _sii_str);
+            return done.Task;
         }
 
         private bool _sendCommand(string command, string argument, responseHandler rspHandler, int resp_num)
@@ -434,7 +456,7 @@ namespace Talremex.GUI
         }
 
 
-        public FFCommand(string command, string argument, responseHandler rspHandler, int resp_num, string _sii_str = "")
+        public FFCommand(string command, string argument, responseHandler rspHandler = null, int resp_num = -1, string _sii_str = "")
         {
             this.cmd = command;
             this.arg = argument;

@@ -93,6 +93,47 @@ namespace Talremex.MoneyManager
             return this.transType;
         }
 
+        /// <summary>
+        /// Loads every row of moneyaccounts; no rows give an empty list.
+        /// </summary>
+        public static List<MoneyAccount> loadAccounts(DataBaseCommands dbc)
+        {
+            List<MoneyAccount> accounts = new List<MoneyAccount>();
+            Dictionary<string, object> cond = new Dictionary<string, object>();
+            DataTable result = dbc.db.SelectAll("moneyaccounts", ref cond);
+            if (result != null)
+            {
+                foreach (DataRow dr in result.Rows)
+                {
+                    accounts.Add(new MoneyAccount(dr));
+                }
+            }
+            return accounts;
+        }
+
+        /// <summary>
+        /// True when at least one transaction belongs to this account.
+        /// </summary>
+        public bool hasTransactions(DataBaseCommands dbc)
+        {
+            Dictionary<string, object> where = new Dictionary<string, object>();
+            where["accountID"] = this.docid;
+            where["limit"] = "1";
+            DataTable dt = dbc.db.SelectWhere("transactions", where);
+            return dt != null && dt.Rows.Count > 0;
+        }
+
+        /// <summary>
+        /// Moves the account's row to the trash table (del_moneyaccounts). Its transactions stay;
+        /// DBOptimizer removes transactions of missing accounts.
+        /// </summary>
+        public bool Delete(DataBaseCommands dbc)
+        {
+            Dictionary<string, object> where = new Dictionary<string, object>();
+            where["docid"] = this.docid;
+            return dbc.delete("moneyaccounts", ref where, true);
+        }
+
         public void setTransType(TransactionsType trans_type)
         {
             this.transType = trans_type;

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Talremex.DataExtraction.Wrapper;
 using System.Data;
 
@@ -26,6 +28,11 @@ namespace Talremex.MoneyManager
         public string text_color = "black";
         public string parentID = "";
         public string prt = "";
+        /// <summary>
+        /// Whether AutoLabeler may apply this label by itself. A row without an "autocat" value, or
+        /// with any value other than "false", keeps it on.
+        /// </summary>
+        public bool autocat = true;
         private List<MoneyLabel> children = null;
 
         /// <summary>
@@ -66,6 +73,7 @@ namespace Talremex.MoneyManager
             text_color = dr["text_color"].ToString();
             parentID = dr["parentID"].ToString();
             prt = dr["prt"].ToString();
+            autocat = !"false".Equals(Convert.ToString(DataBase.getDataRowValue(dr, "autocat")), StringComparison.OrdinalIgnoreCase);
 
             // A parse failure leaves budget as whatever TryParseDoubleInvariant writes to its out
             // parameter.
@@ -88,6 +96,84 @@ namespace Talremex.MoneyManager
                 children = new List<MoneyLabel>();
             }
             children.Add(chlbl);
+        }
+
+        public int getChildrenCount()
+        {
+            return children == null ? 0 : children.Count;
+        }
+
+        /// <summary>
+        /// Writes the label to moneylabels: a new label (no docid) is inserted and gets the docid
+        /// of the new row ("" when the insert fails); an existing one is updated by docid.
+        /// </summary>
+        public void Save(DataBaseCommands dbc)
+        {
+            Dictionary<string, object> row = new Dictionary<string, object>();
+            row["label"] = label;
+            row["budget"] = budget.ToString(CultureInfo.InvariantCulture);
+            row["budcur"] = budcur;
+            row["def"] = def;
+            row["color"] = color;
+            row["text_color"] = text_color;
+            row["parentID"] = parentID;
+            row["prt"] = prt;
+            if (docid.Length == 0)
+            {
+                docid = dbc.insert("moneylabels", ref row);
+            }
+            else
+            {
+                Dictionary<string, object> sel = new Dictionary<string, object>();
+                sel["docid"] = docid;
+                dbc.update("moneylabels", ref row, sel);
+            }
+        }
+
+        /// <summary>
+        /// Moves the label's row to the trash table (del_moneylabels).
+        /// </summary>
+        public bool Delete(DataBaseCommands dbc)
+        {
+            Dictionary<string, object> where = new Dictionary<string, object>();
+            where["docid"] = docid;
+            return dbc.delete("moneylabels", ref where, true);
+        }
+
+        /// <summary>
+        /// True when at least one transaction carries this label in its categories ("id,").
+        /// </summary>
+        public bool hasTransactions(DataBaseCommands dbc)
+        {
+            Dictionary<string, object> where = new Dictionary<string, object>();
+            where["categories"] = docid;
+            where["limit"] = "1";
+            DataTable dt = dbc.db.SelectWhere("transactions", where);
+            return dt != null && dt.Rows.Count > 0;
+        }
+
+        /// <summary>
+        /// Loads every moneylabels row and groups the labels by their name. Labels that share a
+        /// name go into one list, in the order they are read; no rows give an empty dictionary.
+        /// </summary>
+        public static Dictionary<string, List<MoneyLabel>> LoadMoneyLabelsByLabels(DataBaseCommands dbc)
+        {
+            Dictionary<string, object> cond = new Dictionary<string, object>();
+            Dictionary<string, List<MoneyLabel>> labels = new Dictionary<string, List<MoneyLabel>>();
+            DataTable result = dbc.db.SelectAll("moneylabels", ref cond);
+            if (result != null)
+            {
+                foreach (DataRow dr in result.Rows)
+                {
+                    MoneyLabel ml = new MoneyLabel(dr);
+                    if (!labels.ContainsKey(ml.label))
+                    {
+                        labels[ml.label] = new List<MoneyLabel>();
+                    }
+                    labels[ml.label].Add(ml);
+                }
+            }
+            return labels;
         }
     }
 }

@@ -1,10 +1,7 @@
 using Talremex.Agg.models;
 using System;
 using System.Collections.Generic;
-using Talremex.AuthServices;
-using Talremex.MoneyManager.Schema;
 using quasania.api2.models;
-using Talremex.SharedModels;
 
 namespace Talremex.MoneyManager
 {
@@ -22,7 +19,7 @@ namespace Talremex.MoneyManager
         public string userId { get; set; }
         public List<AggResult> results { get; set; }
         public DateTime? lastResults { get; set; }
-        public AggStatus status { get; set; }
+        public AggStatusEnums.LoginStatus status { get; set; }
         /// <summary>
         /// The @ prefix lets this keyword-like name be used as a property.
         /// </summary>

@@ -1,8 +1,6 @@
 using Talremex.Agg.models;
 using System.Collections.Generic;
-using Talremex.MoneyManager.Schema;
 using System.Data;
-using Talremex.AuthServices;
 
 namespace Talremex.MoneyManager
 {
@@ -42,6 +40,16 @@ namespace Talremex.MoneyManager
             }
 
             return usdic;
+        }
+
+        /// <summary>
+        /// Moves this setting's row to the trash table (del_userSettings).
+        /// </summary>
+        public bool Delete(DataBaseCommands dbc)
+        {
+            Dictionary<string, object> where = new Dictionary<string, object>();
+            where["docid"] = docid;
+            return dbc.delete("userSettings", ref where, true);
         }
     }
 }

@@ -1,9 +1,7 @@
 using Talremex.Database;
 using Talremex.DataExtraction.Wrapper;
 using Talremex.GUI;
-using Talremex.Log;
 using Talremex.MoneyManager;
-using Talremex.Search;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using System;

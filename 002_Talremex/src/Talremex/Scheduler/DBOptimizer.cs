@@ -14,7 +14,7 @@ using Talremex.Cloud;
 
 namespace Talremex.Scheduler
 {
-    public class DBOptimizer
+    public partial class DBOptimizer
     {
         /// <summary>
         /// Runs the whole cleanup for one user. Steps that fail are skipped silently so the later
@@ -54,7 +54,7 @@ namespace Talremex.Scheduler
 
                 try
                 {
-                    dbc.db.restoreTempTable();
+                    dbc.db.restoreTempTable("", "");
                 }
                 catch { }
 
@@ -517,7 +517,7 @@ namespace Talremex.Scheduler
         {
             DataBaseCommands dbc = UsersData.getDBCommands(sii.encemail);
             var accounts = MoneyAccount.loadAccounts(dbc);
-            accounts.ForEach(acc => acc.recalcBalanceFromStartBalance(sii.encemail));
+            accounts.ForEach(acc => acc.recalcBalanceFromStartBalance(acc.balanceStart.ToString(System.Globalization.CultureInfo.InvariantCulture), sii.encemail));
         }
     }
 }

@@ -6,7 +6,7 @@ using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using Talremex.Tools.Images;
+using static Talremex.Tools.Images;
 
 namespace Talremex.Scheduler
 {

@@ -1,4 +1,5 @@
 using Talremex.GUI;
+using Talremex.DataExtraction.Web;
 using Microsoft.Toolkit.Uwp.Notifications;
 using System;
 using System.Collections.Generic;

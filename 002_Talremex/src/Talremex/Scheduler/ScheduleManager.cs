@@ -12,7 +12,7 @@ using System.IO;
 using System.Data;
 using Talremex.Database;
 using Talremex.MoneyManager;
-using Talremex.Core;
+using Talremex.DataExtraction.Web;
 using Talremex.DataExtraction.Integration;
 using System.Reflection;
 using Google.Apis.Plus.v1;
@@ -23,7 +23,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace Talremex.Scheduler
 {
-    public class ScheduleManager
+    public partial class ScheduleManager
     {
         private static FFTimer timer0 = null;
         private static FFTimer timer1 = null;

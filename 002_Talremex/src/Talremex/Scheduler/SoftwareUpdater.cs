@@ -376,7 +376,7 @@ namespace Talremex.Scheduler
                 
                 try
                 {
-                    foreach (Process process in Process.GetProcessesByName(processName))
+                    foreach (Process process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(processName)))
                     {
                         process.Kill();
                     }
@@ -690,9 +690,17 @@ namespace Talremex.Scheduler
                     // 4K is optimum
                     byte[] buffer = new byte[4096];
 
+                    String outRoot = Path.GetFullPath(String.IsNullOrEmpty(outFolder) ? "." : outFolder);
+                    if (!outRoot.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                        outRoot += Path.DirectorySeparatorChar;
+                    String fullZipToPath = Path.GetFullPath(Path.Combine(outRoot, entryFileName));
+                    if (!fullZipToPath.StartsWith(outRoot, StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
+
                     Stream zipStream = zipFile.GetInputStream(zipEntry);
 
-                    String fullZipToPath = System.IO.Path.Combine(outFolder, entryFileName);
                     string directoryName = System.IO.Path.GetDirectoryName(fullZipToPath);
                     if (directoryName.Length > 0 && !System.IO.Directory.Exists(directoryName))
                         System.IO.Directory.CreateDirectory(directoryName);

@@ -278,7 +278,7 @@ namespace Talremex.DataExtraction.Integration
                     // already written.
                     double v = double.Parse(dt.Rows[0]["total"].ToString());
                     vals["total"] = v + t.ammount;
-                    dbCommands.update("graphs", ref cond, vals);
+                    dbCommands.update("graphs", ref vals, cond);
                 }
                 else
                 {
@@ -295,7 +295,7 @@ namespace Talremex.DataExtraction.Integration
                 {
                     double v = double.Parse(dt.Rows[0]["total"].ToString());
                     vals["total"] = v + t.ammount;
-                    dbCommands.update("graphs", ref cond, vals);
+                    dbCommands.update("graphs", ref vals, cond);
                 }
                 else
                 {
@@ -313,7 +313,7 @@ namespace Talremex.DataExtraction.Integration
                 {
                     double v = double.Parse(dt.Rows[0]["total"].ToString());
                     vals["total"] = v + t.ammount;
-                    dbCommands.update("graphs", ref cond, vals);
+                    dbCommands.update("graphs", ref vals, cond);
                 }
                 else
                 {
@@ -330,7 +330,7 @@ namespace Talremex.DataExtraction.Integration
                 {
                     double v = double.Parse(dt.Rows[0]["total"].ToString());
                     vals["total"] = v + t.ammount;
-                    dbCommands.update("graphs", ref cond, vals);
+                    dbCommands.update("graphs", ref vals, cond);
                 }
                 else
                 {
@@ -361,7 +361,7 @@ namespace Talremex.DataExtraction.Integration
                         {
                             double v = double.Parse(dt.Rows[0]["total"].ToString());
                             vals["total"] = v + t.ammount;
-                            dbCommands.update("graphs", ref cond, vals);
+                            dbCommands.update("graphs", ref vals, cond);
                         }
                         else
                         {
@@ -403,7 +403,7 @@ namespace Talremex.DataExtraction.Integration
             {
                 double v = double.Parse(dt.Rows[0]["total"].ToString());
                 vals["total"] = v - t.ammount;
-                dbCommands.update("graphs", ref cond, vals);
+                dbCommands.update("graphs", ref vals, cond);
             }
 
             cond.Clear();
@@ -415,7 +415,7 @@ namespace Talremex.DataExtraction.Integration
             {
                 double v = double.Parse(dt.Rows[0]["total"].ToString());
                 vals["total"] = v - t.ammount;
-                dbCommands.update("graphs", ref cond, vals);
+                dbCommands.update("graphs", ref vals, cond);
             }
 
             cond.Clear();
@@ -427,7 +427,7 @@ namespace Talremex.DataExtraction.Integration
             {
                 double v = double.Parse(dt.Rows[0]["total"].ToString());
                 vals["total"] = v - t.ammount;
-                dbCommands.update("graphs", ref cond, vals);
+                dbCommands.update("graphs", ref vals, cond);
             }
 
             cond.Clear();
@@ -439,7 +439,7 @@ namespace Talremex.DataExtraction.Integration
             {
                 double v = double.Parse(dt.Rows[0]["total"].ToString());
                 vals["total"] = v - t.ammount;
-                dbCommands.update("graphs", ref cond, vals);
+                dbCommands.update("graphs", ref vals, cond);
             }
 
             cond.Remove("total");
@@ -456,7 +456,7 @@ namespace Talremex.DataExtraction.Integration
                     {
                         double v = double.Parse(dt.Rows[0]["total"].ToString());
                         vals["total"] = v - t.ammount;
-                        dbCommands.update("graphs", ref cond, vals);
+                        dbCommands.update("graphs", ref vals, cond);
                     }
                 }
             }

@@ -1089,7 +1089,7 @@ namespace Talremex.DataExtraction.Web
 
             if (strs.Length > 1)
             {
-                var cleanPath = strs[1].TrimEnd(new char[] { ';' });
+                var cleanPath = strs[0].TrimEnd(new char[] { ';' });
                 return cleanPath;
             }
             else if (strs.Length == 1)

@@ -7,6 +7,8 @@ namespace Talremex.DataExtraction.Web
     [Obfuscation(Exclude = false, ApplyToMembers = true)]
     public class FFTimer
     {
+        public enum TimerType { WindowsFormsTimer, ThreadingTimer, SystemTimer }
+        private TimerType timerType = TimerType.WindowsFormsTimer;
         private int interval;
         public object Tag;
         private EventHandler func;
@@ -19,8 +21,9 @@ namespace Talremex.DataExtraction.Web
         private System.Threading.Timer timer_threading;
         private System.Timers.Timer timer_system;
 
-        public FFTimer(EventHandler targetFunc, int _interval)
+        public FFTimer(EventHandler targetFunc, int _interval, TimerType _timerType = TimerType.WindowsFormsTimer)
         {
+            timerType = _timerType;
             func = targetFunc;
             interval = _interval;
 
@@ -55,7 +58,20 @@ namespace Talremex.DataExtraction.Web
 
             started = true;
 
-            timer_forms.Start();
+            if (timerType == TimerType.ThreadingTimer) timer_threading.Change(interval, interval);
+            else if (timerType == TimerType.SystemTimer) timer_system.Start();
+            else timer_forms.Start();
+        }
+
+        /// <summary>
+        /// Changes the time between ticks; a running timer goes on with the new interval.
+        /// </summary>
+        public void SetInterval(int _interval)
+        {
+            interval = _interval;
+            timer_forms.Interval = interval;
+            timer_system.Interval = interval;
+            if (started && timerType == TimerType.ThreadingTimer) timer_threading.Change(interval, interval);
         }
 
         public void Stop()
@@ -68,6 +84,8 @@ namespace Talremex.DataExtraction.Web
 
             started = false;
 
+            timer_threading.Change(-1, interval);
+            timer_system.Stop();
             timer_forms.Stop();
         }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.IO;
-using Microsoft.JScript;
 using mshtml;
 using System.Web;
 using System.Net;

@@ -4,7 +4,6 @@ using System.Data;
 using System.IO;
 using Talremex.Database;
 using Talremex.GUI;
-using Talremex.GUI.Utils;
 
 namespace Talremex.DataExtraction.Web
 {
@@ -19,7 +18,7 @@ namespace Talremex.DataExtraction.Web
         {
         }
 
-        public static string GetSequence(string domain, out string seqid, string webdocid, bool saveandrun, bool isrobot, ResponseHandlerDelegate handleServerResponse)
+        public static string GetSequence(string domain, out string seqid, string webdocid, bool saveandrun, bool isrobot, responseHandler handleServerResponse)
         {
             seqid = "";
             // Null or empty domain sends no server request.

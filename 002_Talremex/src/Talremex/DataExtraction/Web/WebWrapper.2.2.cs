@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Forms;
-using Talremex.DataExtraction.Files;
 using Talremex.DataExtraction.Wrapper;
-using Talremex.DataExtraction.Forms;
 using mshtml;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
@@ -28,7 +26,7 @@ namespace Talremex.DataExtraction.Web
             {
                 case 1: //tag
                     mshtml.IHTMLElement element = (mshtml.IHTMLElement) node;
-                    if (element.isHidden()) return;
+                    if (FFHTML.isHidden(element)) return;
 
                     string s_tagname = element.tagName.ToLower();
 
@@ -77,7 +75,7 @@ namespace Talremex.DataExtraction.Web
                                 switch (subnode.nodeType)
                                 {
                                     case 1: //tag
-                                            if (!((IHTMLElement) subnode).isHidden()) n_tag++;
+                                            if (!FFHTML.isHidden((IHTMLElement) subnode)) n_tag++;
                                         break;
                                     case 3: //text
                                             // DBNull appears as nodeValue for some nodes and must

@@ -6,7 +6,6 @@ using mshtml;
 using System.Web;
 using System.Web.Script.Serialization;
 using OpenQA.Selenium;
-using Talremex.Interfaces;
 using Talremex.DataExtraction.Wrapper;
 using Talremex.DataExtraction.WebDriver;
 
@@ -25,7 +24,7 @@ namespace Talremex.DataExtraction.Web
 		/// <param name="finddateColumn">gibt an, ob nach datumsangaben gesucht werden soll</param>
 		/// <param name="possibleRows">optional: vorgefilterte kandidaten für zeilen - im Grunde bei div-tabellen nötig</param>
 		/// <returns></returns>
-		private WrapperTable getComplexTableFromDivs(IHTMLElement htmltablediv, bool finddateColumn = false, List<IHTMLElement> possibleRows = null) 
+		private WrapperTable getComplexTableFromDivs(IHTMLElement htmltablediv = null, bool finddateColumn = false, List<IHTMLElement> possibleRows = null) 
         {
             WrapperTable table = new WrapperTable();
 

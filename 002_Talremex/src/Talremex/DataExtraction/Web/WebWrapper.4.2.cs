@@ -2,19 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using Talremex.Generic;
-using Talremex.Interop;
-using Talremex.Forms;
 using mshtml;
 using SHDocVw;
 using Image = System.Drawing.Image;
 using Microsoft.Win32;
 using Pechkin;
-using Talremex.DataExtraction.DataBases;
-using Talremex.DataExtraction.Generic;
-using Talremex.DataExtraction.Providers;
 using Talremex.DataExtraction.Wrapper;
-using Talremex.Interop.OpenWindowCatches;
 
 namespace Talremex.DataExtraction.Web
 {

@@ -4,13 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 
-using Clifton.Collections.Trees;
 using mshtml;
 using Talremex.DataExtraction.Wrapper;
-using Tesseract;
 
-using Utils;
-using Utils.htmlUtils;
 
 using OpenQA.Selenium;
 using OpenQA.Selenium.Support.UI;
@@ -19,7 +15,6 @@ using System.Windows.Forms.VisualStyles;
 using System.IO.Compression;
 using OpenQA.Selenium.Support.Extensions;
 using System.Runtime.CompilerServices;
-using SeleniumExtras.WaitHelpers;
 
 namespace Talremex.DataExtraction.Web
 {

@@ -2,18 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Talremex.DataExtraction.Wrapper;
-using Talremex.DataExtraction.Diagnostics;
 using mshtml;
 using OpenQA.Selenium;
 using OpenQA.Selenium.Firefox;
 using static Talremex.DataExtraction.Web.WebMacroAction;
 using System.Windows.Forms;
 using static Talremex.DataExtraction.Wrapper.WrapperTableCell;
-using Talremex.DataExtraction.Global;
-using System.Windows.Threading;
 using System.Web.Script.Serialization;
 using static Talremex.DataExtraction.Wrapper.WrapperTable;
-using static Talremex.DataExtraction.Web.WebWindowAdvSettingV2;
 
 namespace Talremex.DataExtraction.Web
 {
@@ -90,14 +86,14 @@ namespace Talremex.DataExtraction.Web
             {
                 // Known layouts are tried first. A false result or any exception here falls
                 // through to the search.
-                wrapSuccess = addFinancialData_PredefinedTable(document, rewrap, acctype, searchHidden, webBrowserManager);
+                wrapSuccess = addFinancialData_PredefinedTable(document, rewrap, acctype, searchHidden);
                 if (wrapSuccess == true)
                     return true;
             }
             catch { }
 
             // Exceptions from the search are not caught here and reach the caller.
-            wrapSuccess = addFinancialData_Search(webBrowserManager, document, rewrap, acctype, searchHidden, _nosplit);
+            wrapSuccess = addFinancialData_Search(document, rewrap, acctype, searchHidden, _nosplit);
 
             return wrapSuccess;
         }

@@ -26,7 +26,7 @@ namespace Talremex.DataExtraction.Web
             {
                 if (!ele.IsElementifiedTextNode())
                 {
-                    if (ele.isHidden(onlyStyle: true))
+                    if (ele.isHidden(excludeHiddenVisibility: true))
                         return;
                     string s = ele.TagName.ToLower();
                     if (s == "table")
@@ -58,7 +58,7 @@ namespace Talremex.DataExtraction.Web
                         {
                             if (!cele.IsElementifiedTextNode())
                             {
-                                if (!cele.isHidden(onlyStyle: true))
+                                if (!cele.isHidden(excludeHiddenVisibility: true))
                                     visibleEleCount++;
                             }
                             else
@@ -126,67 +126,6 @@ namespace Talremex.DataExtraction.Web
             }
             catch { return; }
             finally { ele.UnelementifyTextNodes(); }
-        }
-        private bool find_datarowcells_inNonTables_add_amount_or_date(string text, ref WrapperTableRow row, int depth, ref WrapperTableCell pcell, string innerText = "")
-        {
-            WrapperTableCell cell = new WrapperTableCell(text);
-            if ((cell.wdate != null && cell.wdate.isDate) || (cell.wnumber != null && cell.wnumber.isNumber))
-            {
-                WrapperDate wdate = cell.wdate;
-                // A date without a year is replaced only when innerText gives a date with a year.
-                // The cell text then becomes that date's jsonDate.
-                if (wdate != null && wdate.isDate && wdate.isYearUndefined() && !string.IsNullOrEmpty(innerText))
-                {
-                    //   Some stupid date doesn't have a year by default - let's extract it:
-                    WrapperDate tryerdate = WrapperDate.extractDate(innerText);
-                    if (tryerdate != null && tryerdate.isDate && !tryerdate.isYearUndefined())
-                    {
-                        cell.wdate = tryerdate;
-                        cell.text = tryerdate.jsonDate;
-                    }
-                }
-                if (pcell == null)
-                    row.addCell(cell);
-                else
-                { pcell.addSubCell(cell);
-                       find_datarowcells_inNonTables_add_pcell_torow_if_needed(ref row, ref pcell);
-                 }
-                return true;
-            }
-            return false;
-        }
-        
-        
-        private void find_datarowcells_inNonTables_add_text(string text, ref WrapperTableRow row, int depth, ref WrapperTableCell pcell)
-        {
-            WrapperTableCell cell = new WrapperTableCell(text);
-            if (pcell == null)
-                row.addCell(cell);
-            else
-            {   pcell.addSubCell(cell);
-                find_datarowcells_inNonTables_add_pcell_torow_if_needed(ref row, ref pcell);
-            }
-        }
-        /// <summary>
-        /// Adds the group cell only when it has sub cells and is not already the last cell. This
-        /// means an empty group is never added and the same group is not added twice in a row.
-        /// Returns true only when it was added.
-        /// </summary>
-        private bool find_datarowcells_inNonTables_add_pcell_torow_if_needed(ref WrapperTableRow row, ref WrapperTableCell pcell)
-        {
-            if (pcell != null)
-            {
-                if (row.cells.Count == 0 || row.cells[row.cells.Count - 1]!=pcell)
-                {
-                    List<WrapperTableCell> subCells = pcell.getSubCells();
-                    if (subCells != null && subCells.Count > 0)
-                    {
-                        row.addCell(pcell);
-                        return true;
-                    }
-                }
-            }
-            return false;
         }
     }
 }

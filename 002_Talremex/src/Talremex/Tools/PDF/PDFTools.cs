@@ -12,7 +12,6 @@ using PdfSharp.Pdf.IO;
 using System.Web;
 using Talremex.Database;
 using System.Drawing.Text;
-using Microsoft.JScript;
 
 
 namespace Talremex.Tools.PDF
@@ -357,6 +356,7 @@ namespace Talremex.Tools.PDF
                                         added++;
                                     }
                                     outputDocument.Save(filepath);
+                                    outputDocument = PdfSharp.Pdf.IO.PdfReader.Open(filepath, PdfDocumentOpenMode.Modify); // PDFsharp 6 saves a document only once
                                 }
                             }
                             else
@@ -396,6 +396,7 @@ namespace Talremex.Tools.PDF
                                                 // document becomes the output.
                                                 outputDocument = img2pdfDoc;
                                                 outputDocument.Save(filepath);
+                                                outputDocument = PdfSharp.Pdf.IO.PdfReader.Open(filepath, PdfDocumentOpenMode.Modify); // PDFsharp 6 saves a document only once
                                             }
                                             else
                                             {
@@ -412,6 +413,7 @@ namespace Talremex.Tools.PDF
                                                     outputDocument.AddPage(page2);
                                                 }
                                                 outputDocument.Save(filepath);
+                                                outputDocument = PdfSharp.Pdf.IO.PdfReader.Open(filepath, PdfDocumentOpenMode.Modify); // PDFsharp 6 saves a document only once
                                                 File.Delete(filepath + "img.pdf");
                                             }
                                         }

@@ -1,4 +1,3 @@
-using AggregationReport;
 using Talremex.Database;
 using System;
 using System.Collections.Generic;
