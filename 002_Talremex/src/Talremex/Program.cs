@@ -2,20 +2,28 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
+using Talremex.Agg;
+using Talremex.DataExtraction.Web;
+using Talremex.GUI;
+using Talremex.Scheduler;
 
 namespace Talremex
 {
     /// <summary>
-    /// The start of Renvavik.exe: routes the command line and opens the main window.
+    /// The start of Renvavik.exe. "agg ..." runs the aggregator, "autodownload &lt;docids|all|scheduled&gt;"
+    /// downloads in the background for the main process, "startup" starts the main process hidden in
+    /// the tray and "show" (or anything else) opens the main window.
     /// </summary>
     public static class Program
     {
         public static HTMLForm form1;
+        public static MessageWindow MessageWindow;
         public static Process curr_process;
         public static Process cbrowser_process;
         public static string version;
         public static string osinfo;
         public static int return_value = 0;
+        // false in the "agg" and "autodownload" processes, which work for the main process
         public static bool mainprocess = true;
         public static bool autodownloading = false;
 
@@ -23,15 +31,49 @@ namespace Talremex
         static int Main(string[] args)
         {
             curr_process = Process.GetCurrentProcess();
-            version = typeof(Program).Assembly.GetName().Version.ToString();
-            osinfo = getOSInfo();
+            string mode = args.Length > 0 ? args[0] : "";
+            mainprocess = mode != "agg" && mode != "autodownload";
+            autodownloading = mode == "autodownload";
+
+            SoftwareUpdater.RunUpdateIfAvailable(args);
+
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            string mode = args.Length > 0 ? args[0] : "";
-            HTMLForm.startup = mode == "startup" || mode == "show";
+            MessageWindow = new MessageWindow(mainprocess);
+            version = MessageWindow.cbVersion;
+            osinfo = getOSInfo();
+            HTMLForm.startup = mode == "startup";
+
+            // The form and its handle must exist before the GUIManager: the GUICommandHandler it
+            // creates subscribes to form1.contoBrowser1.webMacroInteraction and calls form1.Invoke.
             form1 = new HTMLForm();
-            Application.Run(form1);
+            string cmd = mainprocess && mode != "startup" && mode != "show" ? mode : "";
+            string arg = cmd != "" ? string.Join(" ", args.Skip(1)) : "";
+            form1.guimanager = new GUIManager(form1.guiBrowser, "", HTMLForm.startup, cmd, arg);
+
+            if (mode == "agg")
+            {
+                if (!Aggregator.handleCommand(args))
+                    return return_value;
+            }
+            else if (mode == "autodownload")
+            {
+                string rsp = "";
+                GUIManager.guiCommandHandler.handleCommand("startAutoDownload", args.Length > 1 ? args[1] : "", out rsp);
+                if (rsp != "ok")
+                    finish_autodownload(null);
+            }
+            else
+            {
+                Aggregator.init();
+                ScheduleManager.init();
+                ScheduleManager.init_main_process_timer();
+            }
+
+            if (!HTMLForm.startup)
+                form1.Show();
+            Application.Run();
             return return_value;
         }
 
@@ -42,7 +84,7 @@ namespace Talremex
 
         public static bool isMainProcessRunning()
         {
-            return Process.GetProcessesByName(curr_process.ProcessName).Any(p => p.Id != curr_process.Id);
+            return MessageWindow.getGBProcesses(true).Count > 0;
         }
 
         public static void killAllProcesses(string processName)
@@ -54,6 +96,20 @@ namespace Talremex
                     try { p.Kill(); } catch { }
                 }
             }
+        }
+
+        /// <summary>
+        /// Ends a background or robot download: the other processes get "playDone" with the number
+        /// of new transactions, and this process quits with 0 for "ok" and -1 otherwise (also for
+        /// null, a download that could not start).
+        /// </summary>
+        public static void finish_autodownload(WebMacroStatus status)
+        {
+            autodownloading = false;
+            MessageWindow.sendMessageToGBProcesses("playDone***" + (status == null ? "" : status.info));
+            return_value = status != null && status.status == "ok" ? 0 : -1;
+            // Quits after the caller's handler has returned.
+            form1.BeginInvoke(new MethodInvoker(form1.Quit));
         }
     }
 }

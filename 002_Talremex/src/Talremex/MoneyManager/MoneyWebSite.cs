@@ -114,6 +114,43 @@ namespace Talremex.MoneyManager
             UsersData.loadData("plogs." + docid, out data, sii.encemail);
             return data;
         }
+        /// <summary>
+        /// Asks the server for the user's remote (aggregation) connections. The accounts in each
+        /// connection's results are stored like imported ones (VerifyOrCreateAccount, then
+        /// integrateData with their transactions). onDone runs once the reply is handled, also when
+        /// there is no reply or no connection.
+        /// </summary>
+        public static void SyncRemoteConnections(signInInfo sii, Action onDone)
+        {
+            Talremex.GUI.ServerConection server = new Talremex.GUI.ServerConection(null);
+            server.sendCommand("SyncRemoteConnections", sii.email, (_cmd, _arg, _resp, _respNum) =>
+            {
+                try
+                {
+                    List<RemoteConnection> conns = CBJSONSerializer.instance.Deserialize<List<RemoteConnection>>(_resp);
+                    foreach (RemoteConnection rc in conns ?? new List<RemoteConnection>())
+                    {
+                        if (rc.results == null) continue;
+                        foreach (var res in rc.results)
+                        {
+                            if (res.accounts == null) continue;
+                            foreach (var aacc in res.accounts)
+                            {
+                                MoneyAccount account = aacc.ToMoneyAccount();
+                                account.domain = res.domain ?? rc.domain ?? "";
+                                if (aacc.transactions != null)
+                                    aacc.transactions.ForEach(t => account.addTransaction(t.ToMoneyTransaction()));
+                                account.docid = Talremex.DataExtraction.Integration.DataIntegrator.VerifyOrCreateAccount(account, null, sii.encemail, true);
+                                if (!string.IsNullOrEmpty(account.docid))
+                                    Talremex.DataExtraction.Integration.DataIntegrator.integrateData(account, sii.encemail, false);
+                            }
+                        }
+                    }
+                }
+                catch (Exception) { }
+                onDone?.Invoke();
+            }, -1, CBJSONSerializer.instance.Serialize(sii));
+        }
         public static void clearPlayLog(string docid, signInInfo sii)
         {
             UsersData.saveData("plogs." + docid, "", sii.encemail);

@@ -628,9 +628,8 @@ namespace Talremex.DataExtraction.Integration
                     // dtemp - date is positive only when the rows run from newest to oldest. The
                     // cast truncates, so 35.9 days counts as 35.
                     int diff = (int)(dtemp - date).TotalDays;
-                    if (diff >= 25 && diff <= 35)
-                        continue;
-                    return false;
+                    if (diff < 25 || diff > 35)
+                        return false;
                 }
                 dtemp = date;
             }
