@@ -5,6 +5,8 @@ using System.Threading;
 using System.Windows.Forms;
 using Talremex.GUI;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Talremex.Tests
 {
     /// <summary>
