@@ -678,7 +678,7 @@ public class ClientServerDBSync
         }
 
         ClientServerDBSync.syncingStartTime = DateTime.Now;
-        cloudService = CloudService.getNewServiceInstance(_cloudType);
+        cloudService = CloudService.getNewServiceInstance(_cloudType, GUICommandHandler.GetUserSetting(_dbc, "syncfolder"));
         syncingStartTimeStamp = DataBase.getTimeStamp();
         user = _sii.encemail;
         sii = _sii;
@@ -1086,7 +1086,7 @@ public class ClientServerDBSync
     public void DestroySyncData(string cloudType, FFUser.signInInfo _sii)
     {
         this.sii = _sii;
-        CloudService c = Talremex.Cloud.CloudService.getNewServiceInstance(cloudType);
+        CloudService c = Talremex.Cloud.CloudService.getNewServiceInstance(cloudType, GUICommandHandler.GetUserSetting(_dbc, "syncfolder"));
         // The shared response handler sees Command "destroyallsync" and resets the stored
         // timestamps of all clouds only when the reply is "ok".
         c.DestroyAllSyncData(this.sii, new responseHandler(this.SyncDeltaUDResponseHandler));
@@ -1099,7 +1099,7 @@ public class ClientServerDBSync
     public void StopSync(string cloudType, FFUser.signInInfo _sii)
     {
         this.sii = _sii;
-        CloudService c = Talremex.Cloud.CloudService.getNewServiceInstance(cloudType);
+        CloudService c = Talremex.Cloud.CloudService.getNewServiceInstance(cloudType, GUICommandHandler.GetUserSetting(_dbc, "syncfolder"));
         c.ClientSyncDeltaUD(this.sii, "stopSync", new responseHandler(this.SyncDeltaUDResponseHandler));
     }
 
@@ -1109,7 +1109,7 @@ public class ClientServerDBSync
     public void AllowSync(string cloudType, FFUser.signInInfo _sii)
     {
         this.sii = _sii;
-        CloudService c = Talremex.Cloud.CloudService.getNewServiceInstance(cloudType);
+        CloudService c = Talremex.Cloud.CloudService.getNewServiceInstance(cloudType, GUICommandHandler.GetUserSetting(_dbc, "syncfolder"));
         c.ClientSyncDeltaUD(this.sii, "allowSync", new responseHandler(this.SyncDeltaUDResponseHandler));
     }
 }

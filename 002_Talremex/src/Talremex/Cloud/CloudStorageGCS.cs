@@ -188,7 +188,7 @@ namespace Talremex.Cloud
                         return true;
                     }
                 }
-                else { throw new Exception("firebase connection error"); }
+                else { throw res.Exception ?? new Exception("firebase connection error"); }
             }
             catch (Exception e)
             {

@@ -111,6 +111,7 @@ namespace Talremex.Cloud
                             downloadind++;
 
                             bool downloaded = false;
+                            string incoming = "";
                             try
                             {
                                 string temppath = System.IO.Path.Combine(Database.UsersData.getUserLocalDir(sii.encemail, true), "synctmp", filename);
@@ -132,6 +133,8 @@ namespace Talremex.Cloud
                                 }
                                 if (downloaded == false)
                                     downloaded = storage.downloadFile("sync/" + filename, sii, temppath) != null;
+                                if (downloaded)
+                                    incoming = decrypt_syncdata(System.IO.File.ReadAllText(temppath), sii.encemail);
                             }
                             catch (Exception)
                             {
@@ -140,10 +143,10 @@ namespace Talremex.Cloud
 
                             if (downloaded)
                             {
-                                Task.Run(() => 
-                                { 
-                                    SyncDeltaUDResponseHandler("", downloadind.ToString() + "," + newFilesList.Count.ToString(), "do_incoming_sync", 0); 
-                                });
+                                // Each change goes back after the stamp as "**,**" + its
+                                // decrypted "stamp**,**{...}", the layout the response handler applies.
+                                sb.Append(completeSyncDataSeparator);
+                                sb.Append(incoming);
                             }
                             else
                             {
@@ -180,7 +183,7 @@ namespace Talremex.Cloud
                     newLastIndex = storage.getFileLastChangeTimestamp("sync/" + newLastIndex, sii);
                 }
 
-                // sb is still empty here, so the reported result is just newLastIndex.
+                // The reported result is newLastIndex followed by the incoming changes.
                 sb.Insert(0, newLastIndex);
 
                 try

@@ -430,9 +430,10 @@ namespace Talremex.Scheduler
                 DataBaseCommands dbc = UsersData.getDBCommands(sii.encemail);
                 ClientServerDBSync css = new ClientServerDBSync(dbc);
                 string cloud = GUICommandHandler.GetUserSetting(dbc, "cloud");
-                // Any cloud setting that does not start with one of the three prefixes falls back
+                // Any cloud setting that does not start with one of the four prefixes falls back
                 // to GoogleDriveV2.
-                var ctype = cloud.StartsWith("ggldrive") ? CloudService.CloudType.GoogleDrive :
+                var ctype = cloud.StartsWith("gltcloud") ? CloudService.CloudType.RenvavikCloud :
+                            cloud.StartsWith("ggldrive") ? CloudService.CloudType.GoogleDrive :
                             cloud.StartsWith("gglcloud") ? CloudService.CloudType.GoogleCloud :
                             cloud.StartsWith("syncfolder") ? CloudService.CloudType.SyncFolder : CloudService.CloudType.GoogleDriveV2;
 
