@@ -69,6 +69,7 @@ namespace Talremex
                 Aggregator.init();
                 ScheduleManager.init();
                 ScheduleManager.init_main_process_timer();
+                new SoftwareUpdater(HTMLForm.startup).init();
             }
 
             if (!HTMLForm.startup)

@@ -95,6 +95,7 @@ namespace Talremex.Scheduler
 
             // Ticks every 1000 ms lower this, so the popup dismisses after about 10 seconds.
             count_down = 10;            
+            timer1.Start();
         }
 
         private void timer1_Tick(object sender, EventArgs e)

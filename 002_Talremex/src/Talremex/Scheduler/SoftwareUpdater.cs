@@ -19,7 +19,7 @@ namespace Talremex.Scheduler
 {
     public class SoftwareUpdater
     {
-        public static string basedownloadurl = "https://www.renvavik.example/downloads/";
+        public static string basedownloadurl = System.Configuration.ConfigurationManager.AppSettings["UpdateUrl"] ?? "https://www.renvavik.example/downloads/";
         public static string updateURL = basedownloadurl + "Renvavik.gz";
         private const string installedVersion = "4.1.0.7 ";
         public bool downloading;
@@ -160,9 +160,9 @@ namespace Talremex.Scheduler
             }
             catch { }
 
-            Download("https://www.renvavik.example/downloads/ver.txt", lastversion_path, versionChecked);
+            Download(basedownloadurl + "ver.txt", lastversion_path, versionChecked);
             if (isTester())
-                Download("https://www.renvavik.example/downloads/ver_test.txt", lastversion_test_path, versionChecked);
+                Download(basedownloadurl + "ver_test.txt", lastversion_test_path, versionChecked);
         }
 
         public static void Download(string uri_str, string dst_path, System.ComponentModel.AsyncCompletedEventHandler event_handler)
@@ -209,7 +209,7 @@ namespace Talremex.Scheduler
                         last_test_version = File.ReadAllText(lastversion_test_path);
                         if (last_test_version.CompareTo(installedVersion) > 0)
                         {
-                            downloadUpdate("https://www.renvavik.example/downloads/Renvavik_install_win_test.exe");
+                            downloadUpdate(basedownloadurl + "Renvavik_install_win_test.exe");
                             return;
                         }
                     }
@@ -390,7 +390,7 @@ namespace Talremex.Scheduler
                 catch (Exception exx)
                 {
                     Program.form1.WindowState = FormWindowState.Minimized;
-                    updateURL = "https://www.renvavik.example/downloads/Renvavik_install_win.exe";
+                    updateURL = basedownloadurl + "Renvavik_install_win.exe";
                     downloadUpdate(updateURL);
                     return;
                 }
