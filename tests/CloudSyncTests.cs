@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
+using System.Windows.Forms;
 using Talremex.Cloud;
+using Talremex.Database;
+using Talremex.GUI;
 using Xunit;
 
 namespace Talremex.Tests
@@ -34,6 +38,50 @@ namespace Talremex.Tests
             var replies = new List<string>();
             cs.ClientSyncDeltaUD(Sii(), data, (c, a, r, n) => { lock (replies) replies.Add(r); }, resync);
             return string.Join("|", replies);
+        }
+
+        /// <summary>Signs the user in (for now: the program's own initUser with the user's sign-in info).</summary>
+        static void SignIn()
+        {
+            ProgramHost.Start();
+            Program.form1.Invoke(new MethodInvoker(() => GUICommandHandler.getInstance().initUser(Sii(), true)));
+        }
+
+        static void SyncNow()
+        {
+            ProgramHost.Command("SyncUDNow", "");
+            var until = DateTime.Now.AddSeconds(30);
+            Thread.Sleep(300);
+            while ((ClientServerDBSync.IsSyncing || ClientServerDBSync.applyingSyncResponse) && DateTime.Now < until)
+                Thread.Sleep(100);
+        }
+
+        [Fact]
+        public void SyncNowCarriesAUsersDataThroughTheSyncFolderToASecondMachine()
+        {
+            string folder = Storages();
+            string settings = "{\"cloud\":\"syncfolder\",\"syncfolder\":\"" + folder + "\",\"syncchk\":\"True\"";
+            SignIn();
+            ProgramHost.Command("saveUserSettings", settings + ",\"goalammt\":\"1234\"}");
+            SyncNow();
+            string first = GlobalData.AppDataDir;
+            try
+            {
+                // The second machine: the same user in a user folder of its own.
+                GlobalData.AppDataDir = Path.Combine(ProgramHost.Home, "machine2");
+                Directory.CreateDirectory(GlobalData.AppDataDir);
+                UsersData.init();
+                SignIn();
+                ProgramHost.Command("saveUserSettings", settings + "}");
+                Assert.Equal("", GUICommandHandler.GetUserSetting(UsersData.getDBCommands(Sii().encemail), "goalammt"));
+                SyncNow();
+                Assert.Equal("1234", GUICommandHandler.GetUserSetting(UsersData.getDBCommands(Sii().encemail), "goalammt"));
+            }
+            finally
+            {
+                GlobalData.AppDataDir = first;
+                UsersData.init();
+            }
         }
 
         [Theory]
