@@ -59,11 +59,12 @@ namespace Talremex.Tests
         [Fact]
         public void SyncNowCarriesAUsersDataThroughTheSyncFolderToASecondMachine()
         {
-            string folder = Storages();
+            string folder = Storages() + "-job";
             string settings = "{\"cloud\":\"syncfolder\",\"syncfolder\":\"" + folder + "\",\"syncchk\":\"True\"";
             SignIn();
             ProgramHost.Command("saveUserSettings", settings + ",\"goalammt\":\"1234\"}");
             SyncNow();
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(folder, "Renvavik"), "*", SearchOption.AllDirectories));
             string first = GlobalData.AppDataDir;
             try
             {
