@@ -12,11 +12,9 @@ namespace Talremex.Tests
 {
     public class CloudSyncTests
     {
-        const string Email = "sync10@example.com";
-
-        static FFUser.signInInfo Sii()
+        static FFUser.signInInfo Sii(string email = "sync10@example.com")
         {
-            return new FFUser.signInInfo { email = Email, encemail = FFUser.getEncEmail(Email) };
+            return new FFUser.signInInfo { email = email, encemail = FFUser.getEncEmail(email) };
         }
 
         /// <summary>Points the storage stand-ins at folders of this run; Drive gets the token a past sign-in leaves.</summary>
@@ -33,18 +31,19 @@ namespace Talremex.Tests
             return Path.Combine(root, "syncfolder");
         }
 
-        static string Sync(CloudService cs, string data, bool resync = false)
+        static string Sync(CloudService cs, string data, bool resync = false, string email = "sync10@example.com")
         {
             var replies = new List<string>();
-            cs.ClientSyncDeltaUD(Sii(), data, (c, a, r, n) => { lock (replies) replies.Add(r); }, resync);
+            cs.ClientSyncDeltaUD(Sii(email), data, (c, a, r, n) => { lock (replies) replies.Add(r); }, resync);
             return string.Join("|", replies);
         }
 
         /// <summary>Signs the user in (for now: the program's own initUser with the user's sign-in info).</summary>
-        static void SignIn()
+        static FFUser.signInInfo SignIn(string email)
         {
             ProgramHost.Start();
-            Program.form1.Invoke(new MethodInvoker(() => GUICommandHandler.getInstance().initUser(Sii(), true)));
+            Program.form1.Invoke(new MethodInvoker(() => GUICommandHandler.getInstance().initUser(Sii(email), true)));
+            return Sii(email);
         }
 
         static void SyncNow()
@@ -56,27 +55,36 @@ namespace Talremex.Tests
                 Thread.Sleep(100);
         }
 
-        [Fact]
-        public void SyncNowCarriesAUsersDataThroughTheSyncFolderToASecondMachine()
+        [Theory]
+        [InlineData("syncfolder")]
+        [InlineData("gglcloud")]
+        [InlineData("ggldrive")]
+        public void SyncNowCarriesAUsersDataToASecondMachineAndDestroyAllSyncRemovesIt(string cloud)
         {
-            string folder = Storages() + "-job";
-            string settings = "{\"cloud\":\"syncfolder\",\"syncfolder\":\"" + folder + "\",\"syncchk\":\"True\"";
-            SignIn();
+            string email = cloud + "10@example.com";
+            string folder = Storages() + "-" + cloud;
+            string settings = "{\"cloud\":\"" + cloud + "\",\"syncfolder\":\"" + folder + "\",\"syncchk\":\"True\"";
+            var sii = SignIn(email);
             ProgramHost.Command("saveUserSettings", settings + ",\"goalammt\":\"1234\"}");
             SyncNow();
-            Assert.NotEmpty(Directory.GetFiles(Path.Combine(folder, "Renvavik"), "*", SearchOption.AllDirectories));
+            if (cloud == "syncfolder")
+                Assert.NotEmpty(Directory.GetFiles(Path.Combine(folder, "Renvavik"), "*", SearchOption.AllDirectories));
             string first = GlobalData.AppDataDir;
             try
             {
                 // The second machine: the same user in a user folder of its own.
-                GlobalData.AppDataDir = Path.Combine(ProgramHost.Home, "machine2");
+                GlobalData.AppDataDir = Path.Combine(ProgramHost.Home, "machine2-" + cloud);
                 Directory.CreateDirectory(GlobalData.AppDataDir);
                 UsersData.init();
-                SignIn();
+                SignIn(email);
                 ProgramHost.Command("saveUserSettings", settings + "}");
-                Assert.Equal("", GUICommandHandler.GetUserSetting(UsersData.getDBCommands(Sii().encemail), "goalammt"));
+                Assert.Equal("", GUICommandHandler.GetUserSetting(UsersData.getDBCommands(sii.encemail), "goalammt"));
                 SyncNow();
-                Assert.Equal("1234", GUICommandHandler.GetUserSetting(UsersData.getDBCommands(Sii().encemail), "goalammt"));
+                Assert.Equal("1234", GUICommandHandler.GetUserSetting(UsersData.getDBCommands(sii.encemail), "goalammt"));
+
+                ProgramHost.Command("destroyallsync", "");
+                Thread.Sleep(300);
+                Assert.Equal("resync", Sync(CloudService.getNewServiceInstance(cloud, folder), "0", false, email));
             }
             finally
             {

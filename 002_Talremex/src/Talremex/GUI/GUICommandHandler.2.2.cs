@@ -2676,7 +2676,7 @@ namespace Talremex.GUI
                             var uploads = new ClientServerDBSync(dbCommands, false);
                             string wissocketpath = GetUserSetting(dbCommands, "cloud");
                             uploads.DestroySyncData(wissocketpath, sii);
-                            Talremex.Cloud.CloudService.getNewServiceInstance(wissocketpath).setCloudSyncLastTimeStamp(sii,new CloudService.SyncTimeStamps());
+                            Talremex.Cloud.CloudService.getNewServiceInstance(wissocketpath, GetUserSetting(dbCommands, "syncfolder")).setCloudSyncLastTimeStamp(sii,new CloudService.SyncTimeStamps());
                             break;
                         }
 
