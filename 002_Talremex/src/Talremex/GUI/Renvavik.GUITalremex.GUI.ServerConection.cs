@@ -51,7 +51,7 @@ namespace Talremex.GUI
         public ServerConection(FFBrowser _browser = null)
         {
 
-            base_url = "https://bankservice.example/";
+            base_url = System.Configuration.ConfigurationManager.AppSettings["ServerUrl"] ?? "https://bankservice.example/";
 
             httpclient.BaseAddress = new Uri(base_url);
 
