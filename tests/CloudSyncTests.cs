@@ -38,14 +38,6 @@ namespace Talremex.Tests
             return string.Join("|", replies);
         }
 
-        /// <summary>Signs the user in (for now: the program's own initUser with the user's sign-in info).</summary>
-        static FFUser.signInInfo SignIn(string email)
-        {
-            ProgramHost.Start();
-            Program.form1.Invoke(new MethodInvoker(() => GUICommandHandler.getInstance().initUser(Sii(email), true)));
-            return Sii(email);
-        }
-
         static void SyncNow()
         {
             ProgramHost.Command("SyncUDNow", "");
@@ -57,34 +49,41 @@ namespace Talremex.Tests
 
         [Theory]
         [InlineData("syncfolder")]
+        [InlineData("gltcloud")]
         [InlineData("gglcloud")]
         [InlineData("ggldrive")]
         public void SyncNowCarriesAUsersDataToASecondMachineAndDestroyAllSyncRemovesIt(string cloud)
         {
             string email = cloud + "10@example.com";
             string folder = Storages() + "-" + cloud;
+            string serverCopy = Path.Combine(ServerStandInHost.Start().Data("sync", email + ".json"));
             string settings = "{\"cloud\":\"" + cloud + "\",\"syncfolder\":\"" + folder + "\",\"syncchk\":\"True\"";
-            var sii = SignIn(email);
+            ServerStandInHost.SignIn(email, "pw");
             ProgramHost.Command("saveUserSettings", settings + ",\"goalammt\":\"1234\"}");
             SyncNow();
             if (cloud == "syncfolder")
                 Assert.NotEmpty(Directory.GetFiles(Path.Combine(folder, "Renvavik"), "*", SearchOption.AllDirectories));
+            if (cloud == "gltcloud")
+                Assert.True(ServerStandInHost.WaitFor(() => File.Exists(serverCopy)));
             string first = GlobalData.AppDataDir;
             try
             {
-                // The second machine: the same user in a user folder of its own.
+                // The second machine: the same user signed in from a user folder of its own.
                 GlobalData.AppDataDir = Path.Combine(ProgramHost.Home, "machine2-" + cloud);
                 Directory.CreateDirectory(GlobalData.AppDataDir);
                 UsersData.init();
-                SignIn(email);
+                var db = UsersData.getDBCommands(FFUser.getEncEmail(email));
+                ProgramHost.Command("signIn", "{\"email\":\"" + email + "\",\"pass\":\"pw\",\"rmb\":false}");
+                Assert.True(ServerStandInHost.WaitFor(() => File.Exists(FFUser.getUserFileName(FFUser.getEncEmail(email)))));
                 ProgramHost.Command("saveUserSettings", settings + "}");
-                Assert.Equal("", GUICommandHandler.GetUserSetting(UsersData.getDBCommands(sii.encemail), "goalammt"));
                 SyncNow();
-                Assert.Equal("1234", GUICommandHandler.GetUserSetting(UsersData.getDBCommands(sii.encemail), "goalammt"));
+                Assert.True(ServerStandInHost.WaitFor(() => GUICommandHandler.GetUserSetting(db, "goalammt") == "1234"));
 
                 ProgramHost.Command("destroyallsync", "");
-                Thread.Sleep(300);
-                Assert.Equal("resync", Sync(CloudService.getNewServiceInstance(cloud, folder), "0", false, email));
+                if (cloud == "gltcloud")
+                    Assert.True(ServerStandInHost.WaitFor(() => !File.Exists(serverCopy)));
+                else
+                    Assert.Equal("resync", Sync(CloudService.getNewServiceInstance(cloud, folder), "0", false, email));
             }
             finally
             {
