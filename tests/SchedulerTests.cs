@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Collections.Generic;
 using System.Threading;
 using System.Windows.Forms;
 using Talremex.Database;
@@ -26,6 +28,62 @@ namespace Talremex.Tests
             while (!done() && DateTime.Now < until)
                 Thread.Sleep(100);
             return done();
+        }
+
+        static string[] Posts(string cmd)
+        {
+            string log = ServerStandInHost.Server.Data("reports", cmd + ".log");
+            return File.Exists(log) ? File.ReadAllLines(log) : new string[0];
+        }
+
+        static void Insert(DataBaseCommands db, string table, params string[] pairs)
+        {
+            var row = new Dictionary<string, object>();
+            for (int i = 0; i < pairs.Length; i += 2)
+                row[pairs[i]] = pairs[i + 1];
+            db.insert(table, ref row);
+        }
+
+        [Fact]
+        public void TheMinutesTickShowsTheReminderAndReportsUsageAndALoggedErrorReachesTheServer()
+        {
+            ServerStandInHost.SignIn("sched10@example.com", "pw");
+            var sii = ServerStandInHost.Current();
+            // a download has just finished, so the tick starts none
+            UsersData.saveData("lad", DateTime.Now.ToString(), sii.encemail);
+            ProgramHost.Command("saveUserSettings", "{\"remfreq\":\"everyday\",\"lastrg\":\"" + DateTime.Now.AddDays(-3).ToString("F") + "\"}");
+            bool shown = OnUi(() => Program.form1.Visible);
+            try
+            {
+                OnUi(() => { Program.form1.Hide(); foreach (var f in Application.OpenForms.OfType<NotifyForm>().ToList()) f.Hide(); return 0; });
+                var tick = typeof(ScheduleManager).GetMethod("timer_Tick_Minutes", BindingFlags.NonPublic | BindingFlags.Static);
+                OnUi(() => tick.Invoke(null, new object[] { null, EventArgs.Empty }));
+                Assert.True(Until(() => OnUi(() => Application.OpenForms.OfType<NotifyForm>().Any(f => f.Visible))));
+                Assert.True(ServerStandInHost.WaitFor(() => Posts("send_ustats").Any(l => l.Contains(sii.encemail))));
+            }
+            finally
+            {
+                OnUi(() => { Program.form1.Visible = shown; return 0; });
+            }
+            ErrorLogger.logError("sched10", "logged by the minutes tick test");
+            Assert.True(ServerStandInHost.WaitFor(() => Posts("logError").Any(l => l.Contains("logged by the minutes tick test"))));
+        }
+
+        [Fact]
+        public void TheDailyTickRefreshesBalancesAndForexRates()
+        {
+            ServerStandInHost.SignIn("daily10@example.com", "pw");
+            var db = UsersData.getDBCommands(ServerStandInHost.Current().encemail);
+            Insert(db, "moneyaccounts", "docid", "1010001", "label", "Daily EUR", "balanceStart", "100", "balance", "100", "currencyCode", "EUR");
+            Insert(db, "moneyaccounts", "docid", "1010002", "label", "Daily USD", "balanceStart", "0", "balance", "0", "currencyCode", "USD");
+            Insert(db, "transactions", "docid", "1010003", "accountID", "1010001", "transactionDate", "2026-12-01", "dorder", "2026-12-01", "sdo", "", "ammount", "25", "balance", "",
+                "accasID", "", "accas", "", "currencyCode", "EUR", "children_l", "", "src", "file", "treconids", "", "flags", "", "categories", "", "parent_docid", "");
+            UsersData.saveData("fxrates", "");
+            ScheduleManager.timer_Tick_Daily(null, EventArgs.Empty);
+            Func<string> balance = () => db.db.SelectWhere("moneyaccounts", new Dictionary<string, object> { { "docid", "1010001" } }).Rows[0]["balance"].ToString();
+            Assert.True(ServerStandInHost.WaitFor(() => balance() == "125"), balance());
+            string rates = "";
+            Assert.True(ServerStandInHost.WaitFor(() => UsersData.loadData("fxrates", out rates) && rates.Length > 0));
         }
 
         [Fact]
