@@ -115,14 +115,21 @@ namespace Talremex.Tests
             listener.Prefixes.Add(SoftwareUpdater.basedownloadurl);
             listener.Start();
             string asked = "";
-            listener.BeginGetContext(ar =>
+            new Thread(() =>
             {
-                var ctx = listener.EndGetContext(ar);
-                asked = ctx.Request.Url.AbsolutePath;
-                byte[] ver = System.Text.Encoding.UTF8.GetBytes("4.1.0.7 ");
-                ctx.Response.OutputStream.Write(ver, 0, ver.Length);
-                ctx.Response.Close();
-            }, null);
+                try
+                {
+                    while (true)
+                    {
+                        var ctx = listener.GetContext();
+                        asked = ctx.Request.Url.AbsolutePath;
+                        byte[] ver = System.Text.Encoding.UTF8.GetBytes("4.1.0.7 ");
+                        ctx.Response.OutputStream.Write(ver, 0, ver.Length);
+                        ctx.Response.Close();
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
             try
             {
                 var updater = new SoftwareUpdater();
