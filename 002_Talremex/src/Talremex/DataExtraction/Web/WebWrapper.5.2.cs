@@ -340,7 +340,7 @@ namespace Talremex.DataExtraction.Web
                 // find billing amounts only
                 WrapperFinancialTable wrapperTable_amounts = new WrapperFinancialTable();
                 wrapperTable_amounts.billingAmounts = new List<WebData>();
-                wrapperTable_amounts.getDocumentAmounts((HTMLDocument)(Program.form1.contoBrowser1.currentBrowser.Document.DomDocument), ref wrapperTable_amounts.billingAmounts);
+                wrapperTable_amounts.getDocumentAmounts(document, ref wrapperTable_amounts.billingAmounts);
                 if (wrapperTable_amounts.billingAmounts.Count > 0)
                 {
                     dataTables.Add(wrapperTable_amounts);

@@ -314,7 +314,7 @@ namespace Talremex.DataExtraction.Wrapper
                 {
                     txt += get_inner_text((mshtml.IHTMLElement)child);
                 }
-                else if ((child.nodeType == 3 && child.nodeValue != null && child.nodeValue != DBNull.Value))
+                else if ((child.nodeType == 3 && child.nodeValue != null && !(child.nodeValue is DBNull)))
                 {
                     string str = child.nodeValue.ToString();
                     str = str.Replace("\n", "").Replace("\r", "");
@@ -371,7 +371,7 @@ namespace Talremex.DataExtraction.Wrapper
                             {
                                 str += get_inner_text((mshtml.IHTMLElement)child);
                             }
-                            else if (child.nodeType == 3 && child.nodeValue != null && child.nodeValue != DBNull.Value) //텍스트인 경우
+                            else if (child.nodeType == 3 && child.nodeValue != null && !(child.nodeValue is DBNull)) //텍스트인 경우
                             {
                                 string childText = child.nodeValue.ToString();
                                 childText = childText.Replace("\n", "").Replace("\r", "");
@@ -393,7 +393,7 @@ namespace Talremex.DataExtraction.Wrapper
                     return get_inner_text((mshtml.IHTMLElement)node);
 
                 case 3:
-                    if (node.nodeValue != null && node.nodeValue != DBNull.Value)
+                    if (node.nodeValue != null && !(node.nodeValue is DBNull))
                     {
                         string str = node.nodeValue.ToString();
                         str = str.Replace("\n", "").Replace("\r", "");
