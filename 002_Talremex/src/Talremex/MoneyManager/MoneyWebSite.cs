@@ -656,6 +656,13 @@ namespace Talremex.MoneyManager
                         w.sequence.setLoginSequence(firstLoginSequence);
                         if ((w.loginNum != "") && (w.loginNum != null) && (w.loginNum != "0") && int.TryParse(w.loginNum, out logLoginNum) && (logLoginNum > 0))
                         {
+                            // the site's logins: the first sequence's and those of the sequences that only log in
+                            foreach (string lstr in parsedSequences)
+                            {
+                                var lseq = new WebMacroSequence(lstr, true);
+                                if ((lstr == parsedSequences[0] || lseq.getWrapperAccountTypes().Count == 0) && lseq.getSequences().Count > 0)
+                                    w.sequence.addLoginSequence(lseq.getSequences()[0]);
+                            }
                             w.sequence.setLoginSequenceNum(logLoginNum);
                         }
                         if (credentials.Length > 0)

@@ -240,7 +240,7 @@ namespace Talremex.DataExtraction.Web
         }
         public bool isEqual(WebMacroHTMLElement wm_ele)
         {
-            return Equals(wm_ele);
+            return wm_ele != null && tagName == wm_ele.tagName && inputType == wm_ele.inputType && id == wm_ele.id && name == wm_ele.name && XPath == wm_ele.XPath;
         }
 
         public String getLabel()

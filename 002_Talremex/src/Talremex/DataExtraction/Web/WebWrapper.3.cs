@@ -343,7 +343,7 @@ namespace Talremex.DataExtraction.Web
                     if (ele.isHidden()) continue;
 
                     if (ele.TagName.ToLower() == "table")
-                        if (((HTMLTable)ele).rows.length > 1)
+                        if (ele.FindElements(By.TagName("tr")).Count > 1)
                             throw new Exception("tableFound");
 
                     WrapperTableRow row = new WrapperTableRow();

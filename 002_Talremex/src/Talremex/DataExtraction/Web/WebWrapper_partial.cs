@@ -26,7 +26,7 @@ namespace Talremex.DataExtraction.Web
             {
                 if (!ele.IsElementifiedTextNode())
                 {
-                    if (ele.isHidden(excludeHiddenVisibility: true))
+                    if (ele.isHidden())
                         return;
                     string s = ele.TagName.ToLower();
                     if (s == "table")
@@ -58,7 +58,7 @@ namespace Talremex.DataExtraction.Web
                         {
                             if (!cele.IsElementifiedTextNode())
                             {
-                                if (!cele.isHidden(excludeHiddenVisibility: true))
+                                if (!cele.isHidden())
                                     visibleEleCount++;
                             }
                             else
