@@ -1,0 +1,152 @@
+using System.Collections.Generic;
+using System.Linq;
+using mshtml;
+using Talremex.DataExtraction.Web;
+using Talremex.DataExtraction.Wrapper;
+using Xunit;
+
+namespace Talremex.Tests
+{
+    /// <summary>
+    /// Issue 12: bank sites. The rules of table finding and element matching run on pages made
+    /// here, parsed by the document stand-in (stubs/mshtmlDocument.cs).
+    /// </summary>
+    public class WebSitesTests
+    {
+        const string TransactionsPage = @"<html><head><title>My Bank - Current account</title></head><body>
+<div id='top'><span>Statement date: 15/03/2024</span> <span>Balance due: 1,234.56</span></div>
+<table id='tx'>
+<tr><th>Date</th><th>Description</th><th>Debit</th><th>Credit</th><th>Balance</th></tr>
+<tr><td>01/03/2024</td><td>Coffee shop</td><td>12.50</td><td></td><td>987.50</td></tr>
+<tr><td>03/03/2024</td><td>Salary</td><td></td><td>2,000.00</td><td>2,987.50</td></tr>
+<tr><td>05/03/2024</td><td>Supermarket</td><td>150.25</td><td></td><td>2,837.25</td></tr>
+<tr><td>09/03/2024</td><td>Electricity bill</td><td>80.00</td><td></td><td>2,757.25</td></tr>
+</table></body></html>";
+        const string CardPage = @"<html><body><div id='cards'>
+<div class='line'><span>02/03/2024</span><span>Book store</span><span>45.90</span></div>
+<div class='line'><span>04/03/2024</span><span>Petrol station</span><span>60.00</span></div>
+<div class='line'><span>07/03/2024</span><span>Restaurant</span><span>88.20</span></div>
+<div class='line'><span>11/03/2024</span><span>Pharmacy</span><span>19.99</span></div>
+</div></body></html>";
+        const string NonePage = "<html><body><h1>Welcome</h1><p>Log in to see your accounts.</p><form><input name='user'></form></body></html>";
+        const string LoginPage = @"<html><head><title>My Bank - Sign in</title></head><body><form id='f'>
+<div><label>User name</label><input id='u1' name='user' type='text'></div>
+<div><label>Password</label><input id='p1' name='pass' type='password'></div>
+<input type='submit' id='go' value='Sign in'></form></body></html>";
+        const string LoginPageChanged = @"<html><head><title>My Bank - Sign in</title></head><body><div class='banner'>News</div><form id='f'>
+<div><label>User name</label><input id='u1x' name='user' type='text'></div>
+<div><label>Password</label><input id='p1x' name='pass' type='password'></div>
+<input type='submit' id='go' value='Sign in'></form></body></html>";
+
+        [Theory]
+        [InlineData(TransactionsPage, "ca", "DTAAA")]
+        [InlineData(CardPage, "cc", "DTA")]
+        [InlineData(NonePage, "ca", null)]
+        public void TableFindingGivesTheTransactionTablesOfAPage(string page, string accType, string signature)
+        {
+            var doc = new AgilityDocument(page, "https://bank.example/");
+            var wrapper = new WebWrapper();
+            Assert.Equal(signature != null, wrapper.addFinancialData(doc, false, accType));
+            var tables = wrapper.dataTables.Cast<WrapperFinancialTable>().Where(t => t.rows.Count > 0).ToList();
+            Assert.Equal(signature == null ? 0 : 1, tables.Count);
+            if (signature == null) return;
+            Assert.Equal(signature, tables[0].tableSignature);
+            Assert.Equal(4, tables[0].dataRowsCount);
+            // the page is marked so that a second search skips the table
+            Assert.Equal("true", FFHTML.getAttribute((IHTMLElement)wrapper.htmlTables[0], "wrapped"));
+            var again = new WebWrapper();
+            again.addFinancialData(doc, false, accType);
+            Assert.DoesNotContain(again.dataTables, t => t.rows.Count > 0);
+        }
+
+        [Fact]
+        public void BillingDatesAndAmountsAreTheDatesAndAmountsOfThePage()
+        {
+            var table = new WrapperFinancialTable();
+            var dates = new List<WebData>();
+            var amounts = new List<WebData>();
+            table.getDocumentDates(new AgilityDocument(TransactionsPage), ref dates);
+            table.getDocumentAmounts(new AgilityDocument(TransactionsPage), ref amounts);
+            Assert.Equal(new[] { "Statement date: 15/03/2024", "01/03/2024", "03/03/2024", "05/03/2024", "09/03/2024" }, dates.Select(d => d.label));
+            Assert.Equal(new[] { "12.50", "987.50", "2,000.00", "2,987.50", "150.25", "2,837.25", "80.00", "2,757.25" }, amounts.Select(d => d.label));
+            dates.Clear(); amounts.Clear();
+            table.getDocumentDates(new AgilityDocument(NonePage), ref dates);
+            table.getDocumentAmounts(new AgilityDocument(NonePage), ref amounts);
+            Assert.Empty(dates);
+            Assert.Empty(amounts);
+        }
+
+        [Fact]
+        public void HighlightPutsAnImportButtonOnEachTableAndSkipClearsOnlyItsOwn()
+        {
+            var doc = new AgilityDocument("<html><body>" + TransactionsPage.Replace("id='tx'", "id='tx1'") + TransactionsPage.Replace("id='tx'", "id='tx2'") + "</body></html>");
+            var wrapper = new WebWrapper();
+            wrapper.addFinancialData(doc, false, "ca");
+            wrapper.highLightFinancialData(-1);
+            Assert.NotNull(doc.getElementById("gbcmd_dwntblbtn_0"));
+            Assert.NotNull(doc.getElementById("gbcmd_dwntblbtn_1"));
+            wrapper.clearHighLightFinancialData(1);
+            Assert.NotNull(doc.getElementById("gbcmd_dwntblrow_0"));
+            Assert.Null(doc.getElementById("gbcmd_dwntblrow_1"));
+            wrapper.clearHighLightFinancialData(-1);
+            Assert.Null(doc.getElementById("gbcmd_dwntblrow_0"));
+        }
+
+        /// <summary>A login and a table recorded on the pages: what the recorder hands the sequence.</summary>
+        internal static WebMacroSequence Record(string user, string password)
+        {
+            var login = new AgilityDocument(LoginPage, "https://bank.example/login");
+            login.getElementById("u1").setAttribute("value", user);
+            login.getElementById("p1").setAttribute("value", password);
+            var seq = new WebMacroSequence();
+            seq.addWebMacroUserAction(new WebMacroAction(login, WebMacroAction.ActionTypes.URL));
+            seq.addWebMacroUserAction(new WebMacroAction(login.url, WebMacroAction.ActionTypes.LoginPageLoaded));
+            seq.addWebMacroUserAction(new WebMacroAction(login.getElementById("u1"), WebMacroAction.ActionTypes.Input));
+            seq.addWebMacroUserAction(new WebMacroAction(login.getElementById("p1"), WebMacroAction.ActionTypes.Input));
+            seq.addWebMacroUserAction(new WebMacroAction(login.getElementById("go"), WebMacroAction.ActionTypes.Click));
+            var account = new AgilityDocument(TransactionsPage, "https://bank.example/account");
+            seq.addWebMacroUserAction(new WebMacroAction(account, WebMacroAction.ActionTypes.URL));
+            var wrapper = new WebWrapper();
+            wrapper.addFinancialData(account, false, "ca");
+            var schema = (WrapperFinancialTable)wrapper.dataTables[0];
+            schema.accountID = "acc1";
+            wrapper.wrapperSchemas.Add(schema);
+            seq.addWebMacroUserAction(new WebMacroAction(wrapper, WebMacroAction.ActionTypes.Wrap));
+            return seq;
+        }
+
+        [Fact]
+        public void ASavedSequenceLoadsBackTheSameWithItsCredentialsEncrypted()
+        {
+            WebMacroSequence.crpkey = WebMacroHTMLElement.crpkey = "web12-key";
+            var seq = Record("alice", "s3cret");
+            string saved = seq.getSaveString();
+            var loaded = new WebMacroSequence(saved);
+            Assert.DoesNotContain("alice", saved);
+            Assert.Equal(seq.getSequences().Select(l => string.Join(",", l.Select(a => a.actionType + a.wmHTMLElement?.XPath))),
+                         loaded.getSequences().Select(l => string.Join(",", l.Select(a => a.actionType + a.wmHTMLElement?.XPath))));
+            Assert.Equal(seq.getLoginCredentialsJSON(false, false), loaded.getLoginCredentialsJSON(false, false));
+            Assert.Contains("s3cret", loaded.getLoginCredentialsJSON(false, false));
+            Assert.Equal("acc1", loaded.getAccountsIDs().Trim(','));
+            // a password left out of the saved form does not come back
+            Assert.DoesNotContain("s3cret", new WebMacroSequence(seq.getSaveString(true)).getLoginCredentialsJSON(false, false));
+        }
+
+        [Fact]
+        public void ARecordedFieldIsFoundAgainOnAChangedPage()
+        {
+            var login = new AgilityDocument(LoginPage);
+            var user = new WebMacroHTMLElement(login.getElementById("u1"));
+            var pass = new WebMacroHTMLElement(login.getElementById("p1"));
+            Assert.Equal("User name", user.title);
+            var changed = new List<HTMLDocument> { new AgilityDocument(LoginPageChanged) };
+            var userMatch = FFHTML.find_best_matching_element(user, changed);
+            var passMatch = FFHTML.find_best_matching_element(pass, changed);
+            Assert.Equal("u1x", userMatch.id);
+            Assert.Equal("p1x", passMatch.id);
+            // the same field seen again is equal to its match, another field is not
+            Assert.True(userMatch.isEqual(new WebMacroHTMLElement(userMatch.element)));
+            Assert.False(userMatch.isEqual(passMatch));
+        }
+    }
+}
