@@ -1,6 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using mshtml;
+using Talremex.Database;
 using Talremex.DataExtraction.Web;
 using Talremex.DataExtraction.Wrapper;
 using Xunit;
@@ -37,6 +41,73 @@ namespace Talremex.Tests
 <div><label>User name</label><input id='u1x' name='user' type='text'></div>
 <div><label>Password</label><input id='p1x' name='pass' type='password'></div>
 <input type='submit' id='go' value='Sign in'></form></body></html>";
+
+        [Fact]
+        public void KnownSitesAreListedAndFoundByName()
+        {
+            ProgramHost.Start();
+            var ps = UsersData.getGlobalDBCommands("ps");
+            foreach (var name in new[] { "mybank", "savingsunion" })
+            {
+                var site = new Dictionary<string, object> { { "domain", name + ".example" }, { "desc", name + " online" }, { "desc_loc", name }, { "seqid", "seq-" + name } };
+                ps.insert("publicsites", ref site);
+            }
+            string banks = ProgramHost.Command("getBanksList");
+            Assert.Contains("mybank.example", banks);
+            Assert.Contains("savingsunion.example", banks);
+            string found = ProgramHost.Command("getPublicWebsites", "https://mybank.example/login");
+            Assert.Contains("mybank.example", found);
+            Assert.DoesNotContain("savingsunion", found);
+            Assert.Equal("", ProgramHost.Command("getPublicWebsites", "nosuchbank"));
+        }
+
+        [Fact]
+        public void TheTableCommandsMarkAndClearTheTablesFound()
+        {
+            Assert.Equal("", ProgramHost.Command("findFinancialData", "{\"impAccType\":\"ca\"}"));
+            var wmi = Program.form1.contoBrowser1.webMacroInteraction;
+            // the program's browser has no engine here, so it shows no page to search
+            Assert.Empty(wmi.wrapper.dataTables);
+            var doc = new AgilityDocument("<html><body>" + TransactionsPage.Replace("id='tx'", "id='tx1'") + TransactionsPage.Replace("id='tx'", "id='tx2'") + "</body></html>");
+            wmi.wrapper = new WebWrapper();
+            wmi.wrapper.addFinancialData(doc, false, "ca");
+            ProgramHost.Command("highLightFinancialData", "-1");
+            Assert.NotNull(doc.getElementById("gbcmd_dwntblbtn_0"));
+            Assert.NotNull(doc.getElementById("gbcmd_dwntblbtn_1"));
+            ProgramHost.Command("skipFinancialData", "1");
+            Assert.NotNull(doc.getElementById("gbcmd_dwntblrow_0"));
+            Assert.Null(doc.getElementById("gbcmd_dwntblrow_1"));
+            Assert.Empty(wmi.wrapper.dataTables[1].rows);
+            ProgramHost.Command("clearHighLight");
+            Assert.Null(doc.getElementById("gbcmd_dwntblrow_0"));
+            // the dates and amounts are read from the browser's page: none here, the command ends in its error
+            Assert.Equal("error", ProgramHost.Command("getBillingDates"));
+            wmi.wrapper = null;
+        }
+
+        [Fact]
+        public void TheBackgroundDownloadProcessReachesStartAutoDownload()
+        {
+            // Renvavik.exe of this build, with the test run's own settings (outside addresses on this machine)
+            string dir = Path.Combine(ProgramHost.Home, "autodownload-exe");
+            Directory.CreateDirectory(dir);
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (string f in Directory.GetFiles(bin))
+                File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
+            File.Copy(Path.Combine(bin, "Talremex.Tests.dll.config"), Path.Combine(dir, "Renvavik.exe.config"), true);
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "Renvavik.exe") + "\" autodownload all") { UseShellExecute = false };
+            // a home with no last user: startAutoDownload answers "nolastuser" and the process ends with -1
+            info.EnvironmentVariables["HOME"] = Path.Combine(ProgramHost.Home, "autodownload-home");
+            info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(ProgramHost.Home, "autodownload-home", ".local", "share");
+            info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(ProgramHost.Home, "autodownload-home", ".config");
+            using (var p = Process.Start(info))
+            {
+                bool ended = p.WaitForExit(90000);
+                if (!ended) p.Kill();
+                Assert.True(ended);
+                Assert.Equal(255, p.ExitCode);
+            }
+        }
 
         [Theory]
         [InlineData(TransactionsPage, "ca", "DTAAA")]

@@ -497,6 +497,9 @@ namespace Talremex.GUI
                           found.Add(site);
                         }
                     }
+                    if (table != null)
+                        foreach (DataRow row in table.Rows)
+                            found.Add(System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.Cast<DataColumn>(table.Columns), c => c.ColumnName, c => row[c]));
                     if (found.Count <= 0)
                     {
                         break;
