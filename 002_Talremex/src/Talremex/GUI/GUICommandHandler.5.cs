@@ -987,8 +987,9 @@ namespace Talremex.GUI
             return res;
         }
         /// <summary>
-        /// Asks the public ip-api.com service for the country. The static countryCode field is set
-        /// in lower case as a side effect. Any failure returns "" and leaves countryCode unchanged.
+        /// Asks the country service (setting CountryServiceUrl, by default the public ip-api.com) for
+        /// the country. The static countryCode field is set in lower case as a side effect. Any
+        /// failure returns "" and leaves countryCode unchanged.
         /// </summary>
         public static string GetCountry()
         {
@@ -996,7 +997,7 @@ namespace Talremex.GUI
             try
             {
                 WebClient client = new WebClient();
-                string url = "http://ip-api.com/json";
+                string url = System.Configuration.ConfigurationManager.AppSettings["CountryServiceUrl"] ?? "http://ip-api.com/json";
                 string t = client.DownloadString(url);
                 var json2 = ser.Deserialize<Dictionary<string,object>>(t);
                 country = json2["country"].ToString();
