@@ -1016,7 +1016,7 @@ namespace Talremex.GUI
                             }
                             this.setTitle();
                             Program.form1.hideContobrowser();
-                            Program.form1.Close();
+                            Program.form1.Quit();
                             return;
                         }
 
