@@ -26,18 +26,25 @@ namespace GuiExample
             // The program's end (exit, or the end of the input) ends the example with Main's code.
             var reader = new Thread(() =>
             {
-                string line;
-                while ((line = Console.ReadLine()) != null)
+                try
                 {
-                    if (line.Trim() == "") continue;
-                    int sp = line.IndexOf(' ');
-                    string command = sp < 0 ? line : line.Substring(0, sp);
-                    string argument = sp < 0 ? "" : line.Substring(sp + 1);
-                    string rsp = null;
-                    Talremex.Program.form1.Invoke(new MethodInvoker(() => GUIManager.guiCommandHandler.handleCommand(command, argument, out rsp)));
-                    Console.WriteLine(command + " -> " + rsp);
+                    string line;
+                    while ((line = Console.ReadLine()) != null)
+                    {
+                        if (line.Trim() == "") continue;
+                        int sp = line.IndexOf(' ');
+                        string command = sp < 0 ? line : line.Substring(0, sp);
+                        string argument = sp < 0 ? "" : line.Substring(sp + 1);
+                        string rsp = null;
+                        Talremex.Program.form1.Invoke(new MethodInvoker(() => GUIManager.guiCommandHandler.handleCommand(command, argument, out rsp)));
+                        Console.WriteLine(command + " -> " + rsp);
+                    }
+                    Talremex.Program.form1.Invoke(new MethodInvoker(Talremex.Program.form1.Quit));
                 }
-                Talremex.Program.form1.Invoke(new MethodInvoker(Talremex.Program.form1.Quit));
+                catch (InvalidOperationException)
+                {
+                    // the program has ended (exit) and its window is gone
+                }
             });
             reader.IsBackground = true;
             reader.Start();
