@@ -3,8 +3,13 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using mshtml;
 using Talremex.Database;
+using Talremex.GUI;
+using Talremex.MoneyManager;
 using Talremex.DataExtraction.Web;
 using Talremex.DataExtraction.Wrapper;
 using Xunit;
@@ -32,6 +37,8 @@ namespace Talremex.Tests
 <div class='line'><span>07/03/2024</span><span>Restaurant</span><span>88.20</span></div>
 <div class='line'><span>11/03/2024</span><span>Pharmacy</span><span>19.99</span></div>
 </div></body></html>";
+        // the bank site of the recordings: on this machine, where nothing answers
+        public const string SiteUrl = "http://127.0.0.1:9/";
         const string NonePage = "<html><body><h1>Welcome</h1><p>Log in to see your accounts.</p><form><input name='user'></form></body></html>";
         const string LoginPage = @"<html><head><title>My Bank - Sign in</title></head><body><form id='f'>
 <div><label>User name</label><input id='u1' name='user' type='text'></div>
@@ -59,6 +66,81 @@ namespace Talremex.Tests
             Assert.Contains("mybank.example", found);
             Assert.DoesNotContain("savingsunion", found);
             Assert.Equal("", ProgramHost.Command("getPublicWebsites", "nosuchbank"));
+        }
+
+        /// <summary>
+        /// Records a site as the recorder does while the user signs in and picks the table (the
+        /// program's browser shows no page here, so the recorder's report to the page is raised for
+        /// each step of a recording made on the pages), then saves it as the page does.
+        /// </summary>
+        static string RecordAndSave(string user, string password)
+        {
+            ProgramHost.Command("openURL", SiteUrl + "login");
+            var wmi = Program.form1.contoBrowser1.webMacroInteraction;
+            var recorded = (Delegate)typeof(WebMacroInteraction).GetField("onWebActionRecorded", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wmi);
+            Program.form1.Invoke(new MethodInvoker(() => Record(user, password, seq => { wmi.sequence = seq; recorded.DynamicInvoke(wmi, EventArgs.Empty); })));
+            return ProgramHost.Command("setWebSequence", "");
+        }
+
+        static string StoredRow(FFUser.signInInfo sii, string table, string docid)
+        {
+            var rows = UsersData.getDBCommands(sii.encemail).db.SelectWhere(table, new Dictionary<string, object> { { "docid", docid } });
+            return rows == null ? "" : string.Join("|", rows.Rows.Cast<System.Data.DataRow>().SelectMany(r => r.ItemArray));
+        }
+
+        [Fact]
+        public void ASavedSiteLoadsBackTheSameWithItsCredentialsEncryptedAndIsRemovedPartByPart()
+        {
+            ServerStandInHost.SignIn("web12@example.com", "pw-web12");
+            var sii = ServerStandInHost.Current();
+            string docid = RecordAndSave("alice", "s3cret");
+            var site = new MoneyWebSite(docid, sii);
+            Assert.Equal("127.0.0.1", site.domain);
+            Assert.Equal(Record("alice", "s3cret").getLoginCredentialsJSON(false, false), site.sequence.getLoginCredentialsJSON(false, false));
+            Assert.Equal("acc1", site.accs.Trim(','));
+            Assert.Contains("\\\"title\\\":\\\"User name\\\"", ProgramHost.Command("getSeq", docid));
+            // the password is kept only inside the encrypted sequence
+            Assert.DoesNotContain("s3cret", StoredRow(sii, "moneywebsites", docid) + StoredRow(sii, "sequences", docid));
+
+            string dic = "{\"domain\":\"mybank.example\",\"loginNum\":\"0\",\"desc\":\"My Bank\",\"credArr\":[{\"type\":\"text\",\"value\":\"bob\"},{\"type\":\"password\",\"value\":\"pw2\"}]}";
+            Assert.Equal("ok", ProgramHost.Command("saveAutodwn", dic));
+            var auto = UsersData.getDBCommands(sii.encemail).db.SelectWhere("moneywebsites", new Dictionary<string, object> { { "domain", "\"mybank.example\"" } });
+            var autoSite = new MoneyWebSite(auto.Rows[0], sii);
+            Assert.Contains("pw2", autoSite.getJsonCredentials(sii));
+            Assert.DoesNotContain("pw2", StoredRow(sii, "moneywebsites", autoSite.docid));
+            ProgramHost.Command("updateSequence", "mybank.example," + autoSite.docid);
+            Assert.Equal("gettingseq", new MoneyWebSite(autoSite.docid, sii).wm_dwnstatus.status);
+
+            ProgramHost.Command("deleteWebPasswords");
+            string cred = new MoneyWebSite(docid, sii).sequence.getLoginCredentialsJSON(false, false);
+            Assert.Contains("alice", cred);
+            Assert.DoesNotContain("s3cret", cred);
+            ProgramHost.Command("removeAccountFromSequence", docid + ",acc1");
+            Assert.Equal("", new MoneyWebSite(docid, sii).accs);
+            ProgramHost.Command("delWebsite", docid);
+            Assert.Equal("", StoredRow(sii, "moneywebsites", docid) + StoredRow(sii, "sequences", docid));
+            Assert.NotEqual("", StoredRow(sii, "moneywebsites", autoSite.docid));
+        }
+
+        [Fact]
+        public void AReplayWaitsForThePageAndEndsInTheCancelPathWithTheSiteStatus()
+        {
+            ServerStandInHost.SignIn("web12play@example.com", "pw-web12");
+            var sii = ServerStandInHost.Current();
+            string docid = RecordAndSave("alice", "s3cret");
+            Assert.Equal("running", ProgramHost.Command("playSequence", "{\"domain\":\"127.0.0.1\",\"loginuser\":\"[]\"}"));
+            Thread.Sleep(2000);
+            WebMacroSequence played = null;
+            Program.form1.Invoke(new MethodInvoker(() => played = Program.form1.contoBrowser1.webMacroInteraction.sequence));
+            // it went to the site's address and waits there for the page, which this browser never shows
+            Assert.False(played.finished());
+            Assert.Equal(WebMacroAction.ActionTypes.URL, played.last_action.actionType);
+            Assert.Equal(WebMacroInteraction.BrowsingMode.Playing, Program.form1.contoBrowser1.webMacroInteraction.browsingMode);
+            ProgramHost.Command("web_close_all");
+            Assert.Equal(WebMacroSequence.PlayStatus.Cancelled, played.last_status);
+            var site = new MoneyWebSite(docid, sii);
+            Assert.Equal(played.status_login.ToString().ToLower(), site.wm_dwnstatus.status);
+            Assert.NotEqual("", MoneyWebSite.getPlayLog(docid, sii));
         }
 
         [Fact]
@@ -163,26 +245,32 @@ namespace Talremex.Tests
             Assert.Null(doc.getElementById("gbcmd_dwntblrow_0"));
         }
 
-        /// <summary>A login and a table recorded on the pages: what the recorder hands the sequence.</summary>
-        internal static WebMacroSequence Record(string user, string password)
+        /// <summary>A login and a table recorded on the pages: what the recorder hands the sequence
+        /// (recorded is called after each step, as the recorder tells the page).</summary>
+        public static WebMacroSequence Record(string user, string password, Action<WebMacroSequence> recorded = null)
         {
-            var login = new AgilityDocument(LoginPage, "https://bank.example/login");
+            var login = new AgilityDocument(LoginPage, SiteUrl + "login");
             login.getElementById("u1").setAttribute("value", user);
             login.getElementById("p1").setAttribute("value", password);
-            var seq = new WebMacroSequence();
-            seq.addWebMacroUserAction(new WebMacroAction(login, WebMacroAction.ActionTypes.URL));
-            seq.addWebMacroUserAction(new WebMacroAction(login.url, WebMacroAction.ActionTypes.LoginPageLoaded));
-            seq.addWebMacroUserAction(new WebMacroAction(login.getElementById("u1"), WebMacroAction.ActionTypes.Input));
-            seq.addWebMacroUserAction(new WebMacroAction(login.getElementById("p1"), WebMacroAction.ActionTypes.Input));
-            seq.addWebMacroUserAction(new WebMacroAction(login.getElementById("go"), WebMacroAction.ActionTypes.Click));
-            var account = new AgilityDocument(TransactionsPage, "https://bank.example/account");
-            seq.addWebMacroUserAction(new WebMacroAction(account, WebMacroAction.ActionTypes.URL));
+            var account = new AgilityDocument(TransactionsPage, SiteUrl + "account");
             var wrapper = new WebWrapper();
             wrapper.addFinancialData(account, false, "ca");
             var schema = (WrapperFinancialTable)wrapper.dataTables[0];
             schema.accountID = "acc1";
             wrapper.wrapperSchemas.Add(schema);
-            seq.addWebMacroUserAction(new WebMacroAction(wrapper, WebMacroAction.ActionTypes.Wrap));
+            var seq = new WebMacroSequence();
+            foreach (var action in new[] {
+                new WebMacroAction(login, WebMacroAction.ActionTypes.URL),
+                new WebMacroAction(login.url, WebMacroAction.ActionTypes.LoginPageLoaded),
+                new WebMacroAction(login.getElementById("u1"), WebMacroAction.ActionTypes.Input),
+                new WebMacroAction(login.getElementById("p1"), WebMacroAction.ActionTypes.Input),
+                new WebMacroAction(login.getElementById("go"), WebMacroAction.ActionTypes.Click),
+                new WebMacroAction(account, WebMacroAction.ActionTypes.URL),
+                new WebMacroAction(wrapper, WebMacroAction.ActionTypes.Wrap) })
+            {
+                seq.addWebMacroUserAction(action);
+                recorded?.Invoke(seq);
+            }
             return seq;
         }
 
