@@ -168,8 +168,17 @@ namespace Talremex.Tests
         }
 
         [Fact]
-        public void TheBackgroundDownloadProcessReachesStartAutoDownload()
+        public void TheBackgroundDownloadStartsItsProcessWhichReachesStartAutoDownload()
         {
+            ServerStandInHost.SignIn("web12@example.com", "pw-web12");
+            ProgramHost.Command("BackgroundAutoDownload", "all");
+            // the program's own executable (here the test host), with the arguments the command builds
+            Assert.Equal(Application.ExecutablePath, Program.cbrowser_process.StartInfo.FileName);
+            Assert.Equal("autodownload all", Program.cbrowser_process.StartInfo.Arguments);
+            var started = Program.cbrowser_process;
+            ProgramHost.Command("stopPlay");
+            Assert.True(started.WaitForExit(30000));
+
             // Renvavik.exe of this build, with the test run's own settings (outside addresses on this machine)
             string dir = Path.Combine(ProgramHost.Home, "autodownload-exe");
             Directory.CreateDirectory(dir);
