@@ -333,7 +333,7 @@ namespace Talremex.DataExtraction.Web
                 }
             }
             // With no saved schemas, and an account that is not a credit card or multi-account,
-            // loose amounts from the browser's current document are collected as a table of their
+            // loose amounts from the document are collected as a table of their
             // own.
             if ((wrapperSchemas.Count == 0) && ((acctype != "cc") && (acctype != "multiacc")))
             {
