@@ -301,6 +301,28 @@ namespace Talremex.Tests
         }
 
         [Fact]
+        public void APublicSitePlaysTheLoginItsUserChose()
+        {
+            WebMacroSequence.crpkey = WebMacroHTMLElement.crpkey = "web12-key";
+            var login2 = new WebMacroSequence();
+            var page = new AgilityDocument(LoginPageChanged, SiteUrl + "login2");
+            login2.addWebMacroUserAction(new WebMacroAction(page, WebMacroAction.ActionTypes.URL));
+            login2.addWebMacroUserAction(new WebMacroAction(page.getElementById("u1x"), WebMacroAction.ActionTypes.Input));
+            login2.addWebMacroUserAction(new WebMacroAction(page.getElementById("go"), WebMacroAction.ActionTypes.Click));
+            var sites = Record("", "").getSaveString() + "," + login2.getSaveString();
+            var sii = new FFUser.signInInfo { email = "web12@example.com", encemail = "web12" };
+            var first = new MoneyWebSite { loginNum = "0" };
+            first.setCredentialsAndLoginuser("[]", sii);
+            first.setPublicSequences(sites, sii);
+            var second = new MoneyWebSite { loginNum = "1" };
+            second.setCredentialsAndLoginuser("[]", sii);
+            second.setPublicSequences(sites, sii);
+            Assert.DoesNotContain("u1x", first.sequence.getLoginCredentialsJSON(false, false));
+            Assert.Contains("u1x", second.sequence.getLoginCredentialsJSON(false, false));
+            Assert.Equal("acc1", second.sequence.getAccountsIDs().Trim(','));
+        }
+
+        [Fact]
         public void ARecordedFieldIsFoundAgainOnAChangedPage()
         {
             var login = new AgilityDocument(LoginPage);
