@@ -241,9 +241,9 @@ namespace Talremex.DataExtraction
         }
         #endregion excel
         #region QIF
-        public static string QIF2HTML_MultiAccount(FileInfo fi, out ImportObject importObject, string definedDateFormat = "", IProgress<double> progress = null)
+        public static string QIF2HTML_MultiAccount(FileInfo fi, out ImportObject importObject, string definedDateFormat = "", IProgress<double> progress = null, Encoding encoding = null)
         {
-            string[] qfxfileAllLines = System.IO.File.ReadAllLines(fi.FullName);
+            string[] qfxfileAllLines = System.IO.File.ReadAllLines(fi.FullName, encoding ?? Encoding.UTF8);
             List<string> OutPut = new List<string>();
             if (qfxfileAllLines.Length == 0)
             {
@@ -528,7 +528,7 @@ namespace Talremex.DataExtraction
 
                             if (saveDateFormat && definedDateFormat.Length > 0 && definedDateFormat != "mmddyy")
                             {
-                                return QIF2HTML_MultiAccount(fi, out importObject, definedDateFormat);
+                                return QIF2HTML_MultiAccount(fi, out importObject, definedDateFormat, null, encoding);
                             }
 
                             if (mt.dorder != prev_dorder)

@@ -108,6 +108,7 @@ namespace Talremex.DataExtraction
         {
             string returnValue = "";
             importObject = new ImportObject();
+            WrapperDate.resetOptimizations();
             FileInfo fi = new FileInfo(file_name);
             switch (fi.Extension.ToLower())
             {
@@ -121,7 +122,7 @@ namespace Talremex.DataExtraction
                     {
                         try
                         {
-                            returnValue = CSV2HTML(fi, progress, encoding);
+                            returnValue = CSV2HTML(fi, progress, encoding, importObject);
                             if (returnValue == "")
                             {
                                 throw ex;
@@ -139,20 +140,23 @@ namespace Talremex.DataExtraction
                 case ".tsv":
                 case ".txt":
                 case ".csv":
-                    returnValue = CSV2HTML(fi,progress,encoding);
+                    returnValue = CSV2HTML(fi,progress,encoding, importObject);
                     break;
                 case ".qdf":
                     throw new Exception("qdf");
                     
                 case ".qif":
-                    returnValue = QIF2HTML_MultiAccount(fi, out importObject, "", progress);
+                    returnValue = QIF2HTML_MultiAccount(fi, out importObject, "", progress, encoding);
                     break;
                 case ".qfx":
                 case ".ofx":
-                    returnValue = OFX2HTML_MultiAccount_Relaxed(fi, out importObject,progress);
+                    returnValue = OFX2HTML_MultiAccount_Relaxed(fi, out importObject,progress, encoding);
                     break;
                 case ".ods":
-                    returnValue = ODS2HTML(fi,progress);
+                    returnValue = ODS2HTML(fi,progress, importObject);
+                    break;
+                case ".pdf":
+                    returnValue = PDF2HTML(fi, progress, encoding);
                     break;
                 case ".gseq":
                     importSequence(fi);
@@ -178,7 +182,7 @@ namespace Talremex.DataExtraction
                 whereStatement.Add("docid", data["docid"]);
                 whereStatement.Add("sequence", data["sequence"]);
                 dbC.db.Hit("sequences", whereStatement);
-                data.Remove("sequences");
+                data.Remove("sequence");
                 dbC.db.UpdateOrInsert("moneywebsites", ref data);
             }
             catch (Exception ex)
@@ -235,7 +239,7 @@ namespace Talremex.DataExtraction
         }
 
 
-        public static string CSV2HTML(FileInfo fi, IProgress<double> progress = null, Encoding encoding = null)
+        public static string CSV2HTML(FileInfo fi, IProgress<double> progress = null, Encoding encoding = null, ImportObject importObject = null)
         {
             int columnNumber = 0;
             List<List<string>> rows = CsvParser.getCSVLinesBestGuess(fi.FullName, out columnNumber, encoding);
@@ -243,6 +247,7 @@ namespace Talremex.DataExtraction
             {
                 throw new Exception("excelerror");
             }
+            if (importObject != null) importObject.rawRows = toRawRows(rows);
             StringWriter sh_html = new StringWriter(new System.Text.StringBuilder(rows.Count * 256 * 8));
             sh_html.WriteLine("<table>");
             foreach (List<string> row in rows)
@@ -259,10 +264,29 @@ namespace Talremex.DataExtraction
         }
 
 
-        public static string ODS2HTML(FileInfo fi, IProgress<double> progress = null)
+        /// <summary>
+        /// The rows of a text or spreadsheet file as findFinancialData takes them: cells keyed by column index.
+        /// </summary>
+        private static List<Dictionary<string, string>> toRawRows(List<List<string>> rows)
+        {
+            return rows.Select(row => row.Select((cell, i) => new { cell, i }).ToDictionary(c => c.i.ToString(), c => c.cell)).ToList();
+        }
+
+        /// <summary>
+        /// The rows of every table of an HTML file (td and th cells), as findFinancialData takes them.
+        /// </summary>
+        public static List<Dictionary<string, string>> HTML2RawRows(FileInfo fi, Encoding encoding = null)
+        {
+            HtmlDocument doc = new HtmlDocument();
+            doc.LoadHtml(FFFiles.ReadAllText(fi.FullName, encoding));
+            return toRawRows(doc.DocumentNode.Descendants("tr").Select(tr => tr.ChildNodes.Where(c => c.Name == "td" || c.Name == "th").Select(c => HtmlEntity.DeEntitize(c.InnerText).Trim()).ToList()).ToList());
+        }
+
+        public static string ODS2HTML(FileInfo fi, IProgress<double> progress = null, ImportObject importObject = null)
         {
             int columnNumber = 0;
             List<List<string>> rows = ODSParser.getLines(fi.FullName);
+            if (importObject != null) importObject.rawRows = toRawRows(rows);
             StringWriter sh_html = new StringWriter(new System.Text.StringBuilder(rows.Count * 256 * 8));
             sh_html.WriteLine("<table>");
             foreach (List<string> row in rows)
@@ -316,6 +340,9 @@ namespace Talremex.DataExtraction
                     for (int book_sheet_id = 0; book_sheet_id < hssfworkbook.Count; book_sheet_id++)
                     {
                         HSSFSheet hssfsheet = (HSSFSheet)hssfworkbook.GetSheetAt(book_sheet_id);
+                        wtable2 = new WrapperFinancialTable();
+                        wtable2.rows = new List<WrapperTableRow>();
+                        List<Dictionary<string, string>> sheetRows = new List<Dictionary<string, string>>();
                         wtable2.accExtId = hssfsheet.SheetName;
                         int max_col = 0;
                         wtable2.columns = new List<WrapperTableColumn>();
@@ -325,6 +352,7 @@ namespace Talremex.DataExtraction
                         do {                            
                             Dictionary<string, string> rowDict = new Dictionary<string, string>();
                             All_Rows.Add(rowDict);
+                            sheetRows.Add(rowDict);
                             HSSFRow hssfrow = (HSSFRow)hssfsheet.GetRow(row_id_cursor++);
                             if (hssfrow != null && hssfrow.Cells != null)
                             {
@@ -369,8 +397,7 @@ namespace Talremex.DataExtraction
                         } while (row_id_correct < hssfsheet.PhysicalNumberOfRows);
                         if (row_id_correct > 0)
                         {
-                            sh_html = new StringWriter(new System.Text.StringBuilder((1+hssfsheet.PhysicalNumberOfRows) * 256 * 8));
-                            genarateTableHTML(hssfsheet.SheetName,hssfsheet.IsRightToLeft, GenerateWrapperRows,max_col,All_Rows,sh_html,wtable2);
+                            genarateTableHTML(hssfsheet.SheetName,hssfsheet.IsRightToLeft, GenerateWrapperRows,max_col,sheetRows,sh_html,wtable2);
                             wtable.subTables.Add(wtable2);
                         }
                     }
@@ -392,6 +419,10 @@ namespace Talremex.DataExtraction
                         for (int book_sheet_id = 0; book_sheet_id < hssfworkbook.Count; book_sheet_id++)
                         {
                             XSSFSheet hssfsheet = (XSSFSheet)hssfworkbook.GetSheetAt(book_sheet_id);
+                            wtable2 = new WrapperFinancialTable();
+                            wtable2.rows = new List<WrapperTableRow>();
+                            List<Dictionary<string, string>> sheetRows = new List<Dictionary<string, string>>();
+                            max_col = 0;
                             wtable2.accExtId = hssfsheet.SheetName;
                             wtable2.columns = new List<WrapperTableColumn>();
                             wtable2.columns.Add(new WrapperTableColumn());
@@ -400,6 +431,7 @@ namespace Talremex.DataExtraction
                             do {
                                 Dictionary<string, string> rowDict = new Dictionary<string, string>();
                                 All_Rows.Add(rowDict);
+                                sheetRows.Add(rowDict);
                                 XSSFRow hssfrow = (XSSFRow)hssfsheet.GetRow(row_id_cursor++);
                                 if (hssfrow != null && hssfrow.Cells != null)
                                 {
@@ -443,8 +475,7 @@ namespace Talremex.DataExtraction
                             } while (row_id_correct < hssfsheet.PhysicalNumberOfRows);
                             if (row_id_correct > 0)
                             {
-                                sh_html = new StringWriter(new System.Text.StringBuilder((1 + hssfsheet.PhysicalNumberOfRows) * 256 * 8));
-                                genarateTableHTML(hssfsheet.SheetName, hssfsheet.IsRightToLeft, GenerateWrapperRows, max_col, All_Rows, sh_html, wtable2);
+                                genarateTableHTML(hssfsheet.SheetName, hssfsheet.IsRightToLeft, GenerateWrapperRows, max_col, sheetRows, sh_html, wtable2);
                                 wtable.subTables.Add(wtable2);
                             }
                         }
@@ -784,7 +815,7 @@ namespace Talremex.DataExtraction
 
 
 
-        public static string OFX2HTML_MultiAccount_Relaxed(FileInfo fi, out ImportObject importObject, IProgress<double> progress = null)
+        public static string OFX2HTML_MultiAccount_Relaxed(FileInfo fi, out ImportObject importObject, IProgress<double> progress = null, Encoding encoding = null)
         {
 
             importObject = new ImportObject();
@@ -792,7 +823,7 @@ namespace Talremex.DataExtraction
 
 
 
-            StreamReader sreader = new StreamReader(fi.FullName);
+            StreamReader sreader = new StreamReader(fi.FullName, encoding ?? Encoding.UTF8);
             string text = sreader.ReadToEnd();
             sreader.Close();
             

@@ -239,7 +239,7 @@ namespace Talremex.GUI
                                 this.website = null;
                                 this.website_play = null;
 
-                                var fi = new FileInfo(impfileName);
+                                var fi = new FileInfo(Argument);
 
                                 if (fi.Exists)
                                 {
@@ -294,6 +294,8 @@ namespace Talremex.GUI
                                     else
                                     {
                                         var fileUrl = "file://" + Argument;
+                                        this.importObject = new ImportObject();
+                                        this.importObject.rawRows = Import.HTML2RawRows(fi, importEncoding);
                                         Program.form1.contoBrowser1.GoTo(fileUrl, Argument);
                                         rsp = "ok";
                                     }

@@ -177,7 +177,7 @@ namespace Talremex.GUI
                                                             account.transactions = wft.getTransactions(
                                                                                 (mshtml.HTMLDocument)
                                                                                 Talremex.Program.form1.contoBrowser1
-                                                                                .currentBrowser.Document.DomDocument,
+                                                                                .currentBrowser.Document?.DomDocument,
                                                                                 false, null, null
                                                                                 );
                                                         }

@@ -422,10 +422,10 @@ namespace Talremex.DataExtraction.Wrapper
                     }
                 }
             }
-            if (isNegative == false && str.Length > CurrencyAfterPos)
+            if (isNegative == false && (str.Length > CurrencyAfterPos || EndSign == '-'))
             {
-                // A trailing "DR" means debit, so the amount is negative.
-                if (str.EndsWith("DR"))
+                // A trailing "DR" or "-" means debit, so the amount is negative.
+                if (str.EndsWith("DR") || EndSign == '-')
                 {
                     isNegative = true;
                 }

@@ -13,8 +13,7 @@ namespace Talremex.Tools.ODSParser
         public ODSParser() { }
 
         /// <summary>
-        /// Returns the cell text of every table row in every sheet, as one flat list. The first row
-        /// of the document is skipped as a header.
+        /// Returns the cell text of every table row in every sheet, as one flat list.
         /// </summary>
         public static List<List<string>> getLines(string filePath)
         {
@@ -27,8 +26,7 @@ namespace Talremex.Tools.ODSParser
             var contentNormalized = XDocument.Parse(contentXmlString);
             
             var rows = contentNormalized
-                .Descendants("{urn:oasis:names:tc:opendocument:xmlns:table:1.0}table-row")
-                .Skip(1);
+                .Descendants("{urn:oasis:names:tc:opendocument:xmlns:table:1.0}table-row");
 
             List<List<string>> result = new List<List<string>>();
 
@@ -45,8 +43,8 @@ namespace Talremex.Tools.ODSParser
                 {
                     celIndex++;
                     var curCel = cells[i];
-                    // A repeated cell is still added only once. celIndex counts the columns it
-                    // spans but is not used to pad the row.
+                    // A repeated cell stands for that many columns; at the end of the row it pads
+                    // nothing, so it is added once there.
                     var repeatCountAttr = curCel.Attribute("{urn:oasis:names:tc:opendocument:xmlns:table:1.0}number-columns-repeated");
                     if (repeatCountAttr != null)
                     {
@@ -54,6 +52,7 @@ namespace Talremex.Tools.ODSParser
                         if (Int32.TryParse(repeatCountAttr.Value, out repeatCount))
                         {
                             celIndex += (repeatCount - 1);
+                            for (int k = 1; k < repeatCount && i < celkCount - 1; k++) current.Add(curCel.Value);
                         }
                     }
                     current.Add(cells[i].Value);

@@ -1,0 +1,199 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using ICSharpCode.SharpZipLib.Zip;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
+using Talremex.DataExtraction;
+using Talremex.DataExtraction.Web;
+using Talremex.DataExtraction.Wrapper;
+using Talremex.MoneyManager;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Talremex.Tests
+{
+    /// <summary>Issue 6: importing a file of transactions (Import, ODSParser, CsvParser, the table finder).</summary>
+    public class ImportTests
+    {
+        readonly ITestOutputHelper o;
+        public ImportTests(ITestOutputHelper o) { this.o = o; }
+
+        // Ref and Note are empty in the data rows: an ODS writes them as one cell repeated twice.
+        static readonly string[][] Rows =
+        {
+            new[] { "Date", "Ref", "Note", "Description", "Amount" },
+            new[] { "03/01/2024", "", "", "Coffee shop", "-4.50" },
+            new[] { "15/01/2024", "", "", "Salary", "1,200.00" },
+            new[] { "20/01/2024", "", "", "Rent", "-800.00" },
+        };
+
+        static string Temp(string ext) => Path.Combine(Path.GetTempPath(), "imp6-" + Guid.NewGuid().ToString("N") + ext);
+
+        static string Write(string ext, params string[] sheets)
+        {
+            string p = Temp(ext);
+            if (ext == ".xls" || ext == ".xlsx")
+            {
+                IWorkbook wb = ext == ".xls" ? (IWorkbook)new HSSFWorkbook() : new XSSFWorkbook();
+                foreach (string name in sheets)
+                {
+                    ISheet sh = wb.CreateSheet(name);
+                    for (int r = 0; r < Rows.Length; r++)
+                    {
+                        IRow row = sh.CreateRow(r);
+                        for (int c = 0; c < Rows[r].Length; c++)
+                            if (Rows[r][c] != "") row.CreateCell(c).SetCellValue(Rows[r][c] + (r > 0 && c == 3 && sheets.Length > 1 ? " " + name : ""));
+                    }
+                }
+                using (var fs = File.Create(p)) wb.Write(fs);
+            }
+            else if (ext == ".ods")
+            {
+                const string cell = "<table:table-cell><text:p>{0}</text:p></table:table-cell>";
+                var sb = new StringBuilder("<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" xmlns:table=\"urn:oasis:names:tc:opendocument:xmlns:table:1.0\" xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\"><office:body><office:spreadsheet><table:table table:name=\"S\">");
+                foreach (var r in Rows)
+                    sb.Append("<table:table-row>" + string.Format(cell, r[0]) + (r[1] == "" ? "<table:table-cell table:number-columns-repeated=\"2\"/>" : string.Format(cell, r[1]) + string.Format(cell, r[2]))
+                        + string.Format(cell, r[3]) + string.Format(cell, r[4]) + "<table:table-cell table:number-columns-repeated=\"1000\"/></table:table-row>");
+                sb.Append("</table:table></office:spreadsheet></office:body></office:document-content>");
+                using (var zs = new ZipOutputStream(File.Create(p)))
+                {
+                    zs.PutNextEntry(new ZipEntry("content.xml"));
+                    byte[] b = Encoding.UTF8.GetBytes(sb.ToString());
+                    zs.Write(b, 0, b.Length);
+                }
+            }
+            else if (ext == ".htm")
+                File.WriteAllText(p, "<html><body><p>Statement</p><table>" + string.Concat(Rows.Select((r, i) => "<tr>" + string.Concat(r.Select(c => i == 0 ? "<th>" + c + "</th>" : "<td>" + c.Replace("shop", "&amp; shop") + "</td>")) + "</tr>")) + "</table></body></html>");
+            else
+                File.WriteAllText(p, string.Join("\n", Rows.Select(r => string.Join(ext == ".tsv" ? "\t" : ",", r.Select(c => "\"" + c + "\"")))));
+            return p;
+        }
+
+        static List<MoneyTransaction> Recognise(List<Dictionary<string, string>> raw)
+        {
+            var w = new WebWrapper();
+            w.addFinancialData_FromRawRows(raw, "ca");
+            Assert.Single(w.dataTables);
+            return ((WrapperFinancialTable)w.dataTables[0]).getTransactions(null, false).objlist.ToList();
+        }
+
+        static void AssertTransactions(IEnumerable<MoneyTransaction> ts, string descSuffix = "")
+        {
+            Assert.Equal(new[] { "2024-01-03", "2024-01-15", "2024-01-20" }, ts.Select(t => t.transactionDate).OrderBy(d => d));
+            var byDate = ts.ToDictionary(t => t.transactionDate);
+            Assert.Equal(-4.5, byDate["2024-01-03"].ammount);
+            Assert.Equal(1200, byDate["2024-01-15"].ammount);
+            Assert.Equal(-800, byDate["2024-01-20"].ammount);
+            Assert.Equal("Salary" + descSuffix, byDate["2024-01-15"].description);
+        }
+
+        [Theory]
+        [InlineData(".csv")]
+        [InlineData(".tsv")]
+        [InlineData(".xls")]
+        [InlineData(".xlsx")]
+        [InlineData(".ods")]
+        [InlineData(".htm")]
+        public void EachReaderGivesTheFileRowsAndTheTableFinderItsTransactions(string ext)
+        {
+            ProgramHost.Start();
+            string file = Write(ext, "S");
+            List<Dictionary<string, string>> raw;
+            if (ext == ".htm")
+                raw = Import.HTML2RawRows(new FileInfo(file));
+            else
+            {
+                Assert.NotEqual("", Import.getHtml(file, out ImportObject io, "en-US"));
+                raw = io.rawRows;
+            }
+            Assert.Equal(Rows.Length, raw.Count);
+            for (int r = 0; r < Rows.Length; r++)
+                for (int c = 0; c < Rows[r].Length; c++)
+                    Assert.Equal(Rows[r][c], raw[r].TryGetValue(c.ToString(), out string v) ? v.Replace("& ", "") : "");
+            AssertTransactions(Recognise(raw));
+        }
+
+        [Fact]
+        public void EachSheetOfAWorkbookIsATableOfItsOwn()
+        {
+            ProgramHost.Start();
+            foreach (string ext in new[] { ".xls", ".xlsx" })
+            {
+                string html = Import.getHtml(Write(ext, "A", "B"), out ImportObject io, "en-US");
+                Assert.Contains("<h2>A</h2>", html);
+                Assert.Contains("<h2>B</h2>", html);
+                Assert.Equal(2 * Rows.Length, html.Split(new[] { "<tr>" }, StringSplitOptions.None).Length - 1);
+                Assert.Equal(2 * Rows.Length, io.rawRows.Count);
+            }
+        }
+
+        [Fact]
+        public void QifAndOfxGiveAccountsReadInTheChosenEncoding()
+        {
+            ProgramHost.Start();
+            Encoding latin = Encoding.GetEncoding(1252);
+            string qif = Temp(".qif");
+            File.WriteAllText(qif, "!Type:Bank\nD01/03/2024\nT-4.50\nPCaf\u00e9 shop\n^\nD01/15/2024\nT1,200.00\nPSalary\n^\nD01/20/2024\nT-800.00\nPRent\n^\n", latin);
+            string ofx = Temp(".ofx");
+            File.WriteAllText(ofx, "OFXHEADER:100\nDATA:OFXSGML\n\n<OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>USD<BANKACCTFROM><BANKID>123<ACCTID>456<ACCTTYPE>CHECKING</BANKACCTFROM><BANKTRANLIST>"
+                + "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20240103<TRNAMT>-4.50<NAME>Caf\u00e9 shop</STMTTRN><STMTTRN><TRNTYPE>CREDIT<DTPOSTED>20240115120000<TRNAMT>1200.00<NAME>Salary</STMTTRN>"
+                + "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20240120<TRNAMT>-800<NAME>Rent</STMTTRN></BANKTRANLIST><LEDGERBAL><BALAMT>395.50<DTASOF>20240131</LEDGERBAL></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>", latin);
+            foreach (string file in new[] { qif, ofx })
+            {
+                Assert.True(new WrapperDate("31/12/2023").isDate); // the last format read before is day-first
+                Import.getHtml(file, out ImportObject io, "en-US", null, latin);
+                Assert.Single(io.Accounts);
+                var ts = io.Accounts[0].transactions.objlist;
+                Assert.Equal("Caf\u00e9 shop", ts.Single(t => t.ammount == -4.5).description);
+                Assert.Equal(file == qif ? "mmddyy" : "yyyymmdd", io.dateFormat);
+                Assert.Equal(new[] { -800.0, -4.5, 1200 }, ts.Select(t => t.ammount).OrderBy(a => a));
+            }
+        }
+
+        [Theory]
+        [InlineData("31/12/2023")]
+        [InlineData("12/31/2023")]
+        [InlineData("2023-12-31")]
+        [InlineData("31.12.23")]
+        [InlineData("31 Dec 2023")]
+        [InlineData("Dec 31, 2023")]
+        public void DatesReadDayFirstMonthFirstAndWithMonthNames(string text)
+        {
+            var d = new WrapperDate(text);
+            Assert.True(d.isDate);
+            Assert.Equal("2023-12-31", WrapperDate.toStringSortableDate(d.date));
+        }
+
+        [Theory]
+        [InlineData("$1,234.56", 1234.56, "$")]
+        [InlineData("1.234,56 \u20ac", 1234.56, "\u20ac")]
+        [InlineData("-12.50", -12.5, "")]
+        [InlineData("(12.50)", -12.5, "")]
+        [InlineData("12.50-", -12.5, "")]
+        [InlineData("\u221212.50", -12.5, "")]
+        [InlineData("12.50 DR", -12.5, "")]
+        [InlineData("-\u00a312", -12, "\u00a3")]
+        public void AmountsReadWithCurrencySignsAndEachMinusForm(string text, double number, string currency)
+        {
+            var n = new WrapperNumber(text);
+            Assert.True(n.isNumber);
+            Assert.Equal(number, n.number, 6);
+            Assert.Equal(currency, n.currencyText);
+        }
+
+        [Fact]
+        public void APdfGivesItsText()
+        {
+            ProgramHost.Start();
+            string pdf = Temp(".pdf");
+            var doc = new PdfSharp.Pdf.PdfDocument();
+            doc.AddPage().Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes("BT /F1 12 Tf 72 700 Td (03/01/2024 Coffee shop -4.50) Tj ET"));
+            doc.Save(pdf);
+            Assert.Contains("03/01/2024 Coffee shop -4.50", Import.getHtml(pdf, out ImportObject io, "en-US"));
+        }
+    }
+}
