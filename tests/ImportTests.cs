@@ -33,7 +33,7 @@ namespace Talremex.Tests
 
         static string Temp(string ext) => Path.Combine(Path.GetTempPath(), "imp6-" + Guid.NewGuid().ToString("N") + ext);
 
-        static string Write(string ext, params string[] sheets)
+        static string Write(string ext, string tag, params string[] sheets)
         {
             string p = Temp(ext);
             if (ext == ".xls" || ext == ".xlsx")
@@ -46,7 +46,7 @@ namespace Talremex.Tests
                     {
                         IRow row = sh.CreateRow(r);
                         for (int c = 0; c < Rows[r].Length; c++)
-                            if (Rows[r][c] != "") row.CreateCell(c).SetCellValue(Rows[r][c] + (r > 0 && c == 3 && sheets.Length > 1 ? " " + name : ""));
+                            if (Rows[r][c] != "") row.CreateCell(c).SetCellValue(Rows[r][c] + (r > 0 && c == 3 ? tag + (sheets.Length > 1 ? " " + name : "") : ""));
                     }
                 }
                 using (var fs = File.Create(p)) wb.Write(fs);
@@ -57,7 +57,7 @@ namespace Talremex.Tests
                 var sb = new StringBuilder("<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" xmlns:table=\"urn:oasis:names:tc:opendocument:xmlns:table:1.0\" xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\"><office:body><office:spreadsheet><table:table table:name=\"S\">");
                 foreach (var r in Rows)
                     sb.Append("<table:table-row>" + string.Format(cell, r[0]) + (r[1] == "" ? "<table:table-cell table:number-columns-repeated=\"2\"/>" : string.Format(cell, r[1]) + string.Format(cell, r[2]))
-                        + string.Format(cell, r[3]) + string.Format(cell, r[4]) + "<table:table-cell table:number-columns-repeated=\"1000\"/></table:table-row>");
+                        + string.Format(cell, r[3] + (r[1] == "" ? tag : "")) + string.Format(cell, r[4]) + "<table:table-cell table:number-columns-repeated=\"1000\"/></table:table-row>");
                 sb.Append("</table:table></office:spreadsheet></office:body></office:document-content>");
                 using (var zs = new ZipOutputStream(File.Create(p)))
                 {
@@ -67,9 +67,9 @@ namespace Talremex.Tests
                 }
             }
             else if (ext == ".htm")
-                File.WriteAllText(p, "<html><body><p>Statement</p><table>" + string.Concat(Rows.Select((r, i) => "<tr>" + string.Concat(r.Select(c => i == 0 ? "<th>" + c + "</th>" : "<td>" + c.Replace("shop", "&amp; shop") + "</td>")) + "</tr>")) + "</table></body></html>");
+                File.WriteAllText(p, "<html><body><p>Statement</p><table>" + string.Concat(Rows.Select((r, i) => "<tr>" + string.Concat(r.Select(c => i == 0 ? "<th>" + c + "</th>" : "<td>" + c.Replace("shop", "&amp; shop") + (c == r[3] ? tag : "") + "</td>")) + "</tr>")) + "</table></body></html>");
             else
-                File.WriteAllText(p, string.Join("\n", Rows.Select(r => string.Join(ext == ".tsv" ? "\t" : ",", r.Select(c => "\"" + c + "\"")))));
+                File.WriteAllText(p, string.Join("\n", Rows.Select(r => string.Join(ext == ".tsv" ? "\t" : ",", r.Select((c, i) => "\"" + c + (i == 3 && r != Rows[0] ? tag : "") + "\"")))));
             return p;
         }
 
@@ -91,6 +91,87 @@ namespace Talremex.Tests
             Assert.Equal("Salary" + descSuffix, byDate["2024-01-15"].description);
         }
 
+        const string Email = "import6@example.com";
+
+        static string SignIn()
+        {
+            ProgramHost.Start();
+            Program.form1.Invoke(new System.Windows.Forms.MethodInvoker(() => GUI.GUICommandHandler.getInstance().initUser(new FFUser.signInInfo { email = Email, encemail = "import6enc", encpass = "p" }, false)));
+            return GUI.GUICommandHandler.getInstance().sii.encemail;
+        }
+
+        static List<System.Data.DataRow> Transactions(string encemail)
+        {
+            var all = new Dictionary<string, object>();
+            var table = Database.UsersData.getDBCommands(encemail).db.SelectAll("transactions", ref all);
+            return table == null ? new List<System.Data.DataRow>() : table.Rows.Cast<System.Data.DataRow>().ToList();
+        }
+
+        static List<System.Data.DataRow> WaitFor(string encemail, Func<List<System.Data.DataRow>, bool> done)
+        {
+            var until = DateTime.Now.AddSeconds(3);
+            while (!done(Transactions(encemail)) && DateTime.Now < until) System.Threading.Thread.Sleep(100);
+            return Transactions(encemail);
+        }
+
+        /// <summary>Takes table 0 the program found, as the page does with what dataTablesFound gives it.</summary>
+        static string FoundTable()
+        {
+            var t = (WrapperFinancialTable)Program.form1.contoBrowser1.webMacroInteraction.wrapper.dataTables[0];
+            var rows = t.rows;
+            t.rows = null;
+            string layout = new CBJSONSerializer().Serialize(t);
+            t.rows = rows;
+            return new CBJSONSerializer().Serialize(new[] { "0*@!**@!*" + layout });
+        }
+
+        [Fact]
+        public void TheImportJobLeavesEachFilesTransactionsInTheAccountOnce()
+        {
+            string user = SignIn();
+            Assert.Contains("-1252\"", ProgramHost.Command("getEncodingsOptions"));
+            foreach (string ext in new[] { ".csv", ".xls", ".xlsx", ".ods", ".htm" })
+            {
+                string file = Write(ext, " " + ext, "S");
+                for (int again = 0; again < 2; again++)
+                {
+                    Assert.Equal("ok", ProgramHost.Command("openFile", file));
+                    ProgramHost.Command("findFinancialData", "{\"isfileimp\":\"true\",\"impAccType\":\"ca\"}");
+                    ProgramHost.Command("addFinancialData", FoundTable());
+                }
+            }
+            foreach (string file in new[] { WriteQif(" .qif"), WriteOfx(" .ofx") })
+                for (int again = 0; again < 2; again++)
+                {
+                    Assert.Contains("\"newTrans\":3", ProgramHost.Command("setImportEncoding", "{\"enc\":\"windows-1252\",\"impfn\":\"" + file + "\"}"));
+                    ProgramHost.Command("do_impobj", "[]");
+                    // do_impobj stores on a task of its own: wait for the rows, and give the repeat time to add any
+                    WaitFor(user, ts => ts.Count(t => t["description"].ToString().EndsWith(Path.GetExtension(file))) >= 3 + again);
+                }
+            var rows = Transactions(user);
+            foreach (string ext in new[] { ".csv", ".xls", ".xlsx", ".ods", ".htm", ".qif", ".ofx" })
+            {
+                var ts = rows.Where(t => t["description"].ToString().EndsWith(" " + ext)).OrderBy(t => t["transactionDate"]).ToList();
+                Assert.Equal(new[] { "2024-01-03", "2024-01-15", "2024-01-20" }, ts.Select(t => t["transactionDate"].ToString()));
+                Assert.Equal(new[] { "-4.5", "1200", "-800" }, ts.Select(t => t["ammount"].ToString()));
+                string coffee = ext == ".htm" ? "Coffee & shop" : ext == ".qif" || ext == ".ofx" ? "Caf\u00e9 shop" : "Coffee shop";
+                Assert.Equal(new[] { coffee, "Salary", "Rent" }.Select(d => d + " " + ext), ts.Select(t => t["description"].ToString()));
+                Assert.Single(ts.Select(t => t["accountID"]).Distinct());
+            }
+
+            string noTable = Temp(".csv"), unknown = Temp(".xyz"), gseq = Temp(".gseq");
+            File.WriteAllText(noTable, "hello\nworld\n");
+            File.WriteAllText(unknown, "a,b\n1,2\n");
+            File.WriteAllText(gseq, "{\"docid\":\"6001\",\"domain\":\"bank6.example\",\"sequence\":\"steps\"}");
+            Assert.Equal("excelerror", ProgramHost.Command("openFile", noTable));
+            Assert.Equal("extnotsupported .xyz", ProgramHost.Command("openFile", unknown));
+            Assert.Equal("importseq", ProgramHost.Command("openFile", gseq));
+            var where = new Dictionary<string, object> { { "docid", "6001" } };
+            var site = Database.UsersData.getDBCommands(user).db.SelectWhere("moneywebsites", where);
+            Assert.Equal("bank6.example", site.Rows[0]["domain"]);
+            Assert.False(site.Columns.Contains("sequence") && site.Rows[0]["sequence"].ToString() != "");
+        }
+
         [Theory]
         [InlineData(".csv")]
         [InlineData(".tsv")]
@@ -101,7 +182,7 @@ namespace Talremex.Tests
         public void EachReaderGivesTheFileRowsAndTheTableFinderItsTransactions(string ext)
         {
             ProgramHost.Start();
-            string file = Write(ext, "S");
+            string file = Write(ext, "", "S");
             List<Dictionary<string, string>> raw;
             if (ext == ".htm")
                 raw = Import.HTML2RawRows(new FileInfo(file));
@@ -123,7 +204,7 @@ namespace Talremex.Tests
             ProgramHost.Start();
             foreach (string ext in new[] { ".xls", ".xlsx" })
             {
-                string html = Import.getHtml(Write(ext, "A", "B"), out ImportObject io, "en-US");
+                string html = Import.getHtml(Write(ext, "", "A", "B"), out ImportObject io, "en-US");
                 Assert.Contains("<h2>A</h2>", html);
                 Assert.Contains("<h2>B</h2>", html);
                 Assert.Equal(2 * Rows.Length, html.Split(new[] { "<tr>" }, StringSplitOptions.None).Length - 1);
@@ -131,17 +212,29 @@ namespace Talremex.Tests
             }
         }
 
+        static readonly Encoding latin = Encoding.GetEncoding(1252);
+
+        static string WriteQif(string tag)
+        {
+            string qif = Temp(".qif");
+            File.WriteAllText(qif, "!Type:Bank\nD01/03/2024\nT-4.50\nPCaf\u00e9 shop" + tag + "\n^\nD01/15/2024\nT1,200.00\nPSalary" + tag + "\n^\nD01/20/2024\nT-800.00\nPRent" + tag + "\n^\n", latin);
+            return qif;
+        }
+
+        static string WriteOfx(string tag)
+        {
+            string ofx = Temp(".ofx");
+            File.WriteAllText(ofx, "OFXHEADER:100\nDATA:OFXSGML\n\n<OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>USD<BANKACCTFROM><BANKID>123<ACCTID>456<ACCTTYPE>CHECKING</BANKACCTFROM><BANKTRANLIST>"
+                + "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20240103<TRNAMT>-4.50<NAME>Caf\u00e9 shop" + tag + "</STMTTRN><STMTTRN><TRNTYPE>CREDIT<DTPOSTED>20240115120000<TRNAMT>1200.00<NAME>Salary" + tag + "</STMTTRN>"
+                + "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20240120<TRNAMT>-800<NAME>Rent" + tag + "</STMTTRN></BANKTRANLIST><LEDGERBAL><BALAMT>395.50<DTASOF>20240131</LEDGERBAL></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>", latin);
+            return ofx;
+        }
+
         [Fact]
         public void QifAndOfxGiveAccountsReadInTheChosenEncoding()
         {
             ProgramHost.Start();
-            Encoding latin = Encoding.GetEncoding(1252);
-            string qif = Temp(".qif");
-            File.WriteAllText(qif, "!Type:Bank\nD01/03/2024\nT-4.50\nPCaf\u00e9 shop\n^\nD01/15/2024\nT1,200.00\nPSalary\n^\nD01/20/2024\nT-800.00\nPRent\n^\n", latin);
-            string ofx = Temp(".ofx");
-            File.WriteAllText(ofx, "OFXHEADER:100\nDATA:OFXSGML\n\n<OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>USD<BANKACCTFROM><BANKID>123<ACCTID>456<ACCTTYPE>CHECKING</BANKACCTFROM><BANKTRANLIST>"
-                + "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20240103<TRNAMT>-4.50<NAME>Caf\u00e9 shop</STMTTRN><STMTTRN><TRNTYPE>CREDIT<DTPOSTED>20240115120000<TRNAMT>1200.00<NAME>Salary</STMTTRN>"
-                + "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20240120<TRNAMT>-800<NAME>Rent</STMTTRN></BANKTRANLIST><LEDGERBAL><BALAMT>395.50<DTASOF>20240131</LEDGERBAL></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>", latin);
+            string qif = WriteQif(""), ofx = WriteOfx("");
             foreach (string file in new[] { qif, ofx })
             {
                 Assert.True(new WrapperDate("31/12/2023").isDate); // the last format read before is day-first
