@@ -1018,7 +1018,7 @@ namespace Talremex.GUI
                             }
                             this.setTitle();
                             Program.form1.hideContobrowser();
-                            Program.form1.Close();
+                            Program.form1.Quit();
                             return;
                         }
 
