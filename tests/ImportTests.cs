@@ -95,9 +95,8 @@ namespace Talremex.Tests
 
         static string SignIn()
         {
-            ProgramHost.Start();
-            Program.form1.Invoke(new System.Windows.Forms.MethodInvoker(() => GUI.GUICommandHandler.getInstance().initUser(new FFUser.signInInfo { email = Email, encemail = "import6enc", encpass = "p" }, false)));
-            return GUI.GUICommandHandler.getInstance().sii.encemail;
+            ServerStandInHost.SignIn(Email, "pw6");
+            return ServerStandInHost.Current().encemail;
         }
 
         static List<System.Data.DataRow> Transactions(string encemail)
