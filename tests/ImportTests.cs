@@ -12,16 +12,12 @@ using Talremex.DataExtraction.Web;
 using Talremex.DataExtraction.Wrapper;
 using Talremex.MoneyManager;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Talremex.Tests
 {
     /// <summary>Issue 6: importing a file of transactions (Import, ODSParser, CsvParser, the table finder).</summary>
     public class ImportTests
     {
-        readonly ITestOutputHelper o;
-        public ImportTests(ITestOutputHelper o) { this.o = o; }
-
         // Ref and Note are empty in the data rows: an ODS writes them as one cell repeated twice.
         static readonly string[][] Rows =
         {
