@@ -91,16 +91,15 @@ namespace Aggregator
                         Console.WriteLine("");
                         Console.WriteLine("Renvavik Aggregator running...");
                         viewer.Start();
-                        // These settings and handlers are applied after Start, so the child was
-                        // launched with only standard output redirected and the two DataReceived
-                        // handlers are never fed, because no BeginOutputReadLine or
-                        // BeginErrorReadLine call is made.
+                        // These settings are applied after Start, so the child was launched with
+                        // only standard output redirected; its lines are printed as they come.
                         viewer.StartInfo.RedirectStandardOutput = true;
                         viewer.OutputDataReceived += P_OutputDataReceived;
                         viewer.StartInfo.RedirectStandardError = true;
                         viewer.ErrorDataReceived += P_ErrorDataReceived;
+                        viewer.BeginOutputReadLine();
 
-                        viewer.WaitForExit();
+                        viewer.WaitForExit(int.MaxValue);
                         // Set from the run task and read by the polling loop without
                         // synchronization; the loop only sees it after its own read returns.
                         finished = true;
@@ -131,15 +130,6 @@ namespace Aggregator
                              // Delay grows by one second per pass, 1000, 2000, 3000, 4000, 5000,
                              // then stays at 5000 ms.
                              delay = delay < 5000 ? delay + 1000 : delay;
-                             // ReadToEnd blocks until the child closes its standard output,
-                             // normally when it exits, so the delay steps and the timeout check
-                             // below only run after that read returns.
-                             string readOut = viewer.StandardOutput.ReadToEnd();
-                             if (readOut != null && readOut.Length > 0)
-                             {
-                                Console.WriteLine("");
-                                Console.WriteLine(readOut);
-                             }
                              // Timeout limit is 1 * 60 * 5 = 300 seconds measured from startTime,
                              // which is taken before the child starts.
                              if ((DateTime.Now - startTime).TotalSeconds > 1 * 60 * 5)
@@ -196,7 +186,7 @@ namespace Aggregator
 
             if (!String.IsNullOrEmpty(outLine.Data))
             {
-                Console.Write(outLine.Data);
+                Console.WriteLine(outLine.Data);
             }
         }
 

@@ -22,7 +22,7 @@ namespace Talremex.Agg
     /// <summary>
     /// Command-line aggregation mode. handleCommand parses the arguments into robot_connection,
     /// checks the developer id and picks a mode. Every mode ends by writing a JSON file and calling
-    /// exit, which kills Program.curr_process.
+    /// exit, which ends Program.curr_process with Program.return_value.
     /// </summary>
     public class Aggregator
     {
@@ -141,8 +141,8 @@ namespace Talremex.Agg
 
         /// <summary>
         /// args[0] is never read as a parameter: parameters start at args[1], and at least three
-        /// elements are required. The mode comes from the prefix of args[1] (listurls, url) or from
-        /// flags in any position (demo, quota). Returns false for too few arguments, a missing
+        /// elements are required. The mode comes from parameters in any position (demo, listurls,
+        /// quota, url). Returns false for too few arguments, a missing
         /// devID or a failed start.
         /// </summary>
         public static bool handleCommand(string[] args)
@@ -280,16 +280,16 @@ namespace Talremex.Agg
 
 
 
-                // exit writes the message as the JSON status and then kills Program.curr_process.
+                // exit writes the message as the JSON status and then ends Program.curr_process with 77.
                 if (!FFUser.userExistsLocally(robot_connection["clientID"].ToString()))
                 {
+                    Program.return_value = 77;
                     exit("invalid developer id. Signup or signin into Renvavik Money.");
                 }
                 Log(args[1], robot_connection["clientID"].ToString());
 
-                // listurls and url are recognised only as the first parameter. The switch above
-                // accepts parameters in any position.
-                if (args[1].StartsWith("-listurls"))
+                // listurls and url are recognised in any position, as gba accepts them.
+                if (args.Skip(1).Any(a => a.StartsWith("-listurls")))
                 {
                     cmdret = get_listurls();
                     exit();
@@ -312,7 +312,7 @@ namespace Talremex.Agg
                     return true;
                 }
 
-                if (args[1].StartsWith("-url") || args[1].StartsWith("url"))
+                if (robot_connection.ContainsKey("domain"))
                 {
                     // A negative result means the quota was exceeded, in which case the
                     // quotaexcess result is already written, or that starting threw. In the second
@@ -558,8 +558,8 @@ namespace Talremex.Agg
 
         /// <summary>
         /// Writes a non-blank msg as {"status": msg} to the output file. Starts this executable
-        /// hidden with "startup" when Program.isMainProcessRunning() is false, then kills
-        /// Program.curr_process.
+        /// hidden with "startup" when Program.isMainProcessRunning() is false, then ends
+        /// Program.curr_process with Program.return_value as its exit code (77: no licence).
         /// </summary>
         private static void exit(string msg = "")
         {
@@ -581,7 +581,7 @@ namespace Talremex.Agg
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 Process.Start(startInfo);
             }
-            Program.curr_process.Kill();
+            Environment.Exit(Program.return_value);
         }
 
         /// <summary>
