@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Xunit;
@@ -18,6 +19,46 @@ namespace Talremex.Tests
             return sw.ToString();
         }
 
+        static string bin;
+
+        /// <summary>
+        /// Starts gba.exe with mono as its own process, in the test run's home (where the test run's
+        /// program is the main process), beside a Renvavik.exe whose config is the test run's own,
+        /// and returns gba's exit code and what it printed.
+        /// </summary>
+        static int RunGbaProcess(out string output, params string[] args)
+        {
+            ProgramHost.Start();
+            if (bin == null)
+            {
+                string here = Path.GetDirectoryName(typeof(AggregatorTests).Assembly.Location);
+                string dir = Path.Combine(ProgramHost.Home, "bin");
+                Process.Start("cp", "-rs \"" + here + "/.\" \"" + dir + "/\"").WaitForExit();
+                File.Delete(Path.Combine(dir, "Renvavik.exe.config"));
+                File.Copy(Path.Combine(here, "Talremex.Tests.dll.config"), Path.Combine(dir, "Renvavik.exe.config"));
+                bin = dir;
+            }
+            var p = new Process();
+            p.StartInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "gba.exe") + "\" " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true };
+            p.Start();
+            var read = p.StandardOutput.ReadToEndAsync();
+            if (!p.WaitForExit(60000))
+            {
+                p.Kill();
+                throw new TimeoutException("gba " + string.Join(" ", args) + " did not end");
+            }
+            read.Wait(5000);
+            output = read.IsCompleted ? read.Result : "";
+            return p.ExitCode;
+        }
+
+        static string Out(string name)
+        {
+            string path = Path.Combine(ProgramHost.Home, name);
+            File.Delete(path);
+            return path;
+        }
+
         [Fact]
         public void WithoutAKnownOptionGbaPrintsItsUsageAndStartsNothing()
         {
@@ -28,6 +69,35 @@ namespace Talremex.Tests
             string unknown = RunGba("-help", "-devID:me@example.com");
             Assert.Contains("Renvavik Financial Aggregator Usage", unknown);
             Assert.DoesNotContain("Renvavik Aggregator running", unknown);
+        }
+
+        [Fact]
+        public void DemoWritesTheDemoResultAndGbaPrintsWhatRenvavikWrote()
+        {
+            string file = Out("demo.json");
+            string output;
+            RunGbaProcess(out output, "-url:bank.example", "-demo", "-devID:agg-demo@example.com", "-out:" + file);
+
+            Assert.Contains("Autodownload finished. Status: ok", output);
+            Assert.Contains("Finished.", output);
+            string json = File.ReadAllText(file);
+            Assert.StartsWith("{\"domain\":\"bank.example\",", json.TrimStart('\uFEFF'));
+            Assert.Contains("\"status\":\"ok\"", json);
+            Assert.Contains("\"balance\":345.67", json);
+            Assert.Contains("\"amount\":-1000", json);
+            Assert.Contains("\"amount\":2000", json);
+        }
+
+        [Fact]
+        public void AnUnknownDeveloperIdIsRefusedWithExitCode77()
+        {
+            string file = Out("unknown.json");
+            string output;
+            RunGbaProcess(out output, "-devID:nobody-agg@example.com", "-listurls", "-out:" + file);
+
+            Assert.Contains("invalid developer id. Signup or signin into Renvavik Money.", output);
+            Assert.Contains("No lisence found. Please open Renvavik.exe and then sign in.", output);
+            Assert.Equal("{\"status\":\"invalid developer id. Signup or signin into Renvavik Money.\"}", File.ReadAllText(file).TrimStart('\uFEFF'));
         }
     }
 }
