@@ -99,5 +99,29 @@ namespace Talremex.Tests
             Assert.Contains("No lisence found. Please open Renvavik.exe and then sign in.", output);
             Assert.Equal("{\"status\":\"invalid developer id. Signup or signin into Renvavik Money.\"}", File.ReadAllText(file).TrimStart('\uFEFF'));
         }
+
+        [Fact]
+        public void ListurlsAnywhereWritesTheBanksWithAPublicSequence()
+        {
+            ProgramHost.Start();
+            var sii = new FFUser.signInInfo { email = "agg-list@example.com", pass = "agg-list-pass" };
+            FFUser.validate(sii);
+            if (!FFUser.userExistsLocally(sii.email))
+                FFUser.signUp(sii);
+            var ps = Talremex.Database.UsersData.getGlobalDBCommands("ps");
+            foreach (var site in new[] { new[] { "bank-a.example", "7" }, new[] { "bank-b.example", "" } })
+            {
+                var row = new System.Collections.Generic.Dictionary<string, object> { { "domain", site[0] }, { "desc", site[0] }, { "desc_loc", site[0] }, { "seqid", site[1] } };
+                ps.db.Insert("publicsites", ref row);
+            }
+            string file = Out("list.json");
+            string output;
+            int rc = RunGbaProcess(out output, "-devID:agg-list@example.com", "-out:" + file, "-listurls");
+
+            Assert.Contains("listurls Done.", output);
+            string json = File.ReadAllText(file);
+            Assert.Contains("\"domain\":\"bank-a.example\"", json);
+            Assert.DoesNotContain("bank-b.example", json);
+        }
     }
 }
