@@ -393,7 +393,7 @@ namespace Talremex.Agg
 
                 // The whole robot_connection, including the already encrypted login, is serialized
                 // and encrypted again before it is passed as the command argument.
-                var serializedrc = Crypto.EncryptStringAES(CBJSONSerializer.instance.Serialize(robot_connection), "<ROBOT_CONNECTION_KEY>");
+                var serializedrc = Crypto.EncryptStringAES(CBJSONSerializer.instance.Serialize(robot_connection), "ROBOT_CONNECTION_KEY");
                 string cmdret = "";
                 //command started state
 
