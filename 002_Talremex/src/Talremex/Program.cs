@@ -101,10 +101,16 @@ namespace Talremex
         /// <summary>
         /// Ends a background or robot download: the other processes get "playDone" with the number
         /// of new transactions, and this process quits with 0 for "ok" and -1 otherwise (also for
-        /// null, a download that could not start).
+        /// null, a download that could not start). The "agg" process writes its result instead.
         /// </summary>
         public static void finish_autodownload(WebMacroStatus status)
         {
+            // The "agg" process ends with the aggregator's result file.
+            if (!mainprocess && !autodownloading)
+            {
+                Aggregator.finish_autodownload(null, status == null ? "" : status.status);
+                return;
+            }
             autodownloading = false;
             MessageWindow.sendMessageToGBProcesses("playDone***" + (status == null ? "" : status.info));
             return_value = status != null && status.status == "ok" ? 0 : -1;

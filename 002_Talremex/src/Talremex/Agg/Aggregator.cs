@@ -416,8 +416,8 @@ namespace Talremex.Agg
         /// <summary>
         /// Builds the result JSON from domain, uid and status, writes it to the output file, logs
         /// the status and calls exit. An empty status becomes "failed". Program.return_value is set
-        /// to 0 whatever the status; it is -1 only when something throws outside the inner
-        /// handlers.
+        /// to 77 (no licence) for quotaexcess and to 0 for any other status; it is -1 only when
+        /// something throws outside the inner handlers.
         /// </summary>
         public static void finish_autodownload(MoneyWebSite website_play = null, string status = "")
         {
@@ -552,7 +552,7 @@ namespace Talremex.Agg
                 exit();
             }
             Log(resultJson["status"].ToString(), (string)robot_connection["clientID"]);
-            Program.return_value = 0;
+            Program.return_value = status == "quotaexcess" ? 77 : 0;
             exit();
         }
 
