@@ -34,7 +34,10 @@ namespace Talremex.Tests
                 string here = Path.GetDirectoryName(typeof(AggregatorTests).Assembly.Location);
                 string dir = Path.Combine(ProgramHost.Home, "bin");
                 Process.Start("cp", "-rs \"" + here + "/.\" \"" + dir + "/\"").WaitForExit();
-                File.Delete(Path.Combine(dir, "Renvavik.exe.config"));
+                foreach (var f in new[] { "gba.exe", "Renvavik.exe", "Renvavik.exe.config" })
+                    File.Delete(Path.Combine(dir, f));
+                File.Copy(Path.Combine(here, "gba.exe"), Path.Combine(dir, "gba.exe"));
+                File.Copy(Path.Combine(here, "Renvavik.exe"), Path.Combine(dir, "Renvavik.exe"));
                 File.Copy(Path.Combine(here, "Talremex.Tests.dll.config"), Path.Combine(dir, "Renvavik.exe.config"));
                 bin = dir;
             }
@@ -122,6 +125,37 @@ namespace Talremex.Tests
             string json = File.ReadAllText(file);
             Assert.Contains("\"domain\":\"bank-a.example\"", json);
             Assert.DoesNotContain("bank-b.example", json);
+        }
+
+        [Fact]
+        public void UrlAnywhereGoesThroughTheQuotaCheckToTheResultFile()
+        {
+            ServerStandInHost.SignIn("agg-url@example.com", "agg-url-pass");
+            string file = Out("url.json");
+            string output;
+            int rc = RunGbaProcess(out output, "-devID:agg-url@example.com", "-url:bank.example", "-cred:[u1,", "p1]", "-out:" + file);
+
+            Assert.Contains("autodownload url started.", output);
+            Assert.Contains("Autodownload finished. Status: failed", output);
+            Assert.Matches("^\\{\"domain\":\"bank.example\",\"uid\":\"\\d+\",\"status\":\"failed\"\\}$", File.ReadAllText(file).TrimStart('\uFEFF'));
+            Assert.Equal(1, Talremex.Agg.AggLicense.AggLicenseUsage.load("agg-url@example.com").connections_per_month);
+        }
+
+        [Fact]
+        public void ADeveloperOverTheMonthsAllowanceIsRefusedWithExitCode77()
+        {
+            ServerStandInHost.SignIn("agg-over@example.com", "agg-over-pass");
+            for (int i = 0; i < 5; i++)
+                Talremex.Agg.AggLicense.updateUsage("agg-over@example.com", Talremex.Agg.AggLicense.AggLicenseUsageParameters.webaccounts, "bank.example_user" + i);
+            string file = Out("over.json");
+            string output;
+            RunGbaProcess(out output, "-url:bank.example", "-cred:[u1,p1]", "-devID:agg-over@example.com", "-out:" + file);
+
+            Assert.Contains("Autodownload finished. Status: quotaexcess", output);
+            Assert.Contains("No lisence found. Please open Renvavik.exe and then sign in.", output);
+            string json = File.ReadAllText(file);
+            Assert.Contains("\"status\":\"quotaexcess\"", json);
+            Assert.Contains("\"webaccounts_per_month_allowed\":4,\"webaccounts_per_month\":5", json);
         }
     }
 }
