@@ -106,11 +106,7 @@ namespace Talremex.Tests
         [Fact]
         public void ListurlsAnywhereWritesTheBanksWithAPublicSequence()
         {
-            ProgramHost.Start();
-            var sii = new FFUser.signInInfo { email = "agg-list@example.com", pass = "agg-list-pass" };
-            FFUser.validate(sii);
-            if (!FFUser.userExistsLocally(sii.email))
-                FFUser.signUp(sii);
+            ServerStandInHost.SignIn("agg-list@example.com", "agg-list-pass");
             var ps = Talremex.Database.UsersData.getGlobalDBCommands("ps");
             foreach (var site in new[] { new[] { "bank-a.example", "7" }, new[] { "bank-b.example", "" } })
             {
@@ -156,6 +152,20 @@ namespace Talremex.Tests
             string json = File.ReadAllText(file);
             Assert.Contains("\"status\":\"quotaexcess\"", json);
             Assert.Contains("\"webaccounts_per_month_allowed\":4,\"webaccounts_per_month\":5", json);
+        }
+
+        [Fact]
+        public void QuotaWritesTheMonthsUsageWithTheAllowanceTheRefusingServerSent()
+        {
+            ServerStandInHost.SignIn("agg-quota@example.com", "agg-quota-pass");
+            for (int i = 0; i < 2; i++)
+                Talremex.Agg.AggLicense.updateUsage("agg-quota@example.com", Talremex.Agg.AggLicense.AggLicenseUsageParameters.webaccounts, "bank.example_user" + i);
+            string file = Out("quota.json");
+            string output;
+            int rc = RunGbaProcess(out output, "-quota", "-devID:agg-quota@example.com", "-out:" + file);
+
+            Assert.Contains("Finished.", output);
+            Assert.Matches("^\\{\"devID\":\"agg-quota@example.com\",\"time\":\"\\d{4}-\\d\\d-\\d\\dT[\\d:]{8}\",\"webaccounts_per_month_allowed\":0,\"webaccounts_per_month\":2\\}$", File.ReadAllText(file).TrimStart('\uFEFF'));
         }
     }
 }

@@ -212,6 +212,15 @@ namespace ServerStandIn
                 case "check_server":
                     Keep(cmd, arg, q);
                     return "ok";
+                case "AggReportQuota":
+                    {
+                        // the licence server refuses: the developer's usage record as sent, with nothing allowed
+                        if (a == null)
+                            return "error";
+                        foreach (var k in a.Keys.Where(k => k.EndsWith("_allowed")).ToList())
+                            a[k] = 0;
+                        return ser.Serialize(a);
+                    }
                 case "get_forexRates":
                     {
                         // rates per USD from the stand-in's data file, forexRates.json

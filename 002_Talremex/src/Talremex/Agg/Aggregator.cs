@@ -301,7 +301,7 @@ namespace Talremex.Agg
                 if (robot_connection.ContainsKey("quota"))
                 {
                     var outpath = getOutputFilePath();
-                    AggLicense.AggLicenseUsage usage = new AggLicense.AggLicenseUsage(robot_connection["clientID"].ToString());
+                    AggLicense.AggLicenseUsage usage = AggLicense.AggLicenseUsage.load(robot_connection["clientID"].ToString());
                     usage.save(true, () =>
                     {
                         var ret = AggLicense.AggLicenseUsage.getUsageAndStatsJson(robot_connection["clientID"].ToString());
@@ -378,7 +378,7 @@ namespace Talremex.Agg
                 // The connection is counted before any login happens, so failed logins also use
                 // quota.
                 AggLicense.updateUsage(robot_connection["clientID"].ToString(), AggLicense.AggLicenseUsageParameters.connections, "");
-                AggLicense.AggLicenseUsage usage = new AggLicense.AggLicenseUsage(robot_connection["clientID"].ToString());
+                AggLicense.AggLicenseUsage usage = AggLicense.AggLicenseUsage.load(robot_connection["clientID"].ToString());
                 usage.reportToServer(null);
 
             } catch(Exception ex) 
