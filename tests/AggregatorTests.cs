@@ -24,7 +24,8 @@ namespace Talremex.Tests
         /// <summary>
         /// Starts gba.exe with mono as its own process, in the test run's home (where the test run's
         /// program is the main process), beside a Renvavik.exe whose config is the test run's own,
-        /// and returns gba's exit code and what it printed.
+        /// and returns gba's exit code and what it printed. gba.exe and Renvavik.exe are copies, the
+        /// rest links: mono reads the config beside the file a link points to.
         /// </summary>
         static int RunGbaProcess(out string output, params string[] args)
         {

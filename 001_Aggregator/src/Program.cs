@@ -99,9 +99,12 @@ namespace Aggregator
                         viewer.ErrorDataReceived += P_ErrorDataReceived;
                         viewer.BeginOutputReadLine();
 
+                        // A wait with a limit ends when the child exits, without also waiting
+                        // for the end of its output, which the hidden main process it may start
+                        // keeps open.
                         viewer.WaitForExit(int.MaxValue);
                         // Set from the run task and read by the polling loop without
-                        // synchronization; the loop only sees it after its own read returns.
+                        // synchronization.
                         finished = true;
                         int exitCode = viewer.ExitCode;
                         
