@@ -679,6 +679,10 @@ public class ClientServerDBSync
 
         ClientServerDBSync.syncingStartTime = DateTime.Now;
         cloudService = CloudService.getNewServiceInstance(_cloudType, GUICommandHandler.GetUserSetting(_dbc, "syncfolder"));
+        // A cloud type with no service (GoogleDriveV2) has nothing to sync with; the task would
+        // otherwise stop after setting IsSyncing and no sync would run again.
+        if (cloudService == null)
+            return;
         syncingStartTimeStamp = DataBase.getTimeStamp();
         user = _sii.encemail;
         sii = _sii;
