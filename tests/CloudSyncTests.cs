@@ -92,6 +92,17 @@ namespace Talremex.Tests
             }
         }
 
+        [Fact]
+        public void ASyncWithACloudThatHasNoServiceLeavesLaterSyncsFree()
+        {
+            ServerStandInHost.SignIn("nocloud10@example.com", "pw");
+            ProgramHost.Command("saveUserSettings", "{\"cloud\":\"nocloud\",\"syncchk\":\"True\"}");
+            // the second call finds the sync allowed and goes on to the sync itself
+            SyncNow();
+            SyncNow();
+            Assert.False(ClientServerDBSync.IsSyncing);
+        }
+
         [Theory]
         [InlineData("syncfolder")]
         [InlineData("gglcloud")]
