@@ -14,8 +14,8 @@ public sealed class FFMailMessage : IDisposable
     public string bccAddress = @"";
     public string body = @"";
     public string subject = @"";
-    private static NetworkCredential cred = new NetworkCredential(Crypto.CryptoString_Decrypt("ENCRYPTED_SMTP_USER_PLACEHOLDER"), Crypto.CryptoString_Decrypt("ENCRYPTED_SMTP_PASSWORD_PLACEHOLDER"));
-    SmtpClient serv = new SmtpClient("smtp.1and1.com");
+    private static NetworkCredential cred = getCredential();
+    SmtpClient serv = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"] ?? "smtp.1and1.com");
     public string clientAgrees = "";
    public FFMailMessage()
 	{
@@ -46,6 +46,20 @@ public sealed class FFMailMessage : IDisposable
 
         this.body = mailmessage.Body;
         this.subject = mailmessage.Subject;
+    }
+
+    // Text that is not in the encrypted form (a placeholder) gives no credentials: the mail then goes
+    // to the server unauthenticated, which a server that asks for none (the SMTP stand-in) accepts.
+    private static NetworkCredential getCredential()
+    {
+        try
+        {
+            return new NetworkCredential(Crypto.CryptoString_Decrypt("ENCRYPTED_SMTP_USER_PLACEHOLDER"), Crypto.CryptoString_Decrypt("ENCRYPTED_SMTP_PASSWORD_PLACEHOLDER"));
+        }
+        catch (FormatException)
+        {
+            return null;
+        }
     }
 
     public void Dispose()

@@ -2444,7 +2444,7 @@ namespace Talremex.GUI
                             try
                             {
                                 #region config - smtp parameters
-                                System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient("smtp.1and1.com", 587);
+                                System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"] ?? "smtp.1and1.com", int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"] ?? "587"));
                                 smtpClient.SendCompleted += this.SmtpClient_SendCompleted;
                                 System.Net.NetworkCredential credentials = new System.Net.NetworkCredential("sender@moneyapp.example", "SMTP_PASSWORD");
                                 System.Net.Mail.MailMessage emailTalreMex = new System.Net.Mail.MailMessage();

@@ -330,7 +330,11 @@ namespace Talremex.Reports
                         {
                             col_cnt++;
                             string celltxt = "";
-                            if (cell != null)
+                            if (cell is Dictionary<string, object> chtml)
+                            {
+                                celltxt = chtml.ContainsKey("txt") ? chtml["txt"].ToString() : "";
+                            }
+                            else if (cell != null)
                             {
                                 celltxt = cell.ToString();
                             }
@@ -856,7 +860,7 @@ namespace Talremex.Reports
                 try
                 {
 
-                    System.Net.Mail.SmtpClient SmtpServer = new SmtpClient("smtp.1and1.com", 587);
+                    System.Net.Mail.SmtpClient SmtpServer = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"] ?? "smtp.1and1.com", int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"] ?? "587"));
                     SmtpServer.SendCompleted += new System.Net.Mail.SendCompletedEventHandler(SmtpClient_SendCompleted);
 
                     NetworkCredential SMTPUserInfo = new System.Net.NetworkCredential("reports@mailer.example", "SMTP_PASSWORD_PLACEHOLDER");

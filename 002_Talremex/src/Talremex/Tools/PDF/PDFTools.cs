@@ -454,7 +454,7 @@ namespace Talremex.Tools.PDF
                 oc.SetCreateExternalLinks(true);
                 oc.SetCreateInternalLinks(true);
 
-                byte[] pdf = p.Convert(html);
+                byte[] pdf = p.Convert(oc, html);
 
 
                 using (FileStream output = new FileStream(path, FileMode.Create, FileAccess.Write))
