@@ -69,6 +69,26 @@ namespace Talremex.Tests
             return text;
         }
 
+        // Accounts and transactions the user made, stored through the program's own data layer.
+        static void AddRows(string table, params Dictionary<string, object>[] rows)
+        {
+            Program.form1.Invoke(new MethodInvoker(() =>
+            {
+                var dbc = Talremex.Database.UsersData.getDBCommands(GUICommandHandler.getInstance().sii.encemail);
+                foreach (var row in rows)
+                {
+                    var r = new Dictionary<string, object>(row);
+                    dbc.CreateTable(table, r);
+                    dbc.insert(table, ref r);
+                }
+            }));
+        }
+
+        static Dictionary<string, object> Account(string docid, string label, string type, string balance, string prt = "", string nwinc = "True")
+        {
+            return new Dictionary<string, object> { { "docid", docid }, { "label", label }, { "accountType", type }, { "balance", balance }, { "currencyCode", "EUR" }, { "prt", prt }, { "NWinc", nwinc }, { "balanceDate", "2026-03-10" } };
+        }
+
         [Fact]
         public void SaveReportAsWritesEachOfTheFiveFormats()
         {
@@ -139,6 +159,48 @@ namespace Talremex.Tests
             Assert.Contains("Reply-To: report4@example.com", eml);
             // The report's PDF, attached (Mono names the attachment after its temp file, not RenvavikReport.pdf).
             Assert.Matches("content-disposition: attachment; size=[0-9]+; filename=[^\\r\\n]*\\.pdf\\r\\n\\r\\nJVBERi0", eml);
+        }
+
+        [Fact]
+        public void ExportAllToExcelWritesEachTransactionWithItsAccount()
+        {
+            SignIn("report5@example.com");
+            AddRows("moneyaccounts", Account("501", "Savings", "sa", "250.5"));
+            AddRows("transactions", new Dictionary<string, object> { { "docid", "511" }, { "accountID", "501" }, { "dorder", "2026-03-05" }, { "transactionDate", "2026-03-05" },
+                { "description", "Salary" }, { "currencyCode", "EUR" }, { "ammount", "100" }, { "originalCurrency", "" }, { "originalAmount", "" }, { "balance", "250.5" },
+                { "comments", "" }, { "user_comments", "" }, { "accas", "" }, { "categories", "" }, { "accasID", "" }, { "seclbl", "" } });
+            var start = DateTime.Now.AddSeconds(-1);
+
+            ProgramHost.Command("exportAllToExcel", "");
+
+            var file = new DirectoryInfo(Talremex.Database.GlobalData.MyDocumentsRenvavik).GetFiles("RenvavikExport*.xlsx").Where(f => f.LastWriteTime >= start).OrderBy(f => f.LastWriteTime).Last();
+            using (var fs = file.OpenRead())
+            {
+                var sheet = new XSSFWorkbook(fs).GetSheet("transactions");
+                Assert.Equal("desc", sheet.GetRow(0).GetCell(2).StringCellValue);
+                Assert.Equal("Salary", sheet.GetRow(1).GetCell(2).StringCellValue);
+                Assert.Equal(100, sheet.GetRow(1).GetCell(4).NumericCellValue);
+                Assert.Equal(new DateTime(2026, 3, 5), sheet.GetRow(1).GetCell(0).DateCellValue);
+                Assert.Equal("Savings", sheet.GetRow(1).GetCell(13).StringCellValue);
+            }
+            file.Delete();
+        }
+
+        [Fact]
+        public void AccountsSummaryTakesNetWorthAccountsOfThePortfolioAndLeavesCardsOut()
+        {
+            SignIn("report6@example.com");
+            AddRows("moneyaccounts", Account("601", "Savings", "sa", "250.5", "home"), Account("602", "Card", "cc", "-40", "home"),
+                Account("603", "Hidden", "sa", "70", "home", "False"), Account("604", "Pension", "sa", "900", "work"));
+
+            string all = ProgramHost.Command("GetAccountsSummary", "1***2026***12***2026***all***");
+            Assert.Contains("\"name\":\"Savings\"", all);
+            Assert.Contains("\"name\":\"Pension\"", all);
+            Assert.DoesNotContain("Card", all);
+            Assert.DoesNotContain("Hidden", all);
+            Assert.Equal("[{\"accType\":\"sa\",\"curr\":\"EUR\",\"accdocid\":\"601\",\"name\":\"Savings\",\"startdate\":\"2026-01-01\",\"enddate\":\"2026-03-10\",\"startbal\":250.5,\"endbal\":250.5}]",
+                ProgramHost.Command("GetAccountsSummary", "1***2026***12***2026***home***"));
+            Assert.DoesNotContain("Savings", ProgramHost.Command("GetAccountsSummary", "1***2026***12***2026***all***604"));
         }
     }
 }
