@@ -202,5 +202,49 @@ namespace Talremex.Tests
                 ProgramHost.Command("GetAccountsSummary", "1***2026***12***2026***home***"));
             Assert.DoesNotContain("Savings", ProgramHost.Command("GetAccountsSummary", "1***2026***12***2026***all***604"));
         }
+
+        [Fact]
+        public void AReportMailOverTheSizeLimitGoesInPartsEachWithSenderAndRecipient()
+        {
+            SignIn("report7@example.com");
+            string tat = null;
+            Program.form1.Invoke(new MethodInvoker(() => tat = Path.Combine(Talremex.Database.UsersData.getUserLocalDir(GUICommandHandler.getInstance().sii.encemail, true), "tat")));
+            Directory.CreateDirectory(tat);
+            var random = new Random(8);
+            foreach (var name in new[] { "big1.pdf", "big2.pdf" })
+            {
+                // A page holding an image of noise: about 11 MB that no compression shrinks.
+                using (var bmp = new System.Drawing.Bitmap(2200, 1700))
+                using (var png = new MemoryStream())
+                using (var doc = new PdfSharp.Pdf.PdfDocument())
+                {
+                    var data = bmp.LockBits(new System.Drawing.Rectangle(0, 0, 2200, 1700), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    var bytes = new byte[data.Stride * data.Height];
+                    random.NextBytes(bytes);
+                    for (int i = 3; i < bytes.Length; i += 4) bytes[i] = 255;
+                    System.Runtime.InteropServices.Marshal.Copy(bytes, 0, data.Scan0, bytes.Length);
+                    bmp.UnlockBits(data);
+                    bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                    using (var g = PdfSharp.Drawing.XGraphics.FromPdfPage(doc.AddPage()))
+                        g.DrawImage(PdfSharp.Drawing.XImage.FromStream(png), 0, 0, 500, 400);
+                    doc.Save(Path.Combine(tat, name));
+                }
+            }
+            string box = Path.Combine(ProgramHost.Home, "smtp-split");
+            using (new SmtpStandIn.SmtpServer(2525, box))
+            {
+                Assert.Equal("ok", ProgramHost.Command("sendRprtEmail", Report(",\"att\":\"big\",\"incAtt\":\"True\",\"fileformat\":\"pdf\",\"emailto\":\"boss@example.com\",\"emailsubj\":\"Big\",\"emailcont\":\"\"")));
+                var until = DateTime.Now.AddSeconds(60);
+                while (Directory.GetFiles(box, "*.eml").Length < 2 && DateTime.Now < until) Thread.Sleep(100);
+                Thread.Sleep(500);
+            }
+            var mails = Directory.GetFiles(box, "*.eml").OrderBy(f => f).Select(File.ReadAllText).ToList();
+            Assert.Equal(2, mails.Count);
+            Assert.All(mails, m => Assert.Contains("From: \"Renvavik\" <sender@moneyapp.example>", m));
+            Assert.All(mails, m => Assert.Contains("X-Envelope-To: <boss@example.com>\r\n", m));
+            Assert.Contains("Subject: Big - 1\r\n", mails[0]);
+            Assert.Contains("Subject: Big\r\n", mails[1]);
+            Assert.Equal(new[] { "big1.pdf", "big2.pdf" }, mails.Select(m => System.Text.RegularExpressions.Regex.Match(m, "filename=(big[12].pdf)").Groups[1].Value).OrderBy(n => n));
+        }
     }
 }

@@ -2557,14 +2557,15 @@ namespace Talremex.GUI
                                                     if (attFile.Length > sizeLimit) { biggerFile += 1; continue; }
                                                     if ((attFile.Length + sizeCui) > sizeLimit)
                                                     {
-                                                        smtpClient.SendAsync(emailTalreMex, null);
-                                                        emailNumber += 1;
-                                                        emailTalreMex = new System.Net.Mail.MailMessage();
                                                         emailTalreMex.From = new MailAddress("sender@moneyapp.example", myDisplayName);
                                                         emailTalreMex.ReplyTo = new MailAddress(emailFrom);
-                                                        emailTalreMex.Subject = subject + " - " + emailNumber;
+                                                        emailTalreMex.Subject = subject + " - " + (emailNumber + 1);
                                                         emailTalreMex.IsBodyHtml = true;
+                                                        emailTalreMex.Body = "";
                                                         emailTalreMex.To.Add(to);
+                                                        smtpClient.Send(emailTalreMex);
+                                                        emailNumber += 1;
+                                                        emailTalreMex = new System.Net.Mail.MailMessage();
                                                     }
 
                                                     System.Net.Mail.Attachment att2 = new System.Net.Mail.Attachment(attFile.FullName, "application/octet-stream");
