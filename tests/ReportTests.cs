@@ -25,15 +25,7 @@ namespace Talremex.Tests
 
         static void SignIn(string email)
         {
-            ProgramHost.Start();
-            Program.form1.Invoke(new MethodInvoker(() =>
-            {
-                var sii = new FFUser.signInInfo { email = email, pass = "Secret#123" };
-                FFUser.signUp(sii);
-                var g = GUICommandHandler.getInstance();
-                g.sii = sii;
-                g.initUser(sii, true);
-            }));
+            ServerStandInHost.SignIn(email, "Secret#123");
         }
 
         // Sends a command that opens the program's save dialog and answers the dialog with path.
