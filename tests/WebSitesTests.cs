@@ -1,0 +1,342 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using mshtml;
+using Talremex.Database;
+using Talremex.GUI;
+using Talremex.MoneyManager;
+using Talremex.DataExtraction.Web;
+using Talremex.DataExtraction.Wrapper;
+using Xunit;
+
+namespace Talremex.Tests
+{
+    /// <summary>
+    /// Issue 12: bank sites. The rules of table finding and element matching run on pages made
+    /// here, parsed by the document stand-in (stubs/mshtmlDocument.cs).
+    /// </summary>
+    public class WebSitesTests
+    {
+        const string TransactionsPage = @"<html><head><title>My Bank - Current account</title></head><body>
+<div id='top'><span>Statement date: 15/03/2024</span> <span>Balance due: 1,234.56</span></div>
+<table id='tx'>
+<tr><th>Date</th><th>Description</th><th>Debit</th><th>Credit</th><th>Balance</th></tr>
+<tr><td>01/03/2024</td><td>Coffee shop</td><td>12.50</td><td></td><td>987.50</td></tr>
+<tr><td>03/03/2024</td><td>Salary</td><td></td><td>2,000.00</td><td>2,987.50</td></tr>
+<tr><td>05/03/2024</td><td>Supermarket</td><td>150.25</td><td></td><td>2,837.25</td></tr>
+<tr><td>09/03/2024</td><td>Electricity bill</td><td>80.00</td><td></td><td>2,757.25</td></tr>
+</table></body></html>";
+        const string CardPage = @"<html><body><div id='cards'>
+<div class='line'><span>02/03/2024</span><span>Book store</span><span>45.90</span></div>
+<div class='line'><span>04/03/2024</span><span>Petrol station</span><span>60.00</span></div>
+<div class='line'><span>07/03/2024</span><span>Restaurant</span><span>88.20</span></div>
+<div class='line'><span>11/03/2024</span><span>Pharmacy</span><span>19.99</span></div>
+</div></body></html>";
+        // the bank site of the recordings: on this machine, where nothing answers
+        public const string SiteUrl = "http://127.0.0.1:9/";
+        const string NonePage = "<html><body><h1>Welcome</h1><p>Log in to see your accounts.</p><form><input name='user'></form></body></html>";
+        const string LoginPage = @"<html><head><title>My Bank - Sign in</title></head><body><form id='f'>
+<div><label>User name</label><input id='u1' name='user' type='text'></div>
+<div><label>Password</label><input id='p1' name='pass' type='password'></div>
+<input type='submit' id='go' value='Sign in'></form></body></html>";
+        const string LoginPageChanged = @"<html><head><title>My Bank - Sign in</title></head><body><div class='banner'>News</div><form id='f'>
+<div><label>User name</label><input id='u1x' name='user' type='text'></div>
+<div><label>Password</label><input id='p1x' name='pass' type='password'></div>
+<input type='submit' id='go' value='Sign in'></form></body></html>";
+
+        [Fact]
+        public void KnownSitesAreListedAndFoundByName()
+        {
+            ProgramHost.Start();
+            var ps = UsersData.getGlobalDBCommands("ps");
+            foreach (var name in new[] { "mybank", "savingsunion" })
+            {
+                var site = new Dictionary<string, object> { { "domain", name + ".example" }, { "desc", name + " online" }, { "desc_loc", name }, { "seqid", "seq-" + name } };
+                ps.insert("publicsites", ref site);
+            }
+            string banks = ProgramHost.Command("getBanksList");
+            Assert.Contains("mybank.example", banks);
+            Assert.Contains("savingsunion.example", banks);
+            string found = ProgramHost.Command("getPublicWebsites", "https://mybank.example/login");
+            Assert.Contains("mybank.example", found);
+            Assert.DoesNotContain("savingsunion", found);
+            Assert.Equal("", ProgramHost.Command("getPublicWebsites", "nosuchbank"));
+        }
+
+        /// <summary>
+        /// Records a site as the recorder does while the user signs in and picks the table (the
+        /// program's browser shows no page here, so the recorder's report to the page is raised for
+        /// each step of a recording made on the pages), then saves it as the page does.
+        /// </summary>
+        static string RecordAndSave(string user, string password)
+        {
+            ProgramHost.Command("openURL", SiteUrl + "login");
+            var wmi = Program.form1.contoBrowser1.webMacroInteraction;
+            var recorded = (Delegate)typeof(WebMacroInteraction).GetField("onWebActionRecorded", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wmi);
+            Program.form1.Invoke(new MethodInvoker(() => Record(user, password, seq => { wmi.sequence = seq; recorded.DynamicInvoke(wmi, EventArgs.Empty); })));
+            return ProgramHost.Command("setWebSequence", "");
+        }
+
+        static string StoredRow(FFUser.signInInfo sii, string table, string docid)
+        {
+            var rows = UsersData.getDBCommands(sii.encemail).db.SelectWhere(table, new Dictionary<string, object> { { "docid", docid } });
+            return rows == null ? "" : string.Join("|", rows.Rows.Cast<System.Data.DataRow>().SelectMany(r => r.ItemArray));
+        }
+
+        [Fact]
+        public void ASavedSiteLoadsBackTheSameWithItsCredentialsEncryptedAndIsRemovedPartByPart()
+        {
+            ServerStandInHost.SignIn("web12@example.com", "pw-web12");
+            var sii = ServerStandInHost.Current();
+            string docid = RecordAndSave("alice", "s3cret");
+            var site = new MoneyWebSite(docid, sii);
+            Assert.Equal("127.0.0.1", site.domain);
+            Assert.Equal(Record("alice", "s3cret").getLoginCredentialsJSON(false, false), site.sequence.getLoginCredentialsJSON(false, false));
+            Assert.Equal("acc1", site.accs.Trim(','));
+            Assert.Contains("\\\"title\\\":\\\"User name\\\"", ProgramHost.Command("getSeq", docid));
+            // the password is kept only inside the encrypted sequence
+            Assert.DoesNotContain("s3cret", StoredRow(sii, "moneywebsites", docid) + StoredRow(sii, "sequences", docid));
+
+            string dic = "{\"domain\":\"mybank.example\",\"loginNum\":\"0\",\"desc\":\"My Bank\",\"credArr\":[{\"type\":\"text\",\"value\":\"bob\"},{\"type\":\"password\",\"value\":\"pw2\"}]}";
+            Assert.Equal("ok", ProgramHost.Command("saveAutodwn", dic));
+            var auto = UsersData.getDBCommands(sii.encemail).db.SelectWhere("moneywebsites", new Dictionary<string, object> { { "domain", "\"mybank.example\"" } });
+            var autoSite = new MoneyWebSite(auto.Rows[0], sii);
+            Assert.Contains("pw2", autoSite.getJsonCredentials(sii));
+            Assert.DoesNotContain("pw2", StoredRow(sii, "moneywebsites", autoSite.docid));
+            ProgramHost.Command("updateSequence", "mybank.example," + autoSite.docid);
+            Assert.Equal("gettingseq", new MoneyWebSite(autoSite.docid, sii).wm_dwnstatus.status);
+
+            ProgramHost.Command("deleteWebPasswords");
+            string cred = new MoneyWebSite(docid, sii).sequence.getLoginCredentialsJSON(false, false);
+            Assert.Contains("alice", cred);
+            Assert.DoesNotContain("s3cret", cred);
+            ProgramHost.Command("removeAccountFromSequence", docid + ",acc1");
+            Assert.Equal("", new MoneyWebSite(docid, sii).accs);
+            ProgramHost.Command("delWebsite", docid);
+            Assert.Equal("", StoredRow(sii, "moneywebsites", docid) + StoredRow(sii, "sequences", docid));
+            Assert.NotEqual("", StoredRow(sii, "moneywebsites", autoSite.docid));
+        }
+
+        [Fact]
+        public void AReplayWaitsForThePageAndEndsInTheCancelPathWithTheSiteStatus()
+        {
+            ServerStandInHost.SignIn("web12play@example.com", "pw-web12");
+            var sii = ServerStandInHost.Current();
+            string docid = RecordAndSave("alice", "s3cret");
+            Assert.Equal("running", ProgramHost.Command("playSequence", "{\"domain\":\"127.0.0.1\",\"loginuser\":\"[]\"}"));
+            Thread.Sleep(2000);
+            WebMacroSequence played = null;
+            Program.form1.Invoke(new MethodInvoker(() => played = Program.form1.contoBrowser1.webMacroInteraction.sequence));
+            // it went to the site's address and waits there for the page, which this browser never shows
+            Assert.False(played.finished());
+            Assert.Equal(WebMacroAction.ActionTypes.URL, played.last_action.actionType);
+            Assert.Equal(WebMacroInteraction.BrowsingMode.Playing, Program.form1.contoBrowser1.webMacroInteraction.browsingMode);
+            ProgramHost.Command("web_close_all");
+            Assert.Equal(WebMacroSequence.PlayStatus.Cancelled, played.last_status);
+            var site = new MoneyWebSite(docid, sii);
+            Assert.Equal(played.status_login.ToString().ToLower(), site.wm_dwnstatus.status);
+            Assert.NotEqual("", MoneyWebSite.getPlayLog(docid, sii));
+        }
+
+        [Fact]
+        public void TheTableCommandsMarkAndClearTheTablesFound()
+        {
+            Assert.Equal("", ProgramHost.Command("findFinancialData", "{\"impAccType\":\"ca\"}"));
+            var wmi = Program.form1.contoBrowser1.webMacroInteraction;
+            // the program's browser has no engine here, so it shows no page to search
+            Assert.Empty(wmi.wrapper.dataTables);
+            var doc = new AgilityDocument("<html><body>" + TransactionsPage.Replace("id='tx'", "id='tx1'") + TransactionsPage.Replace("id='tx'", "id='tx2'") + "</body></html>");
+            wmi.wrapper = new WebWrapper();
+            wmi.wrapper.addFinancialData(doc, false, "ca");
+            ProgramHost.Command("highLightFinancialData", "-1");
+            Assert.NotNull(doc.getElementById("gbcmd_dwntblbtn_0"));
+            Assert.NotNull(doc.getElementById("gbcmd_dwntblbtn_1"));
+            ProgramHost.Command("skipFinancialData", "1");
+            Assert.NotNull(doc.getElementById("gbcmd_dwntblrow_0"));
+            Assert.Null(doc.getElementById("gbcmd_dwntblrow_1"));
+            Assert.Empty(wmi.wrapper.dataTables[1].rows);
+            ProgramHost.Command("clearHighLight");
+            Assert.Null(doc.getElementById("gbcmd_dwntblrow_0"));
+            // the dates and amounts are read from the browser's page: none here, the command ends in its error
+            Assert.Equal("error", ProgramHost.Command("getBillingDates"));
+            wmi.wrapper = null;
+        }
+
+        [Fact]
+        public void TheBackgroundDownloadStartsItsProcessWhichReachesStartAutoDownload()
+        {
+            ServerStandInHost.SignIn("web12@example.com", "pw-web12");
+            ProgramHost.Command("BackgroundAutoDownload", "all");
+            // the program's own executable (here the test host), with the arguments the command builds
+            Assert.Equal(Application.ExecutablePath, Program.cbrowser_process.StartInfo.FileName);
+            Assert.Equal("autodownload all", Program.cbrowser_process.StartInfo.Arguments);
+            var started = Program.cbrowser_process;
+            ProgramHost.Command("stopPlay");
+            Assert.True(started.WaitForExit(30000));
+
+            // Renvavik.exe of this build, with the test run's own settings (outside addresses on this machine)
+            string dir = Path.Combine(ProgramHost.Home, "autodownload-exe");
+            Directory.CreateDirectory(dir);
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (string f in Directory.GetFiles(bin))
+                File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
+            File.Copy(Path.Combine(bin, "Talremex.Tests.dll.config"), Path.Combine(dir, "Renvavik.exe.config"), true);
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "Renvavik.exe") + "\" autodownload all") { UseShellExecute = false };
+            // a home with no last user: startAutoDownload answers "nolastuser" and the process ends with -1
+            info.EnvironmentVariables["HOME"] = Path.Combine(ProgramHost.Home, "autodownload-home");
+            info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(ProgramHost.Home, "autodownload-home", ".local", "share");
+            info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(ProgramHost.Home, "autodownload-home", ".config");
+            using (var p = Process.Start(info))
+            {
+                bool ended = p.WaitForExit(90000);
+                if (!ended) p.Kill();
+                Assert.True(ended);
+                Assert.Equal(255, p.ExitCode);
+            }
+        }
+
+        [Theory]
+        [InlineData(TransactionsPage, "ca", "DTAAA")]
+        [InlineData(CardPage, "cc", "DTA")]
+        [InlineData(NonePage, "ca", null)]
+        public void TableFindingGivesTheTransactionTablesOfAPage(string page, string accType, string signature)
+        {
+            var doc = new AgilityDocument(page, "https://bank.example/");
+            var wrapper = new WebWrapper();
+            Assert.Equal(signature != null, wrapper.addFinancialData(doc, false, accType));
+            var tables = wrapper.dataTables.Cast<WrapperFinancialTable>().Where(t => t.rows.Count > 0).ToList();
+            Assert.Equal(signature == null ? 0 : 1, tables.Count);
+            if (signature == null) return;
+            Assert.Equal(signature, tables[0].tableSignature);
+            Assert.Equal(4, tables[0].dataRowsCount);
+            // the page is marked so that a second search skips the table
+            Assert.Equal("true", FFHTML.getAttribute((IHTMLElement)wrapper.htmlTables[0], "wrapped"));
+            var again = new WebWrapper();
+            again.addFinancialData(doc, false, accType);
+            Assert.DoesNotContain(again.dataTables, t => t.rows.Count > 0);
+        }
+
+        [Fact]
+        public void BillingDatesAndAmountsAreTheDatesAndAmountsOfThePage()
+        {
+            var table = new WrapperFinancialTable();
+            var dates = new List<WebData>();
+            var amounts = new List<WebData>();
+            table.getDocumentDates(new AgilityDocument(TransactionsPage), ref dates);
+            table.getDocumentAmounts(new AgilityDocument(TransactionsPage), ref amounts);
+            Assert.Equal(new[] { "Statement date: 15/03/2024", "01/03/2024", "03/03/2024", "05/03/2024", "09/03/2024" }, dates.Select(d => d.label));
+            Assert.Equal(new[] { "12.50", "987.50", "2,000.00", "2,987.50", "150.25", "2,837.25", "80.00", "2,757.25" }, amounts.Select(d => d.label));
+            dates.Clear(); amounts.Clear();
+            table.getDocumentDates(new AgilityDocument(NonePage), ref dates);
+            table.getDocumentAmounts(new AgilityDocument(NonePage), ref amounts);
+            Assert.Empty(dates);
+            Assert.Empty(amounts);
+        }
+
+        [Fact]
+        public void HighlightPutsAnImportButtonOnEachTableAndSkipClearsOnlyItsOwn()
+        {
+            var doc = new AgilityDocument("<html><body>" + TransactionsPage.Replace("id='tx'", "id='tx1'") + TransactionsPage.Replace("id='tx'", "id='tx2'") + "</body></html>");
+            var wrapper = new WebWrapper();
+            wrapper.addFinancialData(doc, false, "ca");
+            wrapper.highLightFinancialData(-1);
+            Assert.NotNull(doc.getElementById("gbcmd_dwntblbtn_0"));
+            Assert.NotNull(doc.getElementById("gbcmd_dwntblbtn_1"));
+            wrapper.clearHighLightFinancialData(1);
+            Assert.NotNull(doc.getElementById("gbcmd_dwntblrow_0"));
+            Assert.Null(doc.getElementById("gbcmd_dwntblrow_1"));
+            wrapper.clearHighLightFinancialData(-1);
+            Assert.Null(doc.getElementById("gbcmd_dwntblrow_0"));
+        }
+
+        /// <summary>A login and a table recorded on the pages: what the recorder hands the sequence
+        /// (recorded is called after each step, as the recorder tells the page).</summary>
+        public static WebMacroSequence Record(string user, string password, Action<WebMacroSequence> recorded = null)
+        {
+            var login = new AgilityDocument(LoginPage, SiteUrl + "login");
+            login.getElementById("u1").setAttribute("value", user);
+            login.getElementById("p1").setAttribute("value", password);
+            var account = new AgilityDocument(TransactionsPage, SiteUrl + "account");
+            var wrapper = new WebWrapper();
+            wrapper.addFinancialData(account, false, "ca");
+            var schema = (WrapperFinancialTable)wrapper.dataTables[0];
+            schema.accountID = "acc1";
+            wrapper.wrapperSchemas.Add(schema);
+            var seq = new WebMacroSequence();
+            foreach (var action in new[] {
+                new WebMacroAction(login, WebMacroAction.ActionTypes.URL),
+                new WebMacroAction(login.url, WebMacroAction.ActionTypes.LoginPageLoaded),
+                new WebMacroAction(login.getElementById("u1"), WebMacroAction.ActionTypes.Input),
+                new WebMacroAction(login.getElementById("p1"), WebMacroAction.ActionTypes.Input),
+                new WebMacroAction(login.getElementById("go"), WebMacroAction.ActionTypes.Click),
+                new WebMacroAction(account, WebMacroAction.ActionTypes.URL),
+                new WebMacroAction(wrapper, WebMacroAction.ActionTypes.Wrap) })
+            {
+                seq.addWebMacroUserAction(action);
+                recorded?.Invoke(seq);
+            }
+            return seq;
+        }
+
+        [Fact]
+        public void ASavedSequenceLoadsBackTheSameWithItsCredentialsEncrypted()
+        {
+            WebMacroSequence.crpkey = WebMacroHTMLElement.crpkey = "web12-key";
+            var seq = Record("alice", "s3cret");
+            string saved = seq.getSaveString();
+            var loaded = new WebMacroSequence(saved);
+            Assert.DoesNotContain("alice", saved);
+            Assert.Equal(seq.getSequences().Select(l => string.Join(",", l.Select(a => a.actionType + a.wmHTMLElement?.XPath))),
+                         loaded.getSequences().Select(l => string.Join(",", l.Select(a => a.actionType + a.wmHTMLElement?.XPath))));
+            Assert.Equal(seq.getLoginCredentialsJSON(false, false), loaded.getLoginCredentialsJSON(false, false));
+            Assert.Contains("s3cret", loaded.getLoginCredentialsJSON(false, false));
+            Assert.Equal("acc1", loaded.getAccountsIDs().Trim(','));
+            // a password left out of the saved form does not come back
+            Assert.DoesNotContain("s3cret", new WebMacroSequence(seq.getSaveString(true)).getLoginCredentialsJSON(false, false));
+        }
+
+        [Fact]
+        public void APublicSitePlaysTheLoginItsUserChose()
+        {
+            WebMacroSequence.crpkey = WebMacroHTMLElement.crpkey = "web12-key";
+            var login2 = new WebMacroSequence();
+            var page = new AgilityDocument(LoginPageChanged, SiteUrl + "login2");
+            login2.addWebMacroUserAction(new WebMacroAction(page, WebMacroAction.ActionTypes.URL));
+            login2.addWebMacroUserAction(new WebMacroAction(page.getElementById("u1x"), WebMacroAction.ActionTypes.Input));
+            login2.addWebMacroUserAction(new WebMacroAction(page.getElementById("go"), WebMacroAction.ActionTypes.Click));
+            var sites = Record("", "").getSaveString() + "," + login2.getSaveString();
+            var sii = new FFUser.signInInfo { email = "web12@example.com", encemail = "web12" };
+            var first = new MoneyWebSite { loginNum = "0" };
+            first.setCredentialsAndLoginuser("[]", sii);
+            first.setPublicSequences(sites, sii);
+            var second = new MoneyWebSite { loginNum = "1" };
+            second.setCredentialsAndLoginuser("[]", sii);
+            second.setPublicSequences(sites, sii);
+            Assert.DoesNotContain("u1x", first.sequence.getLoginCredentialsJSON(false, false));
+            Assert.Contains("u1x", second.sequence.getLoginCredentialsJSON(false, false));
+            Assert.Equal("acc1", second.sequence.getAccountsIDs().Trim(','));
+        }
+
+        [Fact]
+        public void ARecordedFieldIsFoundAgainOnAChangedPage()
+        {
+            var login = new AgilityDocument(LoginPage);
+            var user = new WebMacroHTMLElement(login.getElementById("u1"));
+            var pass = new WebMacroHTMLElement(login.getElementById("p1"));
+            Assert.Equal("User name", user.title);
+            var changed = new List<HTMLDocument> { new AgilityDocument(LoginPageChanged) };
+            var userMatch = FFHTML.find_best_matching_element(user, changed);
+            var passMatch = FFHTML.find_best_matching_element(pass, changed);
+            Assert.Equal("u1x", userMatch.id);
+            Assert.Equal("p1x", passMatch.id);
+            // the same field seen again is equal to its match, another field is not
+            Assert.True(userMatch.isEqual(new WebMacroHTMLElement(userMatch.element)));
+            Assert.False(userMatch.isEqual(passMatch));
+        }
+    }
+}
