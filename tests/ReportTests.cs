@@ -251,5 +251,24 @@ namespace Talremex.Tests
             Assert.Contains("Subject: Big\r\n", mails[1]);
             Assert.Equal(new[] { "big1.pdf", "big2.pdf" }, mails.Select(m => System.Text.RegularExpressions.Regex.Match(m, "filename=(big[12].pdf)").Groups[1].Value).OrderBy(n => n));
         }
+
+        [Fact]
+        public void AUserErrorReportIsMailedToSupport()
+        {
+            SignIn("report8@example.com");
+            string box = Path.Combine(ProgramHost.Home, "smtp-support");
+            // FFMailMessage mails to SmtpHost on SMTP's own port
+            using (new SmtpStandIn.SmtpServer(25, box))
+            {
+                ProgramHost.Command("reportError", "{\"usrdesc\":\"The March report is empty\",\"str\":\"\"}");
+                ServerStandInHost.WaitFor(() => Directory.GetFiles(box, "*.eml").Length > 0);
+            }
+            string eml = File.ReadAllText(Directory.GetFiles(box, "*.eml").Single());
+            Assert.Contains("X-Envelope-To: <support-team@mail.example>", eml);
+            Assert.Contains("Subject: UserErrorReport_viaEmail", eml);
+            string body = Encoding.UTF8.GetString(Convert.FromBase64String(eml.Substring(eml.IndexOf("\r\n\r\n") + 4).Trim()));
+            Assert.Contains("The March report is empty", body);
+            Assert.Contains("report8@example.com", body);
+        }
     }
 }
