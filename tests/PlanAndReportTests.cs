@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Talremex.GUI;
+using Xunit;
+
+namespace Talremex.Tests
+{
+    /// <summary>The plan from the server stand-in, and what the program reports to it.</summary>
+    public class PlanAndReportTests
+    {
+        static readonly CBJSONSerializer ser = CBJSONSerializer.instance;
+
+        static string[] Posts(string cmd)
+        {
+            string log = ServerStandInHost.Server.Data("reports", cmd + ".log");
+            return File.Exists(log) ? File.ReadAllLines(log) : new string[0];
+        }
+
+        /// <summary>The arg of the first post of cmd (after the first skip posts) that contains text.</summary>
+        static string Posted(string cmd, string text, int skip = 0)
+        {
+            string found = null;
+            Assert.True(ServerStandInHost.WaitFor(() => (found = Posts(cmd).Skip(skip).Select(l => ser.Deserialize<Dictionary<string, string>>(l)["arg"]).FirstOrDefault(a => a.Contains(text))) != null), cmd + " with " + text + " did not reach the stand-in");
+            return found;
+        }
+
+        [Fact]
+        public void GetPlanShowsTheUnpaidTrialWithItsDaysLeft()
+        {
+            ServerStandInHost.SignIn("plan1@example.com", "pw");
+            var plan = ser.Deserialize<Dictionary<string, string>>(ProgramHost.Command("getPlan"));
+            Assert.Equal("trial", plan["name"]);
+            Assert.Equal("62", plan["dl"]);
+            Assert.Equal(DateTime.UtcNow.ToString("yyyy-MM-dd"), plan["signupdate"].Substring(0, 10));
+
+            // the days left as setPlan_daysleft counts them: 62 from the sign-up date, then an expired trial
+            var h = GUIManager.guiCommandHandler;
+            Assert.Equal("52", ser.Deserialize<Dictionary<string, string>>(h.setPlan_daysleft("{\"name\":\"trial\",\"signupdate\":\"" + DateTime.UtcNow.AddDays(-10).ToString("yyyy-MM-dd HH:mm:ss") + "\"}"))["dl"]);
+            var expired = ser.Deserialize<Dictionary<string, string>>(h.setPlan_daysleft("{\"name\":\"trial\",\"trialduration\":\"30\",\"signupdate\":\"" + DateTime.UtcNow.AddDays(-31).ToString("yyyy-MM-dd HH:mm:ss") + "\"}"));
+            Assert.Equal("trialexp", expired["name"]);
+            Assert.Equal("0", expired["dl"]);
+        }
+
+        [Fact]
+        public void UsageStatsAndErrorReportsReachTheStandInWithWhatTheProgramSends()
+        {
+            ServerStandInHost.SignIn("report1@example.com", "pw");
+            int n = Posts("send_ustats").Length;
+            ProgramHost.Command("send_ustats");
+            var stats = ser.Deserialize<Dictionary<string, object>>(Posted("send_ustats", "report1@example.com", n));
+            Assert.Equal(FFUser.getEncEmail("report1@example.com"), stats["encemail"]);
+            Assert.Equal(GUICommandHandler.getMachineID(), stats["machineID"]);
+
+            ProgramHost.Command("reportError", "{\"usrdesc\":\"the report button\",\"str\":\"payload-r1\",\"type\":\"user\"}");
+            var rows = ser.Deserialize<List<List<string>>>(Posted("logError", "payload-r1"));
+            var report = rows[0].Zip(rows[1], (k, v) => new KeyValuePair<string, string>(k, v)).ToDictionary(p => p.Key, p => p.Value);
+            Assert.Equal("\"UserErrorReport\"", report["errorCode"]);
+            Assert.StartsWith("\"the report button", report["errorMsg"]);
+            Assert.Equal("report1@example.com", report["user"]);
+        }
+    }
+}
