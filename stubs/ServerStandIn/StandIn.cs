@@ -42,6 +42,9 @@ namespace ServerStandIn
         {
             DataDir = Path.GetFullPath(dataDir);
             Directory.CreateDirectory(DataDir);
+            // the forex rates the stand-in serves: its data file, first copied from the one beside it
+            if (!File.Exists(Data("forexRates.json")))
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "forexRates.json"), Data("forexRates.json"));
             users = File.Exists(Data("users.json")) ? ser.Deserialize<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(Data("users.json"))) : new Dictionary<string, Dictionary<string, string>>();
         }
 
@@ -213,13 +216,8 @@ namespace ServerStandIn
                     Keep(cmd, arg, q);
                     return "ok";
                 case "get_forexRates":
-                    {
-                        // rates per USD from the stand-in's data file, forexRates.json
-                        string f = Data("forexRates.json");
-                        if (!File.Exists(f))
-                            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "forexRates.json"), f);
-                        return File.ReadAllText(f).Trim();
-                    }
+                    // rates per USD from the stand-in's data file
+                    return File.ReadAllText(Data("forexRates.json")).Trim();
             }
             return "error";
         }
