@@ -126,6 +126,18 @@ namespace ServerStandIn
             return users.TryGetValue((email ?? "").ToLower(), out u) ? u : null;
         }
 
+        static string Safe(string name)
+        {
+            return string.Concat(name.Select(c => char.IsLetterOrDigit(c) || c == '.' || c == '-' ? c : '_'));
+        }
+
+        List<Dictionary<string, object>> Shares(string domain)
+        {
+            Directory.CreateDirectory(Data("shared"));
+            string f = Data("shared", Safe(domain) + ".json");
+            return File.Exists(f) ? ser.Deserialize<List<Dictionary<string, object>>>(File.ReadAllText(f)) : new List<Dictionary<string, object>>();
+        }
+
         // what the program reports is kept, one JSON line per post, in reports/<cmd>.log
         void Keep(string cmd, string arg, string q)
         {
@@ -204,6 +216,32 @@ namespace ServerStandIn
                     {
                         var u = User(Str(a, "email"));
                         return u == null ? "error" : Plan(u);
+                    }
+                case "shareweb":
+                    {
+                        // shared site definitions, kept per domain in shared/<domain>.json, newest last
+                        foreach (var site in ser.Deserialize<List<Dictionary<string, object>>>(arg))
+                        {
+                            string domain = Str(site, "domain");
+                            if (domain == "" || Str(site, "sequence") == "")
+                                continue;
+                            var shares = Shares(domain);
+                            shares.Add(site);
+                            File.WriteAllText(Data("shared", Safe(domain) + ".json"), ser.Serialize(shares));
+                        }
+                        return "ok";
+                    }
+                case "getPublicSeqs":
+                    {
+                        // "key:sequences" of the domain's newest share, the key counting its shares; "uptodate" when the client has it
+                        string domain = Str(a, "domain");
+                        var shares = Shares(domain);
+                        if (shares.Count == 0)
+                            return "none";
+                        string key = domain + "." + shares.Count;
+                        if (Str(a, "seqid") == key.Replace(".", "_").Replace(",", "_").Replace(" ", ""))
+                            return "uptodate";
+                        return key + ":" + Str(shares[shares.Count - 1], "sequence").Trim('"');
                     }
                 case "logError":
                     Keep(cmd, arg, q);
