@@ -60,5 +60,20 @@ namespace Talremex.Tests
             Assert.StartsWith("\"the report button", report["errorMsg"]);
             Assert.Equal("report1@example.com", report["user"]);
         }
+    
+        [Fact]
+        public void SiteStatsReachTheStandInWithTheLoginValuesHidden()
+        {
+            ServerStandInHost.SignIn("stats1@example.com", "pw");
+            Assert.Equal("ok", ProgramHost.Command("saveAutodwn", "{\"domain\":\"stats.example\",\"loginNum\":\"1\",\"credArr\":[{\"type\":\"text\",\"value\":\"stats-name\"},{\"type\":\"password\",\"value\":\"pw-s\"}]}"));
+            ProgramHost.Command("websites_stats");
+            var rows = ser.Deserialize<List<List<string>>>(Posted("websites_stats", "stats.example"));
+            var site = rows[0].Zip(rows[1], (k, v) => new KeyValuePair<string, string>(k, v)).ToDictionary(p => p.Key, p => p.Value);
+            Assert.Equal("stats1@example.com", site["user"]);
+            Assert.Equal("stats.example", site["domain"]);
+            Assert.Equal("gettingseq", site["status"]);
+            Assert.DoesNotContain("stats-name", site["loginuser"]);
+            Assert.Contains("...", site["loginuser"]);
+        }
     }
 }

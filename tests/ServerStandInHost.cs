@@ -1,5 +1,9 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using ServerStandIn;
@@ -8,13 +12,14 @@ using Talremex.GUI;
 namespace Talremex.Tests
 {
     /// <summary>
-    /// Starts the server stand-in (stubs/ServerStandIn) once for the test run on the loopback port that
-    /// tests/App.config's ServerUrl names, with its data in a fresh temporary folder, and signs users in
-    /// through the program's own commands.
+    /// Starts the server stand-in (stubs/ServerStandIn) once for the test run on a free loopback port
+    /// (test runs of other worktrees on this machine run their own), with its data in a fresh temporary
+    /// folder, points the program's ServerUrl at it, and signs users in through the program's own
+    /// commands.
     /// </summary>
     public static class ServerStandInHost
     {
-        public const int Port = 18431;
+        public static int Port;
         public static StandIn Server;
         static readonly object gate = new object();
 
@@ -24,12 +29,23 @@ namespace Talremex.Tests
             {
                 if (Server != null) return Server;
                 var dir = Path.Combine(Path.GetTempPath(), "renvavik-standin-" + Guid.NewGuid().ToString("N"));
-                // another test run on this machine may hold the port for a while
                 for (int i = 0; Server == null; i++)
                 {
+                    var free = new TcpListener(IPAddress.Loopback, 0);
+                    free.Start();
+                    Port = ((IPEndPoint)free.LocalEndpoint).Port;
+                    free.Stop();
                     try { Server = StandIn.Start(Port, dir); }
-                    catch (Exception) when (i < 600) { Thread.Sleep(500); }
+                    catch (Exception) when (i < 20) { }
                 }
+                // Mono reads the run's config once (at the program's start) and keeps it: ServerUrl is set
+                // in that copy, and the program gets a new ServerConection, which reads it (the others
+                // are made per request)
+                ProgramHost.Start();
+                var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                var config = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+                config.AppSettings.Settings["ServerUrl"].Value = "http://127.0.0.1:" + Port + "/";
+                Program.form1.Invoke(new MethodInvoker(() => GUIManager.guiCommandHandler.server = new ServerConection(null)));
                 return Server;
             }
         }
@@ -61,7 +77,6 @@ namespace Talremex.Tests
         public static void SignIn(string email, string pass)
         {
             Start();
-            ProgramHost.Start();
             string arg = "{\"email\":\"" + email + "\",\"pass\":\"" + pass + "\",\"rmb\":false}";
             if (!File.Exists(FFUser.getUserFileName(FFUser.getEncEmail(email))))
             {

@@ -237,7 +237,7 @@ namespace ServerStandIn
                         string domain = Str(a, "domain");
                         var shares = Shares(domain);
                         if (shares.Count == 0)
-                            return "none";
+                            return "";
                         string key = domain + "." + shares.Count;
                         if (Str(a, "seqid") == key.Replace(".", "_").Replace(",", "_").Replace(" ", ""))
                             return "uptodate";
