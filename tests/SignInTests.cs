@@ -1,3 +1,6 @@
+using System.Windows.Forms;
+using Talremex.DataExtraction.Web;
+using Talremex.MoneyManager;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -65,6 +68,40 @@ namespace Talremex.Tests
             Assert.Null(ServerStandInHost.Current());
             ProgramHost.Command("signIn", Arg(email, "new-pw"));
             Assert.Equal(email, ServerStandInHost.Current().email);
+        }
+    
+        static string SitePassword(string docid, string encpass)
+        {
+            string value = null;
+            Program.form1.Invoke(new MethodInvoker(() =>
+            {
+                WebMacroHTMLElement.crpkey = encpass;
+                value = new MoneyWebSite(docid, ServerStandInHost.Current()).sequence.getSequences()[0][0].wmHTMLElement.getValue();
+            }));
+            return value;
+        }
+
+        [Fact]
+        public void ChangePasswordReencryptsTheSavedSitePasswords()
+        {
+            const string email = "signin4@example.com";
+            ServerStandInHost.SignIn(email, "old-pw");
+            string oldpass = FFUser.load_sii(email).encpass, docid = null;
+            Program.form1.Invoke(new MethodInvoker(() =>
+            {
+                var seq = new WebMacroSequence();
+                var wa = new WebMacroAction { actionType = WebMacroAction.ActionTypes.Input, wmHTMLElement = new WebMacroHTMLElement() };
+                wa.wmHTMLElement.inputType = "password";
+                wa.wmHTMLElement.setValue("site-secret", "");
+                seq.addWebMacroUserAction(wa);
+                docid = new MoneyWebSite { domain = "cp.example", sequence = seq }.save(ServerStandInHost.Current());
+            }));
+            Assert.Equal("site-secret", SitePassword(docid, oldpass));
+
+            ProgramHost.Command("changePassword", Arg(email, "new-pw"));
+            string newpass = FFUser.load_sii(email).encpass;
+            Assert.Equal(FFUser.passEncrypt(new FFUser.signInInfo { email = email, pass = "new-pw" }), newpass);
+            Assert.Equal("site-secret", SitePassword(docid, newpass));
         }
     }
 }
