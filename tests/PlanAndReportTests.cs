@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Diagnostics;
 using System.Linq;
 using Talremex.GUI;
 using Xunit;
@@ -74,6 +75,56 @@ namespace Talremex.Tests
             Assert.Equal("gettingseq", site["status"]);
             Assert.DoesNotContain("stats-name", site["loginuser"]);
             Assert.Contains("...", site["loginuser"]);
+        }
+    
+        /// <summary>
+        /// Runs the GUI example (examples/GuiExample) as its own process, under a name of its own (uninstall
+        /// ends every other process of the program's name), pointed at the stand-in, with the given page
+        /// commands on its input; returns its exit code.
+        /// </summary>
+        static int RunExample(string commands)
+        {
+            string dir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "examples", "GuiExample", "bin", "Release"));
+            string exe = Path.Combine(dir, "GuiExample-i5-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
+            string home = Path.Combine(ProgramHost.Home, Path.GetFileNameWithoutExtension(exe));
+            File.Copy(Path.Combine(dir, "GuiExample.exe"), exe);
+            File.WriteAllText(exe + ".config", File.ReadAllText(Path.Combine(dir, "GuiExample.exe.config")).Replace("http://127.0.0.1:18431/", "http://127.0.0.1:" + ServerStandInHost.Port + "/"));
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            info.EnvironmentVariables["HOME"] = home;
+            info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
+            info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
+            Directory.CreateDirectory(home);
+            using (var p = Process.Start(info))
+            {
+                try
+                {
+                    p.StandardInput.Write(commands);
+                    p.StandardInput.Flush();
+                    Assert.True(p.WaitForExit(90000), "the example did not end");
+                    return p.ExitCode;
+                }
+                finally
+                {
+                    if (!p.HasExited) p.Kill();
+                    File.Delete(exe);
+                    File.Delete(exe + ".config");
+                }
+            }
+        }
+
+        [Fact]
+        public void UninstallFeedbackReachesTheStandInAndEndsTheProgramAndCancelUninstallEndsItWithOne()
+        {
+            ServerStandInHost.Start();
+            Assert.Equal(0, RunExample("uninstall {\"reason\":\"too slow\",\"getbackmail\":\"True\",\"email\":\"back1@example.com\"}\n"));
+            var sent = ser.Deserialize<Dictionary<string, string>>(Posted("uninstall", "back1@example.com"));
+            Assert.Equal("too slow", sent["reason"]);
+            Assert.Equal("True", sent["getbackmail"]);
+            Assert.Equal("", sent["email"]);
+            Assert.Equal(GUICommandHandler.getMachineID(), sent["machineID"]);
+            Assert.Contains("Uninstall requested", sent["ulog"]);
+
+            Assert.Equal(1, RunExample("cancelUninstall\n"));
         }
     }
 }
