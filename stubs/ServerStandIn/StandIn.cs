@@ -20,6 +20,7 @@ namespace ServerStandIn
         public readonly string DataDir;
         // e-mail -> fields kept for the user (encpass, signup, code, sync, settings)
         Dictionary<string, Dictionary<string, string>> users;
+        string lastSignIn = "";
 
         /// <summary>ServerStandIn.exe port [data folder]</summary>
         public static void Main(string[] args)
@@ -179,6 +180,7 @@ namespace ServerStandIn
                         var u = User(Str(a, "email"));
                         if (u == null || u["encpass"] != Str(a, "encpass"))
                             return Refused("incorrect");
+                        lastSignIn = Str(a, "email");
                         return Token(Str(a, "email").ToLower(), u["encpass"], u["sync"]);
                     }
                 case "recoverSignInPass":
@@ -243,6 +245,46 @@ namespace ServerStandIn
                             return "uptodate";
                         return key + ":" + Str(shares[shares.Count - 1], "sequence").Trim('"');
                     }
+                case "ClientSyncDeltaUD":
+                case "destroyallsync":
+                    {
+                        // the user's own-cloud sync changes, kept in sync/<email>/ by the program's own cloud
+                        // sync over a folder; a client with no server stamp yet ("0") uploads all (resync)
+                        var sii = ser.Deserialize<FFUser.signInInfo>(cmd == "destroyallsync" ? arg : q);
+                        var u = User(sii.email);
+                        if (u == null || u["encpass"] != sii.encpass)
+                            return "error";
+                        var cloud = new FolderCloud(Data("sync", Safe(sii.email.ToLower())));
+                        string rsp = "ok";
+                        if (cmd == "destroyallsync")
+                            cloud.DestroyAllSyncData(sii, (c, x, r, n) => rsp = r);
+                        else
+                            cloud.ClientSyncDeltaUD(sii, arg, (c, x, r, n) => rsp = r, arg.Split(new[] { "**,**" }, StringSplitOptions.None)[0] == "0");
+                        return rsp;
+                    }
+                case "setSyncMethod":
+                    {
+                        // the user's sync method, given back with the next sign-in; without the user (q), the last one signed in here
+                        var u = User(q != "" ? Str(Obj(q), "email") : lastSignIn);
+                        if (u == null)
+                            return "error";
+                        u["sync"] = arg == "stopSync" ? "syncStopped" : "syncAllowed," + arg;
+                        SaveUsers();
+                        return "ok";
+                    }
+                case "AggReportQuota":
+                    {
+                        // the licence/quota server always refuses: the usage comes back with nothing allowed
+                        foreach (var k in a.Keys.Where(k => k.EndsWith("_allowed")).ToList())
+                            a[k] = 0;
+                        return ser.Serialize(a);
+                    }
+                case "sendMail":
+                    {
+                        Directory.CreateDirectory(Data("mail"));
+                        File.AppendAllText(Data("mail", Safe(Str(a, "toAddress")) + ".txt"), arg + "\n");
+                        return "ok";
+                    }
                 case "logError":
                     Keep(cmd, arg, q);
                     return "OK";
@@ -258,6 +300,17 @@ namespace ServerStandIn
                     return File.ReadAllText(Data("forexRates.json")).Trim();
             }
             return "error";
+        }
+    }
+
+    /// <summary>The program's cloud sync (CloudService) over a folder of this machine.</summary>
+    class FolderCloud : Talremex.Cloud.CloudService
+    {
+        public FolderCloud(string root)
+        {
+            var folder = new Talremex.Cloud.SyncFolderStorage();
+            folder.SetRootPath(root);
+            storage = folder;
         }
     }
 }
