@@ -268,7 +268,7 @@ namespace ServerStandIn
                         var u = User(q != "" ? Str(Obj(q), "email") : lastSignIn);
                         if (u == null)
                             return "error";
-                        u["sync"] = arg == "stopSync" ? "syncStopped" : "syncAllowed," + arg;
+                        u["sync"] = arg == "stopSync" ? "syncStopped" : arg == "" ? "" : "syncAllowed," + arg;
                         SaveUsers();
                         return "ok";
                     }
