@@ -279,6 +279,29 @@ namespace ServerStandIn
                             a[k] = 0;
                         return ser.Serialize(a);
                     }
+                case "tagLabel":
+                    {
+                        // labels the users gave to descriptions (label, tdsc), kept in tags.json
+                        var tags = File.Exists(Data("tags.json")) ? ser.Deserialize<Dictionary<string, string>>(File.ReadAllText(Data("tags.json"))) : new Dictionary<string, string>();
+                        foreach (var t in ser.Deserialize<List<Dictionary<string, object>>>(arg))
+                            if (Str(t, "tdsc") != "" && Str(t, "label") != "")
+                                tags[Str(t, "tdsc").ToLower()] = Str(t, "label");
+                        File.WriteAllText(Data("tags.json"), ser.Serialize(tags));
+                        return "ok";
+                    }
+                case "getTagLabels":
+                    {
+                        // the labels given before (tagLabel) to the asked descriptions
+                        var tags = File.Exists(Data("tags.json")) ? ser.Deserialize<Dictionary<string, string>>(File.ReadAllText(Data("tags.json"))) : new Dictionary<string, string>();
+                        return ser.Serialize(ser.Deserialize<List<string>>(arg).Where(d => d != null && tags.ContainsKey(d.ToLower())).Distinct().ToDictionary(d => d, d => tags[d.ToLower()]));
+                    }
+                case "sharingsChanged":
+                    {
+                        // the user's sharings, kept in sharings/<email>.json
+                        Directory.CreateDirectory(Data("sharings"));
+                        File.WriteAllText(Data("sharings", Safe(Str(Obj(q), "email").ToLower()) + ".json"), arg);
+                        return "ok";
+                    }
                 case "sendMail":
                     {
                         Directory.CreateDirectory(Data("mail"));
