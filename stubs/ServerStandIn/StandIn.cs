@@ -20,6 +20,7 @@ namespace ServerStandIn
         public readonly string DataDir;
         // e-mail -> fields kept for the user (encpass, signup, code, sync, settings)
         Dictionary<string, Dictionary<string, string>> users;
+        string lastSignIn = "";
 
         /// <summary>ServerStandIn.exe port [data folder]</summary>
         public static void Main(string[] args)
@@ -42,6 +43,9 @@ namespace ServerStandIn
         {
             DataDir = Path.GetFullPath(dataDir);
             Directory.CreateDirectory(DataDir);
+            // the forex rates the stand-in serves: its data file, first copied from the one beside it
+            if (!File.Exists(Data("forexRates.json")))
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "forexRates.json"), Data("forexRates.json"));
             users = File.Exists(Data("users.json")) ? ser.Deserialize<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(Data("users.json"))) : new Dictionary<string, Dictionary<string, string>>();
         }
 
@@ -123,6 +127,18 @@ namespace ServerStandIn
             return users.TryGetValue((email ?? "").ToLower(), out u) ? u : null;
         }
 
+        static string Safe(string name)
+        {
+            return string.Concat(name.Select(c => char.IsLetterOrDigit(c) || c == '.' || c == '-' ? c : '_'));
+        }
+
+        List<Dictionary<string, object>> Shares(string domain)
+        {
+            Directory.CreateDirectory(Data("shared"));
+            string f = Data("shared", Safe(domain) + ".json");
+            return File.Exists(f) ? ser.Deserialize<List<Dictionary<string, object>>>(File.ReadAllText(f)) : new List<Dictionary<string, object>>();
+        }
+
         // what the program reports is kept, one JSON line per post, in reports/<cmd>.log
         void Keep(string cmd, string arg, string q)
         {
@@ -164,6 +180,7 @@ namespace ServerStandIn
                         var u = User(Str(a, "email"));
                         if (u == null || u["encpass"] != Str(a, "encpass"))
                             return Refused("incorrect");
+                        lastSignIn = Str(a, "email");
                         return Token(Str(a, "email").ToLower(), u["encpass"], u["sync"]);
                     }
                 case "recoverSignInPass":
@@ -202,6 +219,95 @@ namespace ServerStandIn
                         var u = User(Str(a, "email"));
                         return u == null ? "error" : Plan(u);
                     }
+                case "shareweb":
+                    {
+                        // shared site definitions, kept per domain in shared/<domain>.json, newest last
+                        foreach (var site in ser.Deserialize<List<Dictionary<string, object>>>(arg))
+                        {
+                            string domain = Str(site, "domain");
+                            if (domain == "" || Str(site, "sequence") == "")
+                                continue;
+                            var shares = Shares(domain);
+                            shares.Add(site);
+                            File.WriteAllText(Data("shared", Safe(domain) + ".json"), ser.Serialize(shares));
+                        }
+                        return "ok";
+                    }
+                case "getPublicSeqs":
+                    {
+                        // "key:sequences" of the domain's newest share, the key counting its shares; "uptodate" when the client has it
+                        string domain = Str(a, "domain");
+                        var shares = Shares(domain);
+                        if (shares.Count == 0)
+                            return "";
+                        string key = domain + "." + shares.Count;
+                        if (Str(a, "seqid") == key.Replace(".", "_").Replace(",", "_").Replace(" ", ""))
+                            return "uptodate";
+                        return key + ":" + Str(shares[shares.Count - 1], "sequence").Trim('"');
+                    }
+                case "ClientSyncDeltaUD":
+                case "destroyallsync":
+                    {
+                        // the user's own-cloud sync changes, kept in sync/<email>/ by the program's own cloud
+                        // sync over a folder; a client with no server stamp yet ("0") uploads all (resync)
+                        var sii = ser.Deserialize<FFUser.signInInfo>(cmd == "destroyallsync" ? arg : q);
+                        var u = User(sii.email);
+                        if (u == null || u["encpass"] != sii.encpass)
+                            return "error";
+                        var cloud = new FolderCloud(Data("sync", Safe(sii.email.ToLower())));
+                        string rsp = "ok";
+                        if (cmd == "destroyallsync")
+                            cloud.DestroyAllSyncData(sii, (c, x, r, n) => rsp = r);
+                        else
+                            cloud.ClientSyncDeltaUD(sii, arg, (c, x, r, n) => rsp = r, arg.Split(new[] { "**,**" }, StringSplitOptions.None)[0] == "0");
+                        return rsp;
+                    }
+                case "setSyncMethod":
+                    {
+                        // the user's sync method, given back with the next sign-in; without the user (q), the last one signed in here
+                        var u = User(q != "" ? Str(Obj(q), "email") : lastSignIn);
+                        if (u == null)
+                            return "error";
+                        u["sync"] = arg == "stopSync" ? "syncStopped" : arg == "" ? "" : "syncAllowed," + arg;
+                        SaveUsers();
+                        return "ok";
+                    }
+                case "AggReportQuota":
+                    {
+                        // the licence/quota server always refuses: the usage comes back with nothing allowed
+                        foreach (var k in a.Keys.Where(k => k.EndsWith("_allowed")).ToList())
+                            a[k] = 0;
+                        return ser.Serialize(a);
+                    }
+                case "tagLabel":
+                    {
+                        // labels the users gave to descriptions (label, tdsc), kept in tags.json
+                        var tags = File.Exists(Data("tags.json")) ? ser.Deserialize<Dictionary<string, string>>(File.ReadAllText(Data("tags.json"))) : new Dictionary<string, string>();
+                        foreach (var t in ser.Deserialize<List<Dictionary<string, object>>>(arg))
+                            if (Str(t, "tdsc") != "" && Str(t, "label") != "")
+                                tags[Str(t, "tdsc").ToLower()] = Str(t, "label");
+                        File.WriteAllText(Data("tags.json"), ser.Serialize(tags));
+                        return "ok";
+                    }
+                case "getTagLabels":
+                    {
+                        // the labels given before (tagLabel) to the asked descriptions
+                        var tags = File.Exists(Data("tags.json")) ? ser.Deserialize<Dictionary<string, string>>(File.ReadAllText(Data("tags.json"))) : new Dictionary<string, string>();
+                        return ser.Serialize(ser.Deserialize<List<string>>(arg).Where(d => d != null && tags.ContainsKey(d.ToLower())).Distinct().ToDictionary(d => d, d => tags[d.ToLower()]));
+                    }
+                case "sharingsChanged":
+                    {
+                        // the user's sharings, kept in sharings/<email>.json
+                        Directory.CreateDirectory(Data("sharings"));
+                        File.WriteAllText(Data("sharings", Safe(Str(Obj(q), "email").ToLower()) + ".json"), arg);
+                        return "ok";
+                    }
+                case "sendMail":
+                    {
+                        Directory.CreateDirectory(Data("mail"));
+                        File.AppendAllText(Data("mail", Safe(Str(a, "toAddress")) + ".txt"), arg + "\n");
+                        return "ok";
+                    }
                 case "logError":
                     Keep(cmd, arg, q);
                     return "OK";
@@ -222,15 +328,21 @@ namespace ServerStandIn
                         return ser.Serialize(a);
                     }
                 case "get_forexRates":
-                    {
-                        // rates per USD from the stand-in's data file, forexRates.json
-                        string f = Data("forexRates.json");
-                        if (!File.Exists(f))
-                            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "forexRates.json"), f);
-                        return File.ReadAllText(f).Trim();
-                    }
+                    // rates per USD from the stand-in's data file
+                    return File.ReadAllText(Data("forexRates.json")).Trim();
             }
             return "error";
+        }
+    }
+
+    /// <summary>The program's cloud sync (CloudService) over a folder of this machine.</summary>
+    class FolderCloud : Talremex.Cloud.CloudService
+    {
+        public FolderCloud(string root)
+        {
+            var folder = new Talremex.Cloud.SyncFolderStorage();
+            folder.SetRootPath(root);
+            storage = folder;
         }
     }
 }
