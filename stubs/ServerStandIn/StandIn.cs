@@ -272,13 +272,6 @@ namespace ServerStandIn
                         SaveUsers();
                         return "ok";
                     }
-                case "AggReportQuota":
-                    {
-                        // the licence/quota server always refuses: the usage comes back with nothing allowed
-                        foreach (var k in a.Keys.Where(k => k.EndsWith("_allowed")).ToList())
-                            a[k] = 0;
-                        return ser.Serialize(a);
-                    }
                 case "tagLabel":
                     {
                         // labels the users gave to descriptions (label, tdsc), kept in tags.json
