@@ -39,7 +39,9 @@ namespace Talremex.Tests
                     File.Delete(Path.Combine(dir, f));
                 File.Copy(Path.Combine(here, "gba.exe"), Path.Combine(dir, "gba.exe"));
                 File.Copy(Path.Combine(here, "Renvavik.exe"), Path.Combine(dir, "Renvavik.exe"));
-                File.Copy(Path.Combine(here, "Talremex.Tests.dll.config"), Path.Combine(dir, "Renvavik.exe.config"));
+                ServerStandInHost.Start();
+                File.WriteAllText(Path.Combine(dir, "Renvavik.exe.config"), File.ReadAllText(Path.Combine(here, "Talremex.Tests.dll.config"))
+                    .Replace("http://127.0.0.1:18431/", "http://127.0.0.1:" + ServerStandInHost.Port + "/"));
                 bin = dir;
             }
             var p = new Process();
