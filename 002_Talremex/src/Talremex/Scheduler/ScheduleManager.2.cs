@@ -170,6 +170,10 @@ namespace Talremex.Scheduler
                         }
                     }
 
+                    // the copied file is no database: the JSON formats go into a new one
+                    if (!goAhead)
+                        File.Delete(p);
+
                     if (!goAhead)
                     {
                         try

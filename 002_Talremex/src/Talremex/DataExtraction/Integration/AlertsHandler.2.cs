@@ -272,10 +272,9 @@ namespace Talremex.DataExtraction.Integration
                     // value read back here is a string.
                     num_unlabeled += Convert.ToInt32(num_trans["num"]);
                 }
-                alert_content.Add("num", num_unlabeled.ToString());
+                num_trans["num"] = num_unlabeled.ToString();
+                alert_content.Add("value", jsonSerializer.Serialize(num_trans));
 
-                // Overwrites only the "num" column of the matched row. The value column keeps its
-                // old JSON.
                 dbc.update("userAlerts", ref alert_content, filters);
             }
             else

@@ -232,13 +232,13 @@ namespace Talremex.DataExtraction.Integration
                             {
                                 countInLastDayOfMonth = true;
                                 int transLastDayInMonth = 0;
-                                // Characters 6 and 7 of transactionDate are read as the day of
-                                // month, for example "…28" gives 28. A date shorter than 8
-                                // characters makes Substring throw; TryParse does not catch that.
-                                if (int.TryParse(dr["transactionDate"].ToString().Substring(6, 2), out transLastDayInMonth))
+                                // Characters 8 and 9 of transactionDate (yyyy-MM-dd) are read as
+                                // the day of month. A date shorter than 10 characters makes
+                                // Substring throw; TryParse does not catch that.
+                                if (int.TryParse(dr["transactionDate"].ToString().Substring(8, 2), out transLastDayInMonth))
                                 {
                                     ++countContDayOfMonth;
-                                    totalContDayOfMonth = transLastDayInMonth;
+                                    totalContDayOfMonth += transLastDayInMonth;
                                 }
                             }
                         }
@@ -320,7 +320,7 @@ namespace Talremex.DataExtraction.Integration
                                     if (countInLastDayOfMonth && countContDayOfMonth > 0)
                                     {
                                         int transDayInMonth = 0;
-                                        if (int.TryParse(trans.transactionDate.Substring(6, 2), out transDayInMonth))
+                                        if (int.TryParse(trans.transactionDate.Substring(8, 2), out transDayInMonth))
                                         {
                                             totalContDayOfMonth = totalContDayOfMonth / countContDayOfMonth;
                                             // Flags the new transaction when its day is within 8

@@ -351,9 +351,9 @@ namespace Talremex.DataExtraction.Integration
                 {
                     if (c != "")
                     {
-                        // An insert for the previous category left "total" in cond; it is removed
-                        // so it does not become part of the next lookup.
-                        cond.Remove("total");
+                        // An insert leaves only the new docid in cond; the lookup starts afresh.
+                        cond.Clear();
+                        cond["pd"] = "m";
                         cond["source"] = c;
                         cond["dt"] = "\"" + forMonth + "\"";
                         dt = dbCommands.db.SelectWhere("graphs", cond);

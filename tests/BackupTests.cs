@@ -1,0 +1,94 @@
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using Talremex.Database;
+using Talremex.Scheduler;
+using Xunit;
+
+namespace Talremex.Tests
+{
+    /// <summary>Rules under backup, restore and automatic recovery (UserBackup).</summary>
+    public class BackupTests
+    {
+        static FFUser.signInInfo User(string name)
+        {
+            ProgramHost.Start();
+            var sii = new FFUser.signInInfo { email = name + "@example.com", encemail = name };
+            MoneyTests.Insert(name, "moneylabels", new Dictionary<string, object> { { "label", "Food" }, { "color", "#FBB735" }, { "text_color", "black" } });
+            MoneyTests.Insert(name, "transactions", MoneyTests.Trans("9001", "1", "2026-11-01", "-10", "BREAD"), MoneyTests.Trans("9002", "1", "2026-11-02", "-20", "MILK"));
+            return sii;
+        }
+
+        static string Docids(string user)
+        {
+            var t = UsersData.getDBCommands(user).db.SelectAll("transactions");
+            return t == null ? "" : string.Join(",", t.Rows.Cast<DataRow>().Select(r => r["docid"].ToString()).OrderBy(d => d));
+        }
+
+        static void Change(string user)
+        {
+            var del = new Dictionary<string, object> { { "docid", "9001" } };
+            UsersData.getDBCommands(user).delete("transactions", ref del);
+            MoneyTests.Insert(user, "transactions", MoneyTests.Trans("9003", "1", "2026-11-03", "-30", "EGGS"));
+        }
+
+        [Fact]
+        public void BackupThenRestoreBringsBackTheDataAndAttachmentsAsAtBackup()
+        {
+            var sii = User("i7bk1");
+            var dir = Path.Combine(ProgramHost.Home, "bk1");
+            Directory.CreateDirectory(dir);
+            var tat = Path.Combine(UsersData.getUserLocalDir("i7bk1"), "tat");
+            Directory.CreateDirectory(tat);
+            File.WriteAllText(Path.Combine(tat, "555.txt"), "receipt");
+            var gb = Path.Combine(dir, "one.gb");
+
+            Assert.NotEqual("invalid", UserBackup.backup(gb, sii));
+            Assert.True(File.Exists(Path.Combine(dir, "Renvavik Backup Files", "555.txt")));
+            Change("i7bk1");
+            File.Delete(Path.Combine(tat, "555.txt"));
+            Assert.Equal("9002,9003", Docids("i7bk1"));
+
+            Assert.Equal("ok", UserBackup.restore(gb, sii));
+            Assert.Equal("9001,9002", Docids("i7bk1"));
+            Assert.Equal("receipt", File.ReadAllText(Path.Combine(tat, "555.txt")));
+        }
+
+        [Fact]
+        public void AMissingOrDamagedBackupIsRefusedAndTheDataStays()
+        {
+            var sii = User("i7bk2");
+            var bad = Path.Combine(ProgramHost.Home, "damaged.gb");
+            File.WriteAllText(bad, "not a backup");
+            Assert.Equal("invalid", UserBackup.restore(Path.Combine(ProgramHost.Home, "absent.gb"), sii));
+            Assert.Equal("9001,9002", Docids("i7bk2"));
+            Assert.Equal("invalid", UserBackup.restore(bad, sii));
+            Assert.Equal("9001,9002", Docids("i7bk2"));
+        }
+
+        [Fact]
+        public void AJsonBackupRestoresEveryRow()
+        {
+            var sii = User("i7bk3");
+            var json = Path.Combine(ProgramHost.Home, "bk3.gb");
+            File.WriteAllText(json, CBJSONSerializer.instance.Serialize(new Dictionary<string, object> {
+                { "moneylabels", new[] { new Dictionary<string, object> { { "docid", "1" }, { "label", "Food" } } } },
+                { "transactions", new[] { MoneyTests.Trans("9101", "1", "2026-10-01", "-1", "A"), MoneyTests.Trans("9102", "1", "2026-10-02", "-2", "B") } } }));
+            Assert.Equal("ok", UserBackup.restore(json, sii));
+            Assert.Equal("9101,9102", Docids("i7bk3"));
+        }
+
+        [Fact]
+        public void AutoRecoveryCopyRestoresTheDataAsAtThatCopy()
+        {
+            var sii = User("i7bk4");
+            UserBackup.emergency_backup(sii, 0);
+            var copies = new DirectoryInfo(UserBackup.getEmergencyBackupsPath(sii)).GetFiles("*_bk");
+            Assert.Single(copies);
+            Change("i7bk4");
+            Assert.Equal("ok", UserBackup.restore_emergency_backup(copies[0].FullName, sii));
+            Assert.Equal("9001,9002", Docids("i7bk4"));
+        }
+    }
+}
