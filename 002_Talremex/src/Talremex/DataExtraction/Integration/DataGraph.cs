@@ -145,10 +145,10 @@ namespace Talremex.DataExtraction.Integration
 							continue;
 						}
 						// The list is newest first, so the previous entry for this account is the
-						// later one; its balance minus this transaction's amount gives the balance
-						// just after this one. Example: later balance 500, this amount 120, so
-						// 380.
-						currentBalance = lastTransactions[transactionAccountId].balance - ammount;
+						// later one; its balance minus its own amount gives the balance just after
+						// this one (the account's own entry has amount 0). Example: later balance
+						// 500 after an amount of 120, so 380.
+						currentBalance = lastTransactions[transactionAccountId].balance - lastTransactions[transactionAccountId].ammount;
 					}
 				}
 
