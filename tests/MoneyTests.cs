@@ -32,7 +32,7 @@ namespace Talremex.Tests
             return new Dictionary<string, object> { { "docid", docid }, { "accountID", acc }, { "transactionDate", date }, { "dorder", date },
                 { "sdo", docid }, { "ammount", amount }, { "balance", balance }, { "description", desc }, { "comments", "" },
                 { "categories", cats }, { "accas", accas }, { "accasID", "" }, { "seclbl", "" }, { "flags", flags },
-                { "parent_docid", "" }, { "children_l", "" }, { "currencyCode", "USD" }, { "src", "" } };
+                { "parent_docid", "" }, { "children_l", "" }, { "currencyCode", "USD" }, { "src", "" }, { "user_flag", "" } };
         }
 
         internal static DataTable Select(string user, string table, string col, object val)
@@ -60,6 +60,15 @@ namespace Talremex.Tests
             Assert.True(late.hasFlag("cntnextmonth"));   // day 27 is near the average day 29
             Assert.Equal("77,", early.categories);
             Assert.False(early.hasFlag("cntnextmonth"));
+
+            // a label name from the imported file becomes one stored label shared by its rows
+            var g1 = new MoneyTransaction(-5, "MARKET", "2026-12-06", "2026-12-06") { categories = "Groceries" };
+            var g2 = new MoneyTransaction(-6, "MARKET", "2026-12-07", "2026-12-07") { categories = "Groceries" };
+            AutoLabeler.labelUnlabeledTransactionsWithImportedLabels(acc, new List<MoneyTransaction> { g1, g2 }, new List<string>(), u);
+            var stored = Select(u, "moneylabels", "label", "Groceries");
+            Assert.Equal(1, stored.Rows.Count);
+            Assert.Equal(stored.Rows[0]["docid"] + ",", g1.categories);
+            Assert.Equal(g1.categories, g2.categories);
         }
 
         [Fact]
