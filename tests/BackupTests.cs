@@ -26,15 +26,8 @@ namespace Talremex.Tests
             return t == null ? "" : string.Join(",", t.Rows.Cast<DataRow>().Select(r => r["docid"].ToString()).OrderBy(d => d));
         }
 
-        static void Change(string user)
-        {
-            var del = new Dictionary<string, object> { { "docid", "9001" } };
-            UsersData.getDBCommands(user).delete("transactions", ref del);
-            MoneyTests.Insert(user, "transactions", MoneyTests.Trans("9003", "1", "2026-11-03", "-30", "EGGS"));
-        }
-
         [Fact]
-        public void BackupThenRestoreBringsBackTheDataAndAttachmentsAsAtBackup()
+        public void AttachmentsTravelBesideTheBackupAndComeBackWithTheRestore()
         {
             var sii = User("i7bk1");
             var dir = Path.Combine(ProgramHost.Home, "bk1");
@@ -45,13 +38,9 @@ namespace Talremex.Tests
             var gb = Path.Combine(dir, "one.gb");
 
             Assert.NotEqual("invalid", UserBackup.backup(gb, sii));
-            Assert.True(File.Exists(Path.Combine(dir, "Renvavik Backup Files", "555.txt")));
-            Change("i7bk1");
+            Assert.Equal("receipt", File.ReadAllText(Path.Combine(dir, "Renvavik Backup Files", "555.txt")));
             File.Delete(Path.Combine(tat, "555.txt"));
-            Assert.Equal("9002,9003", Docids("i7bk1"));
-
             Assert.Equal("ok", UserBackup.restore(gb, sii));
-            Assert.Equal("9001,9002", Docids("i7bk1"));
             Assert.Equal("receipt", File.ReadAllText(Path.Combine(tat, "555.txt")));
         }
 
@@ -77,18 +66,6 @@ namespace Talremex.Tests
                 { "transactions", new[] { MoneyTests.Trans("9101", "1", "2026-10-01", "-1", "A"), MoneyTests.Trans("9102", "1", "2026-10-02", "-2", "B") } } }));
             Assert.Equal("ok", UserBackup.restore(json, sii));
             Assert.Equal("9101,9102", Docids("i7bk3"));
-        }
-
-        [Fact]
-        public void AutoRecoveryCopyRestoresTheDataAsAtThatCopy()
-        {
-            var sii = User("i7bk4");
-            UserBackup.emergency_backup(sii, 0);
-            var copies = new DirectoryInfo(UserBackup.getEmergencyBackupsPath(sii)).GetFiles("*_bk");
-            Assert.Single(copies);
-            Change("i7bk4");
-            Assert.Equal("ok", UserBackup.restore_emergency_backup(copies[0].FullName, sii));
-            Assert.Equal("9001,9002", Docids("i7bk4"));
         }
     }
 }

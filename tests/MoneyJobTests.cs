@@ -141,17 +141,17 @@ namespace Talremex.Tests
         [Fact]
         public void SavingsGoalChartAndGraphTotalsComeFromTheUsersData()
         {
-            var start = DateTime.Now.AddMonths(-2).ToString("yyyy-MM-dd");
-            var u = SignInWith("i7sav@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "1000", Today) }),
-                ("transactions", new[] { Trans("101", "100", DateTime.Now.AddMonths(-1).ToString("yyyy-MM-05"), "300", "SALARY", "", "i"),
-                    Trans("102", "100", DateTime.Now.ToString("yyyy-MM-01"), "-100", "RENT") }),
-                ("userSettings", new[] { new Dictionary<string, object> { { "label", "goalstartdt" }, { "value", start } },
-                    new Dictionary<string, object> { { "label", "goalperiod" }, { "value", "threemnth" } } }));
+            string lastMonth = DateTime.Now.AddMonths(-1).ToString("yyyy-MM-05"), thisMonth = DateTime.Now.ToString("yyyy-MM-01");
+            SignInWith("i7sav@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "1000", Today) }),
+                ("transactions", new[] { Trans("101", "100", lastMonth, "300", "SALARY", "", "i"), Trans("102", "100", thisMonth, "-100", "RENT") }),
+                ("userSettings", new[] { new Dictionary<string, object> { { "label", "goalstartdt" }, { "value", DateTime.Now.AddMonths(-2).ToString("yyyy-MM-dd") } },
+                    new Dictionary<string, object> { { "label", "goalperiod" }, { "value", "threemnth" } } }),
+                ("graphs", new[] { new Dictionary<string, object> { { "dt", "2026-11" }, { "source", "7" }, { "pd", "m" }, { "total", "-100" } },
+                    new Dictionary<string, object> { { "dt", "2026-12" }, { "source", "7" }, { "pd", "m" }, { "total", "-30" } } }));
             Assert.Contains("\"sum\":\"200\"", ProgramHost.Command("RecalcSavings"));
-            Assert.Equal(2, ((System.Collections.ArrayList)ser.Deserialize<Dictionary<string, object>>(ProgramHost.Command("getAllAccChart", "{\"mode\":\"month\"}"))["x"]).Count);
-            var t = new Talremex.MoneyManager.MoneyTransaction(-100, "RENT", "2026-12-01", "2026-12-01") { accas = "e", categories = "7," };
-            Talremex.DataExtraction.Integration.DataGraph.AddTransaction(new List<Talremex.MoneyManager.MoneyTransaction> { t }, u);
-            Assert.Equal(" |2026-12,-100", ProgramHost.Command("loadGraph", "{\"source\":\"7\",\"pd\":\"m\"}"));
+            // balance 1000 after this month's rent, 1100 after last month's salary
+            Assert.Equal("{\"total\":[1100,1000],\"x\":[\"" + lastMonth + "\",\"" + thisMonth + "\"]}", ProgramHost.Command("getAllAccChart", "{\"mode\":\"month\"}"));
+            Assert.Equal(" |2026-11,-100|2026-12,-30", ProgramHost.Command("loadGraph", "{\"source\":\"7\",\"pd\":\"m\"}"));
         }
 
         /// <summary>Runs a command that opens a file dialog and answers the dialog with path, as a user would.</summary>

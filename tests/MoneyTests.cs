@@ -104,16 +104,5 @@ namespace Talremex.Tests
             Assert.Equal(-100, all["9/m/2026-11"]);
             Assert.Equal(6, all.Count);
         }
-
-        [Fact]
-        public void ChartGivesOnePointPerMonthEndingOnTheAccountBalance()
-        {
-            ProgramHost.Start();
-            const string u = "i7chart";
-            Insert(u, "moneyaccounts", Account("7300", "Main", "ca", "1000", System.DateTime.Now.ToString("yyyy-MM-dd")));
-            Insert(u, "transactions", Trans("7301", "7300", "2026-11-05", "-40", "GYM"), Trans("7302", "7300", "2026-12-01", "-10", "BOOK"),
-                Trans("7303", "7300", "2026-12-05", "-40", "GYM"));
-            Assert.Equal("{\"total\":[1050,1000],\"x\":[\"2026-11-05\",\"2026-12-05\"]}", DataGraph.getAllAccChart("{\"mode\":\"month\"}", u));
-        }
     }
 }

@@ -398,7 +398,7 @@ namespace Talremex.Scheduler
                 {
                     // D and T are not format specifiers here, so they come out as literal letters,
                     // e.g. "D2024-03-05 - T14-07-09". Hyphens keep colons out of the file name.
-                    string fn = nt.ToString("Dyyyy-MM-dd - TH-mm-ss");
+                    string fn = nt.ToString("Dyyyy-MM-dd - THH-mm-ss");
                     string eb = Path.Combine(dd, "Auto Recovery - " + fn + "_bk");
 
                     if (!File.Exists(eb))
