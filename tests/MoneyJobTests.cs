@@ -116,6 +116,8 @@ namespace Talremex.Tests
             Assert.Equal(0, Count(u, "userAlerts"));
             ProgramHost.Command("Alerts", "4");
             Assert.Equal(1, Count(u, "userAlerts"));
+            // the short count leaves the clearing setting as it was: repeated scans give the same alerts
+            Assert.Equal(ProgramHost.Command("Alerts", "none"), ProgramHost.Command("Alerts", "none"));
             ProgramHost.Command("DiscardAllAlerts");
             Assert.Equal(0, Count(u, "userAlerts"));
             ProgramHost.Command("GetUpdNextTrans", "{\"102\":\"100\"}");

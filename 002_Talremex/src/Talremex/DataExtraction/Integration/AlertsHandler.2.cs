@@ -87,11 +87,11 @@ namespace Talremex.DataExtraction.Integration
                     // update the delete all flag in the user settings
                     if (!delete_all)
                     {
-                        UpdateAlertHandlerUserSettings(dbc, true);
+                        UpdateAlertHandlerUserSettings(dbc, false);
                     }
                     else
                     {
-                        UpdateAlertHandlerUserSettings(dbc, false);
+                        UpdateAlertHandlerUserSettings(dbc, true);
                     }
                 }
                 else
