@@ -59,15 +59,19 @@ namespace Talremex.Tests
         [Fact]
         public void AccountCommandsSummariseChangeCurrencyAndMoveTransactions()
         {
-            var u = SignInWith("i7acc@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", Today), Account("200", "Old", "ca", "0", Today) }),
+            var u = SignInWith("i7acc@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", "2026-11-30"), Account("200", "Old", "ca", "0", "2026-11-30") }),
                 ("transactions", new[] { Trans("101", "100", "2026-12-01", "-20", "RENT"), Trans("201", "200", "2026-12-02", "-5", "FEE") }));
-            Assert.Contains("\"endbal\":500", ProgramHost.Command("GetAccountsSummary", "11***2026***12***2026***all***100"));
+            ProgramHost.Command("refreshBalances");
+            Assert.Equal("480", Row(u, "moneyaccounts", "100")["balance"].ToString());
+            Assert.Equal("2026-12-01", Row(u, "moneyaccounts", "100")["balanceDate"].ToString());
+            Assert.Contains("\"endbal\":480", ProgramHost.Command("GetAccountsSummary", "11***2026***12***2026***all***100"));
             Assert.Equal("True", ProgramHost.Command("updateAccCurr", "{\"accountID\":\"100\",\"currencyCode\":\"EUR\"}"));
             Assert.Equal("EUR", Row(u, "transactions", "101")["currencyCode"].ToString());
-            Assert.Equal("600", ProgramHost.Command("setAccBalFromStartBal", "{\"accountID\":\"100\",\"sartBalance\":\"100\"}"));
+            Assert.Equal("580", ProgramHost.Command("setAccBalFromStartBal", "{\"accountID\":\"100\",\"sartBalance\":\"100\"}"));
             Assert.Equal("ok", ProgramHost.Command("moveAllTrans", "{\"fromacc\":\"200\",\"toacc\":\"100\"}"));
             Assert.Equal("100", Row(u, "transactions", "201")["accountID"].ToString());
             Assert.Null(Row(u, "moneyaccounts", "200"));
+            Assert.Equal("475", Row(u, "moneyaccounts", "100")["balance"].ToString());
         }
 
         [Fact]
