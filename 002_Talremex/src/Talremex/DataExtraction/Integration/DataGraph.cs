@@ -154,7 +154,7 @@ namespace Talremex.DataExtraction.Integration
 
                 MoneyTransaction t = new MoneyTransaction(r, false);
 
-                if (t.dorder == null || t.dorder.Length == 0 || double.IsNaN(currentBalance))
+                if (t.dorder == null || t.dorder.Length == 0 || double.IsNaN(currentBalance) || t.isChildTransaction())
                 {
                     continue;
                 }
