@@ -333,14 +333,14 @@ namespace Talremex.DataExtraction.Web
                 }
             }
             // With no saved schemas, and an account that is not a credit card or multi-account,
-            // loose amounts from the browser's current document are collected as a table of their
+            // loose amounts from the document are collected as a table of their
             // own.
             if ((wrapperSchemas.Count == 0) && ((acctype != "cc") && (acctype != "multiacc")))
             {
                 // find billing amounts only
                 WrapperFinancialTable wrapperTable_amounts = new WrapperFinancialTable();
                 wrapperTable_amounts.billingAmounts = new List<WebData>();
-                wrapperTable_amounts.getDocumentAmounts((HTMLDocument)(Program.form1.contoBrowser1.currentBrowser.Document.DomDocument), ref wrapperTable_amounts.billingAmounts);
+                wrapperTable_amounts.getDocumentAmounts(document, ref wrapperTable_amounts.billingAmounts);
                 if (wrapperTable_amounts.billingAmounts.Count > 0)
                 {
                     dataTables.Add(wrapperTable_amounts);
