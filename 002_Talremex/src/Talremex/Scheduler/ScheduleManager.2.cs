@@ -170,6 +170,10 @@ namespace Talremex.Scheduler
                         }
                     }
 
+                    // the copied file is no database: the JSON formats go into a new one
+                    if (!goAhead)
+                        File.Delete(p);
+
                     if (!goAhead)
                     {
                         try
@@ -394,7 +398,7 @@ namespace Talremex.Scheduler
                 {
                     // D and T are not format specifiers here, so they come out as literal letters,
                     // e.g. "D2024-03-05 - T14-07-09". Hyphens keep colons out of the file name.
-                    string fn = nt.ToString("Dyyyy-MM-dd - TH-mm-ss");
+                    string fn = nt.ToString("Dyyyy-MM-dd - THH-mm-ss");
                     string eb = Path.Combine(dd, "Auto Recovery - " + fn + "_bk");
 
                     if (!File.Exists(eb))
