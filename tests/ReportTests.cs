@@ -25,20 +25,7 @@ namespace Talremex.Tests
 
         static void SignIn(string email)
         {
-            ServerIdle();
             ServerStandInHost.SignIn(email, "Secret#123");
-            ServerIdle();
-        }
-
-        // Waits until the program has no server command queued or in flight: a background sign-in's
-        // reply is handled with the sign-in info of the latest sign-in (GuiCommandHandler.2.cs "signIn"),
-        // so a reply for the user before must not arrive during the next user's sign-in.
-        static void ServerIdle()
-        {
-            ProgramHost.Start();
-            var server = GUIManager.guiCommandHandler.server;
-            Func<string, object> field = name => typeof(ServerConection).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(server);
-            ServerStandInHost.WaitFor(() => !(bool)field("pending") && !(bool)field("requesting") && ((System.Collections.ICollection)field("queue")).Count == 0);
         }
 
         // Sends a command that opens the program's save dialog and answers the dialog with path.

@@ -77,6 +77,7 @@ namespace Talremex.Tests
         public static void SignIn(string email, string pass)
         {
             Start();
+            Idle();
             string arg = "{\"email\":\"" + email + "\",\"pass\":\"" + pass + "\",\"rmb\":false}";
             if (!File.Exists(FFUser.getUserFileName(FFUser.getEncEmail(email))))
             {
@@ -87,6 +88,19 @@ namespace Talremex.Tests
             ProgramHost.Command("signIn", arg);
             if (!WaitFor(() => Current()?.email == email))
                 throw new TimeoutException("signIn of " + email + " got no answer from the stand-in");
+            Idle();
+        }
+
+        /// <summary>
+        /// Waits until the program has no server command queued or in flight: a sign-in's reply is
+        /// handled with the sign-in info of the latest sign-in (GuiCommandHandler.2.cs "signIn"), so a
+        /// reply for the user before must not arrive during the next user's sign-in.
+        /// </summary>
+        public static void Idle()
+        {
+            var server = GUIManager.guiCommandHandler.server;
+            Func<string, object> field = name => typeof(ServerConection).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
+            WaitFor(() => !(bool)field("pending") && !(bool)field("requesting") && ((System.Collections.ICollection)field("queue")).Count == 0);
         }
     }
 }
