@@ -47,11 +47,11 @@ namespace Talremex.Tests
         [Fact]
         public void UsageStatsAndErrorReportsReachTheStandInWithWhatTheProgramSends()
         {
-            ServerStandInHost.SignIn("report1@example.com", "pw");
+            ServerStandInHost.SignIn("ustats1@example.com", "pw");
             int n = Posts("send_ustats").Length;
             ProgramHost.Command("send_ustats");
-            var stats = ser.Deserialize<Dictionary<string, object>>(Posted("send_ustats", "report1@example.com", n));
-            Assert.Equal(FFUser.getEncEmail("report1@example.com"), stats["encemail"]);
+            var stats = ser.Deserialize<Dictionary<string, object>>(Posted("send_ustats", "ustats1@example.com", n));
+            Assert.Equal(FFUser.getEncEmail("ustats1@example.com"), stats["encemail"]);
             Assert.Equal(GUICommandHandler.getMachineID(), stats["machineID"]);
 
             ProgramHost.Command("reportError", "{\"usrdesc\":\"the report button\",\"str\":\"payload-r1\",\"type\":\"user\"}");
@@ -59,7 +59,7 @@ namespace Talremex.Tests
             var report = rows[0].Zip(rows[1], (k, v) => new KeyValuePair<string, string>(k, v)).ToDictionary(p => p.Key, p => p.Value);
             Assert.Equal("\"UserErrorReport\"", report["errorCode"]);
             Assert.StartsWith("\"the report button", report["errorMsg"]);
-            Assert.Equal("report1@example.com", report["user"]);
+            Assert.Equal("ustats1@example.com", report["user"]);
         }
     
         [Fact]
