@@ -2446,7 +2446,7 @@ namespace Talremex.GUI
                             try
                             {
                                 #region config - smtp parameters
-                                System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient("smtp.1and1.com", 587);
+                                System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"] ?? "smtp.1and1.com", int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"] ?? "587"));
                                 smtpClient.SendCompleted += this.SmtpClient_SendCompleted;
                                 System.Net.NetworkCredential credentials = new System.Net.NetworkCredential("sender@moneyapp.example", "SMTP_PASSWORD");
                                 System.Net.Mail.MailMessage emailTalreMex = new System.Net.Mail.MailMessage();
@@ -2559,14 +2559,15 @@ namespace Talremex.GUI
                                                     if (attFile.Length > sizeLimit) { biggerFile += 1; continue; }
                                                     if ((attFile.Length + sizeCui) > sizeLimit)
                                                     {
-                                                        smtpClient.SendAsync(emailTalreMex, null);
-                                                        emailNumber += 1;
-                                                        emailTalreMex = new System.Net.Mail.MailMessage();
                                                         emailTalreMex.From = new MailAddress("sender@moneyapp.example", myDisplayName);
                                                         emailTalreMex.ReplyTo = new MailAddress(emailFrom);
-                                                        emailTalreMex.Subject = subject + " - " + emailNumber;
+                                                        emailTalreMex.Subject = subject + " - " + (emailNumber + 1);
                                                         emailTalreMex.IsBodyHtml = true;
+                                                        emailTalreMex.Body = "";
                                                         emailTalreMex.To.Add(to);
+                                                        smtpClient.Send(emailTalreMex);
+                                                        emailNumber += 1;
+                                                        emailTalreMex = new System.Net.Mail.MailMessage();
                                                     }
 
                                                     System.Net.Mail.Attachment att2 = new System.Net.Mail.Attachment(attFile.FullName, "application/octet-stream");

@@ -145,16 +145,16 @@ namespace Talremex.DataExtraction.Integration
 							continue;
 						}
 						// The list is newest first, so the previous entry for this account is the
-						// later one; its balance minus this transaction's amount gives the balance
-						// just after this one. Example: later balance 500, this amount 120, so
-						// 380.
-						currentBalance = lastTransactions[transactionAccountId].balance - ammount;
+						// later one; its balance minus its own amount gives the balance just after
+						// this one (the account's own entry has amount 0). Example: later balance
+						// 500 after an amount of 120, so 380.
+						currentBalance = lastTransactions[transactionAccountId].balance - lastTransactions[transactionAccountId].ammount;
 					}
 				}
 
                 MoneyTransaction t = new MoneyTransaction(r, false);
 
-                if (t.dorder == null || t.dorder.Length == 0 || double.IsNaN(currentBalance))
+                if (t.dorder == null || t.dorder.Length == 0 || double.IsNaN(currentBalance) || t.isChildTransaction())
                 {
                     continue;
                 }
@@ -351,9 +351,9 @@ namespace Talremex.DataExtraction.Integration
                 {
                     if (c != "")
                     {
-                        // An insert for the previous category left "total" in cond; it is removed
-                        // so it does not become part of the next lookup.
-                        cond.Remove("total");
+                        // An insert leaves only the new docid in cond; the lookup starts afresh.
+                        cond.Clear();
+                        cond["pd"] = "m";
                         cond["source"] = c;
                         cond["dt"] = "\"" + forMonth + "\"";
                         dt = dbCommands.db.SelectWhere("graphs", cond);
