@@ -56,7 +56,9 @@ namespace Talremex.Tests
         {
             string email = cloud + "10@example.com";
             string folder = Storages() + "-" + cloud;
-            string serverCopy = Path.Combine(ServerStandInHost.Start().Data("sync", email + ".json"));
+            // the own cloud's copy: the server stand-in keeps it in a folder of its own
+            string serverCopy = ServerStandInHost.Start().Data("sync", cloud + "10_example.com");
+            Func<bool> inServer = () => Directory.Exists(serverCopy) && Directory.GetFiles(serverCopy, "index.json", SearchOption.AllDirectories).Length > 0;
             string settings = "{\"cloud\":\"" + cloud + "\",\"syncfolder\":\"" + folder + "\",\"syncchk\":\"True\"";
             ServerStandInHost.SignIn(email, "pw");
             ProgramHost.Command("saveUserSettings", settings + ",\"goalammt\":\"1234\"}");
@@ -64,7 +66,7 @@ namespace Talremex.Tests
             if (cloud == "syncfolder")
                 Assert.NotEmpty(Directory.GetFiles(Path.Combine(folder, "Renvavik"), "*", SearchOption.AllDirectories));
             if (cloud == "gltcloud")
-                Assert.True(ServerStandInHost.WaitFor(() => File.Exists(serverCopy)));
+                Assert.True(ServerStandInHost.WaitFor(inServer));
             string first = GlobalData.AppDataDir;
             try
             {
@@ -81,7 +83,7 @@ namespace Talremex.Tests
 
                 ProgramHost.Command("destroyallsync", "");
                 if (cloud == "gltcloud")
-                    Assert.True(ServerStandInHost.WaitFor(() => !File.Exists(serverCopy)));
+                    Assert.True(ServerStandInHost.WaitFor(() => !inServer()));
                 else
                     Assert.Equal("resync", Sync(CloudService.getNewServiceInstance(cloud, folder), "0", false, email));
             }

@@ -311,55 +311,6 @@ namespace ServerStandIn
                 case "check_server":
                     Keep(cmd, arg, q);
                     return "ok";
-                case "setSyncMethod":
-                    {
-                        // the user's sync choice, handed back with the next sign-in
-                        var u = User(Str(Obj(q), "email"));
-                        if (u == null)
-                            return "error";
-                        u["sync"] = arg == "stopSync" ? "syncStopped" : "syncAllowed," + arg;
-                        SaveUsers();
-                        return "ok";
-                    }
-                case "ClientSyncDeltaUD":
-                    {
-                        // the own cloud: each change the user's machines send is kept in sync/<email>.json as
-                        // [stamp, "lastStamp**,**{...}"]; a call gets the new stamp, then the changes kept since its last stamp
-                        string email = Str(Obj(q), "email").ToLower();
-                        var u = User(email);
-                        string[] parts = arg.Split(new[] { "**,**" }, StringSplitOptions.RemoveEmptyEntries);
-                        if (u == null || parts.Length == 0)
-                            return "error";
-                        if (arg == "allowSync")
-                            return "ok";
-                        if (arg == "stopSync" || u["sync"] == "syncStopped")
-                        {
-                            u["sync"] = "syncStopped";
-                            SaveUsers();
-                            return "syncStopped";
-                        }
-                        string f = Data("sync", email + ".json");
-                        var log = File.Exists(f) ? ser.Deserialize<List<string[]>>(File.ReadAllText(f)) : new List<string[]>();
-                        string stamp = Now();
-                        var rsp = new StringBuilder(stamp);
-                        foreach (var change in log)
-                            if (parts[0] == "0" || string.CompareOrdinal(change[0], parts[0]) >= 0)
-                                rsp.Append("**,**").Append(change[1]);
-                        if (parts.Length > 1)
-                        {
-                            log.Add(new[] { stamp, arg });
-                            Directory.CreateDirectory(Data("sync"));
-                            File.WriteAllText(f, ser.Serialize(log));
-                        }
-                        return rsp.ToString();
-                    }
-                case "destroyallsync":
-                    {
-                        string f = Data("sync", Str(a, "email").ToLower() + ".json");
-                        if (File.Exists(f))
-                            File.Delete(f);
-                        return "ok";
-                    }
                 case "AggReportQuota":
                     {
                         // the licence server refuses: the developer's usage record as sent, with nothing allowed
