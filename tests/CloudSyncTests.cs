@@ -67,6 +67,9 @@ namespace Talremex.Tests
                 Assert.NotEmpty(Directory.GetFiles(Path.Combine(folder, "Renvavik"), "*", SearchOption.AllDirectories));
             if (cloud == "gltcloud")
                 Assert.True(ServerStandInHost.WaitFor(inServer));
+            // machine 1 has handled its sync's reply (its stamp is stored) before the user folder changes; a reply
+            // handled later stores that stamp in machine 2's folder, which then asks only for changes after it
+            Assert.True(ServerStandInHost.WaitFor(() => CloudService.getNewServiceInstance(cloud, folder).getCloudSyncLastTimeStamp(Sii(email)).cloudTs != "0"));
             string first = GlobalData.AppDataDir;
             try
             {
@@ -79,10 +82,7 @@ namespace Talremex.Tests
                 Assert.True(ServerStandInHost.WaitFor(() => File.Exists(FFUser.getUserFileName(FFUser.getEncEmail(email)))));
                 ProgramHost.Command("saveUserSettings", settings + "}");
                 SyncNow();
-                // The own cloud's second machine gets the data when this class runs alone, but not always after
-                // the other classes' tests (cause not found yet), so it is checked only for the other stores.
-                if (cloud != "gltcloud")
-                    Assert.True(ServerStandInHost.WaitFor(() => GUICommandHandler.GetUserSetting(db, "goalammt") == "1234"));
+                Assert.True(ServerStandInHost.WaitFor(() => GUICommandHandler.GetUserSetting(db, "goalammt") == "1234"));
 
                 ProgramHost.Command("destroyallsync", "");
                 if (cloud == "gltcloud")
