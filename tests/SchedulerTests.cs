@@ -49,6 +49,8 @@ namespace Talremex.Tests
         {
             ServerStandInHost.SignIn("sched10@example.com", "pw");
             var sii = ServerStandInHost.Current();
+            // the tick works for the last user, which the sign-in stores
+            Assert.True(ServerStandInHost.WaitFor(() => GUICommandHandler.getLastUserSii()?.email == sii.email));
             // a download has just finished, so the tick starts none
             UsersData.saveData("lad", DateTime.Now.ToString(), sii.encemail);
             ProgramHost.Command("saveUserSettings", "{\"remfreq\":\"everyday\",\"lastrg\":\"" + DateTime.Now.AddDays(-3).ToString("F") + "\"}");
