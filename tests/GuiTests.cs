@@ -12,13 +12,6 @@ namespace Talremex.Tests
 {
     public class GuiTests
     {
-        static T OnUi<T>(Func<T> f)
-        {
-            T r = default(T);
-            Program.form1.Invoke(new MethodInvoker(() => r = f()));
-            return r;
-        }
-
         [Fact]
         public void LanguageCommandsReturnTheLanguageDataTheCodeReads()
         {
@@ -28,7 +21,7 @@ namespace Talremex.Tests
             UsersData.saveData("lu", "");
             try
             {
-                string installed = OnUi(() => string.Concat(InputLanguage.InstalledInputLanguages.Cast<InputLanguage>().Select(l => l.Culture.TwoLetterISOLanguageName + ",")));
+                string installed = ProgramHost.OnUi(() => string.Concat(InputLanguage.InstalledInputLanguages.Cast<InputLanguage>().Select(l => l.Culture.TwoLetterISOLanguageName + ",")));
                 Assert.Equal(installed, ProgramHost.Command("getLanguages", "{}"));
             }
             finally { UsersData.saveData("lu", lu); }

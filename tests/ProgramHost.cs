@@ -43,6 +43,14 @@ namespace Talremex.Tests
             }
         }
 
+        /// <summary>Runs f on the program's UI thread and returns its result.</summary>
+        public static T OnUi<T>(Func<T> f)
+        {
+            T r = default(T);
+            Program.form1.Invoke(new MethodInvoker(() => r = f()));
+            return r;
+        }
+
         /// <summary>Sends one command as the page does and returns the reply.</summary>
         public static string Command(string command, string argument = "")
         {

@@ -15,13 +15,6 @@ namespace Talremex.Tests
 {
     public class SchedulerTests
     {
-        static T OnUi<T>(Func<T> f)
-        {
-            T r = default(T);
-            Program.form1.Invoke(new MethodInvoker(() => r = f()));
-            return r;
-        }
-
         static bool Until(Func<bool> done, int seconds = 10)
         {
             var until = DateTime.Now.AddSeconds(seconds);
@@ -54,18 +47,18 @@ namespace Talremex.Tests
             // a download has just finished, so the tick starts none
             UsersData.saveData("lad", DateTime.Now.ToString(), sii.encemail);
             ProgramHost.Command("saveUserSettings", "{\"remfreq\":\"everyday\",\"lastrg\":\"" + DateTime.Now.AddDays(-3).ToString("F") + "\"}");
-            bool shown = OnUi(() => Program.form1.Visible);
+            bool shown = ProgramHost.OnUi(() => Program.form1.Visible);
             try
             {
-                OnUi(() => { Program.form1.Hide(); foreach (var f in Application.OpenForms.OfType<NotifyForm>().ToList()) f.Hide(); return 0; });
+                ProgramHost.OnUi(() => { Program.form1.Hide(); foreach (var f in Application.OpenForms.OfType<NotifyForm>().ToList()) f.Hide(); return 0; });
                 var tick = typeof(ScheduleManager).GetMethod("timer_Tick_Minutes", BindingFlags.NonPublic | BindingFlags.Static);
-                OnUi(() => tick.Invoke(null, new object[] { null, EventArgs.Empty }));
-                Assert.True(Until(() => OnUi(() => Application.OpenForms.OfType<NotifyForm>().Any(f => f.Visible))));
+                ProgramHost.OnUi(() => tick.Invoke(null, new object[] { null, EventArgs.Empty }));
+                Assert.True(Until(() => ProgramHost.OnUi(() => Application.OpenForms.OfType<NotifyForm>().Any(f => f.Visible))));
                 Assert.True(ServerStandInHost.WaitFor(() => Posts("send_ustats").Any(l => l.Contains(sii.encemail))));
             }
             finally
             {
-                OnUi(() => { Program.form1.Visible = shown; return 0; });
+                ProgramHost.OnUi(() => { Program.form1.Visible = shown; return 0; });
             }
             ErrorLogger.logError("sched10", "logged by the minutes tick test");
             Assert.True(ServerStandInHost.WaitFor(() => Posts("logError").Any(l => l.Contains("logged by the minutes tick test"))));
@@ -92,20 +85,20 @@ namespace Talremex.Tests
         public void ANotificationOpensThePopupWhoseCountdownRuns()
         {
             ProgramHost.Start();
-            bool shown = OnUi(() => Program.form1.Visible);
+            bool shown = ProgramHost.OnUi(() => Program.form1.Visible);
             try
             {
                 // The popup is for a program in the tray (its window hidden).
-                OnUi(() => { Program.form1.Hide(); return 0; });
-                OnUi(() => { ScheduleManager.notificationManger.notify(new Notification("Reminder 10", "It's time", "", "", "Open")); return 0; });
-                Func<Label[]> labels = () => OnUi(() => Application.OpenForms.OfType<NotifyForm>().Where(f => f.Visible).SelectMany(f => f.Controls.OfType<Label>()).ToArray());
+                ProgramHost.OnUi(() => { Program.form1.Hide(); return 0; });
+                ProgramHost.OnUi(() => { ScheduleManager.notificationManger.notify(new Notification("Reminder 10", "It's time", "", "", "Open")); return 0; });
+                Func<Label[]> labels = () => ProgramHost.OnUi(() => Application.OpenForms.OfType<NotifyForm>().Where(f => f.Visible).SelectMany(f => f.Controls.OfType<Label>()).ToArray());
                 Assert.Contains(labels(), l => l.Text == "Reminder 10");
                 // The countdown label shows the seconds left once the popup's timer ticks.
-                Assert.True(Until(() => OnUi(() => labels().Any(l => l.Text == "9" || l.Text == "8"))));
+                Assert.True(Until(() => ProgramHost.OnUi(() => labels().Any(l => l.Text == "9" || l.Text == "8"))));
             }
             finally
             {
-                OnUi(() => { Program.form1.Visible = shown; return 0; });
+                ProgramHost.OnUi(() => { Program.form1.Visible = shown; return 0; });
             }
         }
 

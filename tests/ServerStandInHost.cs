@@ -53,9 +53,7 @@ namespace Talremex.Tests
         /// <summary>The signed-in user of the program (GUICommandHandler.sii), read on its UI thread.</summary>
         public static FFUser.signInInfo Current()
         {
-            FFUser.signInInfo s = null;
-            Program.form1.Invoke(new MethodInvoker(() => s = GUIManager.guiCommandHandler.sii));
-            return s;
+            return ProgramHost.OnUi(() => GUIManager.guiCommandHandler.sii);
         }
 
         /// <summary>Waits (up to a minute) until the program's replies from the stand-in make done true.</summary>

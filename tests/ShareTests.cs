@@ -11,18 +11,11 @@ namespace Talremex.Tests
     {
         static readonly CBJSONSerializer ser = CBJSONSerializer.instance;
 
-        static T OnUi<T>(System.Func<T> f)
-        {
-            T r = default(T);
-            Program.form1.Invoke(new MethodInvoker(() => r = f()));
-            return r;
-        }
-
         [Fact]
         public void ASharedSiteComesBackAsThePublicSequenceWithoutCredentials()
         {
             ServerStandInHost.SignIn("share1a@example.com", "pw");
-            string recorded = OnUi(() =>
+            string recorded = ProgramHost.OnUi(() =>
             {
                 var seq = new WebMacroSequence();
                 var wa = new WebMacroAction { actionType = WebMacroAction.ActionTypes.Input, wmHTMLElement = new WebMacroHTMLElement() };
@@ -40,7 +33,7 @@ namespace Talremex.Tests
             Assert.Equal("share1a@example.com", shared["user"]);
             Assert.DoesNotContain("my-name", shared["loginuser"].ToString());
             Assert.DoesNotContain("secret-pw", shared["loginuser"].ToString());
-            Assert.Equal("", OnUi(() => new WebMacroSequence(shared["sequence"].ToString()).getSequences()[0][0].wmHTMLElement.getValue()));
+            Assert.Equal("", ProgramHost.OnUi(() => new WebMacroSequence(shared["sequence"].ToString()).getSequences()[0][0].wmHTMLElement.getValue()));
 
             ServerStandInHost.SignIn("share1b@example.com", "pw");
             Assert.Equal("ok", ProgramHost.Command("saveAutodwn", "{\"domain\":\"share.example\",\"loginNum\":\"1\",\"credArr\":[{\"type\":\"text\",\"value\":\"bob\"},{\"type\":\"password\",\"value\":\"pw-b\"}]}"));
