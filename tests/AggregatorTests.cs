@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Xunit;
 
@@ -29,6 +30,18 @@ namespace Talremex.Tests
         /// </summary>
         static int RunGbaProcess(out string output, params string[] args)
         {
+            return RunProcess("gba.exe", out output, args);
+        }
+
+        /// <summary>Starts the agg process itself (Renvavik.exe agg, as gba does) and returns its exit code.</summary>
+        static int RunAggProcess(params string[] args)
+        {
+            string output;
+            return RunProcess("Renvavik.exe agg", out output, args);
+        }
+
+        static int RunProcess(string exe, out string output, string[] args)
+        {
             ProgramHost.Start();
             if (bin == null)
             {
@@ -45,13 +58,13 @@ namespace Talremex.Tests
                 bin = dir;
             }
             var p = new Process();
-            p.StartInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "gba.exe") + "\" " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true };
+            p.StartInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, exe.Split(' ')[0]) + "\" " + string.Join(" ", exe.Split(' ').Skip(1).Concat(args))) { UseShellExecute = false, RedirectStandardOutput = true };
             p.Start();
             var read = p.StandardOutput.ReadToEndAsync();
             if (!p.WaitForExit(60000))
             {
                 p.Kill();
-                throw new TimeoutException("gba " + string.Join(" ", args) + " did not end");
+                throw new TimeoutException(exe + " " + string.Join(" ", args) + " did not end");
             }
             read.Wait(5000);
             output = read.IsCompleted ? read.Result : "";
@@ -104,6 +117,7 @@ namespace Talremex.Tests
             Assert.Contains("invalid developer id. Signup or signin into Renvavik Money.", output);
             Assert.Contains("No lisence found. Please open Renvavik.exe and then sign in.", output);
             Assert.Equal("{\"status\":\"invalid developer id. Signup or signin into Renvavik Money.\"}", File.ReadAllText(file).TrimStart('\uFEFF'));
+            Assert.Equal(77, RunAggProcess("-devID:nobody-agg@example.com", "-listurls", "-out:" + file));
         }
 
         [Fact]
@@ -138,6 +152,12 @@ namespace Talremex.Tests
             Assert.Contains("Autodownload finished. Status: failed", output);
             Assert.Matches("^\\{\"domain\":\"bank.example\",\"uid\":\"\\d+\",\"status\":\"failed\"\\}$", File.ReadAllText(file).TrimStart('\uFEFF'));
             Assert.Equal(1, Talremex.Agg.AggLicense.AggLicenseUsage.load("agg-url@example.com").connections_per_month);
+
+            // the refusing licence server's reply is saved: the next run is over the allowance
+            Assert.Equal(77, RunAggProcess("-devID:agg-url@example.com", "-url:bank.example", "-cred:[u1,p1]", "-out:" + file));
+            Assert.Contains("\"status\":\"quotaexcess\"", File.ReadAllText(file));
+            RunGbaProcess(out output, "-devID:agg-url@example.com", "-url:bank.example", "-cred:[u1,p1]", "-out:" + file);
+            Assert.Contains("No lisence found. Please open Renvavik.exe and then sign in.", output);
         }
 
         [Fact]
@@ -155,6 +175,7 @@ namespace Talremex.Tests
             string json = File.ReadAllText(file);
             Assert.Contains("\"status\":\"quotaexcess\"", json);
             Assert.Contains("\"webaccounts_per_month_allowed\":4,\"webaccounts_per_month\":5", json);
+            Assert.Equal(77, RunAggProcess("-url:bank.example", "-cred:[u1,p1]", "-devID:agg-over@example.com", "-out:" + file));
         }
 
         [Fact]
@@ -168,7 +189,7 @@ namespace Talremex.Tests
             int rc = RunGbaProcess(out output, "-quota", "-devID:agg-quota@example.com", "-out:" + file);
 
             Assert.Contains("Finished.", output);
-            Assert.Matches("^\\{\"devID\":\"agg-quota@example.com\",\"time\":\"\\d{4}-\\d\\d-\\d\\dT[\\d:]{8}\",\"webaccounts_per_month_allowed\":0,\"webaccounts_per_month\":2\\}$", File.ReadAllText(file).TrimStart('\uFEFF'));
+            Assert.Matches("^\\{\"devID\":\"agg-quota@example.com\",\"time\":\"\\d{4}-\\d\\d-\\d\\dT[\\d:]{8}\",\"webaccounts_per_month_allowed\":-1,\"webaccounts_per_month\":2\\}$", File.ReadAllText(file).TrimStart('\uFEFF'));
         }
     }
 }

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
 using System.Windows.Forms;
 using Talremex.DataExtraction.Web;
 using Talremex.MoneyManager;
@@ -43,6 +46,23 @@ namespace Talremex.Tests
 
             Assert.Equal("wait", ProgramHost.Command("signIn", Arg("signin2@example.com", "wrong")));
             Assert.Equal("wait", ProgramHost.Command("signIn", Arg("nobody2@example.com", "pw-two")));
+            Flush();
+            Assert.Null(ServerStandInHost.Current());
+        }
+
+        [Fact]
+        public void AUserWhoseTrialHasEndedCantSignIn()
+        {
+            // signed up with the stand-in 63 days ago (on another machine): the 62-day trial has ended
+            const string email = "signin-expired@example.com";
+            ServerStandInHost.Start();
+            var users = (Dictionary<string, Dictionary<string, string>>)typeof(ServerStandIn.StandIn).GetField("users", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ServerStandInHost.Server);
+            users[email] = new Dictionary<string, string> {
+                { "encpass", FFUser.passEncrypt(new FFUser.signInInfo { email = email, pass = "pw-exp" }) },
+                { "signup", ((long)(DateTime.UtcNow.AddDays(-63) - new DateTime(1970, 1, 1)).TotalMilliseconds).ToString() }, { "sync", "" } };
+            ProgramHost.Command("signOut");
+
+            Assert.Equal("wait", ProgramHost.Command("signIn", Arg(email, "pw-exp")));
             Flush();
             Assert.Null(ServerStandInHost.Current());
         }

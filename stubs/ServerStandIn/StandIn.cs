@@ -21,6 +21,7 @@ namespace ServerStandIn
         // e-mail -> fields kept for the user (encpass, signup, code, sync, settings)
         Dictionary<string, Dictionary<string, string>> users;
         string lastSignIn = "";
+        const int TrialDays = 62;
 
         /// <summary>ServerStandIn.exe port [data folder]</summary>
         public static void Main(string[] args)
@@ -146,13 +147,15 @@ namespace ServerStandIn
             File.AppendAllText(Data("reports", cmd + ".log"), ser.Serialize(new Dictionary<string, string> { { "ts", Now() }, { "arg", arg }, { "q", q } }) + "\n");
         }
 
-        // unpaid: the trial plan counted from the user's sign-up; a paid plan only once set for the user
+        static DateTime SignUpDate(Dictionary<string, string> u)
+        {
+            return epoch.AddMilliseconds(long.Parse(u["signup"]));
+        }
+
+        // unpaid: always the trial plan counted from the user's sign-up
         static string Plan(Dictionary<string, string> u)
         {
-            if (u.ContainsKey("plan"))
-                return u["plan"];
-            var signup = epoch.AddMilliseconds(long.Parse(u["signup"]));
-            return ser.Serialize(new Dictionary<string, string> { { "name", "trial" }, { "trialduration", "62" }, { "signupdate", signup.ToString("yyyy-MM-dd HH:mm:ss") } });
+            return ser.Serialize(new Dictionary<string, string> { { "name", "trial" }, { "trialduration", TrialDays.ToString() }, { "signupdate", SignUpDate(u).ToString("yyyy-MM-dd HH:mm:ss") } });
         }
 
         public string Answer(string cmd, string arg, string q)
@@ -180,6 +183,9 @@ namespace ServerStandIn
                         var u = User(Str(a, "email"));
                         if (u == null || u["encpass"] != Str(a, "encpass"))
                             return Refused("incorrect");
+                        // the trial has ended: the expired token the program signs out on
+                        if (DateTime.UtcNow > SignUpDate(u).AddDays(TrialDays))
+                            return Refused("expired");
                         lastSignIn = Str(a, "email");
                         return Token(Str(a, "email").ToLower(), u["encpass"], u["sync"]);
                     }
@@ -313,11 +319,11 @@ namespace ServerStandIn
                     return "ok";
                 case "AggReportQuota":
                     {
-                        // the licence server refuses: the developer's usage record as sent, with nothing allowed
+                        // the licence server refuses: the developer's usage record as sent, each allowance below any count
                         if (a == null)
                             return "error";
                         foreach (var k in a.Keys.Where(k => k.EndsWith("_allowed")).ToList())
-                            a[k] = 0;
+                            a[k] = -1;
                         return ser.Serialize(a);
                     }
                 case "get_forexRates":
