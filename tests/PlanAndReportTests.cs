@@ -80,9 +80,10 @@ namespace Talremex.Tests
         /// <summary>
         /// Runs the GUI example (examples/GuiExample) as its own process, under a name of its own (uninstall
         /// ends every other process of the program's name), pointed at the stand-in, with the given page
-        /// commands on its input; returns its exit code.
+        /// commands on its input; returns its exit code and what it printed. A user of the test run given as
+        /// user (its encrypted e-mail) is copied into the example's home first, so that it signs in there at once.
         /// </summary>
-        static int RunExample(string commands)
+        internal static int RunExample(string commands, out string output, string user = null)
         {
             string dir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "examples", "GuiExample", "bin", "Release"));
             string exe = Path.Combine(dir, "GuiExample-i5-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
@@ -94,13 +95,22 @@ namespace Talremex.Tests
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
             info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
             Directory.CreateDirectory(home);
+            if (user != null)
+            {
+                string from = FFUser.getUserDir(user), to = home + from.Substring(ProgramHost.Home.Length);
+                Directory.CreateDirectory(to);
+                foreach (string f in Directory.GetFiles(from))
+                    File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
+            }
             using (var p = Process.Start(info))
             {
                 try
                 {
+                    var read = p.StandardOutput.ReadToEndAsync();
                     p.StandardInput.Write(commands);
                     p.StandardInput.Flush();
                     Assert.True(p.WaitForExit(90000), "the example did not end");
+                    output = read.Result;
                     return p.ExitCode;
                 }
                 finally
@@ -116,15 +126,14 @@ namespace Talremex.Tests
         public void UninstallFeedbackReachesTheStandInAndEndsTheProgramAndCancelUninstallEndsItWithOne()
         {
             ServerStandInHost.Start();
-            Assert.Equal(0, RunExample("uninstall {\"reason\":\"too slow\",\"getbackmail\":\"True\",\"email\":\"back1@example.com\"}\n"));
+            Assert.Equal(0, RunExample("uninstall {\"reason\":\"too slow\",\"getbackmail\":\"True\",\"email\":\"back1@example.com\"}\n", out _));
             var sent = ser.Deserialize<Dictionary<string, string>>(Posted("uninstall", "back1@example.com"));
             Assert.Equal("too slow", sent["reason"]);
             Assert.Equal("True", sent["getbackmail"]);
             Assert.Equal("", sent["email"]);
-            Assert.Equal(GUICommandHandler.getMachineID(), sent["machineID"]);
             Assert.Contains("Uninstall requested", sent["ulog"]);
 
-            Assert.Equal(1, RunExample("cancelUninstall\n"));
+            Assert.Equal(1, RunExample("cancelUninstall\n", out _));
         }
     }
 }

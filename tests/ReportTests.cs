@@ -244,8 +244,8 @@ namespace Talremex.Tests
         {
             SignIn("report8@example.com");
             string box = Path.Combine(ProgramHost.Home, "smtp-support");
-            // FFMailMessage mails to SmtpHost on SMTP's own port
-            using (new SmtpStandIn.SmtpServer(25, box))
+            // FFMailMessage mails to SmtpHost on SmtpPort
+            using (new SmtpStandIn.SmtpServer(2525, box))
             {
                 ProgramHost.Command("reportError", "{\"usrdesc\":\"The March report is empty\",\"str\":\"\"}");
                 ServerStandInHost.WaitFor(() => Directory.GetFiles(box, "*.eml").Length > 0);

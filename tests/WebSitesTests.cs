@@ -144,6 +144,22 @@ namespace Talremex.Tests
         }
 
         [Fact]
+        public void AfterACancelledReplayBesideTheBackgroundDownloadTheMainProcessStaysOpen()
+        {
+            ServerStandInHost.SignIn("web16@example.com", "pw-web16");
+            RecordAndSave("alice", "s3cret");
+            ProgramHost.Command("BackgroundAutoDownload", "all");
+            var child = Program.cbrowser_process;
+            Assert.Equal("running", ProgramHost.Command("playAllSequences"));
+            ProgramHost.Command("web_close_all");
+            // the main process tells its page and still answers
+            Assert.Equal("web16@example.com", ProgramHost.Command("getLastUser"));
+            Assert.False(Program.form1.IsDisposed);
+            ProgramHost.Command("stopPlay");
+            Assert.True(child.WaitForExit(30000));
+        }
+
+        [Fact]
         public void TheTableCommandsMarkAndClearTheTablesFound()
         {
             Assert.Equal("", ProgramHost.Command("findFinancialData", "{\"impAccType\":\"ca\"}"));

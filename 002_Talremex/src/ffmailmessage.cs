@@ -15,7 +15,7 @@ public sealed class FFMailMessage : IDisposable
     public string body = @"";
     public string subject = @"";
     private static NetworkCredential cred = getCredential();
-    SmtpClient serv = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"] ?? "smtp.1and1.com");
+    SmtpClient serv = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"] ?? "smtp.1and1.com", int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"] ?? "587"));
     public string clientAgrees = "";
    public FFMailMessage()
 	{

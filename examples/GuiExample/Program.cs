@@ -9,15 +9,15 @@ namespace GuiExample
     /// <summary>
     /// Does the page's part: starts Renvavik's own start (Program.Main on its STA thread), then sends
     /// each line read from stdin, "command JSON-argument", to GUICommandHandler.handleCommand on the
-    /// UI thread and prints the reply. When the program ends (exit) the example ends with its code.
+    /// UI thread and prints the reply. Its arguments go to Main. When the program ends (exit) the example ends with its code.
     /// </summary>
     static class GuiExample
     {
-        static int Main()
+        static int Main(string[] args)
         {
             int code = 0;
             var main = typeof(Talremex.Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-            var ui = new Thread(() => { code = (int)main.Invoke(null, new object[] { new string[0] }); });
+            var ui = new Thread(() => { code = (int)main.Invoke(null, new object[] { args }); });
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             while (ui.IsAlive && (Talremex.Program.form1 == null || Talremex.Program.form1.guimanager == null || !Talremex.Program.form1.IsHandleCreated))
@@ -47,7 +47,9 @@ namespace GuiExample
                 }
             });
             reader.IsBackground = true;
-            reader.Start();
+            // with arguments (the program starting itself, e.g. "autodownload all") it runs as Renvavik.exe does
+            if (args.Length == 0)
+                reader.Start();
             ui.Join();
             return code;
         }

@@ -102,12 +102,18 @@ namespace Talremex
         /// <summary>
         /// Ends a background or robot download: the other processes get "playDone" with the number
         /// of new transactions, and this process quits with 0 for "ok" and -1 otherwise (also for
-        /// null, a download that could not start). The "agg" process writes its result instead.
+        /// null, a download that could not start). The "agg" process writes its result instead; the
+        /// main process tells its own page and stays open.
         /// </summary>
         public static void finish_autodownload(WebMacroStatus status)
         {
+            if (mainprocess)
+            {
+                form1.guimanager.callGUIFunction("playDone", status == null ? "" : status.info);
+                return;
+            }
             // The "agg" process ends with the aggregator's result file.
-            if (!mainprocess && !autodownloading)
+            if (!autodownloading)
             {
                 Aggregator.finish_autodownload(null, status == null ? "" : status.status);
                 return;
