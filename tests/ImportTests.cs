@@ -226,6 +226,35 @@ namespace Talremex.Tests
         }
 
         [Fact]
+        public void AFileNamedXlsxThatIsNoWorkbookAnswersExcelerrorAndTheProgramGoesOn()
+        {
+            // the GUI example as its own process: the test host would outlive what ends the program
+            string user = SignIn(), notABook = Temp(".xlsx"), output;
+            File.WriteAllText(notABook, "hello\nworld\n");
+            int code = PlanAndReportTests.RunExample("signIn {\"email\":\"" + Email + "\",\"pass\":\"pw6\",\"rmb\":false}\nopenFile " + notABook + "\ngetLastUser\nexit\n", out output, user);
+            Assert.Contains("openFile -> excelerror", output);
+            Assert.Contains("getLastUser -> " + Email, output);
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
+        public void AnOfx2StatementsLedgerBalanceIsStoredAsTheAccountsBalanceAndDate()
+        {
+            string user = SignIn();
+            string ofx = Temp(".ofx");
+            File.WriteAllText(ofx, "<?xml version=\"1.0\"?>\n<?OFX OFXHEADER=\"200\" VERSION=\"211\"?>\n<OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>USD</CURDEF>"
+                + "<BANKACCTFROM><BANKID>123</BANKID><ACCTID>ofx2-789</ACCTID><ACCTTYPE>CHECKING</ACCTTYPE></BANKACCTFROM><BANKTRANLIST><STMTTRN><TRNTYPE>DEBIT</TRNTYPE>"
+                + "<DTPOSTED>20240103</DTPOSTED><TRNAMT>-4.50</TRNAMT><NAME>Shop ofx2</NAME></STMTTRN></BANKTRANLIST>"
+                + "<LEDGERBAL><BALAMT>395.50</BALAMT><DTASOF>20240131</DTASOF></LEDGERBAL></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>");
+            ProgramHost.Command("setImportEncoding", "{\"enc\":\"windows-1252\",\"impfn\":\"" + ofx + "\"}");
+            ProgramHost.Command("do_impobj", "[]");
+            string acc = WaitFor(user, ts => ts.Any(t => t["description"].ToString() == "Shop ofx2")).Single(t => t["description"].ToString() == "Shop ofx2")["accountID"].ToString();
+            var row = Database.UsersData.getDBCommands(user).db.SelectAll("moneyaccounts").Rows.Cast<System.Data.DataRow>().Single(r => r["docid"].ToString() == acc);
+            Assert.Equal("2024-01-31", row["balanceDate"].ToString());
+            Assert.Equal("395.5", row["balance"].ToString());
+        }
+
+        [Fact]
         public void QifAndOfxGiveAccountsReadInTheChosenEncoding()
         {
             ProgramHost.Start();

@@ -78,9 +78,12 @@ namespace Talremex.Tests
         public void ASplitTransactionShowsItsPartsAndTheTotalStays()
         {
             var u = SignInWith("i7split@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", Today) }),
-                ("transactions", new[] { Trans("101", "100", "2026-12-01", "-100", "SUPERMARKET"), Trans("99", "100", "2026-11-20", "-10", "BUS") }));
-            var before = ProgramHost.Command("GetAccountsSummary", "11***2026***12***2026***all***");
+                ("transactions", new[] { Trans("101", "100", "2026-12-01", "-100", "SUPERMARKET"), Trans("99", "100", "2026-11-20", "-10", "BUS") }),
+                ("userSettings", new[] { new Dictionary<string, object> { { "label", "goalstartdt" }, { "value", "2026-11-01" } } }));
+            // November ends between the rows: its balance is built back from the account's over the split row
+            var before = ProgramHost.Command("GetAccountsSummary", "11***2026***11***2026***all***");
             var chart = ProgramHost.Command("getAllAccChart", "{\"mode\":\"day\"}");
+            var savings = ProgramHost.Command("RecalcSavings");
             ProgramHost.Command("splitTransAdd", "{\"parent_docid\":\"101\",\"ammount\":\"-60\",\"categories\":\"7,\"}");
             ProgramHost.Command("splitTransAdd", "{\"parent_docid\":\"101\",\"ammount\":\"-40\"}");
             var parts = Row(u, "transactions", "101")["children_l"].ToString().Split(',');
@@ -88,8 +91,9 @@ namespace Talremex.Tests
             Assert.Equal(-100, parts.Sum(p => double.Parse(Row(u, "transactions", p)["ammount"].ToString())));
             ProgramHost.Command("splitTransUpdate", "{\"docid\":\"" + parts[1] + "\",\"categories\":\"9,\"}");
             Assert.Equal("9,", Row(u, "transactions", parts[1])["categories"].ToString());
-            Assert.Equal(before, ProgramHost.Command("GetAccountsSummary", "11***2026***12***2026***all***"));
+            Assert.Equal(before, ProgramHost.Command("GetAccountsSummary", "11***2026***11***2026***all***"));
             Assert.Equal(chart, ProgramHost.Command("getAllAccChart", "{\"mode\":\"day\"}"));
+            Assert.Equal(savings, ProgramHost.Command("RecalcSavings"));
             Assert.Equal(parts[1], ProgramHost.Command("splitTransDelete", "{\"docid\":\"" + parts[0] + "\"}"));
             Assert.Null(Row(u, "transactions", parts[0]));
             Assert.Equal("-100", Row(u, "transactions", "101")["ammount"].ToString());

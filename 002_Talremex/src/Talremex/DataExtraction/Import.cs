@@ -569,7 +569,8 @@ namespace Talremex.DataExtraction
                     }
                 }
 
-                if (returnValue == "")
+                // Mono has no OleDb: its OleDbConnection throws, and the half-built object's finalizer ends the process
+                if (returnValue == "" && Type.GetType("Mono.Runtime") == null)
                 {
 
                     //http://www.connectionstrings.com/excel#p22
@@ -1136,7 +1137,7 @@ namespace Talremex.DataExtraction
                             }
                     }
 
-                    if (value == "")
+                    if (value == "" && !tag.StartsWith("/"))
                     {
                         lastOpenTag = tag;
                     }

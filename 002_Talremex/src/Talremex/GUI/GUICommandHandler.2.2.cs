@@ -109,7 +109,7 @@ namespace Talremex.GUI
                             string lastext = "";
                             var impfileDilaog = new OpenFileDialog();
                             impfileDilaog.InitialDirectory = "c:\\";
-                            impfileDilaog.Filter = "All Files|*.*|All Financial Types|*.htm;*.html;*.csv;*.xls;*.xlsm;*.xlsx;*.ods;*.qif;*.ofx;*.qfx;*.txt|Html files(*.htm,*.html)|*.htm*|csv files (*.csv)|*.csv|tsv files (*.tsv)|*.tsv|Excel files (*.xls,*.xlsx,*.xlsm)|*.ods|OpenDocument Spreadsheet (*.ods)|*.xls*|QIF files(*.qif)|*.qif|OFX files(*.ofx)|*.ofx|QFX files(*.qfx)|*.qfx|Text files(*.txt)|*.txt";
+                            impfileDilaog.Filter = "All Files|*.*|All Financial Types|*.htm;*.html;*.csv;*.xls;*.xlsm;*.xlsx;*.ods;*.qif;*.ofx;*.qfx;*.txt|Html files(*.htm,*.html)|*.htm*|csv files (*.csv)|*.csv|tsv files (*.tsv)|*.tsv|Excel files (*.xls,*.xlsx,*.xlsm)|*.xls*|OpenDocument Spreadsheet (*.ods)|*.ods|QIF files(*.qif)|*.qif|OFX files(*.ofx)|*.ofx|QFX files(*.qfx)|*.qfx|Text files(*.txt)|*.txt";
                             impfileDilaog.FilterIndex = 0;
                             impfileDilaog.RestoreDirectory = false;
 

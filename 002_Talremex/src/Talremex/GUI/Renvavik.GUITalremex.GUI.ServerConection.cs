@@ -398,7 +398,7 @@ namespace Talremex.GUI
                     if (Talremex.Database.UsersData.loadData("fr", out json, "", "") == false)
                     {
                         var sii_obj = new Dictionary<string, string>();
-                        sii_obj.Add("ts", argument);
+                        sii_obj.Add("ts", temp_ts.ToString());
                         sii_obj.Add("screen", Program.form1.GetScreen().ToString() );
                         sii_obj.Add("os", "WIN");
 

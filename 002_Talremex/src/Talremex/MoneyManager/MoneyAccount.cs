@@ -241,6 +241,9 @@ namespace Talremex.MoneyManager
                     for (int i = this.transactions.objlist.Count - 1; i >= 0; i--)
                     {
                         MoneyTransaction trans = this.transactions.objlist[i];
+                        // Child transactions neither take off their amount nor get a balance, as in the forward pass.
+                        if (trans.isChildTransaction())
+                            continue;
                         // In this pass a stored balance of exactly 0 counts as missing and is
                         // overwritten, unlike the forward pass.
                         bool flag = ((!double.IsNaN(trans.balance) && (trans.balance != 0.0)) ? 1 : 0) == 0;

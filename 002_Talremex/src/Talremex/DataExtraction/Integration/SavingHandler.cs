@@ -184,8 +184,8 @@ namespace Talremex.DataExtraction.Integration
                                     MoneyTransaction mt = new MoneyTransaction(dri, false);
                                     // Dates are compared as strings. This only works because both
                                     // sides use the same sortable date format, where text order
-                                    // equals date order.
-                                    if (mt.transactionDate.CompareTo(now_str) <= 0)
+                                    // equals date order. Split parts count in their parent.
+                                    if (mt.transactionDate.CompareTo(now_str) <= 0 && !mt.isChildTransaction())
                                     {
                                         trans.Add(mt);
                                     }
