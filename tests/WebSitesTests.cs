@@ -338,5 +338,21 @@ namespace Talremex.Tests
             Assert.True(userMatch.isEqual(new WebMacroHTMLElement(userMatch.element)));
             Assert.False(userMatch.isEqual(passMatch));
         }
+
+        [Fact]
+        public void TheInjectedPageScriptTypesIntoAFieldAndClicksAnElement()
+        {
+            // Issue 17: the browser has no engine here, so the script runs in Jint over a document of its own
+            var js = new Jint.Engine();
+            js.Execute(@"var clicked = '';
+function element(id) { return { id: id, value: '', removeAttribute: function () { },
+    getElementsByTagName: function () { return []; }, click: function () { clicked += id; } }; }
+var fields = { u1: element('u1'), go: element('go') };
+var document = { getElementById: function (id) { return fields[id] || null; } };");
+            js.Execute(FileEmbedder.lib_wrapper_jstools_js.contentString);
+            js.Execute("setInputText('u1', 'me@example.com'); doClick('go');");
+            Assert.Equal("me@example.com", js.Evaluate("fields.u1.value").ToString());
+            Assert.Equal("go", js.Evaluate("clicked").ToString());
+        }
     }
 }
