@@ -4,6 +4,9 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Talremex.Database;
@@ -138,6 +141,79 @@ namespace Talremex.Tests
             finally
             {
                 listener.Close();
+            }
+        }
+
+        /// <summary>
+        /// Renvavik.exe as its own process from a copy of the output folder (links, as gba's tests do), in a fresh home
+        /// (the sign-in page is shown, so it installs without asking), gets a newer ver.txt and Renvavik.gz from the
+        /// test: the copy's program file becomes the marked copy in Renvavik.gz, started again with the mode. It runs
+        /// under a name of its own: before it starts the updater, the program ends every other process of its name.
+        /// </summary>
+        [Fact]
+        public void AnUpdateIsInstalledByTheUpdaterWhichStartsTheNewProgramWithTheMode()
+        {
+            ServerStandInHost.Start();
+            string here = Path.GetDirectoryName(typeof(SchedulerTests).Assembly.Location);
+            string name = "Renvavik-i20-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string home = Path.Combine(ProgramHost.Home, name);
+            string exe = Path.Combine(home, "bin", name + ".exe");
+            Directory.CreateDirectory(home);
+            Process.Start("cp", "-rs \"" + here + "/.\" \"" + home + "/bin/\"").WaitForExit();
+            // the program writes gba.exe beside itself: not through the link
+            File.Delete(Path.Combine(home, "bin", "gba.exe"));
+            File.Copy(Path.Combine(here, "Renvavik.exe"), exe);
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/downloads/";
+            free.Stop();
+            File.WriteAllText(exe + ".config", File.ReadAllText(Path.Combine(here, "Talremex.Tests.dll.config"))
+                .Replace("http://127.0.0.1:18431/", "http://127.0.0.1:" + ServerStandInHost.Port + "/").Replace("http://127.0.0.1:18710/downloads/", url));
+
+            byte[] marked = File.ReadAllBytes(exe).Concat(System.Text.Encoding.ASCII.GetBytes("marked by the update test")).ToArray();
+            var update = new MemoryStream();
+            using (var gz = new GZipStream(update, CompressionMode.Compress, true))
+                gz.Write(marked, 0, marked.Length);
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            bool served = false;
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var ctx = listener.GetContext();
+                        bool program = ctx.Request.Url.AbsolutePath == "/downloads/Renvavik.gz";
+                        // once the update is served, the program started again finds none
+                        served |= program;
+                        byte[] body = program ? update.ToArray() : System.Text.Encoding.UTF8.GetBytes(served ? "4.1.0.7 " : "4.1.0.8 ");
+                        ctx.Response.OutputStream.Write(body, 0, body.Length);
+                        ctx.Response.Close();
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false };
+            info.EnvironmentVariables["HOME"] = home;
+            info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
+            info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
+            var first = Process.Start(info);
+            // the program started again: a process whose command line ends with the program's file and the mode
+            Func<int, string> cmdline = id => { try { return File.ReadAllText("/proc/" + id + "/cmdline").Replace('\0', ' ').TrimEnd(); } catch (IOException) { return ""; } };
+            Process again = null;
+            try
+            {
+                Assert.True(Until(() => (again = Process.GetProcesses().FirstOrDefault(p => cmdline(p.Id).EndsWith(exe + " show"))) != null, 90));
+                Assert.Equal(marked, File.ReadAllBytes(exe));
+            }
+            finally
+            {
+                listener.Close();
+                if (!first.HasExited) first.Kill();
+                if (again != null && !again.HasExited) again.Kill();
             }
         }
     }
