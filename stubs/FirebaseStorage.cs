@@ -14,23 +14,19 @@ namespace Firebase.Storage
 
     public class FirebaseStorageException : Exception
     {
-        public string RequestUrl { get; private set; }
         public string ResponseData { get; private set; }
 
         public FirebaseStorageException(string requestUrl, string responseData, Exception innerException = null)
             : base("Exception occured while processing the request.\nUrl: " + requestUrl + "\nResponse: " + responseData, innerException)
         {
-            RequestUrl = requestUrl;
             ResponseData = responseData;
         }
     }
 
     public class FirebaseMetaData
     {
-        public string Bucket { get; set; }
         public string Name { get; set; }
         public long Size { get; set; }
-        public DateTime TimeCreated { get; set; }
         public DateTime Updated { get; set; }
     }
 
@@ -157,10 +153,8 @@ namespace Firebase.Storage
                         throw NotFound();
                     return new FirebaseMetaData
                     {
-                        Bucket = storage.StorageBucket,
                         Name = ObjectName,
                         Size = fi.Length,
-                        TimeCreated = fi.CreationTimeUtc,
                         Updated = fi.LastWriteTimeUtc
                     };
                 }

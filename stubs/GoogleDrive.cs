@@ -27,7 +27,6 @@ namespace Google.Apis.Drive.v3.Data
     public class FileList
     {
         public IList<File> Files { get; set; }
-        public string NextPageToken { get; set; }
     }
 }
 
@@ -420,7 +419,6 @@ namespace Google.Apis.Drive.v3
         {
             public string Fields { get; set; }
             public event Action<IUploadProgress> ProgressChanged;
-            public Data.File ResponseBody { get; protected set; }
 
             protected abstract Data.File send();
 
@@ -429,8 +427,7 @@ namespace Google.Apis.Drive.v3
                 var progress = new UploadProgress();
                 try
                 {
-                    ResponseBody = send();
-                    progress.BytesSent = ResponseBody.Size ?? 0;
+                    progress.BytesSent = send().Size ?? 0;
                     progress.Status = UploadStatus.Completed;
                 }
                 catch (Exception e)

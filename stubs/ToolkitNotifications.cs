@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.Toolkit.Uwp.Notifications (Windows 10 toasts): only the members Talremex/Scheduler/NotificationsManager.cs calls.
-// There is no Windows toast service here: Show() keeps each toast in ToastNotificationManagerCompat.History
-// (the texts and arguments it would show), and Activate() raises OnActivated as a click on it would.
+// There is no Windows toast service here: Show() shows nothing, and Activate() raises OnActivated as a click on a
+// shown toast would.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,14 +18,6 @@ namespace Microsoft.Toolkit.Uwp.Notifications
     public static class ToastNotificationManagerCompat
     {
         public static event OnActivated OnActivated;
-
-        public static readonly List<ToastContentBuilder> History = new List<ToastContentBuilder>();
-
-        internal static void shown(ToastContentBuilder toast)
-        {
-            lock (History)
-                History.Add(toast);
-        }
 
         /// <summary>
         /// What a click on a shown toast does: raises OnActivated with the toast's arguments.
@@ -80,7 +72,6 @@ namespace Microsoft.Toolkit.Uwp.Notifications
     public class ToastContentBuilder
     {
         public ToastArguments Arguments { get; } = new ToastArguments();
-        public List<string> Texts { get; } = new List<string>();
 
         public ToastContentBuilder AddArgument(string key, string value)
         {
@@ -95,13 +86,11 @@ namespace Microsoft.Toolkit.Uwp.Notifications
 
         public ToastContentBuilder AddText(string text)
         {
-            Texts.Add(text);
             return this;
         }
 
         public void Show()
         {
-            ToastNotificationManagerCompat.shown(this);
         }
     }
 }

@@ -183,7 +183,8 @@ namespace Talremex.Cloud
         /// <summary>
         /// Handles one sync call. syncData is either "allowSync", "stopSync", or the client's last
         /// server timestamp optionally followed by delta parts, all joined by "**,**". The handler
-        /// gets "error", "locked", "syncStopped", "resync" or the new timestamp. The return value
+        /// gets "error", "locked", "syncStopped", "resync" or the new timestamp followed by the incoming
+        /// changes, joined by "**,**". The return value
         /// is true only when sync was allowed, a resync was requested, or the call completed.
         /// </summary>
         public virtual bool ClientSyncDeltaUD(FFUser.signInInfo sii, string syncData, responseHandler SyncDeltaUDResponseHandler, bool resync = false)
@@ -521,7 +522,7 @@ namespace Talremex.Cloud
                 }
                 catch (System.Exception) { }//do nothing if lock is not removed
 
-                //return new timestamp to client
+                //return new timestamp and the incoming changes to client
 
 
                 SyncDeltaUDResponseHandler("ClientSyncDeltaUD", syncData, clientLastTime.ToString(), -1);

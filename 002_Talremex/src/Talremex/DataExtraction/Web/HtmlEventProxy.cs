@@ -36,13 +36,6 @@ namespace Talremex.DataExtraction.Web
             return proxy;
         }
 
-        public void Detach()
-        {
-            if (htmlElement == null) return;
-            htmlElement.detachEvent(eventName, this);
-            htmlElement = null;
-        }
-
         #region IReflect
         public FieldInfo GetField(string name, BindingFlags bindingAttr) { return typeIReflectImplementation.GetField(name, bindingAttr); }
         public FieldInfo[] GetFields(BindingFlags bindingAttr) { return typeIReflectImplementation.GetFields(bindingAttr); }

@@ -1,5 +1,3 @@
-using mshtml;
-
 namespace Talremex.DataExtraction.Web
 {
     /// <summary>
@@ -12,19 +10,6 @@ namespace Talremex.DataExtraction.Web
         public WebBrowserManager(FFBrowser _browser)
         {
             browser = _browser;
-        }
-
-        /// <summary>
-        /// The page now shown, or null when the browser has no document.
-        /// </summary>
-        public HTMLDocument document
-        {
-            get
-            {
-                if (browser == null || browser.IsDisposed || browser.Document == null)
-                    return null;
-                return browser.Document.DomDocument as HTMLDocument;
-            }
         }
     }
 }
