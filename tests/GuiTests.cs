@@ -63,9 +63,9 @@ namespace Talremex.Tests
             // A second start of the program, in its own application domain with its own data folder,
             // so that its exit does not end the program the other tests share.
             ProgramHost.Start();
-            AppDomain domain = AppDomain.CreateDomain("i4-start", null, AppDomain.CurrentDomain.SetupInformation);
+            AppDomain domain = AppDomain.CreateDomain("second-start", null, AppDomain.CurrentDomain.SetupInformation);
             var run = (SecondStart)domain.CreateInstanceAndUnwrap(typeof(SecondStart).Assembly.FullName, typeof(SecondStart).FullName);
-            Assert.Equal("default\\signin.htm", run.Start(Path.Combine(ProgramHost.Home, "i4-start")));
+            Assert.Equal("default\\signin.htm", run.Start(Path.Combine(ProgramHost.Home, "second-start")));
             Assert.Equal(7, run.Exit(7));
         }
 

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Talremex.Tests
 {
-    /// <summary>Issue 6: importing a file of transactions (Import, ODSParser, CsvParser, the table finder).</summary>
+    /// <summary>Importing a file of transactions (Import, ODSParser, CsvParser, the table finder).</summary>
     public class ImportTests
     {
         // Ref and Note are empty in the data rows: an ODS writes them as one cell repeated twice.

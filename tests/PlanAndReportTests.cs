@@ -86,7 +86,7 @@ namespace Talremex.Tests
         internal static int RunExample(string commands, out string output, string user = null)
         {
             string dir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "examples", "GuiExample", "bin", "Release"));
-            string exe = Path.Combine(dir, "GuiExample-i5-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
+            string exe = Path.Combine(dir, "GuiExample-copy-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
             string home = Path.Combine(ProgramHost.Home, Path.GetFileNameWithoutExtension(exe));
             File.Copy(Path.Combine(dir, "GuiExample.exe"), exe);
             File.WriteAllText(exe + ".config", File.ReadAllText(Path.Combine(dir, "GuiExample.exe.config")).Replace("http://127.0.0.1:18431/", "http://127.0.0.1:" + ServerStandInHost.Port + "/"));

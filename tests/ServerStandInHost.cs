@@ -13,7 +13,7 @@ namespace Talremex.Tests
 {
     /// <summary>
     /// Starts the server stand-in (stubs/ServerStandIn) once for the test run on a free loopback port
-    /// (test runs of other worktrees on this machine run their own), with its data in a fresh temporary
+    /// (other test runs on this machine run their own), with its data in a fresh temporary
     /// folder, points the program's ServerUrl at it, and signs users in through the program's own
     /// commands.
     /// </summary>

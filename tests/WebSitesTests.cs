@@ -17,7 +17,7 @@ using Xunit;
 namespace Talremex.Tests
 {
     /// <summary>
-    /// Issue 12: bank sites. The rules of table finding and element matching run on pages made
+    /// Bank sites. The rules of table finding and element matching run on pages made
     /// here, parsed by the document stand-in (stubs/mshtmlDocument.cs).
     /// </summary>
     public class WebSitesTests
@@ -358,7 +358,7 @@ namespace Talremex.Tests
         [Fact]
         public void TheInjectedPageScriptTypesIntoAFieldAndClicksAnElement()
         {
-            // Issue 17: the browser has no engine here, so the script runs in Jint over a document of its own
+            // the browser has no engine here, so the script runs in Jint over a document of its own
             var js = new Jint.Engine();
             js.Execute(@"var clicked = '';
 function element(id) { return { id: id, value: '', removeAttribute: function () { },
