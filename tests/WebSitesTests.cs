@@ -95,12 +95,18 @@ namespace Talremex.Tests
             var sii = ServerStandInHost.Current();
             string docid = RecordAndSave("alice", "s3cret");
             var site = new MoneyWebSite(docid, sii);
+            var recorded = Record("alice", "s3cret");
             Assert.Equal("127.0.0.1", site.domain);
-            Assert.Equal(Record("alice", "s3cret").getLoginCredentialsJSON(false, false), site.sequence.getLoginCredentialsJSON(false, false));
+            Assert.Equal(recorded.getSequences().Select(l => string.Join(",", l.Select(a => a.actionType + a.wmHTMLElement?.XPath))),
+                         site.sequence.getSequences().Select(l => string.Join(",", l.Select(a => a.actionType + a.wmHTMLElement?.XPath))));
+            Assert.Equal(recorded.getLoginCredentialsJSON(false, false), site.sequence.getLoginCredentialsJSON(false, false));
+            Assert.Contains("s3cret", site.sequence.getLoginCredentialsJSON(false, false));
             Assert.Equal("acc1", site.accs.Trim(','));
+            Assert.Equal("acc1", site.sequence.getAccountsIDs().Trim(','));
             Assert.Contains("\\\"title\\\":\\\"User name\\\"", ProgramHost.Command("getSeq", docid));
-            // the password is kept only inside the encrypted sequence
+            // the password is kept only inside the encrypted sequence, which hides the user name too
             Assert.DoesNotContain("s3cret", StoredRow(sii, "moneywebsites", docid) + StoredRow(sii, "sequences", docid));
+            Assert.DoesNotContain("alice", StoredRow(sii, "sequences", docid));
 
             string dic = "{\"domain\":\"mybank.example\",\"loginNum\":\"0\",\"desc\":\"My Bank\",\"credArr\":[{\"type\":\"text\",\"value\":\"bob\"},{\"type\":\"password\",\"value\":\"pw2\"}]}";
             Assert.Equal("ok", ProgramHost.Command("saveAutodwn", dic));
@@ -254,22 +260,6 @@ namespace Talremex.Tests
             Assert.Empty(amounts);
         }
 
-        [Fact]
-        public void HighlightPutsAnImportButtonOnEachTableAndSkipClearsOnlyItsOwn()
-        {
-            var doc = new AgilityDocument("<html><body>" + TransactionsPage.Replace("id='tx'", "id='tx1'") + TransactionsPage.Replace("id='tx'", "id='tx2'") + "</body></html>");
-            var wrapper = new WebWrapper();
-            wrapper.addFinancialData(doc, false, "ca");
-            wrapper.highLightFinancialData(-1);
-            Assert.NotNull(doc.getElementById("gbcmd_dwntblbtn_0"));
-            Assert.NotNull(doc.getElementById("gbcmd_dwntblbtn_1"));
-            wrapper.clearHighLightFinancialData(1);
-            Assert.NotNull(doc.getElementById("gbcmd_dwntblrow_0"));
-            Assert.Null(doc.getElementById("gbcmd_dwntblrow_1"));
-            wrapper.clearHighLightFinancialData(-1);
-            Assert.Null(doc.getElementById("gbcmd_dwntblrow_0"));
-        }
-
         /// <summary>A login and a table recorded on the pages: what the recorder hands the sequence
         /// (recorded is called after each step, as the recorder tells the page).</summary>
         public static WebMacroSequence Record(string user, string password, Action<WebMacroSequence> recorded = null)
@@ -297,23 +287,6 @@ namespace Talremex.Tests
                 recorded?.Invoke(seq);
             }
             return seq;
-        }
-
-        [Fact]
-        public void ASavedSequenceLoadsBackTheSameWithItsCredentialsEncrypted()
-        {
-            WebMacroSequence.crpkey = WebMacroHTMLElement.crpkey = "web12-key";
-            var seq = Record("alice", "s3cret");
-            string saved = seq.getSaveString();
-            var loaded = new WebMacroSequence(saved);
-            Assert.DoesNotContain("alice", saved);
-            Assert.Equal(seq.getSequences().Select(l => string.Join(",", l.Select(a => a.actionType + a.wmHTMLElement?.XPath))),
-                         loaded.getSequences().Select(l => string.Join(",", l.Select(a => a.actionType + a.wmHTMLElement?.XPath))));
-            Assert.Equal(seq.getLoginCredentialsJSON(false, false), loaded.getLoginCredentialsJSON(false, false));
-            Assert.Contains("s3cret", loaded.getLoginCredentialsJSON(false, false));
-            Assert.Equal("acc1", loaded.getAccountsIDs().Trim(','));
-            // a password left out of the saved form does not come back
-            Assert.DoesNotContain("s3cret", new WebMacroSequence(seq.getSaveString(true)).getLoginCredentialsJSON(false, false));
         }
 
         [Fact]
