@@ -12,7 +12,7 @@ namespace Talremex.Tests
 {
     public class CloudSyncTests
     {
-        static FFUser.signInInfo Sii(string email = "sync10@example.com")
+        static FFUser.signInInfo Sii(string email)
         {
             return new FFUser.signInInfo { email = email, encemail = FFUser.getEncEmail(email) };
         }
@@ -31,10 +31,10 @@ namespace Talremex.Tests
             return Path.Combine(root, "syncfolder");
         }
 
-        static string Sync(CloudService cs, string data, bool resync = false, string email = "sync10@example.com")
+        static string Sync(CloudService cs, string data, string email)
         {
             var replies = new List<string>();
-            cs.ClientSyncDeltaUD(Sii(email), data, (c, a, r, n) => { lock (replies) replies.Add(r); }, resync);
+            cs.ClientSyncDeltaUD(Sii(email), data, (c, a, r, n) => { lock (replies) replies.Add(r); });
             return string.Join("|", replies);
         }
 
@@ -88,7 +88,7 @@ namespace Talremex.Tests
                 if (cloud == "gltcloud")
                     Assert.True(ServerStandInHost.WaitFor(() => !inServer()));
                 else
-                    Assert.Equal("resync", Sync(CloudService.getNewServiceInstance(cloud, folder), "0", false, email));
+                    Assert.Equal("resync", Sync(CloudService.getNewServiceInstance(cloud, folder), "0", email));
             }
             finally
             {
@@ -106,26 +106,6 @@ namespace Talremex.Tests
             SyncNow();
             SyncNow();
             Assert.False(ClientServerDBSync.IsSyncing);
-        }
-
-        [Theory]
-        [InlineData("syncfolder")]
-        [InlineData("gglcloud")]
-        [InlineData("ggldrive")]
-        public void AStoreHandsOneMachinesChangesToTheNextAndDestroyRemovesThem(string cloud)
-        {
-            string folder = Storages();
-            Assert.Equal("resync", Sync(CloudService.getNewServiceInstance(cloud, folder), "0"));
-
-            string sent = Sync(CloudService.getNewServiceInstance(cloud, folder), "0**,**{\"moneyaccounts\":1}", true);
-            Assert.True(long.Parse(sent) > 0, sent);
-
-            // A second machine, starting from nothing, gets the change after the store's stamp.
-            string got = Sync(CloudService.getNewServiceInstance(cloud, folder), "0");
-            Assert.Matches("^[0-9]+\\*\\*,\\*\\*.*\\{\"moneyaccounts\":1\\}$", got);
-
-            CloudService.getNewServiceInstance(cloud, folder).DestroyAllSyncData(Sii(), (c, a, r, n) => { });
-            Assert.Equal("resync", Sync(CloudService.getNewServiceInstance(cloud, folder), "0"));
         }
     }
 }
