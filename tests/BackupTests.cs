@@ -27,24 +27,6 @@ namespace Talremex.Tests
         }
 
         [Fact]
-        public void AttachmentsTravelBesideTheBackupAndComeBackWithTheRestore()
-        {
-            var sii = User("i7bk1");
-            var dir = Path.Combine(ProgramHost.Home, "bk1");
-            Directory.CreateDirectory(dir);
-            var tat = Path.Combine(UsersData.getUserLocalDir("i7bk1"), "tat");
-            Directory.CreateDirectory(tat);
-            File.WriteAllText(Path.Combine(tat, "555.txt"), "receipt");
-            var gb = Path.Combine(dir, "one.gb");
-
-            Assert.NotEqual("invalid", UserBackup.backup(gb, sii));
-            Assert.Equal("receipt", File.ReadAllText(Path.Combine(dir, "Renvavik Backup Files", "555.txt")));
-            File.Delete(Path.Combine(tat, "555.txt"));
-            Assert.Equal("ok", UserBackup.restore(gb, sii));
-            Assert.Equal("receipt", File.ReadAllText(Path.Combine(tat, "555.txt")));
-        }
-
-        [Fact]
         public void AMissingOrDamagedBackupIsRefusedAndTheDataStays()
         {
             var sii = User("i7bk2");

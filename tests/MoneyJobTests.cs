@@ -198,13 +198,22 @@ namespace Talremex.Tests
         {
             var u = SignInWith("i7bkjob@example.com", ("moneylabels", new[] { new Dictionary<string, object> { { "label", "Food" }, { "color", "#FBB735" } } }),
                 ("transactions", new[] { Trans("101", "1", "2026-12-01", "-20", "BREAD") }));
-            var gb = Path.Combine(ProgramHost.Home, "i7job.gb");
+            var dir = Path.Combine(ProgramHost.Home, "bkjob");
+            Directory.CreateDirectory(dir);
+            var tat = Path.Combine(UsersData.getUserLocalDir(u), "tat");
+            Directory.CreateDirectory(tat);
+            File.WriteAllText(Path.Combine(tat, "555.txt"), "receipt");
+            var gb = Path.Combine(dir, "i7job.gb");
             Assert.NotEqual("invalid", CommandWithFileDialog("backup", gb));
             Assert.True(File.Exists(gb));
+            // the attachments travel beside the backup and come back with the restore
+            Assert.Equal("receipt", File.ReadAllText(Path.Combine(dir, "Renvavik Backup Files", "555.txt")));
+            File.Delete(Path.Combine(tat, "555.txt"));
             var del = new Dictionary<string, object> { { "docid", "101" } };
             UsersData.getDBCommands(u).delete("transactions", ref del);
             Assert.Equal("ok", CommandWithFileDialog("restore", gb));
             Assert.NotNull(Row(u, "transactions", "101"));
+            Assert.Equal("receipt", File.ReadAllText(Path.Combine(tat, "555.txt")));
 
             var sii = ServerStandInHost.Current();
             Thread.Sleep(1100);
