@@ -19,11 +19,11 @@ namespace Talremex.Tests
             return File.Exists(log) ? File.ReadAllLines(log) : new string[0];
         }
 
-        /// <summary>The arg of the first post of cmd (after the first skip posts) that contains text.</summary>
-        static string Posted(string cmd, string text, int skip = 0)
+        /// <summary>The arg of the first post of cmd that contains text.</summary>
+        static string Posted(string cmd, string text)
         {
             string found = null;
-            Assert.True(ServerStandInHost.WaitFor(() => (found = Posts(cmd).Skip(skip).Select(l => ser.Deserialize<Dictionary<string, string>>(l)["arg"]).FirstOrDefault(a => a.Contains(text))) != null), cmd + " with " + text + " did not reach the stand-in");
+            Assert.True(ServerStandInHost.WaitFor(() => (found = Posts(cmd).Select(l => ser.Deserialize<Dictionary<string, string>>(l)["arg"]).FirstOrDefault(a => a.Contains(text))) != null), cmd + " with " + text + " did not reach the stand-in");
             return found;
         }
 
@@ -44,24 +44,6 @@ namespace Talremex.Tests
             Assert.Equal("0", expired["dl"]);
         }
 
-        [Fact]
-        public void UsageStatsAndErrorReportsReachTheStandInWithWhatTheProgramSends()
-        {
-            ServerStandInHost.SignIn("ustats1@example.com", "pw");
-            int n = Posts("send_ustats").Length;
-            ProgramHost.Command("send_ustats");
-            var stats = ser.Deserialize<Dictionary<string, object>>(Posted("send_ustats", "ustats1@example.com", n));
-            Assert.Equal(FFUser.getEncEmail("ustats1@example.com"), stats["encemail"]);
-            Assert.Equal(GUICommandHandler.getMachineID(), stats["machineID"]);
-
-            ProgramHost.Command("reportError", "{\"usrdesc\":\"the report button\",\"str\":\"payload-r1\",\"type\":\"user\"}");
-            var rows = ser.Deserialize<List<List<string>>>(Posted("logError", "payload-r1"));
-            var report = rows[0].Zip(rows[1], (k, v) => new KeyValuePair<string, string>(k, v)).ToDictionary(p => p.Key, p => p.Value);
-            Assert.Equal("\"UserErrorReport\"", report["errorCode"]);
-            Assert.StartsWith("\"the report button", report["errorMsg"]);
-            Assert.Equal("ustats1@example.com", report["user"]);
-        }
-    
         [Fact]
         public void SiteStatsReachTheStandInWithTheLoginValuesHidden()
         {

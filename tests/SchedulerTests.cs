@@ -18,6 +18,8 @@ namespace Talremex.Tests
 {
     public class SchedulerTests
     {
+        static readonly CBJSONSerializer ser = CBJSONSerializer.instance;
+
         static bool Until(Func<bool> done, int seconds = 10)
         {
             var until = DateTime.Now.AddSeconds(seconds);
@@ -41,7 +43,7 @@ namespace Talremex.Tests
         }
 
         [Fact]
-        public void TheMinutesTickShowsTheReminderAndReportsUsageAndALoggedErrorReachesTheServer()
+        public void TheMinutesTickShowsTheReminderAndReportsUsageAndLoggedAndReportedErrorsReachTheServer()
         {
             ServerStandInHost.SignIn("sched10@example.com", "pw");
             var sii = ServerStandInHost.Current();
@@ -57,7 +59,11 @@ namespace Talremex.Tests
                 var tick = typeof(ScheduleManager).GetMethod("timer_Tick_Minutes", BindingFlags.NonPublic | BindingFlags.Static);
                 ProgramHost.OnUi(() => tick.Invoke(null, new object[] { null, EventArgs.Empty }));
                 Assert.True(Until(() => ProgramHost.OnUi(() => Application.OpenForms.OfType<NotifyForm>().Any(f => f.Visible))));
-                Assert.True(ServerStandInHost.WaitFor(() => Posts("send_ustats").Any(l => l.Contains(sii.encemail))));
+                string stats = null;
+                Assert.True(ServerStandInHost.WaitFor(() => (stats = Posts("send_ustats").Where(l => l.Contains(sii.encemail)).Select(l => ser.Deserialize<Dictionary<string, string>>(l)["arg"]).FirstOrDefault()) != null));
+                var sent = ser.Deserialize<Dictionary<string, object>>(stats);
+                Assert.Equal(sii.encemail, sent["encemail"]);
+                Assert.Equal(GUICommandHandler.getMachineID(), sent["machineID"]);
             }
             finally
             {
@@ -65,6 +71,16 @@ namespace Talremex.Tests
             }
             ErrorLogger.logError("sched10", "logged by the minutes tick test");
             Assert.True(ServerStandInHost.WaitFor(() => Posts("logError").Any(l => l.Contains("logged by the minutes tick test"))));
+
+            // a report the user sends from the page is not queued but sent at once
+            ProgramHost.Command("reportError", "{\"usrdesc\":\"the report button\",\"str\":\"payload-r1\",\"type\":\"user\"}");
+            string posted = null;
+            Assert.True(ServerStandInHost.WaitFor(() => (posted = Posts("logError").Where(l => l.Contains("payload-r1")).Select(l => ser.Deserialize<Dictionary<string, string>>(l)["arg"]).FirstOrDefault()) != null));
+            var rows = ser.Deserialize<List<List<string>>>(posted);
+            var report = rows[0].Zip(rows[1], (k, v) => new KeyValuePair<string, string>(k, v)).ToDictionary(p => p.Key, p => p.Value);
+            Assert.Equal("\"UserErrorReport\"", report["errorCode"]);
+            Assert.StartsWith("\"the report button", report["errorMsg"]);
+            Assert.Equal(sii.email, report["user"]);
         }
 
         [Fact]
