@@ -96,8 +96,11 @@ namespace Talremex.Tests
             ScheduleManager.timer_Tick_Daily(null, EventArgs.Empty);
             Func<string> balance = () => db.db.SelectWhere("moneyaccounts", new Dictionary<string, object> { { "docid", "1010001" } }).Rows[0]["balance"].ToString();
             Assert.True(ServerStandInHost.WaitFor(() => balance() == "125"), balance());
+            // the rates the stand-in serves from its data file, stored as the program received them
+            string served = File.ReadAllText(ServerStandInHost.Server.Data("forexRates.json")).Trim();
             string rates = "";
             Assert.True(ServerStandInHost.WaitFor(() => UsersData.loadData("fxrates", out rates) && rates.Length > 0));
+            Assert.Equal(served, rates);
         }
 
         [Fact]
