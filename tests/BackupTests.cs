@@ -29,25 +29,25 @@ namespace Talremex.Tests
         [Fact]
         public void AMissingOrDamagedBackupIsRefusedAndTheDataStays()
         {
-            var sii = User("i7bk2");
+            var sii = User("bkdamaged");
             var bad = Path.Combine(ProgramHost.Home, "damaged.gb");
             File.WriteAllText(bad, "not a backup");
             Assert.Equal("invalid", UserBackup.restore(Path.Combine(ProgramHost.Home, "absent.gb"), sii));
-            Assert.Equal("9001,9002", Docids("i7bk2"));
+            Assert.Equal("9001,9002", Docids("bkdamaged"));
             Assert.Equal("invalid", UserBackup.restore(bad, sii));
-            Assert.Equal("9001,9002", Docids("i7bk2"));
+            Assert.Equal("9001,9002", Docids("bkdamaged"));
         }
 
         [Fact]
         public void AJsonBackupRestoresEveryRow()
         {
-            var sii = User("i7bk3");
+            var sii = User("bkjson");
             var json = Path.Combine(ProgramHost.Home, "bk3.gb");
             File.WriteAllText(json, CBJSONSerializer.instance.Serialize(new Dictionary<string, object> {
                 { "moneylabels", new[] { new Dictionary<string, object> { { "docid", "1" }, { "label", "Food" } } } },
                 { "transactions", new[] { MoneyTests.Trans("9101", "1", "2026-10-01", "-1", "A"), MoneyTests.Trans("9102", "1", "2026-10-02", "-2", "B") } } }));
             Assert.Equal("ok", UserBackup.restore(json, sii));
-            Assert.Equal("9101,9102", Docids("i7bk3"));
+            Assert.Equal("9101,9102", Docids("bkjson"));
         }
     }
 }

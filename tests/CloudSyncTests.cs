@@ -21,7 +21,7 @@ namespace Talremex.Tests
         static string Storages()
         {
             ProgramHost.Start();
-            string root = Path.Combine(ProgramHost.Home, "cloud10");
+            string root = Path.Combine(ProgramHost.Home, "clouds");
             Environment.SetEnvironmentVariable("RENVAVIK_GDRIVE_DIR", Path.Combine(root, "gdrive"));
             Environment.SetEnvironmentVariable("RENVAVIK_FIREBASE_DIR", Path.Combine(root, "firebase"));
             string tokenDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".credentials/drive-dotnet-quickstart.json");
@@ -54,10 +54,10 @@ namespace Talremex.Tests
         [InlineData("ggldrive")]
         public void SyncNowCarriesAUsersDataToASecondMachineAndDestroyAllSyncRemovesIt(string cloud)
         {
-            string email = cloud + "10@example.com";
+            string email = "sync-" + cloud + "@example.com";
             string folder = Storages() + "-" + cloud;
             // the own cloud's copy: the server stand-in keeps it in a folder of its own
-            string serverCopy = ServerStandInHost.Start().Data("sync", cloud + "10_example.com");
+            string serverCopy = ServerStandInHost.Start().Data("sync", "sync-" + cloud + "_example.com");
             Func<bool> inServer = () => Directory.Exists(serverCopy) && Directory.GetFiles(serverCopy, "index.json", SearchOption.AllDirectories).Length > 0;
             string settings = "{\"cloud\":\"" + cloud + "\",\"syncfolder\":\"" + folder + "\",\"syncchk\":\"True\"";
             ServerStandInHost.SignIn(email, "pw");
@@ -100,7 +100,7 @@ namespace Talremex.Tests
         [Fact]
         public void ASyncWithACloudThatHasNoServiceLeavesLaterSyncsFree()
         {
-            ServerStandInHost.SignIn("nocloud10@example.com", "pw");
+            ServerStandInHost.SignIn("nocloud@example.com", "pw");
             ProgramHost.Command("saveUserSettings", "{\"cloud\":\"nocloud\",\"syncchk\":\"True\"}");
             // the second call finds the sync allowed and goes on to the sync itself
             SyncNow();

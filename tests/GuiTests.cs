@@ -27,8 +27,8 @@ namespace Talremex.Tests
             finally { UsersData.saveData("lu", lu); }
 
             // get_lng reads what the page stored as "lng.<language>"; an unknown language gets "".
-            ProgramHost.Command("saveData***lng.i4", "{\"name\":\"i4\"}");
-            Assert.Equal("{\"name\":\"i4\"}", ProgramHost.Command("get_lng", "i4"));
+            ProgramHost.Command("saveData***lng.stored", "{\"name\":\"stored\"}");
+            Assert.Equal("{\"name\":\"stored\"}", ProgramHost.Command("get_lng", "stored"));
             Assert.Equal("", ProgramHost.Command("get_lng", "xx"));
 
             // load_lng reads the embedded file under lib\; unknown files and paths out of lib get "".
@@ -47,7 +47,7 @@ namespace Talremex.Tests
             Assert.Equal("", ProgramHost.Command("maximize", ""));
             Assert.Equal("", ProgramHost.Command("normalwin", ""));
 
-            ProgramHost.Command("window.location", "default/conto.htm?{\"email\":\"gui4@example.com\"}");
+            ProgramHost.Command("window.location", "default/conto.htm?{\"email\":\"gui@example.com\"}");
             Assert.Equal("default\\conto.htm", Program.form1.guimanager.loadedFile.fileName);
             // Under Mono the browser keeps no text; the page must hold what GUIManager and dispatch need.
             string page = Program.form1.guimanager.loadedFile.contentString;

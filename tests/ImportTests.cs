@@ -27,7 +27,7 @@ namespace Talremex.Tests
             new[] { "20/01/2024", "", "", "Rent", "-800.00" },
         };
 
-        static string Temp(string ext) => Path.Combine(Path.GetTempPath(), "imp6-" + Guid.NewGuid().ToString("N") + ext);
+        static string Temp(string ext) => Path.Combine(Path.GetTempPath(), "import-" + Guid.NewGuid().ToString("N") + ext);
 
         static string Write(string ext, string tag, params string[] sheets)
         {
@@ -87,11 +87,11 @@ namespace Talremex.Tests
             Assert.Equal("Salary" + descSuffix, byDate["2024-01-15"].description);
         }
 
-        const string Email = "import6@example.com";
+        const string Email = "import@example.com";
 
         static string SignIn()
         {
-            ServerStandInHost.SignIn(Email, "pw6");
+            ServerStandInHost.SignIn(Email, "pw-import");
             return ServerStandInHost.Current().encemail;
         }
 
@@ -231,7 +231,7 @@ namespace Talremex.Tests
             // the GUI example as its own process: the test host would outlive what ends the program
             string user = SignIn(), notABook = Temp(".xlsx"), output;
             File.WriteAllText(notABook, "hello\nworld\n");
-            int code = PlanAndReportTests.RunExample("signIn {\"email\":\"" + Email + "\",\"pass\":\"pw6\",\"rmb\":false}\nopenFile " + notABook + "\ngetLastUser\nexit\n", out output, user);
+            int code = PlanAndReportTests.RunExample("signIn {\"email\":\"" + Email + "\",\"pass\":\"pw-import\",\"rmb\":false}\nopenFile " + notABook + "\ngetLastUser\nexit\n", out output, user);
             Assert.Contains("openFile -> excelerror", output);
             Assert.Contains("getLastUser -> " + Email, output);
             Assert.Equal(0, code);

@@ -45,10 +45,10 @@ namespace Talremex.Tests
         [Fact]
         public void DataCommandsStoreReadAndDestroyTheUsersData()
         {
-            var u = SignInWith("i7data@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", Today) }),
+            var u = SignInWith("jobdata@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", Today) }),
                 ("transactions", new[] { Trans("101", "100", "2026-12-01", "-20", "GROCERY STORE") }));
-            Assert.Equal("", ProgramHost.Command("saveData***i7note***cu", "remember me"));
-            Assert.Equal("remember me", ProgramHost.Command("loadData***i7note***cu"));
+            Assert.Equal("", ProgramHost.Command("saveData***jobnote***cu", "remember me"));
+            Assert.Equal("remember me", ProgramHost.Command("loadData***jobnote***cu"));
             Assert.Contains("\"description\":\"GROCERY STORE\"", ProgramHost.Command("getTransAutoComplete", "GROC"));
             Assert.Equal("", ProgramHost.Command("getTransAutoComplete", "NOTHING"));
             ProgramHost.Command("destroyall");
@@ -59,7 +59,7 @@ namespace Talremex.Tests
         [Fact]
         public void AccountCommandsSummariseChangeCurrencyAndMoveTransactions()
         {
-            var u = SignInWith("i7acc@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", "2026-11-30"), Account("200", "Old", "ca", "0", "2026-11-30") }),
+            var u = SignInWith("jobacc@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", "2026-11-30"), Account("200", "Old", "ca", "0", "2026-11-30") }),
                 ("transactions", new[] { Trans("101", "100", "2026-12-01", "-20", "RENT"), Trans("201", "200", "2026-12-02", "-5", "FEE") }));
             ProgramHost.Command("refreshBalances");
             Assert.Equal("480", Row(u, "moneyaccounts", "100")["balance"].ToString());
@@ -77,7 +77,7 @@ namespace Talremex.Tests
         [Fact]
         public void ASplitTransactionShowsItsPartsAndTheTotalStays()
         {
-            var u = SignInWith("i7split@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", Today) }),
+            var u = SignInWith("jobsplit@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", Today) }),
                 ("transactions", new[] { Trans("101", "100", "2026-12-01", "-100", "SUPERMARKET"), Trans("99", "100", "2026-11-20", "-10", "BUS") }),
                 ("userSettings", new[] { new Dictionary<string, object> { { "label", "goalstartdt" }, { "value", "2026-11-01" } } }));
             // November ends between the rows: its balance is built back from the account's over the split row
@@ -103,7 +103,7 @@ namespace Talremex.Tests
         public void DuplicatesAreRemovedAndAMonthlyPaymentIsFoundAsARecurrence()
         {
             var dup = Trans("106", "100", "2026-12-01", "-3", "COFFEE"); dup["sdo"] = "105";
-            var u = SignInWith("i7dbl@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", Today) }),
+            var u = SignInWith("jobdbl@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", Today) }),
                 ("transactions", new[] { Trans("101", "100", "2026-09-05", "-40", "GYM CLUB"), Trans("102", "100", "2026-10-05", "-40", "GYM CLUB"),
                     Trans("103", "100", "2026-11-04", "-40", "GYM CLUB"), Trans("105", "100", "2026-12-01", "-3", "COFFEE"), dup }));
             Assert.Equal("1", ProgramHost.Command("delDblTrans"));
@@ -117,7 +117,7 @@ namespace Talremex.Tests
         public void AnOverdraftAlertAppearsAndIsDiscarded()
         {
             var acc = Account("100", "Main", "ca", "-50", Today); acc["ld"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            var u = SignInWith("i7alert@example.com", ("moneyaccounts", new[] { acc }),
+            var u = SignInWith("jobalert@example.com", ("moneyaccounts", new[] { acc }),
                 ("transactions", new[] { Trans("101", "100", "2026-12-01", "-20", "RENT", "5,"), Trans("102", "100", "2026-12-02", "-30", "SHOP", "5,") }));
             Assert.Contains("\"numOfAlerts\":1,", ProgramHost.Command("Alerts", "none"));
             var alert = Select(u, "userAlerts", "label", "Overdraft").Rows[0];
@@ -137,7 +137,7 @@ namespace Talremex.Tests
         [Fact]
         public void LabelCommandsLinkACardPaymentAndLabelSimilarTransactions()
         {
-            var u = SignInWith("i7lbl@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", Today), Account("200", "Visa", "cc", "-1500", Today) }),
+            var u = SignInWith("joblbl@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", Today), Account("200", "Visa", "cc", "-1500", Today) }),
                 ("transactions", new[] { Trans("101", "100", "2026-12-10", "-1500", "VISA PAYMENT", "", "cc", "", "2000"),
                     Trans("201", "200", "2026-12-08", "-1500", "VISA STATEMENT", "", "e", "", "-1500"),
                     Trans("102", "100", "2026-11-05", "-40", "GYM CLUB"), Trans("103", "100", "2026-12-05", "-40", "GYM CLUB") }));
@@ -154,7 +154,7 @@ namespace Talremex.Tests
         public void SavingsGoalChartAndGraphTotalsComeFromTheUsersData()
         {
             string lastMonth = DateTime.Now.AddMonths(-1).ToString("yyyy-MM-05"), thisMonth = DateTime.Now.ToString("yyyy-MM-01");
-            SignInWith("i7sav@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "1000", Today) }),
+            SignInWith("jobsav@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "1000", Today) }),
                 ("transactions", new[] { Trans("101", "100", lastMonth, "300", "SALARY", "", "i"), Trans("102", "100", thisMonth, "-100", "RENT") }),
                 ("userSettings", new[] { new Dictionary<string, object> { { "label", "goalstartdt" }, { "value", DateTime.Now.AddMonths(-2).ToString("yyyy-MM-dd") } },
                     new Dictionary<string, object> { { "label", "goalperiod" }, { "value", "threemnth" } } }),
@@ -196,14 +196,14 @@ namespace Talremex.Tests
         [Fact]
         public void BackUpChangeAndRestoreGivesTheDataAsAtBackupAndAutoRecoveryRestoresTheNewestCopy()
         {
-            var u = SignInWith("i7bkjob@example.com", ("moneylabels", new[] { new Dictionary<string, object> { { "label", "Food" }, { "color", "#FBB735" } } }),
+            var u = SignInWith("jobbk@example.com", ("moneylabels", new[] { new Dictionary<string, object> { { "label", "Food" }, { "color", "#FBB735" } } }),
                 ("transactions", new[] { Trans("101", "1", "2026-12-01", "-20", "BREAD") }));
             var dir = Path.Combine(ProgramHost.Home, "bkjob");
             Directory.CreateDirectory(dir);
             var tat = Path.Combine(UsersData.getUserLocalDir(u), "tat");
             Directory.CreateDirectory(tat);
             File.WriteAllText(Path.Combine(tat, "555.txt"), "receipt");
-            var gb = Path.Combine(dir, "i7job.gb");
+            var gb = Path.Combine(dir, "job.gb");
             Assert.NotEqual("invalid", CommandWithFileDialog("backup", gb));
             Assert.True(File.Exists(gb));
             // the attachments travel beside the backup and come back with the restore
@@ -227,7 +227,7 @@ namespace Talremex.Tests
         [Fact]
         public void AnAttachmentIsAddedFoundOpenedAndDeleted()
         {
-            SignInWith("i7att@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "0", Today) }));
+            SignInWith("jobatt@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "0", Today) }));
             var src = Path.Combine(ProgramHost.Home, "receipt.txt");
             File.WriteAllText(src, "paid");
             var att = ser.Deserialize<Dictionary<string, string>>(CommandWithFileDialog("addAtt", src));

@@ -44,7 +44,7 @@ namespace Talremex.Tests
         public void ImportLabelsFromHistoryAndSpreadsAMonthEndDayToTheNextMonth()
         {
             ProgramHost.Start();
-            const string u = "i7label";
+            const string u = "moneylabel";
             const string nm = "{\"cntnextmonth\":\"\"}";
             Insert(u, "moneyaccounts", Account("7100", "Main", "ca", "500", "2026-12-01"));
             Insert(u, "transactions", Trans("7101", "7100", "2026-09-29", "-900", "RENT PAYMENT", "77,", "e", nm),
@@ -75,7 +75,7 @@ namespace Talremex.Tests
         public void UnlabeledCountAddsUpInTheStoredAlert()
         {
             ProgramHost.Start();
-            const string u = "i7unlbl";
+            const string u = "moneyunlbl";
             var dbc = UsersData.getDBCommands(u);
             AlertsHandler.UnlabeledProblem(dbc, "5");
             AlertsHandler.UnlabeledProblem(dbc, "2");
@@ -90,7 +90,7 @@ namespace Talremex.Tests
         public void MonthTotalsKeepTheirPeriodPerSourceAndCategory()
         {
             ProgramHost.Start();
-            const string u = "i7graph";
+            const string u = "moneygraph";
             var t1 = new MoneyTransaction(-100, "SHOP", "2026-11-03", "2026-11-03", double.NaN, "") { accas = "e", categories = "7,9," };
             var t2 = new MoneyTransaction(-50, "SHOP", "2026-11-20", "2026-11-20", double.NaN, "") { accas = "e", categories = "7," };
             Assert.True(DataGraph.AddTransaction(new List<MoneyTransaction> { t1, t2 }, u));

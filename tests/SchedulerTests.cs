@@ -45,7 +45,7 @@ namespace Talremex.Tests
         [Fact]
         public void TheMinutesTickShowsTheReminderAndReportsUsageAndLoggedAndReportedErrorsReachTheServer()
         {
-            ServerStandInHost.SignIn("sched10@example.com", "pw");
+            ServerStandInHost.SignIn("minutestick@example.com", "pw");
             var sii = ServerStandInHost.Current();
             // the tick works for the last user, which the sign-in stores
             Assert.True(ServerStandInHost.WaitFor(() => GUICommandHandler.getLastUserSii()?.email == sii.email));
@@ -69,7 +69,7 @@ namespace Talremex.Tests
             {
                 ProgramHost.OnUi(() => { Program.form1.Visible = shown; return 0; });
             }
-            ErrorLogger.logError("sched10", "logged by the minutes tick test");
+            ErrorLogger.logError("minutestick", "logged by the minutes tick test");
             Assert.True(ServerStandInHost.WaitFor(() => Posts("logError").Any(l => l.Contains("logged by the minutes tick test"))));
 
             // a report the user sends from the page is not queued but sent at once
@@ -86,7 +86,7 @@ namespace Talremex.Tests
         [Fact]
         public void TheDailyTickRefreshesBalancesAndForexRates()
         {
-            ServerStandInHost.SignIn("daily10@example.com", "pw");
+            ServerStandInHost.SignIn("dailytick@example.com", "pw");
             var db = UsersData.getDBCommands(ServerStandInHost.Current().encemail);
             Insert(db, "moneyaccounts", "docid", "1010001", "label", "Daily EUR", "balanceStart", "100", "balance", "100", "currencyCode", "EUR");
             Insert(db, "moneyaccounts", "docid", "1010002", "label", "Daily USD", "balanceStart", "0", "balance", "0", "currencyCode", "USD");
@@ -112,9 +112,9 @@ namespace Talremex.Tests
             {
                 // The popup is for a program in the tray (its window hidden).
                 ProgramHost.OnUi(() => { Program.form1.Hide(); return 0; });
-                ProgramHost.OnUi(() => { ScheduleManager.notificationManger.notify(new Notification("Reminder 10", "It's time", "", "", "Open")); return 0; });
+                ProgramHost.OnUi(() => { ScheduleManager.notificationManger.notify(new Notification("Test reminder", "It's time", "", "", "Open")); return 0; });
                 Func<Label[]> labels = () => ProgramHost.OnUi(() => Application.OpenForms.OfType<NotifyForm>().Where(f => f.Visible).SelectMany(f => f.Controls.OfType<Label>()).ToArray());
-                Assert.Contains(labels(), l => l.Text == "Reminder 10");
+                Assert.Contains(labels(), l => l.Text == "Test reminder");
                 // The countdown label shows the seconds left once the popup's timer ticks.
                 Assert.True(Until(() => ProgramHost.OnUi(() => labels().Any(l => l.Text == "9" || l.Text == "8"))));
             }
@@ -174,7 +174,7 @@ namespace Talremex.Tests
         {
             ServerStandInHost.Start();
             string here = Path.GetDirectoryName(typeof(SchedulerTests).Assembly.Location);
-            string name = "Renvavik-i20-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string name = "Renvavik-update-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string home = Path.Combine(ProgramHost.Home, name);
             string exe = Path.Combine(home, "bin", name + ".exe");
             Directory.CreateDirectory(home);

@@ -91,7 +91,7 @@ namespace Talremex.Tests
         [Fact]
         public void ASavedSiteLoadsBackTheSameWithItsCredentialsEncryptedAndIsRemovedPartByPart()
         {
-            ServerStandInHost.SignIn("web12@example.com", "pw-web12");
+            ServerStandInHost.SignIn("websites@example.com", "pw-websites");
             var sii = ServerStandInHost.Current();
             string docid = RecordAndSave("alice", "s3cret");
             var site = new MoneyWebSite(docid, sii);
@@ -131,7 +131,7 @@ namespace Talremex.Tests
         [Fact]
         public void AReplayWaitsForThePageAndEndsInTheCancelPathWithTheSiteStatus()
         {
-            ServerStandInHost.SignIn("web12play@example.com", "pw-web12");
+            ServerStandInHost.SignIn("replay@example.com", "pw-websites");
             var sii = ServerStandInHost.Current();
             string docid = RecordAndSave("alice", "s3cret");
             Assert.Equal("running", ProgramHost.Command("playSequence", "{\"domain\":\"127.0.0.1\",\"loginuser\":\"[]\"}"));
@@ -152,14 +152,14 @@ namespace Talremex.Tests
         [Fact]
         public void AfterACancelledReplayBesideTheBackgroundDownloadTheMainProcessStaysOpen()
         {
-            ServerStandInHost.SignIn("web16@example.com", "pw-web16");
+            ServerStandInHost.SignIn("replaybeside@example.com", "pw-replaybeside");
             RecordAndSave("alice", "s3cret");
             ProgramHost.Command("BackgroundAutoDownload", "all");
             var child = Program.cbrowser_process;
             Assert.Equal("running", ProgramHost.Command("playAllSequences"));
             ProgramHost.Command("web_close_all");
             // the main process tells its page and still answers
-            Assert.Equal("web16@example.com", ProgramHost.Command("getLastUser"));
+            Assert.Equal("replaybeside@example.com", ProgramHost.Command("getLastUser"));
             Assert.False(Program.form1.IsDisposed);
             ProgramHost.Command("stopPlay");
             Assert.True(child.WaitForExit(30000));
@@ -192,7 +192,7 @@ namespace Talremex.Tests
         [Fact]
         public void TheBackgroundDownloadStartsItsProcessWhichReachesStartAutoDownload()
         {
-            ServerStandInHost.SignIn("web12@example.com", "pw-web12");
+            ServerStandInHost.SignIn("websites@example.com", "pw-websites");
             ProgramHost.Command("BackgroundAutoDownload", "all");
             // the program's own executable (here the test host), with the arguments the command builds
             Assert.Equal(Application.ExecutablePath, Program.cbrowser_process.StartInfo.FileName);
@@ -292,14 +292,14 @@ namespace Talremex.Tests
         [Fact]
         public void APublicSitePlaysTheLoginItsUserChose()
         {
-            WebMacroSequence.crpkey = WebMacroHTMLElement.crpkey = "web12-key";
+            WebMacroSequence.crpkey = WebMacroHTMLElement.crpkey = "sequence-key";
             var login2 = new WebMacroSequence();
             var page = new AgilityDocument(LoginPageChanged, SiteUrl + "login2");
             login2.addWebMacroUserAction(new WebMacroAction(page, WebMacroAction.ActionTypes.URL));
             login2.addWebMacroUserAction(new WebMacroAction(page.getElementById("u1x"), WebMacroAction.ActionTypes.Input));
             login2.addWebMacroUserAction(new WebMacroAction(page.getElementById("go"), WebMacroAction.ActionTypes.Click));
             var sites = Record("", "").getSaveString() + "," + login2.getSaveString();
-            var sii = new FFUser.signInInfo { email = "web12@example.com", encemail = "web12" };
+            var sii = new FFUser.signInInfo { email = "websites@example.com", encemail = "websites" };
             var first = new MoneyWebSite { loginNum = "0" };
             first.setCredentialsAndLoginuser("[]", sii);
             first.setPublicSequences(sites, sii);
