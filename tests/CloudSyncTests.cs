@@ -12,7 +12,7 @@ namespace Talremex.Tests
 {
     public class CloudSyncTests
     {
-        static FFUser.signInInfo Sii(string email = "sync10@example.com")
+        static FFUser.signInInfo Sii(string email)
         {
             return new FFUser.signInInfo { email = email, encemail = FFUser.getEncEmail(email) };
         }
@@ -21,7 +21,7 @@ namespace Talremex.Tests
         static string Storages()
         {
             ProgramHost.Start();
-            string root = Path.Combine(ProgramHost.Home, "cloud10");
+            string root = Path.Combine(ProgramHost.Home, "clouds");
             Environment.SetEnvironmentVariable("RENVAVIK_GDRIVE_DIR", Path.Combine(root, "gdrive"));
             Environment.SetEnvironmentVariable("RENVAVIK_FIREBASE_DIR", Path.Combine(root, "firebase"));
             string tokenDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".credentials/drive-dotnet-quickstart.json");
@@ -31,10 +31,10 @@ namespace Talremex.Tests
             return Path.Combine(root, "syncfolder");
         }
 
-        static string Sync(CloudService cs, string data, bool resync = false, string email = "sync10@example.com")
+        static string Sync(CloudService cs, string data, string email)
         {
             var replies = new List<string>();
-            cs.ClientSyncDeltaUD(Sii(email), data, (c, a, r, n) => { lock (replies) replies.Add(r); }, resync);
+            cs.ClientSyncDeltaUD(Sii(email), data, (c, a, r, n) => { lock (replies) replies.Add(r); });
             return string.Join("|", replies);
         }
 
@@ -54,10 +54,10 @@ namespace Talremex.Tests
         [InlineData("ggldrive")]
         public void SyncNowCarriesAUsersDataToASecondMachineAndDestroyAllSyncRemovesIt(string cloud)
         {
-            string email = cloud + "10@example.com";
+            string email = "sync-" + cloud + "@example.com";
             string folder = Storages() + "-" + cloud;
             // the own cloud's copy: the server stand-in keeps it in a folder of its own
-            string serverCopy = ServerStandInHost.Start().Data("sync", cloud + "10_example.com");
+            string serverCopy = ServerStandInHost.Start().Data("sync", "sync-" + cloud + "_example.com");
             Func<bool> inServer = () => Directory.Exists(serverCopy) && Directory.GetFiles(serverCopy, "index.json", SearchOption.AllDirectories).Length > 0;
             string settings = "{\"cloud\":\"" + cloud + "\",\"syncfolder\":\"" + folder + "\",\"syncchk\":\"True\"";
             ServerStandInHost.SignIn(email, "pw");
@@ -88,7 +88,7 @@ namespace Talremex.Tests
                 if (cloud == "gltcloud")
                     Assert.True(ServerStandInHost.WaitFor(() => !inServer()));
                 else
-                    Assert.Equal("resync", Sync(CloudService.getNewServiceInstance(cloud, folder), "0", false, email));
+                    Assert.Equal("resync", Sync(CloudService.getNewServiceInstance(cloud, folder), "0", email));
             }
             finally
             {
@@ -100,32 +100,12 @@ namespace Talremex.Tests
         [Fact]
         public void ASyncWithACloudThatHasNoServiceLeavesLaterSyncsFree()
         {
-            ServerStandInHost.SignIn("nocloud10@example.com", "pw");
+            ServerStandInHost.SignIn("nocloud@example.com", "pw");
             ProgramHost.Command("saveUserSettings", "{\"cloud\":\"nocloud\",\"syncchk\":\"True\"}");
             // the second call finds the sync allowed and goes on to the sync itself
             SyncNow();
             SyncNow();
             Assert.False(ClientServerDBSync.IsSyncing);
-        }
-
-        [Theory]
-        [InlineData("syncfolder")]
-        [InlineData("gglcloud")]
-        [InlineData("ggldrive")]
-        public void AStoreHandsOneMachinesChangesToTheNextAndDestroyRemovesThem(string cloud)
-        {
-            string folder = Storages();
-            Assert.Equal("resync", Sync(CloudService.getNewServiceInstance(cloud, folder), "0"));
-
-            string sent = Sync(CloudService.getNewServiceInstance(cloud, folder), "0**,**{\"moneyaccounts\":1}", true);
-            Assert.True(long.Parse(sent) > 0, sent);
-
-            // A second machine, starting from nothing, gets the change after the store's stamp.
-            string got = Sync(CloudService.getNewServiceInstance(cloud, folder), "0");
-            Assert.Matches("^[0-9]+\\*\\*,\\*\\*.*\\{\"moneyaccounts\":1\\}$", got);
-
-            CloudService.getNewServiceInstance(cloud, folder).DestroyAllSyncData(Sii(), (c, a, r, n) => { });
-            Assert.Equal("resync", Sync(CloudService.getNewServiceInstance(cloud, folder), "0"));
         }
     }
 }

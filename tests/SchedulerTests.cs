@@ -18,6 +18,8 @@ namespace Talremex.Tests
 {
     public class SchedulerTests
     {
+        static readonly CBJSONSerializer ser = CBJSONSerializer.instance;
+
         static bool Until(Func<bool> done, int seconds = 10)
         {
             var until = DateTime.Now.AddSeconds(seconds);
@@ -41,9 +43,9 @@ namespace Talremex.Tests
         }
 
         [Fact]
-        public void TheMinutesTickShowsTheReminderAndReportsUsageAndALoggedErrorReachesTheServer()
+        public void TheMinutesTickShowsTheReminderAndReportsUsageAndLoggedAndReportedErrorsReachTheServer()
         {
-            ServerStandInHost.SignIn("sched10@example.com", "pw");
+            ServerStandInHost.SignIn("minutestick@example.com", "pw");
             var sii = ServerStandInHost.Current();
             // the tick works for the last user, which the sign-in stores
             Assert.True(ServerStandInHost.WaitFor(() => GUICommandHandler.getLastUserSii()?.email == sii.email));
@@ -57,20 +59,34 @@ namespace Talremex.Tests
                 var tick = typeof(ScheduleManager).GetMethod("timer_Tick_Minutes", BindingFlags.NonPublic | BindingFlags.Static);
                 ProgramHost.OnUi(() => tick.Invoke(null, new object[] { null, EventArgs.Empty }));
                 Assert.True(Until(() => ProgramHost.OnUi(() => Application.OpenForms.OfType<NotifyForm>().Any(f => f.Visible))));
-                Assert.True(ServerStandInHost.WaitFor(() => Posts("send_ustats").Any(l => l.Contains(sii.encemail))));
+                string stats = null;
+                Assert.True(ServerStandInHost.WaitFor(() => (stats = Posts("send_ustats").Where(l => l.Contains(sii.encemail)).Select(l => ser.Deserialize<Dictionary<string, string>>(l)["arg"]).FirstOrDefault()) != null));
+                var sent = ser.Deserialize<Dictionary<string, object>>(stats);
+                Assert.Equal(sii.encemail, sent["encemail"]);
+                Assert.Equal(GUICommandHandler.getMachineID(), sent["machineID"]);
             }
             finally
             {
                 ProgramHost.OnUi(() => { Program.form1.Visible = shown; return 0; });
             }
-            ErrorLogger.logError("sched10", "logged by the minutes tick test");
+            ErrorLogger.logError("minutestick", "logged by the minutes tick test");
             Assert.True(ServerStandInHost.WaitFor(() => Posts("logError").Any(l => l.Contains("logged by the minutes tick test"))));
+
+            // a report the user sends from the page is not queued but sent at once
+            ProgramHost.Command("reportError", "{\"usrdesc\":\"the report button\",\"str\":\"payload-r1\",\"type\":\"user\"}");
+            string posted = null;
+            Assert.True(ServerStandInHost.WaitFor(() => (posted = Posts("logError").Where(l => l.Contains("payload-r1")).Select(l => ser.Deserialize<Dictionary<string, string>>(l)["arg"]).FirstOrDefault()) != null));
+            var rows = ser.Deserialize<List<List<string>>>(posted);
+            var report = rows[0].Zip(rows[1], (k, v) => new KeyValuePair<string, string>(k, v)).ToDictionary(p => p.Key, p => p.Value);
+            Assert.Equal("\"UserErrorReport\"", report["errorCode"]);
+            Assert.StartsWith("\"the report button", report["errorMsg"]);
+            Assert.Equal(sii.email, report["user"]);
         }
 
         [Fact]
         public void TheDailyTickRefreshesBalancesAndForexRates()
         {
-            ServerStandInHost.SignIn("daily10@example.com", "pw");
+            ServerStandInHost.SignIn("dailytick@example.com", "pw");
             var db = UsersData.getDBCommands(ServerStandInHost.Current().encemail);
             Insert(db, "moneyaccounts", "docid", "1010001", "label", "Daily EUR", "balanceStart", "100", "balance", "100", "currencyCode", "EUR");
             Insert(db, "moneyaccounts", "docid", "1010002", "label", "Daily USD", "balanceStart", "0", "balance", "0", "currencyCode", "USD");
@@ -80,8 +96,11 @@ namespace Talremex.Tests
             ScheduleManager.timer_Tick_Daily(null, EventArgs.Empty);
             Func<string> balance = () => db.db.SelectWhere("moneyaccounts", new Dictionary<string, object> { { "docid", "1010001" } }).Rows[0]["balance"].ToString();
             Assert.True(ServerStandInHost.WaitFor(() => balance() == "125"), balance());
+            // the rates the stand-in serves from its data file, stored as the program received them
+            string served = File.ReadAllText(ServerStandInHost.Server.Data("forexRates.json")).Trim();
             string rates = "";
             Assert.True(ServerStandInHost.WaitFor(() => UsersData.loadData("fxrates", out rates) && rates.Length > 0));
+            Assert.Equal(served, rates);
         }
 
         [Fact]
@@ -93,9 +112,9 @@ namespace Talremex.Tests
             {
                 // The popup is for a program in the tray (its window hidden).
                 ProgramHost.OnUi(() => { Program.form1.Hide(); return 0; });
-                ProgramHost.OnUi(() => { ScheduleManager.notificationManger.notify(new Notification("Reminder 10", "It's time", "", "", "Open")); return 0; });
+                ProgramHost.OnUi(() => { ScheduleManager.notificationManger.notify(new Notification("Test reminder", "It's time", "", "", "Open")); return 0; });
                 Func<Label[]> labels = () => ProgramHost.OnUi(() => Application.OpenForms.OfType<NotifyForm>().Where(f => f.Visible).SelectMany(f => f.Controls.OfType<Label>()).ToArray());
-                Assert.Contains(labels(), l => l.Text == "Reminder 10");
+                Assert.Contains(labels(), l => l.Text == "Test reminder");
                 // The countdown label shows the seconds left once the popup's timer ticks.
                 Assert.True(Until(() => ProgramHost.OnUi(() => labels().Any(l => l.Text == "9" || l.Text == "8"))));
             }
@@ -155,7 +174,7 @@ namespace Talremex.Tests
         {
             ServerStandInHost.Start();
             string here = Path.GetDirectoryName(typeof(SchedulerTests).Assembly.Location);
-            string name = "Renvavik-i20-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string name = "Renvavik-update-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string home = Path.Combine(ProgramHost.Home, name);
             string exe = Path.Combine(home, "bin", name + ".exe");
             Directory.CreateDirectory(home);

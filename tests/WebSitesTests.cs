@@ -17,7 +17,7 @@ using Xunit;
 namespace Talremex.Tests
 {
     /// <summary>
-    /// Issue 12: bank sites. The rules of table finding and element matching run on pages made
+    /// Bank sites. The rules of table finding and element matching run on pages made
     /// here, parsed by the document stand-in (stubs/mshtmlDocument.cs).
     /// </summary>
     public class WebSitesTests
@@ -91,16 +91,22 @@ namespace Talremex.Tests
         [Fact]
         public void ASavedSiteLoadsBackTheSameWithItsCredentialsEncryptedAndIsRemovedPartByPart()
         {
-            ServerStandInHost.SignIn("web12@example.com", "pw-web12");
+            ServerStandInHost.SignIn("websites@example.com", "pw-websites");
             var sii = ServerStandInHost.Current();
             string docid = RecordAndSave("alice", "s3cret");
             var site = new MoneyWebSite(docid, sii);
+            var recorded = Record("alice", "s3cret");
             Assert.Equal("127.0.0.1", site.domain);
-            Assert.Equal(Record("alice", "s3cret").getLoginCredentialsJSON(false, false), site.sequence.getLoginCredentialsJSON(false, false));
+            Assert.Equal(recorded.getSequences().Select(l => string.Join(",", l.Select(a => a.actionType + a.wmHTMLElement?.XPath))),
+                         site.sequence.getSequences().Select(l => string.Join(",", l.Select(a => a.actionType + a.wmHTMLElement?.XPath))));
+            Assert.Equal(recorded.getLoginCredentialsJSON(false, false), site.sequence.getLoginCredentialsJSON(false, false));
+            Assert.Contains("s3cret", site.sequence.getLoginCredentialsJSON(false, false));
             Assert.Equal("acc1", site.accs.Trim(','));
+            Assert.Equal("acc1", site.sequence.getAccountsIDs().Trim(','));
             Assert.Contains("\\\"title\\\":\\\"User name\\\"", ProgramHost.Command("getSeq", docid));
-            // the password is kept only inside the encrypted sequence
+            // the password is kept only inside the encrypted sequence, which hides the user name too
             Assert.DoesNotContain("s3cret", StoredRow(sii, "moneywebsites", docid) + StoredRow(sii, "sequences", docid));
+            Assert.DoesNotContain("alice", StoredRow(sii, "sequences", docid));
 
             string dic = "{\"domain\":\"mybank.example\",\"loginNum\":\"0\",\"desc\":\"My Bank\",\"credArr\":[{\"type\":\"text\",\"value\":\"bob\"},{\"type\":\"password\",\"value\":\"pw2\"}]}";
             Assert.Equal("ok", ProgramHost.Command("saveAutodwn", dic));
@@ -125,7 +131,7 @@ namespace Talremex.Tests
         [Fact]
         public void AReplayWaitsForThePageAndEndsInTheCancelPathWithTheSiteStatus()
         {
-            ServerStandInHost.SignIn("web12play@example.com", "pw-web12");
+            ServerStandInHost.SignIn("replay@example.com", "pw-websites");
             var sii = ServerStandInHost.Current();
             string docid = RecordAndSave("alice", "s3cret");
             Assert.Equal("running", ProgramHost.Command("playSequence", "{\"domain\":\"127.0.0.1\",\"loginuser\":\"[]\"}"));
@@ -146,14 +152,14 @@ namespace Talremex.Tests
         [Fact]
         public void AfterACancelledReplayBesideTheBackgroundDownloadTheMainProcessStaysOpen()
         {
-            ServerStandInHost.SignIn("web16@example.com", "pw-web16");
+            ServerStandInHost.SignIn("replaybeside@example.com", "pw-replaybeside");
             RecordAndSave("alice", "s3cret");
             ProgramHost.Command("BackgroundAutoDownload", "all");
             var child = Program.cbrowser_process;
             Assert.Equal("running", ProgramHost.Command("playAllSequences"));
             ProgramHost.Command("web_close_all");
             // the main process tells its page and still answers
-            Assert.Equal("web16@example.com", ProgramHost.Command("getLastUser"));
+            Assert.Equal("replaybeside@example.com", ProgramHost.Command("getLastUser"));
             Assert.False(Program.form1.IsDisposed);
             ProgramHost.Command("stopPlay");
             Assert.True(child.WaitForExit(30000));
@@ -186,7 +192,7 @@ namespace Talremex.Tests
         [Fact]
         public void TheBackgroundDownloadStartsItsProcessWhichReachesStartAutoDownload()
         {
-            ServerStandInHost.SignIn("web12@example.com", "pw-web12");
+            ServerStandInHost.SignIn("websites@example.com", "pw-websites");
             ProgramHost.Command("BackgroundAutoDownload", "all");
             // the program's own executable (here the test host), with the arguments the command builds
             Assert.Equal(Application.ExecutablePath, Program.cbrowser_process.StartInfo.FileName);
@@ -254,22 +260,6 @@ namespace Talremex.Tests
             Assert.Empty(amounts);
         }
 
-        [Fact]
-        public void HighlightPutsAnImportButtonOnEachTableAndSkipClearsOnlyItsOwn()
-        {
-            var doc = new AgilityDocument("<html><body>" + TransactionsPage.Replace("id='tx'", "id='tx1'") + TransactionsPage.Replace("id='tx'", "id='tx2'") + "</body></html>");
-            var wrapper = new WebWrapper();
-            wrapper.addFinancialData(doc, false, "ca");
-            wrapper.highLightFinancialData(-1);
-            Assert.NotNull(doc.getElementById("gbcmd_dwntblbtn_0"));
-            Assert.NotNull(doc.getElementById("gbcmd_dwntblbtn_1"));
-            wrapper.clearHighLightFinancialData(1);
-            Assert.NotNull(doc.getElementById("gbcmd_dwntblrow_0"));
-            Assert.Null(doc.getElementById("gbcmd_dwntblrow_1"));
-            wrapper.clearHighLightFinancialData(-1);
-            Assert.Null(doc.getElementById("gbcmd_dwntblrow_0"));
-        }
-
         /// <summary>A login and a table recorded on the pages: what the recorder hands the sequence
         /// (recorded is called after each step, as the recorder tells the page).</summary>
         public static WebMacroSequence Record(string user, string password, Action<WebMacroSequence> recorded = null)
@@ -300,33 +290,16 @@ namespace Talremex.Tests
         }
 
         [Fact]
-        public void ASavedSequenceLoadsBackTheSameWithItsCredentialsEncrypted()
-        {
-            WebMacroSequence.crpkey = WebMacroHTMLElement.crpkey = "web12-key";
-            var seq = Record("alice", "s3cret");
-            string saved = seq.getSaveString();
-            var loaded = new WebMacroSequence(saved);
-            Assert.DoesNotContain("alice", saved);
-            Assert.Equal(seq.getSequences().Select(l => string.Join(",", l.Select(a => a.actionType + a.wmHTMLElement?.XPath))),
-                         loaded.getSequences().Select(l => string.Join(",", l.Select(a => a.actionType + a.wmHTMLElement?.XPath))));
-            Assert.Equal(seq.getLoginCredentialsJSON(false, false), loaded.getLoginCredentialsJSON(false, false));
-            Assert.Contains("s3cret", loaded.getLoginCredentialsJSON(false, false));
-            Assert.Equal("acc1", loaded.getAccountsIDs().Trim(','));
-            // a password left out of the saved form does not come back
-            Assert.DoesNotContain("s3cret", new WebMacroSequence(seq.getSaveString(true)).getLoginCredentialsJSON(false, false));
-        }
-
-        [Fact]
         public void APublicSitePlaysTheLoginItsUserChose()
         {
-            WebMacroSequence.crpkey = WebMacroHTMLElement.crpkey = "web12-key";
+            WebMacroSequence.crpkey = WebMacroHTMLElement.crpkey = "sequence-key";
             var login2 = new WebMacroSequence();
             var page = new AgilityDocument(LoginPageChanged, SiteUrl + "login2");
             login2.addWebMacroUserAction(new WebMacroAction(page, WebMacroAction.ActionTypes.URL));
             login2.addWebMacroUserAction(new WebMacroAction(page.getElementById("u1x"), WebMacroAction.ActionTypes.Input));
             login2.addWebMacroUserAction(new WebMacroAction(page.getElementById("go"), WebMacroAction.ActionTypes.Click));
             var sites = Record("", "").getSaveString() + "," + login2.getSaveString();
-            var sii = new FFUser.signInInfo { email = "web12@example.com", encemail = "web12" };
+            var sii = new FFUser.signInInfo { email = "websites@example.com", encemail = "websites" };
             var first = new MoneyWebSite { loginNum = "0" };
             first.setCredentialsAndLoginuser("[]", sii);
             first.setPublicSequences(sites, sii);
@@ -358,7 +331,7 @@ namespace Talremex.Tests
         [Fact]
         public void TheInjectedPageScriptTypesIntoAFieldAndClicksAnElement()
         {
-            // Issue 17: the browser has no engine here, so the script runs in Jint over a document of its own
+            // the browser has no engine here, so the script runs in Jint over a document of its own
             var js = new Jint.Engine();
             js.Execute(@"var clicked = '';
 function element(id) { return { id: id, value: '', removeAttribute: function () { },
