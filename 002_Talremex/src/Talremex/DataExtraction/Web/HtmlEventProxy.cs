@@ -13,15 +13,11 @@ namespace Talremex.DataExtraction.Web
     [ComVisible(true)]
     public class HtmlEventProxy : IReflect
     {
-        private readonly string eventName;
-        private IHTMLElement2 htmlElement;
         private readonly Func<object, EventArgs, object> eventHandler;
         private readonly IReflect typeIReflectImplementation;
 
-        private HtmlEventProxy(string _eventName, IHTMLElement2 _htmlElement, Func<object, EventArgs, object> _eventHandler)
+        private HtmlEventProxy(Func<object, EventArgs, object> _eventHandler)
         {
-            eventName = _eventName;
-            htmlElement = _htmlElement;
             eventHandler = _eventHandler;
             typeIReflectImplementation = typeof(HtmlEventProxy);
         }
@@ -31,7 +27,7 @@ namespace Talremex.DataExtraction.Web
         /// </summary>
         public static HtmlEventProxy Create(string eventName, IHTMLElement2 htmlElement, Func<object, EventArgs, object> eventHandler)
         {
-            HtmlEventProxy proxy = new HtmlEventProxy(eventName, htmlElement, eventHandler);
+            HtmlEventProxy proxy = new HtmlEventProxy(eventHandler);
             htmlElement.attachEvent(eventName, proxy);
             return proxy;
         }
