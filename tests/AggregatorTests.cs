@@ -37,7 +37,7 @@ namespace Talremex.Tests
         static int RunAggProcess(params string[] args)
         {
             string output;
-            return RunProcess("Renvavik.exe agg", out output, args);
+            return RunProcess("Renvavik.exe", out output, new[] { "agg" }.Concat(args).ToArray());
         }
 
         static int RunProcess(string exe, out string output, string[] args)
@@ -58,7 +58,7 @@ namespace Talremex.Tests
                 bin = dir;
             }
             var p = new Process();
-            p.StartInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, exe.Split(' ')[0]) + "\" " + string.Join(" ", exe.Split(' ').Skip(1).Concat(args))) { UseShellExecute = false, RedirectStandardOutput = true };
+            p.StartInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, exe) + "\" " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true };
             p.Start();
             var read = p.StandardOutput.ReadToEndAsync();
             if (!p.WaitForExit(60000))
