@@ -284,14 +284,21 @@ internal class AccessDataBase : DataBase, IDisposable
             }
             else if (key == "or" || key == "and")
             {
+                string group = "";
                 foreach (KeyValuePair<string, object> row in (Dictionary<string, object>)val.Value)
                 {
                     sval = get_value(row);
-                    if (where.Length > 0)
+                    if (group.Length > 0)
                     {
-                        where += key == "and" ? " AND " : " OR ";
+                        group += key == "and" ? " AND " : " OR ";
                     }
-                    where += string.Format("[{0}]" + ope + "'{1}'", row.Key, sval);
+                    group += string.Format("[{0}]" + ope + "'{1}'", row.Key, sval);
+                }
+                if (group.Length > 0)
+                {
+                    if (where.Length > 0)
+                        where += actionor ? " OR " : " AND ";
+                    where += "(" + group + ")";
                 }
                 continue;
             }
@@ -421,7 +428,7 @@ internal class AccessDataBase : DataBase, IDisposable
                     if (keyval.Key.ToLower() == "docid")
                         continue;
 
-                    if (cols.Contains(keyval.Key))
+                    if (cols.Contains(keyval.Key, StringComparer.OrdinalIgnoreCase))
                     {
                         if (tCols.Length > 0) tCols += ",";
                         tCols += keyval.Key;
@@ -456,7 +463,9 @@ internal class AccessDataBase : DataBase, IDisposable
 
                     cmd.CommandText = "ALTER TABLE " + table + " RENAME TO " + newtable;
                     cmd.ExecuteNonQuery();
+                    cnn.Close();
                     CreateTable(table, schema);
+                    cnn.Open();
                     cmd.CommandText = "INSERT INTO " + table + " (docid," + tCols + ") SELECT docid," + tCols + " FROM " + newtable + " ;";
                     cmd.ExecuteNonQuery();
                     if (newVals.Length > 0)
@@ -489,9 +498,9 @@ internal class AccessDataBase : DataBase, IDisposable
     {
         try
         {
+            List<string> tables = getTables();
             cnn.Open();
             OleDbCommand cmd = new OleDbCommand("", cnn);
-            List<string> tables = getTables();
             if (table != "" && temptable != "")
             {
                 foreach (string tb in tables)
@@ -504,7 +513,7 @@ internal class AccessDataBase : DataBase, IDisposable
                             cmd.ExecuteNonQuery();
                         }
                         catch { }
-                        cmd.CommandText = "ALTER TABLE " + table + " RENAME TO " + temptable;
+                        cmd.CommandText = "ALTER TABLE " + temptable + " RENAME TO " + table;
                         cmd.ExecuteNonQuery();
                         cnn.Close();
                         return true;
