@@ -325,6 +325,13 @@ public class ClientServerDBSync
 
         Dictionary<string, object> whereClaisulesQuery = new Dictionary<string, object>(1);
         Dictionary<string, object> keyclausule = new Dictionary<string, object>(40);
+        foreach (string kfield in (String.IsNullOrEmpty(ss.keys) ? new string[] { } : ss.keys.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)))
+        {
+            if (kfield != "docid")
+            {
+                keyclausule[kfield] = "";
+            }
+        }
         Dictionary<string, object> allFieldsColumnValueUpdatePairs = new Dictionary<string, object>(40);
 
         int i = -1;
@@ -720,7 +727,11 @@ public class ClientServerDBSync
             // gathered.
             if (synccmd != "" && synccmd != "sync")
             {
-                cloudService.ClientSyncDeltaUD(_sii, synccmd, new responseHandler(this.SyncDeltaUDResponseHandler));
+                if (!cloudService.ClientSyncDeltaUD(_sii, synccmd, new responseHandler(this.SyncDeltaUDResponseHandler)))
+                {
+                    ClientServerDBSync.IsSyncing = false;
+                    ClientServerDBSync.applyingSyncResponse = false;
+                }
                 return;
             }
 
@@ -1053,6 +1064,10 @@ public class ClientServerDBSync
         }
         catch (Exception)
         {
+            if (!unmark_sent_tems)
+            {
+                throw;
+            }
             return;
         }
 
