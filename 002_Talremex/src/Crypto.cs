@@ -238,7 +238,6 @@ public class Crypto
             }
             else
             {
-                newline += "CryptoString_Decrypt(";
                 //find until last "
                 int end = 0;
                 do
@@ -248,7 +247,14 @@ public class Crypto
                         break;
                     end += 2;
                 } while (end < all_segments[i].Length);
-                end -= 2;
+                if (end < 0)
+                {
+                    newline += "CryptoString(\"" + all_segments[i]; // no closing ") on the line: left as written
+                    continue;
+                }
+                if (end >= all_segments[i].Length)
+                    end -= 2;
+                newline += "CryptoString_Decrypt(";
 
                 string this_encrypted_val = all_segments[i].Substring(0, end);
                 string this_unencrypted_val = new Jint.Engine().Invoke("unescape", this_encrypted_val).ToString();
@@ -354,7 +360,7 @@ public class Crypto
 
         try
         {
-            if (queryString.Length > 8) {
+            if (queryKey.Length > 8 && queryString.Length > 8) {
                 queryString = queryString.Substring(8); //strip out key if passed in case using server side salt default
             }
 
