@@ -104,5 +104,17 @@ namespace Talremex.Tests
             Assert.Equal(-100, all["9/m/2026-11"]);
             Assert.Equal(6, all.Count);
         }
+
+        [Fact]
+        public void TheMonthlyLastDayFilterGivesTheLastRowOfEachMonth()
+        {
+            ProgramHost.Start();
+            const string u = "moneyfilter";
+            Insert(u, "transactions", Trans("1", "100", "2026-01-05", "-1", "A"), Trans("2", "100", "2026-01-20", "-2", "B"), Trans("3", "100", "2026-02-10", "-3", "C"));
+            var query = new Dictionary<string, object> { { "selquery", "where" }, { "selparam", new Dictionary<string, object> { { "order", "dorder" } } }, { "filter", "monthlyLastDay=dorder" } };
+            Assert.True(UsersData.getDBCommands(u).select("transactions", ref query));
+            int docid = ((List<string>)query["schema"]).IndexOf("docid");
+            Assert.Equal(new[] { "2", "3" }, ((List<object[]>)query["results"]).Select(r => r[docid].ToString()));
+        }
     }
 }

@@ -118,7 +118,7 @@ public partial class DataBaseCommands
                 foreach (DataRow row in res.Rows)
                 {
                     var testdate = row[curfield].ToString().Substring(0, ncharsTocheck);
-                    if (testdate != lastdt)
+                    if (testdate != lastdt && lastdt != "")
                     {
                         list.Add(lastrow.ItemArray);
                         addedrow = lastrow;
@@ -130,7 +130,7 @@ public partial class DataBaseCommands
                 //So when going thru months, the last register of month x is not going to be added in the condition (x!=lastdt)
                 // as a month following is already there. Here is when we add the last row of all, cause we know its the max date
                 // and will be used always with the last day of the month (or last day of last previous month.)
-                if (addedrow != null && addedrow != lastrow)
+                if (lastrow != null && addedrow != lastrow)
                 {
                     list.Add(lastrow.ItemArray);
                 }
@@ -166,7 +166,7 @@ public partial class DataBaseCommands
             if (excludeColumns == null || !excludeColumns.Contains(col.ColumnName))
             {
                 schema.Add(col.ColumnName);
-                rcol[i++] = col.ColumnName;
+                rcol[col.Ordinal] = col.ColumnName;
             }
         }
         obj.Add("schema",schema);
@@ -224,7 +224,7 @@ public partial class DataBaseCommands
                         var item = "";
                         if (row.ItemArray[c] != null)
                         {
-                            item = row.ItemArray[c].ToString();
+                            item = System.Net.WebUtility.HtmlEncode(row.ItemArray[c].ToString());
                         }
                         html += "<td>" + item + "</td>";
                     }
@@ -497,7 +497,7 @@ public class SQLiteDatabase : DataBase //Talremex's DataBase
                 case "action": break;
                 case "max": break;
                 case "order":
-                    order = " order by " + value; break;
+                    order = " order by " + getOrderTerms(value); break;
                 case "limit":
                     short len;
                     if (!short.TryParse(value, out len)) break;
@@ -517,6 +517,7 @@ public class SQLiteDatabase : DataBase //Talremex's DataBase
                     //data[and][name:='hello']  //data[or][desc:~'workout']
                     foreach (var p in (Dictionary<string, object>)part.Value)
                     {
+                        if (InjectionInColumnName(p.Key)) continue;
                         string[] parOp = p.Key.ToString().Split(new string[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
                         string Op = (parOp.Length > 1) ? parOp[1] : paramOp;
                         value = get_value(p);
@@ -602,9 +603,10 @@ public class SQLiteDatabase : DataBase //Talremex's DataBase
 
     public override bool CreateOrUpdateTable(string table, Dictionary<string, object> schema)
     {
+        System.Data.SQLite.SQLiteConnection ownCnn = null;
         try
         {
-            cnn = getNewConnection();
+            cnn = ownCnn = getNewConnection();
             cnn.Open();
             var mycommand = GetCommand();
             var table_copy_name = "temp_copy_" + table;
@@ -723,6 +725,7 @@ public class SQLiteDatabase : DataBase //Talremex's DataBase
             return true;
         }
         catch { return false; }
+        finally { if (ownCnn != null) ownCnn.Close(); }
     }
 
     public override bool restoreTempTable(string table = "", string temptable = "temp_copy")
@@ -730,6 +733,7 @@ public class SQLiteDatabase : DataBase //Talremex's DataBase
         cnn = getNewConnection();
         cnn.Open();
         var mycommand = GetCommand();
+        var ownCnn = cnn;
 
         try
         {
@@ -808,6 +812,7 @@ public class SQLiteDatabase : DataBase //Talremex's DataBase
         }
         catch(Exception)
         {  cnn.Close();;return false; }
+        finally { ownCnn.Close(); }
     }
 
     public override List<string> getTables()
@@ -876,7 +881,7 @@ public class SQLiteDatabase : DataBase //Talremex's DataBase
 
                 var comptabl = t + "_compressed";
 
-                ExecuteNonQuery("DROP TABLE IF EXISTS " + comptabl);
+                compressed_db.ExecuteNonQuery("DROP TABLE IF EXISTS " + comptabl);
 
                 //create a new table into db6 type SQLite with the data from within the table
                 var columns = this.getColumns(t);
@@ -976,6 +981,25 @@ public class SQLiteDatabase : DataBase //Talremex's DataBase
         }
 
         return "";
+    }
+
+    private static string getOrderTerms(string value)
+    {
+        var terms = new List<string>();
+        foreach (var term in value.Split(','))
+        {
+            var t = term.Trim();
+            var dir = "";
+            var low = t.ToLower();
+            if (low.EndsWith(" asc") || low.EndsWith(" desc"))
+            {
+                dir = t.Substring(t.LastIndexOf(' '));
+                t = t.Substring(0, t.LastIndexOf(' ')).Trim();
+            }
+            if (t.Length > 1 && t.StartsWith("[") && t.EndsWith("]")) t = t.Substring(1, t.Length - 2);
+            terms.Add("[" + t.Replace("]", "]]") + "]" + dir);
+        }
+        return string.Join(",", terms);
     }
 
     protected override string getColumnDeclaration(KeyValuePair<string, object> keyval)
