@@ -121,6 +121,11 @@ public class FFUser
                         return false;
                     }
                 }
+                //check client address
+                if (!string.IsNullOrEmpty(ip) && !string.IsNullOrEmpty(contents[2]) && contents[2] != ip)
+                {
+                    return false;
+                }
                 uid = contents[1];
             }
             catch
