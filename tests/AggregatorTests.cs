@@ -105,6 +105,10 @@ namespace Talremex.Tests
             Assert.Contains("\"balance\":345.67", json);
             Assert.Contains("\"amount\":-1000", json);
             Assert.Contains("\"amount\":2000", json);
+
+            string nourl = Out("demo-nourl.json");
+            RunAggProcess("-demo", "-devID:agg-demo@example.com", "-out:" + nourl);
+            Assert.StartsWith("{\"domain\":\"\",", File.ReadAllText(nourl).TrimStart('\uFEFF'));
         }
 
         [Fact]

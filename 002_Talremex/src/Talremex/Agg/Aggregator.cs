@@ -426,8 +426,8 @@ namespace Talremex.Agg
             {
                 var outpath = getOutputFilePath();
 
-                // Both "domain" and "uid" must be present in robot_connection.
-                resultJson["domain"] = robot_connection["domain"];
+                // "uid" must be present in robot_connection; a missing "domain" is written as "".
+                resultJson["domain"] = robot_connection.ContainsKey("domain") ? robot_connection["domain"] : "";
                 resultJson["uid"] = robot_connection["uid"];
                 resultJson["status"] = status.Length > 0 ? status : "failed";
 
