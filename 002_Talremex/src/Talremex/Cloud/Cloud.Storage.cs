@@ -27,7 +27,7 @@ namespace Talremex.Cloud
         public static bool isDev = false;
 
         public string accountName = "";
-        protected static readonly DateTime base_datetime1970_utc =new DateTime(1970,1,1).ToUniversalTime();
+        protected static readonly DateTime base_datetime1970_utc =new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc);
 
         public abstract bool uploadFile(Stream stream, string path, FFUser.signInInfo sii);
         public abstract byte[] downloadFile(string srcpath, FFUser.signInInfo sii, string dstpath = "");
@@ -397,12 +397,14 @@ namespace Talremex.Cloud
 
         public override void deleteFolder(string path, FFUser.signInInfo sii)
         {
-            string folder_id = getFolderID(path, sii.email);
+            string folder_id = getFolderID(path + "/", sii.email);
             if (!string.IsNullOrEmpty(folder_id))
             {
                 FilesResource.DeleteRequest request = service.Files.Delete(folder_id);
                 request.Execute();
                 folders_and_files_ids_dic.Remove(path);
+                folders_and_files_ids_dic.Remove(getCloudPath(get_parent_folder_path(path + "/"), sii.email));
+                foreach (string key in folders_and_files_ids_dic.Keys.Where(k => k.StartsWith(path + "/")).ToList()) folders_and_files_ids_dic.Remove(key);
             }
         }
 
