@@ -270,13 +270,14 @@ namespace Talremex.Cloud
 
         public override void deleteFolder(string path, FFUser.signInInfo sii)
         {
-            // The path is treated as a file path, so the folder holding its last segment is
-            // deleted. For example, "data/a.json" removes the folder for "data".
-            string folderid = getFolderID(path, sii.email);
+            // The trailing "/" makes getFolderID resolve the named folder itself, not its parent.
+            string folderid = getFolderID(path + "/", sii.email);
             if (!String.IsNullOrEmpty(folderid))
             {
                 service.Files.Delete(folderid).Execute();
                 folders_and_files_ids_dic.Remove(path);
+                folders_and_files_ids_dic.Remove(getCloudPath(get_parent_folder_path(path + "/"), sii.email));
+                foreach (string key in folders_and_files_ids_dic.Keys.Where(k => k.StartsWith(path + "/")).ToList()) folders_and_files_ids_dic.Remove(key);
             }
         }
 
