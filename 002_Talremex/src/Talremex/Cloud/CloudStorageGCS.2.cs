@@ -42,6 +42,7 @@ namespace Talremex.Cloud
                 string downloadUrlResult = await dirRef.GetDownloadUrlAsync();
                 return downloadUrlResult;
             });
+            Task.WhenAny(downloadUrlTask).Wait();
             if (!downloadUrlTask.IsFaulted && !downloadUrlTask.IsCanceled)
             {
                 string downloadUrl = downloadUrlTask.Result;
@@ -110,6 +111,7 @@ namespace Talremex.Cloud
                 var metaData = await dirRef.GetMetaDataAsync();
                 return metaData;
             });
+            Task.WhenAny(downloadUrlTask).Wait();
             if (!downloadUrlTask.IsFaulted && !downloadUrlTask.IsCanceled)
             {
                 metadata = downloadUrlTask.Result;
