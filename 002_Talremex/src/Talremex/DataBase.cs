@@ -19,16 +19,19 @@
 		private static long last_timestamp = 0;
 		private static int locks_timestamp = 0;
 		private static DateTime base_datetime1970_utc = new DateTime(1970,1,1);
+		private static readonly object timestamp_lock = new object();
 
 		public static string getTimeStamp() {
-			long ts = (long)(DateTime.UtcNow - base_datetime1970_utc).TotalMilliseconds;
-			locks_timestamp++;
-			if (ts <= last_timestamp) {
-				ts = last_timestamp + locks_timestamp;
-				if (locks_timestamp > 1000) locks_timestamp = 0;
+			lock (timestamp_lock) {
+				long ts = (long)(DateTime.UtcNow - base_datetime1970_utc).TotalMilliseconds;
+				locks_timestamp++;
+				if (ts <= last_timestamp) {
+					ts = last_timestamp + locks_timestamp;
+					if (locks_timestamp > 1000) locks_timestamp = 0;
+				}
+				last_timestamp = ts;
+				return (ts + serverClockDiff).ToString();
 			}
-			last_timestamp = ts;
-			return (ts + serverClockDiff).ToString();
 		}
 		public static string getTimeStampFromDate(DateTime fromDate) {
 			//-- return DB styled timestamp from any date
@@ -218,7 +221,7 @@
 					return affects != 0;
 				}
 				catch (Exception) {
-					select.Clear();
+					select?.Clear();
 					return false;
 				}
 			}
@@ -504,7 +507,8 @@
 			}
 
 			bool updated = Update(tableName, ref data, sel);
-			data["docid"] = wasDocId;
+			if (sel != null)
+				data["docid"] = wasDocId;
 
 			if (updated)
 				return DBActionResult.Updated;
@@ -522,7 +526,9 @@
 						if (updated) return data;
 					}
 
+					var backup = new Dictionary<string, object>(data);
 					if (Insert(tableName, ref data) != "") return data;
+					foreach (var kv in backup) data[kv.Key] = kv.Value;
 
 					Thread.Sleep(500);
 					counter++;
@@ -546,7 +552,9 @@
 					}
 				}
 
+				var backup = new Dictionary<string, object>(data);
 				if (!updated && Insert(tableName, ref data) != "") return (false, data);
+				foreach (var kv in backup) data[kv.Key] = kv.Value;
 
 				Thread.Sleep(500);
 				counter++;
@@ -570,7 +578,9 @@
                         }
                     }
 					
+					var backup = new Dictionary<string, object>(data);
 					if (!updated && Insert(tableName, ref data) != "") return (false, data);
+					foreach (var kv in backup) data[kv.Key] = kv.Value;
 
 					Thread.Sleep(500);
 					counter++;
@@ -589,6 +599,7 @@
 			for (int i=1; i<rows.Count;i++) {
 				int j = 0;
 				var vals = rows[i];
+				data.Clear();
 				foreach (var f in cols) {
 					data[f] = vals[j++];
 				}
