@@ -242,7 +242,8 @@ namespace Talremex.DataExtraction.Integration
                 {
                     numOfUnLab += System.Convert.ToInt32(DeserializeJsonUnlabeledAlert["num"]);
                 }
-                updateParameters.Add("num", numOfUnLab.ToString());
+                DeserializeJsonUnlabeledAlert["num"] = numOfUnLab.ToString();
+                updateParameters.Add("value", jsonSerializer.Serialize(DeserializeJsonUnlabeledAlert));
                 dbc.update("userAlerts", ref updateParameters, Parameters);
             }
             else
@@ -406,7 +407,7 @@ namespace Talremex.DataExtraction.Integration
                             bool hasFlrgs = OneAlert.Rows[i].Table.Columns.Contains("flags");
                             Dictionary<string, object> upParams = new Dictionary<string, object>();
                             Dictionary<string, string> DeserializeFlag = new Dictionary<string, string>();
-                            if (!hasFlrgs)
+                            if (!hasFlrgs && i + 1 < OneAlert.Rows.Count)
                             {
                                 DeserializeFlag.Add("del", "");
                                 string Json = jsonSerializer.Serialize(DeserializeFlag);
@@ -720,6 +721,7 @@ namespace Talremex.DataExtraction.Integration
             if (user_settings != null && user_settings.ContainsKey("dueday") && int.TryParse(user_settings["dueday"], out v_day))
             {
                 if (end.Month == 2 && v_day > 28) { v_day = 28; }
+                else if (v_day > System.DateTime.DaysInMonth(end.Year, end.Month)) { v_day = System.DateTime.DaysInMonth(end.Year, end.Month); }
                 pmnth_end_date = new System.DateTime(end.Year, end.Month, v_day);
             }
 
@@ -926,6 +928,7 @@ namespace Talremex.DataExtraction.Integration
                     if (transactions != null && transactions.Rows != null && transactions.Rows.Count != 0)
                     {
                         FirstTrans = null;
+                        thirdTrans = 0;
                         foreach (DataRow transaction in transactions.Rows)
                         {
                             if (FirstTrans != null && FirstTrans["balance"].ToString() != "" && !double.IsNaN(System.Convert.ToDouble(FirstTrans["balance"].ToString().Replace(",", "."), WrapperNumber.nfi)))
@@ -1255,6 +1258,7 @@ namespace Talremex.DataExtraction.Integration
                     if (transactions != null && transactions.Rows != null && transactions.Rows.Count != 0)
                     {
                         FirstTrans = null;
+                        thirdTrans = 0;
                         foreach (DataRow transaction in transactions.Rows)
                         {
                             // Rows come newest first. The walk stops at the first row with an
