@@ -219,7 +219,7 @@ namespace Talremex.DataExtraction.Integration
                                     }
                                     //checkif account dates is valid for calculation - acct_end_dt >= goal_start_dt_sav) && (acct_start_dt <= goal_end_dt)
 
-                                    if ((goal_end_dt.CompareTo(acct_start_dt) > 0) && (acct_end_dt.CompareTo(goal_start_dt) > 0))
+                                    if ((goal_end_dt.CompareTo(acct_start_dt) >= 0) && (acct_end_dt.CompareTo(goal_start_dt) >= 0))
                                     {
                                         //all below cases go forward						
 
@@ -587,6 +587,7 @@ namespace Talremex.DataExtraction.Integration
                 bool ok_test = WrapperNumber.TryParseDoubleInvariant(dri["balance"].ToString(), out testnum);
                 // TryParse can succeed on the text "NaN", so NaN is rejected explicitly here.
                 ok_test &= (!Double.IsNaN(testnum));
+                if (!ok_test) testnum = Double.NaN;
                
                 //when balance is Nan
                 if (!ok_test && lastWithBalances.ContainsKey(accid))
