@@ -356,7 +356,7 @@ namespace Talremex.DataExtraction.Web
             this.actionType   = (ActionTypes) Enum.Parse( typeof(ActionTypes), FFHTML.XMLUnEscape( xele.Attribute("type").Value ));
             this.name         =                           FFHTML.XMLUnEscape( xele.Attribute("name").Value );
             this.value        =                           FFHTML.XMLUnEscape( xele.Attribute("value").Value );
-            this.timestamp    = new DateTime( ((long)Enum.Parse( typeof(long), FFHTML.XMLUnEscape( xele.Attribute("timestamp").Value )) ) );
+            this.timestamp    = new DateTime( long.Parse( FFHTML.XMLUnEscape( xele.Attribute("timestamp").Value ) ) );
         }
 
         public Dictionary<string, string> getSequenceActionUserDic()
