@@ -1076,7 +1076,7 @@ namespace Talremex.DataExtraction.Web {
                                 // The search keeps the last URL before the first Input. If
                                 // sequence 0 has no URL action before its first Input,
                                 // directURLAction stays null here.
-                                if (((wa_this != directURLAction) && (wa_this.value!= directURLAction.value))) {
+                                if ((directURLAction != null) && (wa_this != directURLAction) && (wa_this.value!= directURLAction.value)) {
                                     wa_this = directURLAction;
                                     wa_curr = directURLAction;
                                     it = seqIndex ;
@@ -1551,6 +1551,7 @@ namespace Talremex.DataExtraction.Web {
                                 UsersData.deleteData("wfui", "");
                                 if (onProgess != null) onProgess(this, null);
                                 pausePlaying(this.status_login);
+                                _busy = false;
                                 return true;
                             }
 
@@ -2058,6 +2059,8 @@ namespace Talremex.DataExtraction.Web {
                             this.status_login = PlayStatus.LoginFailed;
                             this.last_status = PlayStatus.LoginFailed;
                             this.stopPlaying();
+                            this.userinput_retries = 0;
+                            this.sequenceList = null;
                             if (this.onPlayCompleted != null) onPlayCompleted.Invoke(null, null);
                         }
 
