@@ -398,7 +398,7 @@ namespace Talremex.DataExtraction.Web
                     if (table.rows == null || table.rows.Count == 0) continue;
                     j++;
                     if (j >= htmlTables.Count) break;
-                    if (j < start || j >= end) continue;
+                    if (k < start || k >= end) continue;
 
                     IHTMLElement i = (IHTMLElement)htmlTables[j];
 
