@@ -175,6 +175,7 @@ namespace Talremex.DataExtraction.Web
             }
 
             int index = -1;
+            bool amountsMatched = false;
             foreach (IHTMLElement ele in tableElements)
             {
                 index++;
@@ -325,7 +326,8 @@ namespace Talremex.DataExtraction.Web
                     }
 
                     FFHTML.setAttribute(ele, "wrapped", "true");
-                    found |= match_schemas_to_dataTables(document);
+                    found |= match_schemas_to_dataTables(amountsMatched ? null : document);
+                    amountsMatched = true;
                 }
                 else
                 {
@@ -479,6 +481,7 @@ namespace Talremex.DataExtraction.Web
                             {
                                 // looks like wrapped
                                 fullyWrapped = true;
+                                table.status = "skip";
                                 break;
                             }
                             if (fullyWrapped)
