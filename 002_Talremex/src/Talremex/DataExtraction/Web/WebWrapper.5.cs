@@ -83,8 +83,8 @@ namespace Talremex.DataExtraction.Web
 
             List<IHTMLElement> getCandidateTables()
             {
-                // The list is refilled in place, so the loop over candidateTables sees the same
-                // list object.
+                // The list is refilled in place; the loop over candidateTables walks a copy of
+                // it.
                 candidateTables.Clear();
                 if (document.body != null)
                 {
@@ -97,7 +97,7 @@ namespace Talremex.DataExtraction.Web
 
             void wrapCandidateTables(bool findCandidates)
             {
-                foreach (IHTMLElement element in candidateTables)
+                foreach (IHTMLElement element in candidateTables.ToList())
                 {
                     int index = tableCounter++;
 
