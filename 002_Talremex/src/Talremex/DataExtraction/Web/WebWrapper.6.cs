@@ -243,11 +243,12 @@ namespace Talremex.DataExtraction.Web
                         // collapsed to one entry; its sub-cells are then listed after it.
                         foreach (var cell in row.cells)
                         {
-                            if (cell == prevCell)
+                            if (cell == prevCell || (prevCell != null && prevCell.subCellsCount > 0 && prevCell.getSubCells().Contains(cell)))
                             {
                                 continue;
                             }
                             fillRow.addCell(cell);
+                            prevCell = cell;
                             if (cell.subCellsCount > 0)
                             {
                                 foreach (var wrapperTableCell in cell.getSubCells())
