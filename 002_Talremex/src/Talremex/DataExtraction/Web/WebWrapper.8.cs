@@ -166,6 +166,8 @@ namespace Talremex.DataExtraction.Web
                     // Stops once there are more non-empty tables than HTML tables.
                     if (el >= htmlTables.Count)
                         break;
+                    if (tn < start || tn >= end)
+                        continue;
 
                     IHTMLElement he = (IHTMLElement)htmlTables[el];
                     string DownloadButtonID = "gbcmd_dwntblrow_" + tn.ToString();
