@@ -187,7 +187,7 @@ namespace Talremex.DataExtraction.WebDriver {
         }
 
         public static IWebElement PreviousSibling(this IWebElement element) {
-            return (IWebElement)element.InvokeScriptWithJQuery("return $(arguments[0]).prev();", element);
+            return (IWebElement)element.InvokeScriptWithJQuery("return $(arguments[0]).prev().get(0);", element);
         }
 
         public static IWebElement ElementifyTextNodes(this IWebElement element) {
@@ -291,7 +291,7 @@ namespace Talremex.DataExtraction.WebDriver {
                     if (!isComplete)
                         return false;
 
-                    var frames = cur.FindElements(By.TagName("iframe,frame"));
+                    var frames = cur.FindElements(By.CssSelector("iframe,frame"));
                     foreach (var f in frames) {
                         if (driver.isHidden(f))
                             continue;
