@@ -127,12 +127,12 @@ namespace Talremex.DataExtraction.Wrapper
             {
                 rowIndex++;
 
-                // The cell is read before the column-bounds check below, so every row must hold at
-                // least _columnNumber + 1 cells or this throws.
-                WrapperTableCell cell = row.cells[_columnNumber];
+                // The cell is read before the column-bounds check below, so it is null for a row
+                // that holds fewer than _columnNumber + 1 cells.
+                WrapperTableCell cell = _columnNumber < row.cells.Count ? row.cells[_columnNumber] : null;
                 // Once a total row is found in this column, a row still marked TotalRow whose cell
                 // here is not merged with the cell to its left is turned back into a data row.
-                if (totalRowsExist && row.rowType == WrapperTableRow.RowType.TotalRow && (_columnNumber == 0 || cell != row.cells[_columnNumber - 1]))
+                if (cell != null && totalRowsExist && row.rowType == WrapperTableRow.RowType.TotalRow && (_columnNumber == 0 || cell != row.cells[_columnNumber - 1]))
                 {
                     row.rowType = WrapperTableRow.RowType.DataRow;
                 }
@@ -389,6 +389,8 @@ namespace Talremex.DataExtraction.Wrapper
                 foreach (WrapperTableRow row in table.rows)
                 {
                     rowIndex++;
+                    if (_columnNumber >= row.cells.Count)
+                        continue;
                     WrapperTableCell cell = row.cells[_columnNumber];
                     if (cell.contentType == WrapperTableCell.ContentType.Number && cell.wnumber.numberType == WrapperNumber.NumberType.Amount)
                     {
