@@ -231,7 +231,7 @@ namespace Talremex.DataExtraction.Wrapper
                 {
                     dt = new DateTime(2016, i, 1);
                     // The short name has its dots trimmed because some cultures write "jan." and
-                    // others write "jan". The full name is stored without lowercasing.
+                    // others write "jan". The full name is stored lowercased.
                     String month = dt.ToString("MMM", culture).ToLower().Trim(date_abrevators).Trim(); //Different cultures behave differently with the point char.
                     
                     //we dismiss the short abbreviators because we don't know if it a month or a not, maybe these are days.
@@ -250,7 +250,7 @@ namespace Talremex.DataExtraction.Wrapper
                     }
                     monthsDictionary[month][i].Add(culture);
 
-                    String monthFull = dt.ToString("MMMM", culture).Trim();
+                    String monthFull = dt.ToString("MMMM", culture).ToLower().Trim();
                     if (monthsDictionary.ContainsKey(monthFull) == false)
                     {
                         monthsDictionary[monthFull] = new Dictionary<int, List<CultureInfo>>();
@@ -744,7 +744,7 @@ namespace Talremex.DataExtraction.Wrapper
                     goto _format_09;
                 }
             _format_11:
-                if (year > 1000 && _checkDate(-1, year, month))
+                if (month > 1000 && _checkDate(-1, year, month))
                 {
                     _format = "yyyymm";
                     ++exactDate;
@@ -945,12 +945,13 @@ namespace Talremex.DataExtraction.Wrapper
                 {
                     return false;
                 }
+                bool yearUndefined = false;
                 if (y < 0)
                 {
                     y = DateTime.Now.Year;
-                    // The undefined flags are set even when the check then fails, and they are
-                    // never cleared.
-                    _yearUndefined = true;
+                    // The year flag is set only when the date is valid. The day flag is set even
+                    // when the check then fails, and neither flag is ever cleared.
+                    yearUndefined = true;
                 }
                 if (y < 1000) //Case of two years digits
                 {
@@ -969,6 +970,7 @@ namespace Talremex.DataExtraction.Wrapper
                     _dayUndefined = true;
                 }
                 _date = new DateTime(y, m, d);
+                _yearUndefined |= yearUndefined;
             }
             catch (Exception)
             {
