@@ -928,10 +928,10 @@ namespace Talremex.GUI
             {
                 DataBaseCommands dbc = UsersData.getDBCommands(sii.encemail);
                 var whereStr = new Dictionary<string, object>();
-                whereStr.Add("headerRowString", headerRowString);
+                whereStr.Add("headerRowString", "\"" + headerRowString + "\"");
                 if (domain != "")
                 {
-                    whereStr.Add("domain", domain);
+                    whereStr.Add("domain", "\"" + domain + "\"");
                 }
 
                 DataTable schemestbl = dbc.db.SelectWhere("wrapperschemes", whereStr);
