@@ -208,7 +208,13 @@ namespace Talremex.GUI
         {
             // Real web addresses are left to the browser; only in-app paths are mapped to embedded
             // pages.
-            if (e.Url != null && e.Url.AbsoluteUri.StartsWith("http")) return;
+            if (e.Url != null && e.Url.AbsoluteUri.StartsWith("http"))
+            {
+                // Remote pages get no scripting object; only embedded pages may reach the handler.
+                browser.ObjectForScripting = null;
+                return;
+            }
+            browser.ObjectForScripting = guiCommandHandler;
 
             // A Backspace key press with history available sets this flag; the next navigation is
             // cancelled so Backspace does not leave the current page. The flag is cleared on every
