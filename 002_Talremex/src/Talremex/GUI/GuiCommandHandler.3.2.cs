@@ -250,6 +250,7 @@ namespace Talremex.GUI
                 {
                     // Advances to the next website row. Skipped rows loop back here, and a row to
                     // play breaks out.
+                    bool refilled = false;
                     while (true)
                     {
                         this.websiteNumber++;
@@ -258,9 +259,11 @@ namespace Talremex.GUI
                             bool finish_do_websites = true;
                             // Outside a single playSequence run, rows whose status became sequpd
                             // or new are picked up again. The loop restarts at row 0 of that new
-                            // table. It ends only when none remain.
-                            if (_autodownloading_arg != "playSequence")
+                            // table. It ends when none remain, or when a refilled table has
+                            // already been passed through in this call.
+                            if (_autodownloading_arg != "playSequence" && !refilled)
                             {
+                                refilled = true;
                                 DataBaseCommands dbc = UsersData.getDBCommands(sii.encemail);
                                 Dictionary<string, object> wheres = new Dictionary<string, object>();
                                 // The value "sequpd OR new" is passed as one where value to
@@ -481,7 +484,7 @@ namespace Talremex.GUI
                             if (_autodownloading_arg == "all" || _autodownloading_arg == "scheduled")
                             {
 
-                                if (websprev != null && websprev.domain == website.domain)
+                                if (websprev != null && websprev.domain == website.domain && websprev.loginuser == website.loginuser)
                                 {
                                     // Same bank and same user already failed login 3+ times in
                                     // this run. Copy that status instead of trying again and
