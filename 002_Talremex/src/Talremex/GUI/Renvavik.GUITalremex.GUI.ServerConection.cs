@@ -42,6 +42,7 @@ namespace Talremex.GUI
 
         private long ts0 = 0;
         private int rsp_num = 0;
+        private int post_seq = 0;
 
 
         private bool timer_running = false;
@@ -83,6 +84,7 @@ namespace Talremex.GUI
         /// </summary>
         private async void send_post(string _cmd, string _arg, string _q)
         {
+            int seq = ++post_seq;
             try
             {
                 Dictionary<string, string> myobj = new Dictionary<string, string>();
@@ -110,7 +112,7 @@ namespace Talremex.GUI
                         string rsp = "";
                         try
                         {
-                            if (task.IsCompleted)
+                            if (task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
                             {
                                 connected = true;
                                 string r = "";
@@ -128,13 +130,19 @@ namespace Talremex.GUI
                             {
                                 try
                                 {
-                                    document_comp_2(cmd, arg, rsp);
+                                    if (seq == post_seq)
+                                    {
+                                        document_comp_2(cmd, arg, rsp);
+                                    }
                                 }
                                 catch (Exception) { }
                             }));
                             // Cleared after the reply is handled so the watchdog may send the next
                             // command.
-                            requesting = false;
+                            if (seq == post_seq)
+                            {
+                                requesting = false;
+                            }
                         }
                         catch (Exception) { }
                         return;
@@ -306,6 +314,7 @@ namespace Talremex.GUI
                             init_connection();
                         }
 
+                        startTimer();
                         return;
                     }
 
