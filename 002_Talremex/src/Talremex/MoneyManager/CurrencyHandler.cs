@@ -86,11 +86,11 @@ namespace Talremex.MoneyManager
             CurrencyDic.Add("KRW", new CurrencyData("Korea (South)) Won", "₩", "kr", 1069.18));
             CurrencyDic.Add("KPW", new CurrencyData("Korea (North)) Won", "₩", "kp", 135.0));
             CurrencyDic.Add("KZT", new CurrencyData("Kazakhstan Tenge", "лв", "kz", 152.28));
-            CurrencyDic.Add("JEP", new CurrencyData("Jersey Pound", "£", "je", 1.60602));
+            CurrencyDic.Add("JEP", new CurrencyData("Jersey Pound", "£", "je", 1.0 / 1.60602));
             CurrencyDic.Add("JPY", new CurrencyData("Japan Yen", "¥", "jp", 89.1921));
             CurrencyDic.Add("JMD", new CurrencyData("Jamaica Dollar", "J$", "jm", 93.393));
             CurrencyDic.Add("ILS", new CurrencyData("Israel Shekel", "₪", "il", 3.7437));
-            CurrencyDic.Add("IMP", new CurrencyData("Isle of Man Pound", "£", "im", 1.60602));
+            CurrencyDic.Add("IMP", new CurrencyData("Isle of Man Pound", "£", "im", 1.0 / 1.60602));
             CurrencyDic.Add("IRR", new CurrencyData("Iran Rial", "IRR", "ir", 12381.0));
             CurrencyDic.Add("IDR", new CurrencyData("Indonesia Rupiah", "Rp", "id", 9661.84));
             CurrencyDic.Add("INR", new CurrencyData("India Rupee", "INR", "in", 54.978));
@@ -99,14 +99,14 @@ namespace Talremex.MoneyManager
             CurrencyDic.Add("HKD", new CurrencyData("Hong Kong Dollar", "$", "hk", 7.7524));
             CurrencyDic.Add("HNL", new CurrencyData("Honduras Lempira", "L", "hn", 20.154));
             CurrencyDic.Add("GYD", new CurrencyData("Guyana Dollar", "$", "gy", 200.01));
-            CurrencyDic.Add("GGP", new CurrencyData("Guernsey Pound", "£", "gg", 1.60605));
+            CurrencyDic.Add("GGP", new CurrencyData("Guernsey Pound", "£", "gg", 1.0 / 1.60605));
             CurrencyDic.Add("GTQ", new CurrencyData("Guatemala Quetzal", "Q", "gt", 8.0113));
             CurrencyDic.Add("GIP", new CurrencyData("Gibraltar Pound", "£", "gi", 0.62));
             CurrencyDic.Add("GHC", new CurrencyData("Ghana Cedis", "¢", "gh", 19022.0));
             CurrencyDic.Add("FJD", new CurrencyData("Fiji Dollar", "$", "fj", 1.7778));
             CurrencyDic.Add("FKP", new CurrencyData("Falkland Islands Pound", "£", "fk", 0.62));
             CurrencyDic.Add("EUR", new CurrencyData("Euro Member Countries", "€", "ad at be eu.int fi fr gf tf de gr gp ie it lu mq yt mc me nl pt re pm es va", 0.7495));
-            CurrencyDic.Add("EEK", new CurrencyData("Estonia Kroon", "kr", "ee", 0.0853832));
+            CurrencyDic.Add("EEK", new CurrencyData("Estonia Kroon", "kr", "ee", 1.0 / 0.0853832));
             CurrencyDic.Add("SVC", new CurrencyData("El Salvador Colon", "$", "sv", 8.8723));
             CurrencyDic.Add("EGP", new CurrencyData("Egypt Pound", "£", "eg", 6.5585));
             CurrencyDic.Add("XCD", new CurrencyData("East Caribbean Dollar", "$", "ai aq ag dm gd ms kn lc vc", 2.7169));
@@ -161,7 +161,7 @@ namespace Talremex.MoneyManager
             CurrencyUniqueSymbolDic.Add("₴", "UAH");
             CurrencyUniqueSymbolDic.Add("₪", "ILS");
             CurrencyUniqueSymbolDic.Add("₫", "VND");
-            CurrencyUniqueSymbolDic.Add("B /.", "PAB");
+            CurrencyUniqueSymbolDic.Add("B/.", "PAB");
             CurrencyUniqueSymbolDic.Add("Bs", "VEF");
             CurrencyUniqueSymbolDic.Add("BZ$", "BZD");
             CurrencyUniqueSymbolDic.Add("C$", "NIO");
@@ -192,7 +192,7 @@ namespace Talremex.MoneyManager
             CurrencyUniqueSymbolDic.Add("RM", "MYR");
             CurrencyUniqueSymbolDic.Add("Rp", "IDR");
             CurrencyUniqueSymbolDic.Add("S", "SOS");
-            CurrencyUniqueSymbolDic.Add("S /.", "PEN");
+            CurrencyUniqueSymbolDic.Add("S/.", "PEN");
             CurrencyUniqueSymbolDic.Add("SAR", "SAR");
             CurrencyUniqueSymbolDic.Add("TRY", "TRY");
             CurrencyUniqueSymbolDic.Add("TT$", "TTD");
@@ -265,7 +265,7 @@ namespace Talremex.MoneyManager
             string ccode = getCurrencyCode(symbolOrCode);
             if (ccode.Length == 0)
             {
-                switch (symbolOrCode.Trim())
+                switch ((symbolOrCode ?? "").Trim())
                 {
                     case "$" :
                         return "USD";
