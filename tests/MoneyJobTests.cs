@@ -67,7 +67,7 @@ namespace Talremex.Tests
             Assert.Contains("\"endbal\":480", ProgramHost.Command("GetAccountsSummary", "11***2026***12***2026***all***100"));
             Assert.Equal("True", ProgramHost.Command("updateAccCurr", "{\"accountID\":\"100\",\"currencyCode\":\"EUR\"}"));
             Assert.Equal("EUR", Row(u, "transactions", "101")["currencyCode"].ToString());
-            Assert.Equal("580", ProgramHost.Command("setAccBalFromStartBal", "{\"accountID\":\"100\",\"sartBalance\":\"100\"}"));
+            Assert.Equal("80", ProgramHost.Command("setAccBalFromStartBal", "{\"accountID\":\"100\",\"sartBalance\":\"100\"}"));
             Assert.Equal("ok", ProgramHost.Command("moveAllTrans", "{\"fromacc\":\"200\",\"toacc\":\"100\"}"));
             Assert.Equal("100", Row(u, "transactions", "201")["accountID"].ToString());
             Assert.Null(Row(u, "moneyaccounts", "200"));

@@ -42,6 +42,7 @@ namespace Talremex.MoneyManager
 
         public MoneyAccount(DataRow dr)
         {
+            this.transactions = new MoneyCollection<MoneyTransaction>();
             this.docid = Convert.ToString(DataBase.getDataRowValue(dr, "docid"));
             this.parentID = Convert.ToString(DataBase.getDataRowValue(dr, "parentID"));
             this.active = Convert.ToString(DataBase.getDataRowValue(dr, "active"));
@@ -156,7 +157,7 @@ namespace Talremex.MoneyManager
 
         /// <summary>
         /// Returns "" when the start balance does not parse. Otherwise it returns the parsed value
-        /// plus the stored balance, as text.
+        /// plus the amounts of the account's non-child transactions, as text.
         /// </summary>
         public string recalcBalanceFromStartBalance(string startBalStr, string userName)
         {
@@ -169,9 +170,20 @@ namespace Talremex.MoneyManager
             Dictionary<string, object> whereValues = new Dictionary<string, object>();
             whereValues["accountID"] = this.docid;
             whereValues["order"] = "dorder,sdo";
-            dBCommands.db.SelectWhere("transactions", whereValues);
+            DataTable dT = dBCommands.db.SelectWhere("transactions", whereValues);
             double num2 = num;
-            return (num2 + this.balance).ToString();
+            if (dT != null)
+            {
+                foreach (DataRow row in dT.Rows)
+                {
+                    MoneyTransaction item = new MoneyTransaction(row, false);
+                    if (!item.isChildTransaction() && !double.IsNaN(item.ammount))
+                    {
+                        num2 += item.ammount;
+                    }
+                }
+            }
+            return num2.ToString();
         }
 
         /// <summary>
