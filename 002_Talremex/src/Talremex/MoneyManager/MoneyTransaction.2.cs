@@ -219,9 +219,8 @@ namespace Talremex.MoneyManager
                 }
             }
 
-            // Stripping runs on the cached value every call, so a call with trimdigits true
-            // removes digits from the cache and later calls without it still return the digit-free
-            // text.
+            // Punctuation stripping runs on the cached value every call; digits are removed from a
+            // copy only, so the cache keeps its digits for later calls without trimdigits.
             foreach (string t in desccomTrimChars)
             {
                 _compdescription = _compdescription.Replace(t, "");
@@ -229,10 +228,12 @@ namespace Talremex.MoneyManager
             if (trimdigits)
             {
                 // Example: "Shop 24-7" becomes "Shop247", then "Shop" when trimdigits is true.
+                string trimmed = _compdescription;
                 foreach (string d in digits)
                 {
-                    _compdescription = _compdescription.Replace(d, "");
+                    trimmed = trimmed.Replace(d, "");
                 }
+                return trimmed;
             }
             return _compdescription;
         }
