@@ -105,8 +105,8 @@ namespace Talremex.MoneyManager
 
         public string getComparableDescription(bool trimdigits = false)
         {
-            // The stripped text is cached and reused, so once digits are removed with trimdigits
-            // they stay removed for later calls without it. Changing orgdesc or description after
+            // The stripped text is cached and reused; digits removed with trimdigits are not kept
+            // in the cache. Changing orgdesc or description after
             // the first call has no effect.
             if (this._compdescription == null)
             {
@@ -128,10 +128,12 @@ namespace Talremex.MoneyManager
             }
             if(trimdigits)
             {
+                string comp = this._compdescription;
                 foreach (string digit in MoneyTransaction.digits)
                 {
-                    this._compdescription = this._compdescription.Replace(digit, "");
+                    comp = comp.Replace(digit, "");
                 }
+                return comp.ToLower();
             }
             return this._compdescription.ToLower();
         }
