@@ -588,7 +588,7 @@ namespace Talremex.MoneyManager
                         foreach (var sc in act.webWrapper.wrapperSchemas)
                         {
                             index++;
-                            if (!accountIds.Contains(sc.accountID))
+                            if (!idIndex.ContainsKey(sc.accountID))
                             {
                                 accountIds += sc.accountID + ",";
                                 idIndex[sc.accountID] = index;
