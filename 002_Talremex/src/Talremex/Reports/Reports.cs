@@ -106,8 +106,9 @@ namespace Talremex.Reports
                             }
                             else if (dt.CompareTo(goal_start_dt) < 0)
                             {
-                                tstart = trans;
-                                tstart.balance = tstart.balance - tstart.ammount;
+                                tstart = new MoneyTransaction();
+                                tstart.balance = trans.balance;
+                                tstart.transactionDate = trans.transactionDate;
                             }
                             else if (dt.CompareTo(goal_start_dt) == 0)
                             {
@@ -468,7 +469,7 @@ namespace Talremex.Reports
 
             Dictionary<string, string> rptdata = CBJSONSerializer.instance.Deserialize<Dictionary<string, string>>(data);
 
-            if (rptdata.ContainsKey("allowed") && rptdata["allowed"] != "" && !rptdata["allowed"].Contains(sii.email) && rptdata["owner"].ToLower() != sii.email.ToLower())
+            if (rptdata.ContainsKey("allowed") && rptdata["allowed"] != "" && !rptdata["allowed"].Split(new char[] { ',', ' ', ';', '\\', '/', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Any(a => a.ToLower() == sii.email.ToLower()) && rptdata["owner"].ToLower() != sii.email.ToLower())
             {
                 return "notallowed";
             }
@@ -697,7 +698,7 @@ namespace Talremex.Reports
 
 
                     var slb = "";
-                    var sbl = (row["seclbl"] == null ? "" : row["seclbl"].ToString().Trim(',')).Split();
+                    var sbl = (row["seclbl"] == null ? "" : row["seclbl"].ToString().Trim(',')).Split(',');
 
                     foreach (var cl in sbl)
                     {
@@ -992,7 +993,15 @@ namespace Talremex.Reports
                                         if (fi.Length + curattsize > maximattsize)
                                         {
                                             //send what we have until now
-                                            SmtpServer.SendAsync(message, null);
+                                            if (message.To.Count == 0)
+                                            {
+                                                message.From = new MailAddress("reports@mailer.example", abc);
+                                                message.ReplyTo = new MailAddress(replyto);
+                                                message.Subject = subject;
+                                                message.IsBodyHtml = true;
+                                                message.To.Add(recipient);
+                                            }
+                                            SmtpServer.Send(message);
                                             mcount++;
                                             message = new MailMessage();
                                             message.From = new MailAddress("reports@mailer.example", abc);
@@ -1018,6 +1027,7 @@ namespace Talremex.Reports
                                 }
                             }
                         }
+                        catch (SmtpException) { throw; }
                         catch (Exception ex) { }
                     }
 
@@ -1057,6 +1067,7 @@ namespace Talremex.Reports
                 catch (Exception ex)
                 {
                     ret["error"] = ex.Message;
+                    GUICommandHandler.getInstance()?.guimanager?.callGUIFunction("mailsendDone", "failed");
                     return ex.Message;
                 }
 
