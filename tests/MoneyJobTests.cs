@@ -114,6 +114,18 @@ namespace Talremex.Tests
         }
 
         [Fact]
+        public void TheSignInOptimisationKeepsEqualTransactionsOfTwoAccounts()
+        {
+            var lunch1 = Trans("101", "100", "2026-12-01", "-9", "LUNCH"); lunch1["dorder"] = "2026-12-01 1";
+            var lunch2 = Trans("201", "200", "2026-12-01", "-9", "LUNCH"); lunch2["dorder"] = "2026-12-01 2";
+            var u = SignInWith("jobopt@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", Today), Account("200", "Other", "ca", "50", Today) }),
+                ("transactions", new[] { lunch1, lunch2 }));
+            ProgramHost.OnUi(() => { DBOptimizer.optimizeUserData(ServerStandInHost.Current()); return 0; });
+            Assert.NotNull(Row(u, "transactions", "101"));
+            Assert.NotNull(Row(u, "transactions", "201"));
+        }
+
+        [Fact]
         public void AnOverdraftAlertAppearsAndIsDiscarded()
         {
             var acc = Account("100", "Main", "ca", "-50", Today); acc["ld"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");

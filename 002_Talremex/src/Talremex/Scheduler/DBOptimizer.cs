@@ -77,7 +77,7 @@ namespace Talremex.Scheduler
                     criteria_0 = new Dictionary<string, object>();
                     // Identical transactions must sit next to each other for the previous-row
                     // comparison below to catch them. This sort order puts them together.
-                    criteria_0.Add("order", "transactionDate,description,ammount,dorder DESC");
+                    criteria_0.Add("order", "transactionDate,description,ammount,accountID,dorder DESC");
                     DataTable dtTrans = dbc.db.SelectWhere("transactions", criteria_0);
                     MoneyTransaction prevTrans = null;
                     DataRow prevRow = null;
@@ -96,9 +96,8 @@ namespace Talremex.Scheduler
                                 // For "ca" accounts, a transaction is a repeat when it has the
                                 // same date and amount as the previous row, a dorder that differs
                                 // from its date, a missing or equal balance, and the same
-                                // description. The account of the previous row is not part of this
-                                // test.
-                                if (prevTrans != null && ma.accountType == "ca" && t.dorder != t.transactionDate && t.transactionDate == prevTrans.transactionDate && t.ammount == prevTrans.ammount)
+                                // description. The previous row must belong to the same account.
+                                if (prevTrans != null && ma.accountType == "ca" && t.accountID == prevTrans.accountID && t.dorder != t.transactionDate && t.transactionDate == prevTrans.transactionDate && t.ammount == prevTrans.ammount)
                                 {
                                     if (double.IsNaN(t.balance) || t.balance == prevTrans.balance)
                                     {
