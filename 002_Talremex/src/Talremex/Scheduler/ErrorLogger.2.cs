@@ -37,7 +37,7 @@ namespace Talremex.Scheduler
             object screenshot = null, string attachment = "", string subject="", bool sendnow=false)
         {
             GUI.GUICommandHandler mw = GUI.GUICommandHandler.getInstance();
-            mw.clickLog("logError,"+errorCode+","+msg+","+(ex==null ? "" : ex.Message));
+            if (mw != null) mw.clickLog("logError,"+errorCode+","+msg+","+(ex==null ? "" : ex.Message));
             dbc = UsersData.getGlobalDBCommands("errorDB");
             Dictionary<string, object> dic = new Dictionary<string, object>();
             // String values are wrapped in literal double quotes. "user", "screenshot" and
@@ -91,7 +91,7 @@ namespace Talremex.Scheduler
             else reportErrors(dic);
             string ver = "";
             ver = Program.MessageWindow.cbVersion + " " + Program.MessageWindow.cbBuild;
-            mw.clickLog(errorCode+" "+msg+" "+subject + " ver:"+ ver);
+            if (mw != null) mw.clickLog(errorCode+" "+msg+" "+subject + " ver:"+ ver);
         }
 
         /// <summary>
