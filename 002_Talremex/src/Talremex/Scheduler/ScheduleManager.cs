@@ -159,7 +159,10 @@ namespace Talremex.Scheduler
             {
                 try
                 {
-                    string lines = file.OpenText().ReadToEnd();
+                    using (StreamReader reader = file.OpenText())
+                    {
+                        string lines = reader.ReadToEnd();
+                    }
                     file.Delete();
                 } catch
                 {
