@@ -33,6 +33,13 @@ namespace Talremex.Scheduler
             is_tester = File.Exists(tester_path);
             return is_tester;
         }
+        private static bool isNewerVersion(string ver)
+        {
+            Version parsed;
+            if (Version.TryParse(ver.Trim(), out parsed))
+                return parsed > new Version(3, 1, 2, 2);
+            return ver.CompareTo("3.1.2.2 ") > 0;
+        }
         public bool downloading = false;
         public bool updateAvailable = false;
         public System.Timers.Timer timer;
@@ -82,7 +89,7 @@ namespace Talremex.Scheduler
                 {
 
                     last_version = File.ReadAllText(lastversion_path);
-                    if (last_version.CompareTo("3.1.2.2 ") > 0)
+                    if (isNewerVersion(last_version))
                     {
                         updateAvailable = true;
                         launchUpdater();
@@ -104,7 +111,7 @@ namespace Talremex.Scheduler
                 try
                 {
                     last_test_version = File.ReadAllText(lastversion_test_path);
-                    if (last_test_version.CompareTo("3.1.2.2 ") > 0)
+                    if (isNewerVersion(last_test_version))
                     {
                         updateAvailable = true;
                         launchUpdater();
@@ -170,16 +177,17 @@ namespace Talremex.Scheduler
                     if (isTester() && File.Exists(lastversion_test_path))
                     {
                         last_test_version = File.ReadAllText(lastversion_test_path);
-                        if (last_test_version.CompareTo("3.1.2.2 ") > 0)
+                        if (isNewerVersion(last_test_version))
                         {
-                            downloadUpdate("https://www.renvavik.com/downloads/Renvavik_install_win_test.exe");
+                            updateURL = "https://www.renvavik.com/downloads/Renvavik_install_win_test.exe";
+                            downloadUpdate(updateURL);
                             return;
                         }
                     }
                     if (File.Exists(lastversion_path))
                     {
                         last_version = File.ReadAllText(lastversion_path);
-                        if (last_version.CompareTo("3.1.2.2 ") > 0)
+                        if (isNewerVersion(last_version))
                         {
                             downloadUpdate(updateURL);
                         }
@@ -426,7 +434,7 @@ namespace Talremex.Scheduler
             {
                 argss += s + " ";
             }
-            if (next_version.CompareTo("3.1.2.2 ") > 0)
+            if (isNewerVersion(next_version))
             {
                 var startInfo = new ProcessStartInfo();
                 startInfo.FileName = new_renvavik_path;
@@ -576,7 +584,8 @@ namespace Talremex.Scheduler
             if (downloadingDlls > 0)
                 return;//already downloading
             downloadingDlls = 1;
-            dlltimer.Change(-1, -1);
+            if (dlltimer != null)
+                dlltimer.Change(-1, -1);
             var start_path = Application.StartupPath;
             string[] dll_names = { "dlls.zip" };
             int cnt = 0;
