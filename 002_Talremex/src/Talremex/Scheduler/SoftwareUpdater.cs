@@ -104,6 +104,14 @@ namespace Talremex.Scheduler
         private string last_version = "";
         private string last_test_version = "";
 
+        private static int compareVersions(string a, string b)
+        {
+            Version va, vb;
+            if (Version.TryParse(a.Trim(), out va) && Version.TryParse(b.Trim(), out vb))
+                return va.CompareTo(vb);
+            return a.CompareTo(b);
+        }
+
         public void checkVersion(object sender, EventArgs e)
         {
             //Check if downloaded execution file version is bigger than installed one
@@ -112,7 +120,7 @@ namespace Talremex.Scheduler
                 try
                 {
                     last_version = File.ReadAllText(lastversion_path);
-                    if (last_version.CompareTo(installedVersion) > 0)
+                    if (compareVersions(last_version, installedVersion) > 0)
                     {
                         updateAvailable = true;
                         launchUpdater();
@@ -135,7 +143,7 @@ namespace Talremex.Scheduler
                 try
                 {
                     last_test_version = File.ReadAllText(lastversion_test_path);
-                    if (last_test_version.CompareTo(installedVersion) > 0)
+                    if (compareVersions(last_test_version, installedVersion) > 0)
                     {
                         updateAvailable = true;
                         launchUpdater();
@@ -207,9 +215,10 @@ namespace Talremex.Scheduler
                     if (isTester() && File.Exists(lastversion_test_path))
                     {
                         last_test_version = File.ReadAllText(lastversion_test_path);
-                        if (last_test_version.CompareTo(installedVersion) > 0)
+                        if (compareVersions(last_test_version, installedVersion) > 0)
                         {
-                            downloadUpdate(basedownloadurl + "Renvavik_install_win_test.exe");
+                            updateURL = basedownloadurl + "Renvavik_install_win_test.exe";
+                            downloadUpdate(updateURL);
                             return;
                         }
                     }
@@ -217,7 +226,7 @@ namespace Talremex.Scheduler
                     if (File.Exists(lastversion_path))
                     {
                         last_version = File.ReadAllText(lastversion_path);
-                        if (last_version.CompareTo(installedVersion) > 0)
+                        if (compareVersions(last_version, installedVersion) > 0)
                         {
                             downloadUpdate(updateURL);
                         }
@@ -286,7 +295,7 @@ namespace Talremex.Scheduler
                 File.Delete(updateFilePath + ".tmp");
 
                 string last_versionx = "";
-                if (last_version.CompareTo(last_test_version) > 0)
+                if (compareVersions(last_version, last_test_version) > 0)
                 {
                     last_versionx = last_version;
                 }
@@ -416,7 +425,10 @@ namespace Talremex.Scheduler
                     psi.Arguments =  '"' + updaterFilePath + '"' + " " + '"' +updateFilePath+ '"' + " " + args;
                     psi.UseShellExecute = false;
                     if (!isProgramDirWritable)
+                    {
+                        psi.UseShellExecute = true;
                         psi.Verb = "runas";
+                    }
                     Process start = Process.Start(psi);
                     currentProcess.Kill();
                 }
@@ -461,7 +473,7 @@ namespace Talremex.Scheduler
                 args2 += arg + " ";
             }
 
-            if (updateExeVer.CompareTo(installedVersion) > 0)
+            if (compareVersions(updateExeVer, installedVersion) > 0)
             {
                 var psi = new ProcessStartInfo();
                 psi.FileName = updateExePath;
@@ -625,7 +637,8 @@ namespace Talremex.Scheduler
         {
             if (downloadingDlls > 0) return;
             downloadingDlls = 1;
-            dlltimer.Change(-1, -1);
+            if (dlltimer != null)
+                dlltimer.Change(-1, -1);
             string exepath = System.Windows.Forms.Application.StartupPath;
             string[] dllsNames = { "dlls.zip" };
             int totalDownloads = 0;
