@@ -99,6 +99,8 @@ namespace Talremex.Test
                     break;
 
                 case "signup":
+                    running = false;
+                    do_next_test();
                     return;
             }
         }
