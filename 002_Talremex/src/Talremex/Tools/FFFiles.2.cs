@@ -246,7 +246,7 @@ namespace Talremex.Tools
                                     }
                                 }
 
-                                if (accnt) break;
+                                if (accnt) continue;
 
                                 rzenc.Add(enc);
                             }
