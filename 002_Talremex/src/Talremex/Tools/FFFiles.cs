@@ -345,7 +345,7 @@ namespace Talremex.Tools {
 				return " ";
 			if ( str.Length == 0 )
 				return " ";
-			return System.Security.SecurityElement.FromString( str ).ToString();
+			return str.Replace( "&lt;", "<" ).Replace( "&gt;", ">" ).Replace( "&quot;", "\"" ).Replace( "&apos;", "'" ).Replace( "&amp;", "&" );
 		}
 
 		static public string URLEscape( string str ) {
