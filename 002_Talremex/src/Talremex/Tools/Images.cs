@@ -29,6 +29,9 @@ namespace Talremex.Tools
         [DllImport("user32.dll")]
         static extern bool PrintWindow(IntPtr hwnd, IntPtr hdcBlt, uint nFlags);
 
+        [DllImport("gdi32.dll")]
+        static extern bool DeleteObject(IntPtr hObject);
+
 
         /// <summary>
         /// Sizes are truncated toward zero, so scale 0.5 on a 301x200 image gives 150x100. A scale
@@ -87,7 +90,7 @@ namespace Talremex.Tools
 
                 // Counts the vertical viewports. With clientHeight 500 and scrollHeight 1200 the
                 // loop stops at y = 3, and the decrement leaves 2 as the last row index.
-                for (; y * clientheight < height; y++)
+                for (; y * (clientheight - 5) < height; y++)
                 {
                     // Steps are 5 pixels shorter than the viewport so neighbouring captures
                     // overlap slightly.
@@ -95,7 +98,7 @@ namespace Talremex.Tools
                 }
                 y--;
                 int x;
-                for (x = 0; x * clientwidth < width; x++)
+                for (x = 0; x * (clientwidth - 5) < width; x++)
                 {
                     doc.body.setAttribute("scrollLeft", (clientwidth - 5) * x, 0);
                     // Reads the offset back because the document clamps scrolling at the page
@@ -115,7 +118,13 @@ namespace Talremex.Tools
                         tosave.ReleaseHdc(hdcBitmap);
                         tosave.Flush();
 
-                        image = Image.FromHbitmap(bmp.GetHbitmap());
+                        if (image != null)
+                        {
+                            image.Dispose();
+                        }
+                        IntPtr hbmp = bmp.GetHbitmap();
+                        image = Image.FromHbitmap(hbmp);
+                        DeleteObject(hbmp);
                         // The clip keeps each capture inside its own viewport rectangle on the
                         // page bitmap.
                         graphics.Clip = new Region(new Rectangle(left, top, clientwidth, clientheight));
