@@ -18,7 +18,7 @@ namespace Talremex.Tools.ODSParser
         public static List<List<string>> getLines(string filePath)
         {
 
-            Stream fileStream = new FileStream(filePath,FileMode.Open);            
+            Stream fileStream = new FileStream(filePath,FileMode.Open,FileAccess.Read,FileShare.ReadWrite);            
 
 
             string contentXmlString = GetContentXml(fileStream);
