@@ -147,9 +147,9 @@
                     val.value = originalValue ?? value;
                     val.valuekind = valuekind;
 
-                    // Keyed by printer key path, so a later backed-up change on the same printer
-                    // replaces the earlier entry.
-                    printerDefaultValues[keyname] = val;
+                    // Keyed by printer key path and value name, so a later backed-up change to the
+                    // same value replaces the earlier entry.
+                    printerDefaultValues[keyname + "\\" + name] = val;
                 }
 
                 //new value
