@@ -104,6 +104,9 @@ namespace Talremex.Tests
                 Assert.Equal("attachments/a1.pdf", sheet.GetRow(2).GetCell(0).Hyperlink.Address);
             }
             Assert.Equal("PK", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(Dir, "saved.glt")), 0, 2));
+
+            SaveAs(Path.Combine(Dir, "upper.PDF"), "saveReportAs", Report(",\"ext\":\"pdf\""));
+            Assert.Contains("Balances", PdfText(Path.Combine(Dir, "upper.PDF")));
         }
 
         [Fact]

@@ -27,8 +27,8 @@ namespace Talremex.Tools.PDF
             int i = 0;
             // Temporary files sit next to the output, for example "r.pdf" gives
             // "r.attachments.pdf" and "r.summary.pdf".
-            string cAttachmentsPDF = filepath.Replace(".pdf", ".attachments.pdf");
-            string cSummaryPDF = filepath.Replace(".pdf", ".summary.pdf");
+            string cAttachmentsPDF = Path.ChangeExtension(filepath, ".attachments.pdf");
+            string cSummaryPDF = Path.ChangeExtension(filepath, ".summary.pdf");
 
             PdfSharp.Pdf.PdfDocument outputDocument=null;
 
@@ -232,7 +232,8 @@ namespace Talremex.Tools.PDF
                 html += toBeAdded;
             }
 
-            if (HTML2PDF(html, cSummaryPDF))
+            bool converted = HTML2PDF(html, cSummaryPDF);
+            if (converted)
             {
                 if (added > 0)
                 {
@@ -281,7 +282,7 @@ namespace Talremex.Tools.PDF
                     pdfSummaryDocument.Save(filepath);
                     pdfSummaryDocument.Close();
                 }
-                else File.Move(cSummaryPDF, filepath);
+                else File.Copy(cSummaryPDF, filepath, true);
             }
             // Temporary files are removed on a best-effort basis, and failures to delete them are
             // ignored.
@@ -297,7 +298,7 @@ namespace Talremex.Tools.PDF
             catch
             {
             }
-            return true;
+            return converted;
         }
 
         /// <summary>
@@ -385,7 +386,7 @@ namespace Talremex.Tools.PDF
                                         img2pdfDoc.Pages.Add(page);
                                         added++;
                                         // to get graphics from pdf target new created page
-                                        XGraphics graph = XGraphics.FromPdfPage(img2pdfDoc.Pages[(int)idx]);
+                                        XGraphics graph = XGraphics.FromPdfPage(img2pdfDoc.Pages[0]);
                                         graph.DrawImage(bitmapImage, 0, 0);
 
                                         if (img2pdfDoc.Pages.Count > 0)
