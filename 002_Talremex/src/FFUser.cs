@@ -326,6 +326,11 @@ public class FFUser
 				{
 					return false;
 				}
+				//check client address
+				if (!string.IsNullOrEmpty(ip) && !string.IsNullOrEmpty(plainSplit[2]) && plainSplit[2] != ip)
+				{
+					return false;
+				}
 
 				uid = plainSplit[1];
 			}
