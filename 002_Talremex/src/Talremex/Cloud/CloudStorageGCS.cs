@@ -82,10 +82,9 @@ namespace Talremex.Cloud
                 var dirres = Task.Run(async () => {
                     return await dirRef.GetDownloadUrlAsync();
                 });
+                Task.WhenAny(dirres).Wait();
                 if (!dirres.IsFaulted && !dirres.IsCanceled)
                 {
-                    // Result blocks until the lookup finishes and rethrows a failure wrapped in
-                    // AggregateException.
                     cachedURL = dirres.Result;
                     if (cachedURL.Length > 0)
                     {
@@ -212,6 +211,7 @@ namespace Talremex.Cloud
             FirebaseMetaData meta = null;
             var dirRef = getPathReference(path, sii);
             var res = Task.Run(async () => { return await dirRef.GetMetaDataAsync(); });
+            Task.WhenAny(res).Wait();
             if (!res.IsFaulted && !res.IsCanceled)
             {
                 meta = res.Result;
