@@ -460,13 +460,11 @@ namespace Talremex.DataExtraction.Integration
                             Dictionary<string, object> alert_content = new Dictionary<string, object>();
                             Dictionary<string, string> flgs = new Dictionary<string, string>();
 
-                            if (!found_flags)
+                            if (!found_flags && i + 1 < dtr.Rows.Count)
                             {
                                 flgs.Add("del", "");
                                 string flag = jsonSerializer.Serialize(flgs);
                                 alert_content.Add("flags", flag);
-                                // This branch writes to the next row without checking that one
-                                // exists. The branch below checks the bound first.
                                 alert_content.Add("docid", dtr.Rows[i + 1]["docid"]);
                                 dbc.update("transactions", ref alert_content);
                             }
@@ -1084,6 +1082,7 @@ namespace Talremex.DataExtraction.Integration
                     if (dtr != null && dtr.Rows != null && dtr.Rows.Count != 0)
                     {
                         prv_trns = null;
+                        diff_ammount = 0;
                         foreach (DataRow dtrrow in dtr.Rows)
                         {
                             // prv_trns is the newer row of the pair, because the rows come newest
@@ -1443,6 +1442,7 @@ namespace Talremex.DataExtraction.Integration
                     if (dtr != null && dtr.Rows != null && dtr.Rows.Count != 0)
                     {
                         prv_trns = null;
+                        diff_ammount = 0;
                         foreach (DataRow dtrrow in dtr.Rows)
                         {
                             // Rows are sorted by "dorder" descending, so rows without it come
