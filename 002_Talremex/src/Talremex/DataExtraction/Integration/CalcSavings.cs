@@ -241,9 +241,8 @@ namespace Talremex.DataExtraction.Integration
                             continue;
                         }
 
-                        // Both bounds are strict. An account whose last transaction is exactly on
-                        // goal start, or whose first is exactly on goal end, is skipped.
-                        if (goal_end_dt.CompareTo(trdatedt) > 0 && trdateEnddt.CompareTo(goal_start_dt) > 0)
+                        // Both bounds are inclusive, as for the balance-history accounts below.
+                        if (goal_end_dt.CompareTo(trdatedt) >= 0 && trdateEnddt.CompareTo(goal_start_dt) >= 0)
                         {//execute when the dates of the transactions  belong to the dates of the saving goal
 
                             //goalstartdate is either in this moneyaccount or in an earlier one
