@@ -35,7 +35,7 @@ namespace Talremex.DataExtraction.Web
                         // Exactly two rows with a multi-cell first row also counts as a real
                         // table. The exception is caught below, so the whole subtree is skipped
                         // and nothing from it is added.
-                        if (rows.Count > 2 || (rows.Count > 1 && rows.Count <= 2 && rows[0].FindElements(By.TagName("td,th")).Count>1))
+                        if (rows.Count > 2 || (rows.Count > 1 && rows.Count <= 2 && rows[0].FindElements(By.CssSelector("td,th")).Count>1))
                             throw new Exception("tableFound");
                     }
                     if (s == "placeholder-directive")
