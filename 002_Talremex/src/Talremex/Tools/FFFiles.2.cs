@@ -305,14 +305,14 @@ namespace Talremex.Tools
         }
 
         /// <summary>
-        /// Null or empty input gives a single space. Otherwise the text is parsed by
-        /// SecurityElement.FromString.
+        /// Null or empty input gives a single space. Otherwise the entities XMLEscape writes are
+        /// turned back, &amp; last.
         /// </summary>
         public static string XMLUnEscape(string str)
         {
             if (str == null) return " ";
             if (str.Length == 0) return " ";
-            return System.Security.SecurityElement.FromString(str).ToString();
+            return str.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&apos;", "'").Replace("&amp;", "&");
         }
 
         /// <summary>
