@@ -160,7 +160,7 @@ namespace Talremex.Tools.PDF
         }
 
         /// <summary>
-        /// Saved registry values, keyed by the printer's key path, used later by
+        /// Saved registry values, keyed by the printer's key path and value name, used later by
         /// restorePrinterRegister.
         /// </summary>
         Dictionary<string, printerRegVal> printerDefaultValues = new Dictionary<string, printerRegVal>();
@@ -183,9 +183,9 @@ namespace Talremex.Tools.PDF
                 // writes it back unchanged.
                 rv.value = oldvalue ?? value;
                 rv.valuekind = valuekind;
-                // One entry per key path, so backing up a second value of the same printer
-                // replaces the first backup.
-                printerDefaultValues[filepath] = rv;
+                // One entry per key path and value name, so a later backup of the same value
+                // replaces the earlier one.
+                printerDefaultValues[filepath + "\\" + name] = rv;
             }
             rk.SetValue(name, value, valuekind);
             rk.Close();
