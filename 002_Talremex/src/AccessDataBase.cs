@@ -483,7 +483,7 @@ public class AccessDataBase : DataBase, IDisposable
                 {
                     continue;
                 }
-                if (columns.Contains(o.Key))
+                if (columns.Exists(c => string.Equals(c, o.Key, StringComparison.OrdinalIgnoreCase)))
                 {
                     if (fields.Length > 0)
                         fields += ",";
@@ -527,7 +527,9 @@ public class AccessDataBase : DataBase, IDisposable
                 command.CommandText = "ALTER TABLE " + table + " RENAME TO " + temptable;
                 command.ExecuteNonQuery();
 
+                cnn.Close();
                 CreateTable(table, schema);
+                cnn.Open();
                 command.CommandText = "INSERT INTO " + table + " (docid," + fields + ") SELECT docid," + fields + " FROM " + temptable + " ;";
                 command.ExecuteNonQuery();
 
@@ -567,9 +569,9 @@ public class AccessDataBase : DataBase, IDisposable
     {
         try
         {
+            var tables = getTables();
             cnn.Open();
             OleDbCommand command = new OleDbCommand("", cnn);
-            var tables = getTables();
 
             //chamada com tabela temporaria passada como parametro
             if (table != "" && temptable != "")
@@ -587,7 +589,7 @@ public class AccessDataBase : DataBase, IDisposable
                         {
                             //apenas tenta deletar tabela que ao renomea-la, năo exista
                         }
-                        command.CommandText = "ALTER TABLE " + table + " RENAME TO " + temptable;
+                        command.CommandText = "ALTER TABLE " + temptable + " RENAME TO " + table;
                         command.ExecuteNonQuery();
                         cnn.Close();
                         return true;
