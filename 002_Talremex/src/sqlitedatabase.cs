@@ -366,9 +366,10 @@ class SQLiteDatabase : DataBase
     public override bool CreateOrUpdateTable(string table, Dictionary<string, object> schema)
     {
         bool ret;
+        SQLiteConnection cnn = null;
         try
         {
-            SQLiteConnection cnn = new SQLiteConnection(dbConnection);
+            cnn = new SQLiteConnection(dbConnection);
             cnn.Open();
             SQLiteCommand mycommand = new SQLiteCommand(cnn);
             string temptable = "temp_copy_" + table;
@@ -515,6 +516,10 @@ class SQLiteDatabase : DataBase
         catch
         {
             ret = false;
+        }
+        finally
+        {
+            if (cnn != null) cnn.Close();
         }
         return ret;
     }
@@ -701,7 +706,7 @@ class SQLiteDatabase : DataBase
                 }
 
                 string dsttab = tab + "_compressed";
-                this.ExecuteNonQuery("DROP TABLE IF EXISTS " + dsttab);
+                dstdb.ExecuteNonQuery("DROP TABLE IF EXISTS " + dsttab);
 
                 List<string> cols = getColumns(tab);
                 string ocoldeclare = "";
