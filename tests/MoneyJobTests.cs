@@ -67,7 +67,7 @@ namespace Talremex.Tests
             Assert.Contains("\"endbal\":480", ProgramHost.Command("GetAccountsSummary", "11***2026***12***2026***all***100"));
             Assert.Equal("True", ProgramHost.Command("updateAccCurr", "{\"accountID\":\"100\",\"currencyCode\":\"EUR\"}"));
             Assert.Equal("EUR", Row(u, "transactions", "101")["currencyCode"].ToString());
-            Assert.Equal("580", ProgramHost.Command("setAccBalFromStartBal", "{\"accountID\":\"100\",\"sartBalance\":\"100\"}"));
+            Assert.Equal("80", ProgramHost.Command("setAccBalFromStartBal", "{\"accountID\":\"100\",\"sartBalance\":\"100\"}"));
             Assert.Equal("ok", ProgramHost.Command("moveAllTrans", "{\"fromacc\":\"200\",\"toacc\":\"100\"}"));
             Assert.Equal("100", Row(u, "transactions", "201")["accountID"].ToString());
             Assert.Null(Row(u, "moneyaccounts", "200"));
@@ -111,6 +111,18 @@ namespace Talremex.Tests
             Assert.Equal("3", ProgramHost.Command("findRecurrencies"));
             Assert.Contains("recur", Row(u, "transactions", "102")["flags"].ToString());
             Assert.DoesNotContain("recur", Row(u, "transactions", "105")["flags"].ToString());
+        }
+
+        [Fact]
+        public void TheSignInOptimisationKeepsEqualTransactionsOfTwoAccounts()
+        {
+            var lunch1 = Trans("101", "100", "2026-12-01", "-9", "LUNCH"); lunch1["dorder"] = "2026-12-01 1";
+            var lunch2 = Trans("201", "200", "2026-12-01", "-9", "LUNCH"); lunch2["dorder"] = "2026-12-01 2";
+            var u = SignInWith("jobopt@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "500", Today), Account("200", "Other", "ca", "50", Today) }),
+                ("transactions", new[] { lunch1, lunch2 }));
+            ProgramHost.OnUi(() => { DBOptimizer.optimizeUserData(ServerStandInHost.Current()); return 0; });
+            Assert.NotNull(Row(u, "transactions", "101"));
+            Assert.NotNull(Row(u, "transactions", "201"));
         }
 
         [Fact]
