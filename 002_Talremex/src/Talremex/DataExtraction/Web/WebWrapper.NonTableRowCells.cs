@@ -110,7 +110,7 @@ namespace Talremex.DataExtraction.Web
                        // Descend into children only when depth has reached MAX_DEPTH or is at
                        // least 4 away from the first leaf's depth. Otherwise the element is
                        // dropped without adding text.
-                       if (node.childNodes != null && node.childNodes.length > 0 && (depth >= MAX_DEPTH || Math.Abs (depth - depth_first_Leaf ) >= 4))
+                       if (node.childNodes != null && node.childNodes.length > 0 && (depth >= MAX_DEPTH || Math.Abs (depth - depth_first_Leaf ) >= MAX_DEPTH_LEAFDIF))
                        {
                             if (pcell == null)
                                 pcell = new WrapperTableCell();

@@ -78,7 +78,7 @@ namespace Talremex.DataExtraction.Web
                                 depth_first_Leaf = depth;
                             return;
                         }
-                        else if (eles.Count > 0 && !(depth < MAX_DEPTH && Math.Abs(depth - depth_first_Leaf) < 4))
+                        else if (eles.Count > 0 && !(depth < MAX_DEPTH && Math.Abs(depth - depth_first_Leaf) < MAX_DEPTH_LEAFDIF))
                         {
                             //   We're important - but lets not get too deep, as it may "lock" and take all the hardware memory
                         
