@@ -50,7 +50,7 @@ namespace Talremex.DataExtraction.Web
         {
 
             var table = new WrapperTable();
-            String id = ((IHTMLElement)(object)htmltable).id;
+            String id = ((IHTMLElement)htmltable).id;
             if (htmltable == null || htmltable.rows.length == 0)
             {
                 return table;
@@ -67,7 +67,7 @@ namespace Talremex.DataExtraction.Web
             foreach (IHTMLTableRow webrow in htmltable.rows)
             {
                 htmlRowNum++;
-                var eleDebug = ((IHTMLElement)(object)webrow);
+                var eleDebug = ((IHTMLElement)webrow);
                 if (FFHTML.isHidden(eleDebug))
                 {
                     continue;
