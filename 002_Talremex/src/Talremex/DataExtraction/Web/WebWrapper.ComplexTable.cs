@@ -67,13 +67,13 @@ namespace Talremex.DataExtraction.Web
             foreach (IHTMLTableRow webrow in htmltable.rows)
             {
                 htmlRowNum++;
-                var eleDebug = ((IHTMLElement)webrow);
-                if (FFHTML.isHidden(eleDebug))
+                var rowElement = ((IHTMLElement)webrow);
+                if (FFHTML.isHidden(rowElement))
                 {
                     continue;
                 }
                 var row = new WrapperTableRow();
-                row.setHtmlElement(eleDebug);
+                row.setHtmlElement(rowElement);
                 foreach (IHTMLTableCell cell in webrow.cells)
                 {
                     var wrapperCell = new WrapperTableCell(cell);

@@ -101,7 +101,7 @@ namespace Talremex.DataExtraction.Web
             if (possibleRows != null)
                 _possibleRows = Enumerable.Concat(possibleRows, _possibleRows).ToList();
 
-            int complexityFactor = 0;
+            int firstLeafDepth = 0;
             foreach (IHTMLElement ele in _possibleRows)
             {
                 try
@@ -118,7 +118,7 @@ namespace Talremex.DataExtraction.Web
 
                     WrapperTableRow row = new WrapperTableRow();
                     WrapperTableCell headerCell = null;
-                    find_datarowcells_inNonTables((IHTMLDOMNode)ele, ref row, 0, ref headerCell, ref complexityFactor);
+                    find_datarowcells_inNonTables((IHTMLDOMNode)ele, ref row, 0, ref headerCell, ref firstLeafDepth);
 
                     table.rows.Add(row);
                     row.setHtmlElement(ele);
@@ -332,7 +332,7 @@ namespace Talremex.DataExtraction.Web
             if (possibleRows != null)
                 _possibleRows = Enumerable.Concat(possibleRows, _possibleRows).ToList();
 
-            int complexityFactor = 0; // nimmt zu wenn die Punkte 1. tree in zellen, 2.text in datumsangaben haben
+            int firstLeafDepth = 0;
 
             foreach (IWebElement ele in _possibleRows)
             {
@@ -348,7 +348,7 @@ namespace Talremex.DataExtraction.Web
 
                     WrapperTableRow row = new WrapperTableRow();
                     WrapperTableCell headerCell = null;
-                    find_datarowcells_inNonTables_WebDrive(ele, ref row, 0, ref headerCell, ref complexityFactor);
+                    find_datarowcells_inNonTables_WebDrive(ele, ref row, 0, ref headerCell, ref firstLeafDepth);
 
                     table.rows.Add(row);
                     row.setHtmlElement(ele);
