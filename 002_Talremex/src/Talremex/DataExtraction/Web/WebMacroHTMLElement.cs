@@ -144,7 +144,6 @@ namespace Talremex.DataExtraction.Web
             int minlen = ar1.Length;
             if (ar2.Length < minlen)
                 minlen = ar2.Length;
-            int mismatch = 0;
             for (int i = 1; i < minlen; i += 2)
             {
                 int pos1;
@@ -788,7 +787,6 @@ namespace Talremex.DataExtraction.Web
             WindowsAPI.SwitchInputWindow();
 
             ((IHTMLElement2)elem).focus();
-            string oldValue = "";
 
             string valueToType = value;
 

@@ -361,9 +361,6 @@ namespace Talremex.DataExtraction.Web {
         public string getLoginUserNamesJSON() {
             List<String> usernameMap = new List<string>();
             List<WebMacroAction> list = this.sequences.Count > 0 ? this.sequences[0] : this.sequenceList;
-            string res = "";
-            int keynum = 0;
-            string previouspass = "";
             foreach (WebMacroAction wa in list) {
                 if (wa.isReaction()) continue;
                 if (wa.wmHTMLElement == null) continue;
@@ -414,8 +411,6 @@ namespace Talremex.DataExtraction.Web {
         public string getLoginCredentialsJSON(bool onlyusername = false, bool omitpassValue = true) {
             List<Dictionary<string, string>> credentialList = new List<Dictionary<string, string>>(5);
             List<WebMacroAction> list = this.sequences.Count > 0 ? this.sequences[0] : this.sequenceList;
-            string res = "";
-            int keynum = 0;
             string previouspass = "";
             foreach (WebMacroAction wa in list) {
                 if (wa.isReaction()) continue;
@@ -2237,7 +2232,6 @@ namespace Talremex.DataExtraction.Web {
         private WebMacroHTMLElement find_matching_element(WebMacroHTMLElement wm_html_ele) {
             if (wm_html_ele == null) return null;
 
-            float matchScore = 0;
             float matchThreshold = 0.8f;
             WebMacroHTMLElement wm_matchning_Last_elem = null;
 
@@ -2321,7 +2315,6 @@ namespace Talremex.DataExtraction.Web {
 
         private WebMacroHTMLElement find_best_matching_input_element(WebMacroHTMLElement wm_html_ele) {
             if (wm_html_ele == null || wm_html_ele.tagName.ToLower() != "input") return null;
-            float matchScore = 0;
   
             WebMacroHTMLElement wm_matchning_Last_elem = null;
             foreach (HTMLDocument doc in documentsList) {

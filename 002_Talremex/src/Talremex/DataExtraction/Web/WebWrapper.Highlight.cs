@@ -33,10 +33,8 @@ namespace Talremex.DataExtraction.Web
                 int numcells = dest.cells.Count;
                 int k;
                 int j;
-                List<WrapperTableCell> celld1;
                 k = -1;
                 j = -1;
-                celld1 = new List<WrapperTableCell>();
                 for (k = 0; k < numcells; k++)
                 {
                     WrapperTableCell celld = dest.cells[k];
@@ -81,7 +79,6 @@ namespace Talremex.DataExtraction.Web
 
         public void highLightFinancialData(int tableNum = -1, String color = "", string import_status = "")
         {
-            bool IsAllData = tableNum == -1;
 
 
             int start = 0, end = dataTables.Count;
