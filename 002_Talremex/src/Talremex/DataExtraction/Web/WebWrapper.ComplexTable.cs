@@ -50,7 +50,7 @@ namespace Talremex.DataExtraction.Web
         {
 
             var table = new WrapperTable();
-            String id = ((IHTMLElement)(object)htmltable).id;
+            String id = ((IHTMLElement)htmltable).id;
             if (htmltable == null || htmltable.rows.length == 0)
             {
                 return table;
@@ -67,13 +67,13 @@ namespace Talremex.DataExtraction.Web
             foreach (IHTMLTableRow webrow in htmltable.rows)
             {
                 htmlRowNum++;
-                var eleDebug = ((IHTMLElement)(object)webrow);
-                if (FFHTML.isHidden(eleDebug))
+                var rowElement = ((IHTMLElement)webrow);
+                if (FFHTML.isHidden(rowElement))
                 {
                     continue;
                 }
                 var row = new WrapperTableRow();
-                row.setHtmlElement(eleDebug);
+                row.setHtmlElement(rowElement);
                 foreach (IHTMLTableCell cell in webrow.cells)
                 {
                     var wrapperCell = new WrapperTableCell(cell);
