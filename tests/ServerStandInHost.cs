@@ -91,7 +91,7 @@ namespace Talremex.Tests
 
         /// <summary>
         /// Waits until the program has no server command queued or in flight: a sign-in's reply is
-        /// handled with the sign-in info of the latest sign-in (GuiCommandHandler.2.cs "signIn"), so a
+        /// handled with the sign-in info of the latest sign-in (GUICommandHandler.ServerResponses.cs "signIn"), so a
         /// reply for the user before must not arrive during the next user's sign-in.
         /// </summary>
         public static void Idle()
