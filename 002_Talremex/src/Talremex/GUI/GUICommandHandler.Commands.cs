@@ -2676,10 +2676,10 @@ namespace Talremex.GUI
                     case "destroyallsync":
                         {
                             var dbCommands = UsersData.getDBCommands(sii.encemail);
-                            var uploads = new ClientServerDBSync(dbCommands, false);
-                            string wissocketpath = GetUserSetting(dbCommands, "cloud");
-                            uploads.DestroySyncData(wissocketpath, sii);
-                            Talremex.Cloud.CloudService.getNewServiceInstance(wissocketpath, GetUserSetting(dbCommands, "syncfolder")).setCloudSyncLastTimeStamp(sii,new CloudService.SyncTimeStamps());
+                            var dbSync = new ClientServerDBSync(dbCommands, false);
+                            string cloud = GetUserSetting(dbCommands, "cloud");
+                            dbSync.DestroySyncData(cloud, sii);
+                            Talremex.Cloud.CloudService.getNewServiceInstance(cloud, GetUserSetting(dbCommands, "syncfolder")).setCloudSyncLastTimeStamp(sii,new CloudService.SyncTimeStamps());
                             break;
                         }
 

@@ -105,7 +105,7 @@ namespace Talremex.GUI
 
 
                     // The continuation runs off the UI thread, so the result is passed to
-                    // document_comp_2 through form1.Invoke. It reports the field cmd and arg, not
+                    // handlePostResponse through form1.Invoke. It reports the field cmd and arg, not
                     // the _cmd sent.
                     await this.httpclient.SendAsync(aRequest).ContinueWith(async task =>
                     {
@@ -132,7 +132,7 @@ namespace Talremex.GUI
                                 {
                                     if (seq == post_seq)
                                     {
-                                        document_comp_2(cmd, arg, rsp);
+                                        handlePostResponse(cmd, arg, rsp);
                                     }
                                 }
                                 catch (Exception) { }
@@ -385,7 +385,7 @@ namespace Talremex.GUI
 
 
 
-        private void document_comp_2(string command, string argument, string response)
+        private void handlePostResponse(string command, string argument, string response)
         {
             // The handshake reply arrives with the cmd field, which is usually empty because
             // init_connection never sets it, so an empty command with a non-null argument is
