@@ -462,7 +462,7 @@ namespace Talremex.GUI
                             account.schema.rows = null;
                         }
 
-                        string accounts_str = this.jsonSerializer.Serialize((object)this.accounts);
+                        string accounts_str = this.jsonSerializer.Serialize(this.accounts);
                         int a = -1;
                         foreach (MoneyAccount account in accounts)
                         {
@@ -489,7 +489,7 @@ namespace Talremex.GUI
                         accounts.Clear();
                     }
                 }
-                else if ((int)Program.form1.contoBrowser1.webMacroInteraction.browsingMode == (int)WebMacroInteraction.BrowsingMode.Playing
+                else if (Program.form1.contoBrowser1.webMacroInteraction.browsingMode == WebMacroInteraction.BrowsingMode.Playing
                     && wrapper != null && wrapper.wrapperSchemas.Count > 0 && website_play != null && website_play.sequence.accExtId.Length > 2)
                 {
                     // No table was found, but the played sequence expects an external account id
@@ -576,12 +576,12 @@ namespace Talremex.GUI
                     website = newwebsite;
                     
                     
-                    string jsonString = this.jsonSerializer.Serialize((object)this.website);
+                    string jsonString = this.jsonSerializer.Serialize(this.website);
                     guimanager.callGUIFunction("webSiteFound", jsonString);
                 }
                 else
                 {
-                    string jsonString = this.jsonSerializer.Serialize((object)newwebsite);
+                    string jsonString = this.jsonSerializer.Serialize(newwebsite);
                     guimanager.callGUIFunction("webPageLoaded", jsonString);
                 }
                 webpage_last = newwebsite;

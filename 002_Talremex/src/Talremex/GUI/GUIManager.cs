@@ -351,7 +351,7 @@ namespace Talremex.GUI
                 }
                 else
                 {
-                    return (double)this.percent_;
+                    return this.percent_;
                 }
             }
         }
