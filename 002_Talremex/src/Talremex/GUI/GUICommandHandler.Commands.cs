@@ -104,7 +104,6 @@ namespace Talremex.GUI
 
                     case "chooseimpfile":
                         {
-                            Stream myStream = null;
                             string lastdir = "";
                             string lastext = "";
                             var impfileDilaog = new OpenFileDialog();
@@ -427,7 +426,6 @@ namespace Talremex.GUI
                             if (dinfo.Exists && attfiles != null && attfiles.Length > 0)
                             {
                                 string file = attfiles[0].FullName;
-                                string filename = attfiles[0].Name;
                                 var startInfo = new ProcessStartInfo();
                                 startInfo.FileName = file;
                                 Process.Start(startInfo);
@@ -475,7 +473,6 @@ namespace Talremex.GUI
 
                     case "backup":
                         {
-                            Stream myStream = null;
                             var saveDialog = new SaveFileDialog();
                             saveDialog.InitialDirectory = Talremex.Database.GlobalData.MyDocumentsRenvavik;
                             saveDialog.Filter = "Renvavik Backup File (*.gb)|*.gb";
@@ -1941,7 +1938,6 @@ namespace Talremex.GUI
                         {
                             var dic = ser.Deserialize<Dictionary<string, object>>(Argument);
                             string url = "";
-                            string message = "";
                             bool sendhtml = dic.ContainsKey("sendHtml") && dic["sendHtml"].ToString() == "True";
                             bool sendprtsc = dic.ContainsKey("sendprtsc") && dic["sendprtsc"].ToString() == "True";
                             bool sendftbset = dic.ContainsKey("senddwnseq") && dic["senddwnseq"].ToString() == "True";
@@ -2378,7 +2374,6 @@ namespace Talremex.GUI
                                             foreach (string att in attList)
                                             {
                                                 var attsArr = tatdir[0].GetFiles(att + "*");
-                                                int attsCounter = 0;
                                                 foreach (var attFile in attsArr)
                                                 {
                                                     File.Copy(attFile.FullName, Path.Combine(attsFilesDir, attFile.Name), true);
@@ -2552,7 +2547,6 @@ namespace Talremex.GUI
                                             foreach (string att in attList)
                                             {
                                                 var attsArr = tatdir[0].GetFiles(att + "*");
-                                                int attsCounter = 0;
                                                 foreach (var attFile in attsArr)
                                                 {
                                                     fileNum++;
@@ -2717,7 +2711,6 @@ namespace Talremex.GUI
                             var argDic = CBJSONSerializer.instance.Deserialize<Dictionary<string, string>>(Argument);
                             if (this._autodownloading_inbackground)
                             {
-                                var userInputFilePath = "";
                                 UsersData.saveData("wfui", Argument, "");
                             }
                             else if (this.sequence != null && this.website_play.docid == argDic["webid"])

@@ -20,8 +20,7 @@ namespace Talremex.GUI
     {
         private void SmtpClient_SendCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            // token is read but not used. The GUI is told only cancelled, failed or ok.
-            string token = (string)e.UserState;
+            // The GUI is told only cancelled, failed or ok.
             if (e.Cancelled)
             {
                 guimanager.callGUIFunction("mailsendDone", "cancelled");

@@ -245,7 +245,7 @@ namespace Talremex.GUI
                 return;
             object[] param = new object[1];
             param[0] = response;
-            dynamic res = browser.Document.InvokeScript("set_response", param);
+            browser.Document.InvokeScript("set_response", param);
         }
 
 
@@ -381,8 +381,7 @@ namespace Talremex.GUI
             if (browser.Document == null)
                 return null;
 
-            object tickret = browser.Document.InvokeScript(functionName);
-            return tickret;
+            return browser.Document.InvokeScript(functionName);
         }
 
         public object callGUIFunction(string functionName, string Arg)
@@ -407,8 +406,7 @@ namespace Talremex.GUI
                 return null;
             object[] param = new object[1];
             param[0] = Arg;
-            object tickret = browser.Document.InvokeScript(functionName, param);
-            return tickret;
+            return browser.Document.InvokeScript(functionName, param);
         }
 
         public object callGUIFunctionOnMainProcess(string functionName, string Arg)

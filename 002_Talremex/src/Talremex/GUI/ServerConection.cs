@@ -115,10 +115,7 @@ namespace Talremex.GUI
                             if (task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
                             {
                                 connected = true;
-                                string r = "";
-                                r = await task.Result.Content.ReadAsStringAsync();
-
-                                rsp = r;
+                                rsp = await task.Result.Content.ReadAsStringAsync();
                             }
                             else
                             {
