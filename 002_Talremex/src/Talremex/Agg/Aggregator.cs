@@ -91,8 +91,8 @@ namespace Talremex.Agg
                         // Up to three save attempts. Every failure is swallowed, so init can
                         // return without a config file.
                         bool wrote = false;
-                        int maxtrew = 3;
-                        while (maxtrew > 0 && !wrote)
+                        int attemptsLeft = 3;
+                        while (attemptsLeft > 0 && !wrote)
                         {
                             try
                             {
@@ -101,7 +101,7 @@ namespace Talremex.Agg
                                 wrote = true;
                             }
                             catch { }
-                            maxtrew--;
+                            attemptsLeft--;
                         }
                     }
                 }
