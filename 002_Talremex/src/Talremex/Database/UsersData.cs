@@ -406,13 +406,13 @@ namespace Talremex.Database
         {
             if (obj.GetType().GetInterface("IEnumerable")==null) return;
 
-            Dictionary<string, Object>.Enumerator em7 = ((Dictionary<string, Object>)obj).GetEnumerator();
+            Dictionary<string, Object>.Enumerator entries = ((Dictionary<string, Object>)obj).GetEnumerator();
 
-            while (em7.MoveNext())
+            while (entries.MoveNext())
             {
-                KeyValuePair<string, Object> kv5 = em7.Current;
+                KeyValuePair<string, Object> entry = entries.Current;
 
-                switch (kv5.Key)
+                switch (entry.Key)
                 {
                     case "ups":
                     case "del":
@@ -427,14 +427,14 @@ namespace Talremex.Database
                     case "deletes":
                     case "selects":
                         {
-                            if (kv5.Value.GetType().GetInterface("IEnumerable") == null) break;
+                            if (entry.Value.GetType().GetInterface("IEnumerable") == null) break;
 
                             bool tcreated = false;
-                            foreach (Object item in (System.Collections.IEnumerable)(kv5.Value))
+                            foreach (Object item in (System.Collections.IEnumerable)(entry.Value))
                             {
                                 Dictionary<string, Object> dt = (Dictionary<string, Object>)item;
 
-                                switch (kv5.Key)
+                                switch (entry.Key)
                                 {
                                     case "inserts":
                                         {
@@ -479,24 +479,24 @@ namespace Talremex.Database
                         {
                             if (db == null)
                             {
-                                if (kv5.Key == "userdata")
+                                if (entry.Key == "userdata")
                                 {
                                     string password = "";
-                                    db = new DataBaseCommands(UsersData.getObjectFilePath(kv5.Key, userName), password, "", false);
+                                    db = new DataBaseCommands(UsersData.getObjectFilePath(entry.Key, userName), password, "", false);
                                 }
                                 else
                                 {
-                                    db = new DataBaseCommands(UsersData.getObjectFilePath(kv5.Key, ""), "", "", false);
+                                    db = new DataBaseCommands(UsersData.getObjectFilePath(entry.Key, ""), "", "", false);
                                 }
                                 tableName = "";
-                                UsersData.syncIn(kv5.Value, ref userName, db, tableName);
+                                UsersData.syncIn(entry.Value, ref userName, db, tableName);
                                 db = null;
                             }
                             else
                             {
                                 if (tableName.Length > 0) tableName += ".";
-                                tableName += kv5.Key;
-                                UsersData.syncIn(kv5.Value, ref userName, db, tableName);
+                                tableName += entry.Key;
+                                UsersData.syncIn(entry.Value, ref userName, db, tableName);
                                 tableName = "";
                             }
                             break;
