@@ -417,7 +417,7 @@ namespace CSWebDownloader
 				// it.
 				downloadCache = new MemoryStream(this.MaxCacheSize);
 
-				byte[] bytes = new byte[(int)this.BufferSize];
+				byte[] bytes = new byte[this.BufferSize];
 				int bytesSize = 0;
 				int cachedSize = 0;
 				int notificationCounter = 0;
