@@ -840,8 +840,7 @@ public class SQLiteDatabase : DataBase //Talremex's DataBase
         try
         {
             var dt = this.getTables();
-            var res = dt.Contains(table);
-            return res;
+            return dt.Contains(table);
         }
         catch(Exception) { return false; }
     }

@@ -233,8 +233,7 @@
 		}
 		public virtual DataTable SelectAll(string tableName, ref Dictionary<string, object> data) {
 			try {
-				var table = GetDataTable(string.Format("select docid,* from {0};", tableName));
-				return table;
+				return GetDataTable(string.Format("select docid,* from {0};", tableName));
 			}
 			catch (Exception) {
 				return null;
@@ -244,8 +243,7 @@
 		public virtual DataTable SelectWhere(string tableName, Dictionary<string, object> data) {
 			try {
 				string query = get_select(tableName, data);
-				var table = GetDataTable(query);
-				return table;
+				return GetDataTable(query);
 			}catch(Exception e) {
 				try {
 					//i.e. : "SQL logic error or missing database no such column: SLD 349"
@@ -256,8 +254,7 @@
 						data.Remove(lastStr);
 
 						string query = get_select(tableName, data);
-						var table = GetDataTable(query);
-						return table;
+						return GetDataTable(query);
 					}
 				}catch { }
 				return null;
@@ -481,8 +478,7 @@
 			cols = cols.Substring(0, cols.Length-1);
 			vals = vals.Substring(0, vals.Length-1);
 
-			var query = string.Format("insert into {0} ({1}) values ({2});", tableName, cols, vals);
-			return query;
+			return string.Format("insert into {0} ({1}) values ({2});", tableName, cols, vals);
 		}
 
 		public enum DBActionResult { None, Inserted, Updated }

@@ -413,8 +413,7 @@ namespace Talremex.Cloud
             // Every "/" in the base path becomes "_", so the whole cloud folder path turns into
             // one flat folder name. For example, folder "data" for a dev-mode uid
             // "johndoe@gmailcom" becomes "Renvavik_ud_debug_jo_johndoe@gmailcom_data".
-            string path = "Renvavik_"+base.getCloudPath(relativePath, email).Replace("/","_");
-            return path;
+            return "Renvavik_"+base.getCloudPath(relativePath, email).Replace("/","_");
         }
 
         protected string get_parent_folder_path(string relativeFilePath)

@@ -280,8 +280,7 @@ namespace Talremex.Cloud
         {
             var bucket = "YOUR_PROJECT_ID.appspot.com";
             // With ThrowOnCancel, cancellations surface as exceptions.
-            var storage = new FirebaseStorage(bucket, new FirebaseStorageOptions() { ThrowOnCancel = true });
-            return storage;
+            return new FirebaseStorage(bucket, new FirebaseStorageOptions() { ThrowOnCancel = true });
         }
 
 

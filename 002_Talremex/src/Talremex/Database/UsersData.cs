@@ -111,8 +111,7 @@ namespace Talremex.Database
                     return (null);
                 }
 
-                List<FileInfo> lstf = di.GetFiles().OrderBy(f => f.LastWriteTime).ToList();
-                return lstf;
+                return di.GetFiles().OrderBy(f => f.LastWriteTime).ToList();
             }
             catch (Exception e)
             {
