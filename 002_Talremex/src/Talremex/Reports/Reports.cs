@@ -876,7 +876,7 @@ namespace Talremex.Reports
                     SmtpServer.Timeout = 300000;
 
                     var replyto = sii.email;
-                    var abc = "Renvavik";
+                    var senderName = "Renvavik";
                     string subject = argument["emailsubj"].ToString();
                     string emailcont = argument["emailcont"].ToString();
                     string recipient = argument["emailto"].ToString();
@@ -995,7 +995,7 @@ namespace Talremex.Reports
                                             //send what we have until now
                                             if (message.To.Count == 0)
                                             {
-                                                message.From = new MailAddress("reports@mailer.example", abc);
+                                                message.From = new MailAddress("reports@mailer.example", senderName);
                                                 message.ReplyTo = new MailAddress(replyto);
                                                 message.Subject = subject;
                                                 message.IsBodyHtml = true;
@@ -1004,7 +1004,7 @@ namespace Talremex.Reports
                                             SmtpServer.Send(message);
                                             mcount++;
                                             message = new MailMessage();
-                                            message.From = new MailAddress("reports@mailer.example", abc);
+                                            message.From = new MailAddress("reports@mailer.example", senderName);
                                             message.ReplyTo = new MailAddress(replyto);
                                             message.Subject = subject + " - " + mcount.ToString();
                                             message.IsBodyHtml = true;
@@ -1040,7 +1040,7 @@ namespace Talremex.Reports
                     }
                     catch { }
 
-                    message.From = new System.Net.Mail.MailAddress("reports@mailer.example", abc);
+                    message.From = new System.Net.Mail.MailAddress("reports@mailer.example", senderName);
                     message.ReplyTo = new System.Net.Mail.MailAddress(replyto);
                     message.Subject = subject;
                     message.IsBodyHtml = true;

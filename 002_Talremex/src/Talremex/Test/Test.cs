@@ -127,17 +127,17 @@ namespace Talremex.Test
                 switch (test.testType)
                 {
                     case "findTables":
-                        WebWrapper wwctp = new WebWrapper();
-                        bool ok = wwctp.addFinancialData(new WebBrowserManager(ffb), (mshtml.HTMLDocument)ffb.Document.DomDocument, true);
+                        WebWrapper wrapper = new WebWrapper();
+                        bool ok = wrapper.addFinancialData(new WebBrowserManager(ffb), (mshtml.HTMLDocument)ffb.Document.DomDocument, true);
                         if (!ok)
                             test.actualResult = "no result";
                         else
                         {
                             int datarows = 0;
                             int totalrows = 0;
-                            for (int i = 0; i < wwctp.dataTables.Count; i++)
+                            for (int i = 0; i < wrapper.dataTables.Count; i++)
                             {
-                                foreach (WrapperTableRow r in wwctp.dataTables[i].rows)
+                                foreach (WrapperTableRow r in wrapper.dataTables[i].rows)
                                 {
                                     // Rows of any other type are not counted.
                                     switch (r.rowType)
@@ -153,7 +153,7 @@ namespace Talremex.Test
                             }
                             // For example, 2 tables with 15 data rows and 3 total rows give
                             // "tables:2;datarows:15;totalrows:3;".
-                            test.actualResult = "tables:" + wwctp.dataTables.Count + ";datarows:" + datarows + ";totalrows:" + totalrows+";";                            
+                            test.actualResult = "tables:" + wrapper.dataTables.Count + ";datarows:" + datarows + ";totalrows:" + totalrows+";";                            
                         }
 
                         test.testSuceeded();

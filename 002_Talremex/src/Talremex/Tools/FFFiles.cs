@@ -263,7 +263,7 @@ namespace Talremex.Tools {
 			// Each candidate reopens the file and decodes it in full.
 			foreach ( var enc in getBestPossibleEncodings() ) {
 				using ( var fdf = File.Open( filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite ) ) {
-					bool ishebew = include != "" && include != null;
+					bool mustInclude = include != "" && include != null;
 					using ( var sr = new StreamReader( fdf, enc ) ) {
 						var content = sr.ReadToEnd();
 
@@ -276,7 +276,7 @@ namespace Talremex.Tools {
 								continue;
 
 							// A non-empty include string must appear in the decoded text.
-							if ( ishebew && !content.Contains( include ) )
+							if ( mustInclude && !content.Contains( include ) )
 								continue;
 
 							var replacementCharExist = false;

@@ -70,10 +70,10 @@ namespace Talremex.DataExtraction.Integration
                     // The text is wrapped in quotes and followed by "*", making a prefix search.
                     // Line 94 then filters the results back down to exact matches.
                     string searchParm = "\"" + desStr + "*\"";
-                    var zchut = desStr.ToLower().Split(' ');
+                    var descWords = desStr.ToLower().Split(' ');
                     // Matching is on whole words after splitting on spaces, so "check" inside a
                     // longer token does not trigger the amount filter.
-                    var contZchut = zchut.Contains("שיק") || zchut.Contains("צ’ק") || zchut.Contains("check") || zchut.Contains("cheque") || zchut.Contains("paycheck");
+                    var isCheque = descWords.Contains("שיק") || descWords.Contains("צ’ק") || descWords.Contains("check") || descWords.Contains("cheque") || descWords.Contains("paycheck");
                     bool cntnextmonth = false;
                     double totalCntDayInMonth = 0;
                     int cntCntnextmonth = 0;
@@ -87,10 +87,10 @@ namespace Talremex.DataExtraction.Integration
                     if (transResult != null && transResult.Rows != null && transResult.Rows.Count > 0)
                     {
                         string cat = null, sublbl = null, accas = null, accasID = null, accass = null;
-                        Dictionary<string, int> catFreq = new Dictionary<string, int>();
+                        Dictionary<string, int> accasFreq = new Dictionary<string, int>();
                         Dictionary<string, int> subsubFreq = new Dictionary<string, int>();
-                        Dictionary<string, int> accassFreq = new Dictionary<string, int>();
-                        Dictionary<string, int> accassFreq2 = new Dictionary<string, int>();
+                        Dictionary<string, int> catFreq = new Dictionary<string, int>();
+                        Dictionary<string, int> accasIDFreq = new Dictionary<string, int>();
 
                         Dictionary<string, DataRow> accassPartaken = new Dictionary<string, DataRow>();
 
@@ -111,7 +111,7 @@ namespace Talremex.DataExtraction.Integration
 
                             // For cheque-like descriptions the text alone does not identify the
                             // payee, so only rows with the same amount count as similar.
-                            if (contZchut && row["ammount"] != null && row["ammount"].ToString() != origTrans.ammount.ToString())
+                            if (isCheque && row["ammount"] != null && row["ammount"].ToString() != origTrans.ammount.ToString())
                                 continue;
 
                             accass = row["accas"] == null ? "" : row["accas"].ToString();
@@ -123,13 +123,13 @@ namespace Talremex.DataExtraction.Integration
 
                             // Empty values still get a key with count 0 so that the key exists.
                             // Only non-empty values are ever counted.
-                            if (!catFreq.ContainsKey(accass)) catFreq[accass] = 0;
-                            if (accass.Length > 0) catFreq[accass]++;
+                            if (!accasFreq.ContainsKey(accass)) accasFreq[accass] = 0;
+                            if (accass.Length > 0) accasFreq[accass]++;
 
                             cat = row["categories"] == null ? "" : row["categories"].ToString();
 
-                            if (!accassFreq.ContainsKey(cat)) accassFreq[cat] = 0;
-                            if (cat.Length > 0) accassFreq[cat]++;
+                            if (!catFreq.ContainsKey(cat)) catFreq[cat] = 0;
+                            if (cat.Length > 0) catFreq[cat]++;
 
                             try
                             {
@@ -143,8 +143,8 @@ namespace Talremex.DataExtraction.Integration
                             accasID = row["accasID"] == null ? "" : row["accasID"].ToString();
                             if (accasID.Length > 0)
                             {
-                                if (!accassFreq2.ContainsKey(accasID)) accassFreq2[accasID] = 0;
-                                accassFreq2[accasID]++;
+                                if (!accasIDFreq.ContainsKey(accasID)) accasIDFreq[accasID] = 0;
+                                accasIDFreq[accasID]++;
                                 orglblNum++;
                             }
 
@@ -182,16 +182,16 @@ namespace Talremex.DataExtraction.Integration
                             freqMin = 1;
 
 
-                        if (catFreq.Values.Count > 0 && catFreq.Values.Max() > freqMin)
+                        if (accasFreq.Values.Count > 0 && accasFreq.Values.Max() > freqMin)
                         {
                             // Ties in Aggregate keep the later entry, because only a strictly
                             // greater count replaces the current one.
-                            accas = catFreq.Aggregate((l, r) => l.Value > r.Value ? l : r).Key;
+                            accas = accasFreq.Aggregate((l, r) => l.Value > r.Value ? l : r).Key;
                             if (accas == "e" || accas == "i")
                             {
-                                if (accassFreq.Count > 0 && accassFreq.Values.Max() > freqMin)
+                                if (catFreq.Count > 0 && catFreq.Values.Max() > freqMin)
                                 {
-                                    cat = accassFreq.Aggregate((l, r) => l.Value > r.Value ? l : r).Key;
+                                    cat = catFreq.Aggregate((l, r) => l.Value > r.Value ? l : r).Key;
                                 }
                             }
                             else
@@ -202,9 +202,9 @@ namespace Talremex.DataExtraction.Integration
                                 int freqMin2 = (int)((0.8) * orglblNum);
                                 if (freqMin2 <= 0)
                                     freqMin2 = 1;
-                                if (accassFreq2.Count > 0 && accassFreq2.Values.Max() > freqMin2)
+                                if (accasIDFreq.Count > 0 && accasIDFreq.Values.Max() > freqMin2)
                                 {
-                                    accasID = accassFreq2.Aggregate((l, r) => l.Value > r.Value ? l : r).Key;
+                                    accasID = accasIDFreq.Aggregate((l, r) => l.Value > r.Value ? l : r).Key;
                                 }
                             }
                             if (subsubFreq.Count > 0 && subsubFreq.Values.Max() > freqMin)
@@ -219,8 +219,8 @@ namespace Talremex.DataExtraction.Integration
                             // any row. In that case nothing is applied.
                             if (accassPartaken.ContainsKey(key))//should not be false
                             {
-                                DataRow hueRow = accassPartaken[key];
-                                if (hueRow != null)
+                                DataRow chosenRow = accassPartaken[key];
+                                if (chosenRow != null)
                                 {
                                     origTrans.categories = cat;
                                     // For expense and income, and when no type was chosen, the
@@ -243,9 +243,9 @@ namespace Talremex.DataExtraction.Integration
                                     if (origTrans.accas == "inv" || origTrans.accas == "lo" || origTrans.accas == "pr")//copy the flags of the investment,it will help us with recurrent lables
                                     {
                                         Dictionary<string, string> flagsDict = new Dictionary<string, string>();
-                                        if (hueRow.Table.Columns.Contains("flags") && hueRow["flags"] != null && hueRow["flags"].ToString() != "")
+                                        if (chosenRow.Table.Columns.Contains("flags") && chosenRow["flags"] != null && chosenRow["flags"].ToString() != "")
                                         {
-                                            flagsDict = jsonSerializer.Deserialize<Dictionary<string, string>>(hueRow["flags"].ToString());
+                                            flagsDict = jsonSerializer.Deserialize<Dictionary<string, string>>(chosenRow["flags"].ToString());
                                             if (flagsDict.ContainsKey("recur"))
                                             {
                                                 origTrans.addFlag("recur", "");
