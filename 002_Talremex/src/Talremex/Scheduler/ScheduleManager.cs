@@ -405,15 +405,15 @@ namespace Talremex.Scheduler
             }
             if (!userSettings.ContainsKey("remday"))
             {
-                GUICommandHandler.UpdateUserSetting(db, "remday", (int)4); //Thurday
+                GUICommandHandler.UpdateUserSetting(db, "remday", 4); //Thurday
             }
             if (!userSettings.ContainsKey("remtime"))
             {
-                GUICommandHandler.UpdateUserSetting(db, "remtime", (int)20); //8pm
+                GUICommandHandler.UpdateUserSetting(db, "remtime", 20); //8pm
             }
             if (!userSettings.ContainsKey("remshwn"))
             {
-                GUICommandHandler.UpdateUserSetting(db, "remshwn", (bool)true); //show remainder
+                GUICommandHandler.UpdateUserSetting(db, "remshwn", true); //show remainder
             }
 
             userSettings = GUICommandHandler.GetUserSettings(db);
@@ -451,12 +451,12 @@ namespace Talremex.Scheduler
                     // example, once_wk at lastrg Thursday 20:05 fires next Thursday at the 20:xx
                     // tick, or at any tick 7 to 14 days later.
                     if ((ts.TotalDays >= 1 && ts.TotalDays < 10) 
-                        || (ts.TotalDays >= 1 && (int)now.Hour == remtime))
+                        || (ts.TotalDays >= 1 && now.Hour == remtime))
                         remind = true;
                     break;
                 case "once_twk":
                     if ((ts.TotalDays >= 14 && ts.TotalDays < 28) 
-                        || (ts.TotalDays >= 8 && (int) now.Hour == remtime && (int)now.DayOfWeek == remday)) 
+                        || (ts.TotalDays >= 8 && now.Hour == remtime && (int)now.DayOfWeek == remday)) 
                         remind = true;
                     break;
                 case "once_mnth":
@@ -467,7 +467,7 @@ namespace Talremex.Scheduler
                 case "once_wk":
                 default:
                     if ((ts.TotalDays >= 7 && ts.TotalDays < 14) 
-                        || (ts.TotalDays >= 1 && (int)now.Hour == remtime && (int)now.DayOfWeek == remday)) 
+                        || (ts.TotalDays >= 1 && now.Hour == remtime && (int)now.DayOfWeek == remday)) 
                         remind = true;
                     break;
             }

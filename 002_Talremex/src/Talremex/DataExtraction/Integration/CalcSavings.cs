@@ -47,7 +47,7 @@ namespace Talremex.DataExtraction.Integration
                 {
                     // Default goal amount, stored back when the setting is missing or not a
                     // number.
-                    double amount = (double)1500;
+                    double amount = 1500;
 
                     if (userSettings.ContainsKey("goalammt") && userSettings["goalammt"] != null
                         && WrapperNumber.TryParseDoubleInvariant(userSettings["goalammt"].ToString(), out double result))

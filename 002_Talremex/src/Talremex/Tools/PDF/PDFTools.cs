@@ -134,7 +134,7 @@ namespace Talremex.Tools.PDF
                                                     var bitmapImage = XImage.FromStream(pageImage);
                                                     img2pdfDoc.Pages.Add(page);
                                                     // to get graphics from pdf target new created page
-                                                    XGraphics graph = XGraphics.FromPdfPage(img2pdfDoc.Pages[(int)idx]);
+                                                    XGraphics graph = XGraphics.FromPdfPage(img2pdfDoc.Pages[idx]);
                                                     graph.DrawImage(bitmapImage, 0, 0);
                                                 }
                                                 // --- free the system 
@@ -178,8 +178,8 @@ namespace Talremex.Tools.PDF
                             // because it is reset above.
                             added++;
                             attFileName.Add(f.Name);
-                            attPageCount.Add((int)i);
-                            totalAdded += (int)i;
+                            attPageCount.Add(i);
+                            totalAdded += i;
 
                             // A document with no pages is dropped, so the next file starts a new
                             // document and does not reopen a file that may not exist.
