@@ -1170,9 +1170,7 @@ namespace Talremex.DataExtraction
 
         public static string PDF2HTML(FileInfo fi, IProgress<double> progress = null, Encoding encoding = null)
         {
-            string htmlRow = "";
-            htmlRow = PdfTextExtractor.GetText(fi.FullName);
-            return htmlRow;
+            return PdfTextExtractor.GetText(fi.FullName);
         }
         #endregion
     }

@@ -286,7 +286,6 @@ namespace Talremex.MoneyManager
         /// </summary>
         public static double ConvertToMainCurrency(double ammount, string currencycode, DataBaseCommands dbc = null)
         {
-            double ret = 0;
             if (currencycode == null || currencycode.Length == 0)
                 return ammount;
             if (CurrencyDic == null)
@@ -296,9 +295,7 @@ namespace Talremex.MoneyManager
             // Both rates are per USD, so dividing by the source rate and multiplying by the main
             // rate converts in one step. With a USD main currency, 100 EUR gives 100 * (1.0 /
             // 0.7495) ≈ 133.42.
-            ret = ammount * (CurrencyDic[MainCurrencyCode].rate / CurrencyDic[currencycode].rate);
-
-            return ret;
+            return ammount * (CurrencyDic[MainCurrencyCode].rate / CurrencyDic[currencycode].rate);
         }
 
         /// <summary>
@@ -307,13 +304,10 @@ namespace Talremex.MoneyManager
         /// </summary>
         public static double ConvertToCurrency(double srcAmount, string srcCurrencycode, string dstCurrencyCode)
         {
-            double ret = 0;
             if (!CurrencyDic.ContainsKey(srcCurrencycode) || !CurrencyDic.ContainsKey(dstCurrencyCode))
                 return double.NaN;
             // Same per-USD cross rate. For 100 GBP to JPY: 100 * (89.1921 / 0.6201) ≈ 14383.4.
-            ret = srcAmount * (CurrencyDic[dstCurrencyCode].rate / CurrencyDic[srcCurrencycode].rate);
-
-            return ret;
+            return srcAmount * (CurrencyDic[dstCurrencyCode].rate / CurrencyDic[srcCurrencycode].rate);
         }
     }
 }

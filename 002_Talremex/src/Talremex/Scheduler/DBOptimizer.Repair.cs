@@ -26,8 +26,7 @@ namespace Talremex.Scheduler
 
         public static int removeDoubleEmptyLabels(string userName)
         {
-            int r = 0;
-            return r;
+            return 0;
         }
     }
 }
