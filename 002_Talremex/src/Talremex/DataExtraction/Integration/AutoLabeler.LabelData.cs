@@ -68,7 +68,7 @@ namespace Talremex.DataExtraction.Integration
                 if (desStr.Length > 0)//can't match all the lines with no description
                 {
                     // The text is wrapped in quotes and followed by "*", making a prefix search.
-                    // Line 94 then filters the results back down to exact matches.
+                    // The row loop then filters the results back down to exact matches.
                     string searchParm = "\"" + desStr + "*\"";
                     var descWords = desStr.ToLower().Split(' ');
                     // Matching is on whole words after splitting on spaces, so "check" inside a
@@ -339,7 +339,7 @@ namespace Talremex.DataExtraction.Integration
             Dictionary<string, object> whereParts;
             whereParts = new Dictionary<string, object>();
             whereParts.Add("accas", "\"cc\"");
-            // Amounts are compared as text with the balance rounded to 2 places; line 617
+            // Amounts are compared as text with the balance rounded to 2 places; the row loop
             // re-checks the value numerically.
             whereParts.Add("ammount", "\"" + Math.Round(CCbalanceTrans.balance, 2) + "\"");
             whereParts.Add("currencyCode", "\"" + CCbalanceTrans.currencyCode + "\"");
