@@ -1,33 +1,39 @@
-using Talremex.Core;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Data;
 using Talremex.Database;
-using Talremex.DataExtraction.Processor;
-using Talremex.DataExtraction.Wrapper;
 using Talremex.GUI;
 using Talremex.MoneyManager;
-using System;
+using Talremex.DataExtraction.Wrapper;
+using Talremex.DataExtraction;
 using System.Collections;
-using System.Collections.Generic;
-using System.Data;
+using Talremex.DataExtraction.Integration;
 using System.Globalization;
 
 namespace Talremex.DataExtraction.Integration
 {
     /// <summary>
-    /// Static alert scanner over one user's database. Every check reads the static user_settings
-    /// filled by ReadUserSettings, and every alert is written to userAlerts through
-    /// UpdateAlertsTable.
+    /// Builds the alert rows in the userAlerts table from the accounts, transactions, labels and
+    /// website data of one user's database. It also updates the transaction flags ("hf", "mf",
+    /// "hfd", "mfd", "del") that the balance-gap checks read back on the next scan. All state is
+    /// static, so the settings read by one call are seen by every method until the next read.
     /// </summary>
     public class AlertsHandler
     {
         private static CBJSONSerializer jsonSerializer = new CBJSONSerializer();
+        /// <summary>
+        /// Shared across calls and threads. ReadUserSettings replaces it, and it is null when the
+        /// user has no settings at all. Every reader must therefore handle null, and the "Enabled"
+        /// checks treat null as "all alerts on".
+        /// </summary>
         private static Dictionary<string, string> user_settings = new Dictionary<string, string>();
 
         /// <summary>
-        /// Takes one of two paths: a short update of the unlabeled count when numUnlabeled holds a
-        /// number (any value but "" or "none", null included), or a full scan. Either way it
-        /// returns JSON with numOfAlerts and loginFailed. It returns "" for an empty user name, and
-        /// also when any check throws, after mailing support; a failing check stops every check
-        /// after it.
+        /// Returns a JSON object {"numOfAlerts": n, "loginFailed": domain}, or "" when the user
+        /// name is empty or any step throws. An exception is mailed to support instead of being
+        /// rethrown, so callers must treat "" as failure. When numUnlabeled holds a number, only
+        /// the unlabeled count is touched; "", "none" or null run the full scan.
         /// </summary>
         public static string CreateAlertsList(string userName, string numUnlabeled)
         {
@@ -38,397 +44,446 @@ namespace Talremex.DataExtraction.Integration
                     return "";
                 }
 
-                DataBaseCommands dbc = UsersData.getDBCommands(userName);
-                int AlertsCounter = 0;
-                // Settings must be loaded before the flags below, and several checks read the
-                // static user_settings as well. A missing key, or no settings at all, turns that
-                // check on.
-                ReadUserSettings(dbc);
-                bool Overdraft = user_settings == null || !user_settings.ContainsKey("ovrdrft") || Convert.ToBoolean(user_settings["ovrdrft"]);
-                bool HighSpend = false;
-                bool Overspend = user_settings == null || !user_settings.ContainsKey("bdgt") || Convert.ToBoolean(user_settings["bdgt"]);
-                bool Minincome = user_settings == null || !user_settings.ContainsKey("minc") || Convert.ToBoolean(user_settings["minc"]);
-                bool Foloowup = user_settings == null || !user_settings.ContainsKey("flwup") || Convert.ToBoolean(user_settings["flwup"]);
-                bool MissTransIssue = false;
-                bool DownldIssue = user_settings == null || !user_settings.ContainsKey("dwnp") || Convert.ToBoolean(user_settings["dwnp"]);
-                bool UnlabeledIssue = user_settings == null || !user_settings.ContainsKey("unlbl") || Convert.ToBoolean(user_settings["unlbl"]);
-                bool delete_all = user_settings == null || !user_settings.ContainsKey("deltall") || Convert.ToBoolean(user_settings["deltall"]);
+                DataBaseCommands dbc = UsersData.getDBCommands(userName, "", "");
 
-                // Short path. With deltall on, the table is cleared and a fresh Unlabeled
-                // Transactions alert holds only this count; otherwise the count is added to the
-                // existing one.
+                int num_alerts = 0;
+
+                // Must run before the flags below are computed, and before any check that reads
+                // the static settings (spending threshold, due day, minimum income, duplicate
+                // flag).
+                ReadUserSettings(dbc);
+
+                // if the user's settings do not contain the alert types, all of them are active (default option)
+                bool overDrftEnabled = (user_settings == null || !user_settings.ContainsKey("ovrdrft") || Convert.ToBoolean(user_settings["ovrdrft"]));
+                // The spending-change alert is off whatever the settings say.
+                bool spndEnabled = false;
+                bool bdgtExEnabled = (user_settings == null || !user_settings.ContainsKey("bdgt") || Convert.ToBoolean(user_settings["bdgt"]));
+                bool minIncEnabled = (user_settings == null || !user_settings.ContainsKey("minc") || Convert.ToBoolean(user_settings["minc"]));
+                bool followupEnabled = (user_settings == null || !user_settings.ContainsKey("flwup") || Convert.ToBoolean(user_settings["flwup"]));
+                // The hidden/missing fee scan (MissingTrans) is off whatever the settings say.
+                bool hdnfeesEnabled = false;
+                bool loginProblemEnabled = (user_settings == null || !user_settings.ContainsKey("dwnp") || Convert.ToBoolean(user_settings["dwnp"]));
+                bool unlabeldEnabled = (user_settings == null || !user_settings.ContainsKey("unlbl") || Convert.ToBoolean(user_settings["unlbl"]));
+                // When "deltall" is true or absent, every stored alert is cleared before new ones
+                // are written. When it is false, the new alerts are added to the old rows.
+                bool delete_all = (user_settings == null || !user_settings.ContainsKey("deltall") || Convert.ToBoolean(user_settings["deltall"]));
+
+                // a number of unlabeled transactions was passed: only update the unlabeled alert and the user settings
                 if (numUnlabeled != "" && numUnlabeled != "none")
                 {
+                    // delete all previous alerts
                     if (delete_all)
                     {
                         DeleteAllAlerts(userName);
                     }
-
-                    if (UnlabeledIssue)
+                    // handle unlabeled alert
+                    if (unlabeldEnabled)
                     {
+                        // Adds to any stored unlabeled count instead of replacing it. Clearing
+                        // first is what keeps the count from growing across calls.
                         UnlabeledProblem(dbc, numUnlabeled);
                     }
 
-                    // The stored deltall is written as the opposite of the value just read, so
-                    // consecutive short-path calls alternate between clearing and accumulating.
-                    // lastscan is updated only on this path.
+                    // update the delete all flag in the user settings
                     if (!delete_all)
                     {
-                        UpdateAlertHandlerUserSettings(dbc, true);
+                        UpdateAlertHandlerUserSettings(dbc, false);
                     }
                     else
                     {
-                        UpdateAlertHandlerUserSettings(dbc, false);
+                        UpdateAlertHandlerUserSettings(dbc, true);
                     }
                 }
                 else
                 {
-                    // Full scan. UpdateAlertsTable always inserts, so without clearing first each
-                    // check adds another row with the same label.
+                    // delete old alerts from the database
                     if (delete_all)
                     {
+                        // Clearing has to come before the checks, because they insert new rows and
+                        // do not remove old ones.
                         DeleteAllAlerts(userName);
                     }
 
-                    if (UnlabeledIssue)
+                    if (unlabeldEnabled)
                     {
                         CheckUnlabeled(dbc);
                     }
-
-                    if (Overdraft)
+                    if (overDrftEnabled)
                     {
                         CheckOverdraft(dbc);
                     }
-
-                    if (MissTransIssue)
+                    if (hdnfeesEnabled)
                     {
                         MissingTrans(dbc);
                     }
-
-                    if (HighSpend)
+                    if (spndEnabled)
                     {
                         CheckSpendingIncrease(dbc);
                     }
-
-                    if (Overspend)
+                    if (bdgtExEnabled)
                     {
                         CheckBudgetCompliance(dbc);
                     }
-
-                    if (Minincome)
+                    if (minIncEnabled)
                     {
                         CheckMissedIncome(dbc);
                     }
-
-                    if (Foloowup)
+                    if (followupEnabled)
                     {
                         CheckFollowUp(dbc);
                     }
-
-                    if (DownldIssue)
+                    if (loginProblemEnabled)
                     {
                         CheckDownloadProblems(dbc);
                     }
 
-                    // Runs on every full scan, whatever the settings say.
+                    // Runs whatever the settings say. Its own "alert_dblsread" setting decides
+                    // whether a row is written.
                     PossibleDuplicateTransactions(dbc, userName);
                 }
 
-                Dictionary<string, object> retValue = new Dictionary<string, object>();
-                string loginFalert = "";
-                // Counted after the checks so the rows just inserted are included. Each row counts
-                // once, even a grouped alert that lists many accounts.
-                AlertsCounter = CalcNumAlerts(dbc);
-                // Reads the row CheckDownloadProblems just wrote, so it must come after the
-                // checks.
-                loginFalert = loginFailedAlert(dbc);
-                retValue.Add("numOfAlerts", AlertsCounter);
-                retValue.Add("loginFailed", loginFalert);
-                return jsonSerializer.Serialize(retValue);
+                Dictionary<string, object> ret_dict = new Dictionary<string, object>();
+
+                string loginFailed = "";
+                // Counted after all checks have written their rows. The result therefore includes
+                // alerts kept from earlier runs when "deltall" was false.
+                num_alerts = CalcNumAlerts(dbc);
+                loginFailed = loginFailedAlert(dbc);
+
+                ret_dict.Add("numOfAlerts", num_alerts);
+                ret_dict.Add("loginFailed", loginFailed);
+
+                return jsonSerializer.Serialize(ret_dict);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                Email.sendMailToSupport("Error at CreateAlertsList", "user: " + userName + "Error: " + ex.Message + "  at " + ex.StackTrace);
+                Email.sendMailToSupport("Error at CreateAlertsList", "user: "+ userName + "Error: " + ex.Message + "  at " + ex.StackTrace);
                 return "";
             }
         }
 
         /// <summary>
-        /// An empty settings table becomes null, which every reader treats as "use defaults". The
-        /// field is static, so the latest call decides what all checks see.
+        /// The function reads from User Settings Table the flags that tell us which alerts to calculate
         /// </summary>
-        public static void ReadUserSettings(Database.DataBaseCommands dbc)
+        /// <param name="dbc"></param>
+        public static void ReadUserSettings(DataBaseCommands dbc)
         {
             user_settings = GUICommandHandler.GetUserSettings(dbc);
-            if (user_settings.Count == 0) { user_settings = null; }
+            if (user_settings.Count == 0)
+            {
+                user_settings = null;
+            }
         }
 
         /// <summary>
-        /// True when the account's last download "ld" is empty or at most 3 days old. False when it
-        /// is older, or when no account has this docid. Example: an "ld" 3.5 days before now gives
-        /// false. ld is parsed with the current culture.
+        /// Check if the account was downloaded within the last three days
         /// </summary>
-        public static bool DownloadSucc(Database.DataBaseCommands dbc, long docid)
+        /// <param name="dbc"></param>
+        /// <param name="docid"></param>
+        /// <returns></returns>
+        public static bool DownloadSucc(DataBaseCommands dbc, long docid)
         {
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            Parameters.Add("docid", docid);
-            DataTable downl = dbc.db.SelectWhere("moneyaccounts", Parameters);
-            if (downl != null && downl.Rows.Count != 0)
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+            DataTable dtr, accs;
+
+            filters.Add("docid", docid);
+            accs = dbc.db.SelectWhere("moneyaccounts", filters);
+
+            if (accs != null && accs.Rows.Count != 0)
             {
-                string ld = downl.Rows[0]["ld"].ToString();
+                string ld = accs.Rows[0]["ld"].ToString();
+
                 if (ld == "")
                 {
                     return true;
                 }
-                System.DateTime t = System.Convert.ToDateTime(ld);
-                System.TimeSpan subtraction = System.DateTime.Now.Subtract(t);
-                double days = subtraction.TotalDays;
-                if (days > 3)
+                else
                 {
-                    return false;
+                    DateTime ld_dt = Convert.ToDateTime(ld);
+                    DateTime now = DateTime.Now;
+
+                    TimeSpan ts = now.Subtract(ld_dt);
+                    double differenceInDays = ts.TotalDays;
+
+                    // Fractional days count, so 3 days and 1 hour already fails.
+                    if (differenceInDays > 3)
+                    {
+                        return false;
+                    }
+
+                    return true;
                 }
-                return true;
+
+                
             }
             return false;
         }
 
-        public static int CalcNumAlerts(Database.DataBaseCommands dbc)
+        //  Function that calculates the current number of alerts
+        public static int CalcNumAlerts(DataBaseCommands dbc)
         {
-            int AlertsCounter = 0;
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            DataTable Alerts = dbc.db.SelectAll("userAlerts", ref Parameters);
-            if (Alerts != null && Alerts.Rows.Count != 0)
+            int num_alerts = 0;
+
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+            DataTable tbl = dbc.db.SelectAll("userAlerts", ref filters);
+
+            if (tbl != null && tbl.Rows.Count != 0)
             {
-                AlertsCounter = Alerts.Rows.Count;
+                num_alerts = tbl.Rows.Count;
             }
-            return AlertsCounter;
+
+            return num_alerts;
         }
 
-        /// <summary>
-        /// Returns the first domain of the first Download problem alert, whatever problem text goes
-        /// with it, or "" when there is no such alert.
-        /// </summary>
-        public static string loginFailedAlert(Database.DataBaseCommands dbc)
+        //  Function that calculates the login Problem alert
+        public static string loginFailedAlert(DataBaseCommands dbc)
         {
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            Parameters.Add("label", "Download problem");
-            DataTable FailDownLoadProblems = dbc.db.SelectWhere("userAlerts", Parameters);
-            if (FailDownLoadProblems != null && FailDownLoadProblems.Rows.Count != 0)
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+            filters.Add("label", "Download problem");
+            DataTable dwn_alert = dbc.db.SelectWhere("userAlerts", filters);
+            if (dwn_alert != null && dwn_alert.Rows.Count != 0)
             {
-                Dictionary<string, ArrayList> DeserializeJsonAlertFailed = jsonSerializer.Deserialize<Dictionary<string, ArrayList>>(FailDownLoadProblems.Rows[0]["value"].ToString());
-                return DeserializeJsonAlertFailed["domain"][0].ToString();
+                Dictionary<string, ArrayList> content = jsonSerializer.Deserialize<Dictionary<string, ArrayList>>(dwn_alert.Rows[0]["value"].ToString());
+                return content["domain"][0].ToString();
             }
             return "";
         }
 
-        /// <summary>
-        /// numUnlabeled must parse as an Int32, or this throws. Example: a stored num of "4" and a
-        /// passed "3" give "7".
-        /// </summary>
-        public static void UnlabeledProblem(Database.DataBaseCommands dbc, string numUnlabeled)
+        // Function that creates the Unlabled Transaction 
+        public static void UnlabeledProblem(DataBaseCommands dbc, string numUnlabeled)
         {
-            int numOfUnLab = 0;
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            Alert UnlabeledTransactions = new Alert();
-            numOfUnLab = System.Convert.ToInt32(numUnlabeled);
-            UnlabeledTransactions.AlertName = "Unlabeled Transactions";
-            Parameters.Add("label", UnlabeledTransactions.AlertName);
-            DataTable UnlabeledAlert = dbc.db.SelectWhere("userAlerts", Parameters);
-            if (UnlabeledAlert != null && UnlabeledAlert.Rows.Count != 0)
+            int num_unlabeled = 0;
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+            Alert T = new Alert();
+            num_unlabeled = Convert.ToInt32(numUnlabeled);
+            T.AlertName = "Unlabeled Transactions";
+            filters.Add("label", T.AlertName);
+            DataTable dwn_alert = dbc.db.SelectWhere("userAlerts", filters);
+
+            // Have dwn alert in db 
+            if (dwn_alert != null && dwn_alert.Rows.Count != 0)
             {
-                Dictionary<string, string> DeserializeJsonUnlabeledAlert = jsonSerializer.Deserialize<Dictionary<string, string>>(UnlabeledAlert.Rows[0]["value"].ToString());
-                Dictionary<string, object> updateParameters = new Dictionary<string, object>();
-                if (DeserializeJsonUnlabeledAlert.ContainsKey("num"))
+                Dictionary<string, string> num_trans = jsonSerializer.Deserialize<Dictionary<string, string>>(dwn_alert.Rows[0]["value"].ToString());
+                Dictionary<string, object> alert_content = new Dictionary<string, object>();
+                // Update the number
+                if (num_trans.ContainsKey("num"))
                 {
-                    numOfUnLab += System.Convert.ToInt32(DeserializeJsonUnlabeledAlert["num"]);
+                    // The stored count was written as a string. Because of this, the serialized
+                    // value read back here is a string.
+                    num_unlabeled += Convert.ToInt32(num_trans["num"]);
                 }
-                DeserializeJsonUnlabeledAlert["num"] = numOfUnLab.ToString();
-                updateParameters.Add("value", jsonSerializer.Serialize(DeserializeJsonUnlabeledAlert));
-                dbc.update("userAlerts", ref updateParameters, Parameters);
+                num_trans["num"] = num_unlabeled.ToString();
+                alert_content.Add("value", jsonSerializer.Serialize(num_trans));
+
+                dbc.update("userAlerts", ref alert_content, filters);
             }
             else
             {
-                UnlabeledTransactions.AlertDesc.Add("num", numOfUnLab.ToString());
-                UpdateAlertsTable(UnlabeledTransactions, dbc, UnlabeledTransactions.AlertName);
+                // Create alert in database
+                T.AlertDesc.Add("num", num_unlabeled.ToString());
+                UpdateAlertsTable(T, dbc, T.AlertName);
             }
         }
 
-        public static void UpdateAlertHandlerUserSettings(Database.DataBaseCommands dbc, bool delete_all)
+        // Update the user setting with delete all = true or false
+        public static void UpdateAlertHandlerUserSettings(DataBaseCommands dbc, bool delete_all)
         {
-            // lastscan is UTC in the invariant full date/time pattern: day name, day, month name,
-            // year and 24-hour time.
-            GUICommandHandler.UpdateUserSetting(dbc, "lastscan", string.Format(CultureInfo.InvariantCulture, "{0:F}", System.DateTime.UtcNow));
-            GUICommandHandler.UpdateUserSetting(dbc, "deltall", (object)delete_all);
+            // Records the scan time in UTC with the invariant "F" pattern, so the text does not
+            // depend on the machine's culture.
+            GUICommandHandler.UpdateUserSetting(dbc, "lastscan", string.Format(CultureInfo.InvariantCulture, "{0:F}", DateTime.UtcNow));
+            GUICommandHandler.UpdateUserSetting(dbc, "deltall", delete_all);
+            
         }
 
-        /// <summary>
-        /// Opens its own commands for userName. Only userAlerts is cleared; transaction flags stay.
-        /// </summary>
+        // delete all  alerts from the database
         public static void DeleteAllAlerts(string userName)
         {
-            Database.DataBaseCommands dbc = UsersData.getDBCommands(userName);
+            DataBaseCommands dbc = UsersData.getDBCommands(userName, "", "");
             dbc.db.ClearTable("userAlerts");
+                
         }
-
         /// <summary>
-        /// Clears every alert and marks each flagged transaction as dismissed, so a later gap walk
-        /// can pass over the same gap while its difference is unchanged. A row with "hf" and no
-        /// "hfd" gets "hfd". Any other row, including one that already has both "hf" and "hfd",
-        /// gets "mfd" if it is missing.
+        /// This function discards all alerts
         /// </summary>
+        /// <param name="userName"></param>
         public static void DiscardAllAlerts(string userName)
         {
-            Database.DataBaseCommands dbc = UsersData.getDBCommands(userName);
+            DataBaseCommands dbc = UsersData.getDBCommands(userName, "", "");
             dbc.db.ClearTable("userAlerts");
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            Parameters.Add("flags", "mf OR hf");
-            DataTable FlaggedRows = dbc.db.SelectWhere("transactions", Parameters);
-            if (FlaggedRows != null && FlaggedRows.Rows.Count != 0)
+
+            // change the flag of hidden and missing fees in transactions table
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+            // The filter matches rows whose flags hold an "mf" or an "hf" marker. Each matched row
+            // gets a dismissal marker ("hfd" or "mfd") and keeps its fee value, so a later scan
+            // can see that this exact amount was already dismissed.
+            filters.Add("flags", "mf OR hf"); // mf : missing fees , hf: hidden fees
+            DataTable dwn_alert = dbc.db.SelectWhere("transactions", filters);
+            if (dwn_alert != null && dwn_alert.Rows.Count != 0)
             {
-                foreach (DataRow FlagedRow in FlaggedRows.Rows)
+                foreach (DataRow dtr in dwn_alert.Rows)
                 {
-                    Dictionary<string, string> DeserializeFlags = jsonSerializer.Deserialize<Dictionary<string, string>>(FlagedRow["flags"].ToString());
-                    if (DeserializeFlags.ContainsKey("hf") && !DeserializeFlags.ContainsKey("hfd"))
+                    Dictionary<string, string> content = jsonSerializer.Deserialize<Dictionary<string, string>>(dtr["flags"].ToString());
+                    // A row with "hf" but no "hfd" gets "hfd". Every other row gets "mfd" if it
+                    // lacks it, including a row whose hidden fee was already dismissed.
+                    if (content.ContainsKey("hf") && !content.ContainsKey("hfd"))
                     {
-                        DeserializeFlags.Add("hfd", "");
+                        content.Add("hfd", ""); // hidden fees dissmised
                     }
-                    else if (!DeserializeFlags.ContainsKey("mfd"))
+                    else if (!content.ContainsKey("mfd"))
                     {
-                        DeserializeFlags.Add("mfd", "");
+                        content.Add("mfd", ""); // missing fees dissmised
                     }
-                    string Json = jsonSerializer.Serialize(DeserializeFlags);
-                    Dictionary<string, object> updateParameters = new Dictionary<string, object>();
-                    updateParameters.Add("flags", Json);
-                    updateParameters.Add("docid", FlagedRow["docid"]);
-                    dbc.update("transactions", ref updateParameters);
+                    // The flag string is stored back whole, so keys other than the dismissal
+                    // markers survive the dismissal.
+                    string flag = jsonSerializer.Serialize(content);
+                    Dictionary<string, object> dtr_alert_contnet = new Dictionary<string, object>();
+                    dtr_alert_contnet.Add("flags", flag);
+                    dtr_alert_contnet.Add("docid", dtr["docid"]);
+                    dbc.update("transactions", ref dtr_alert_contnet);
                 }
+                
             }
+
+
         }
 
         /// <summary>
-        /// Deletes one alert by docid. Hidden alerts also mark their single transaction "hfd", and
-        /// Missing Transaction alerts mark every listed transaction that has "mf" with "mfd"; other
-        /// labels only remove the row. A non-numeric id throws, and an unknown id changes nothing.
+        /// This function discards one alert
         /// </summary>
+        /// <param name="userName"></param>
         public static void DiscardOneAlert(string userName, string alrt_docid_s)
         {
-            long alrt_docid = System.Convert.ToInt64(alrt_docid_s);
-            Database.DataBaseCommands dbc = UsersData.getDBCommands(userName);
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            Parameters.Add("docid", alrt_docid);
-            DataTable OneAlert = dbc.db.SelectWhere("userAlerts", Parameters);
-            if (OneAlert != null && OneAlert.Rows.Count != 0)
-            {
-                if (OneAlert.Rows[0]["label"].ToString() == "Hidden Transaction" || OneAlert.Rows[0]["label"].ToString() == "Hidden Credit")
-                {
-                    Dictionary<string, object> DeserializeFlags = jsonSerializer.Deserialize<Dictionary<string, object>>(OneAlert.Rows[0]["value"].ToString());
-                    Parameters.Clear();
-                    Parameters.Add("docid", DeserializeFlags["dtrrowdocid"]);
-                    DataTable FlaggedRow = dbc.db.SelectWhere("transactions", Parameters);
-                    if (FlaggedRow != null && FlaggedRow.Rows.Count != 0)
-                    {
-                        Dictionary<string, string> DeserializeFlag = jsonSerializer.Deserialize<Dictionary<string, string>>(FlaggedRow.Rows[0]["flags"].ToString());
+            long alrt_docid = Convert.ToInt64(alrt_docid_s);
+            DataBaseCommands dbc = UsersData.getDBCommands(userName, "", "");
 
-                        if (DeserializeFlag.ContainsKey("hf") && !DeserializeFlag.ContainsKey("hfd"))
+            Dictionary<string, object> tar = new Dictionary<string, object>();
+
+            // delete the alert
+            tar.Add("docid", alrt_docid);
+            DataTable dtr_alert = dbc.db.SelectWhere("userAlerts", tar);
+
+            if (dtr_alert != null && dtr_alert.Rows.Count != 0)
+            {
+                // Single hidden-fee alerts store one transaction docid in "dtrrowdocid". Missing
+                // Transaction alerts store a list of them (see MissingTrans), so the two cases
+                // parse the value differently.
+                if (dtr_alert.Rows[0]["label"].ToString() == "Hidden Transaction" ||
+                    dtr_alert.Rows[0]["label"].ToString() == "Hidden Credit")
+                {
+                    Dictionary<string, object> content = jsonSerializer.Deserialize<Dictionary<string, object>>(dtr_alert.Rows[0]["value"].ToString());
+
+                    // change the flag of hidden transaction in transactions
+                    tar.Clear();
+                    tar.Add("docid", content["dtrrowdocid"]);
+                    DataTable dwn_alert = dbc.db.SelectWhere("transactions", tar);
+                    if (dwn_alert != null && dwn_alert.Rows.Count != 0)
+                    {
+                        Dictionary<string, string> cnt_alert = jsonSerializer.Deserialize<Dictionary<string, string>>(dwn_alert.Rows[0]["flags"].ToString());
+
+                        if (cnt_alert.ContainsKey("hf") && !cnt_alert.ContainsKey("hfd"))
                         {
-                            DeserializeFlag.Add("hfd", "");
+                            cnt_alert.Add("hfd", ""); // hidden fees dissmised
                         }
 
-                        string Json = jsonSerializer.Serialize(DeserializeFlag);
-                        Dictionary<string, object> updateParameters = new Dictionary<string, object>();
-                        updateParameters.Add("flags", Json);
-                        updateParameters.Add("docid", FlaggedRow.Rows[0]["docid"]);
-                        dbc.update("transactions", ref updateParameters);
+                        string flag = jsonSerializer.Serialize(cnt_alert);
+                        Dictionary<string, object> dtr_alert_contnet = new Dictionary<string, object>();
+                        dtr_alert_contnet.Add("flags", flag);
+                        dtr_alert_contnet.Add("docid", dwn_alert.Rows[0]["docid"]);
+                        dbc.update("transactions", ref dtr_alert_contnet);
                     }
                 }
-                else if (OneAlert.Rows[0]["label"].ToString() == "Missing Transaction")
+                else if (dtr_alert.Rows[0]["label"].ToString() == "Missing Transaction")
                 {
-                    Dictionary<string, object> DeserializeFlags = jsonSerializer.Deserialize<Dictionary<string, object>>(OneAlert.Rows[0]["value"].ToString());
-                    // dtrrowdocid was stored as a JSON array, so it deserializes as an ArrayList.
-                    // Each element is matched as a string docid.
-                    object[] mf = ((ArrayList)DeserializeFlags["dtrrowdocid"]).ToArray();
-                    string mfInReallyString = "";
-
-                    for (int i = 0; i < ((ArrayList)DeserializeFlags["dtrrowdocid"]).Count; i++)
+                    // collect the document ids of the rows where we have the missing transactions
+                    Dictionary<string, object> message = jsonSerializer.Deserialize<Dictionary<string, object>>(dtr_alert.Rows[0]["value"].ToString());
+                    object[] docids = ((ArrayList)message["dtrrowdocid"]).ToArray();
+                    string docid_s = "";
+                    // Each listed transaction is marked with "mfd" only when it carries "mf"
+                    // without it. Others are written back unchanged.
+                    for (int i = 0; i < ((ArrayList)message["dtrrowdocid"]).Count; ++i)
                     {
-                        Parameters.Clear();
-                        mfInReallyString = mf[i].ToString();
-                        Parameters.Add("docid", mfInReallyString);
-                        DataTable FlaggedRow = dbc.db.SelectWhere("transactions", Parameters);
-                        if (FlaggedRow != null && FlaggedRow.Rows.Count != 0)
+                        tar.Clear();
+                        docid_s = docids[i].ToString();
+                        tar.Add("docid", docid_s);
+                        DataTable dwn_alert = dbc.db.SelectWhere("transactions", tar);
+                        if (dwn_alert != null && dwn_alert.Rows.Count != 0)
                         {
-                            Dictionary<string, string> DeserializeFlag = jsonSerializer.Deserialize<Dictionary<string, string>>(FlaggedRow.Rows[0]["flags"].ToString());
-
-                            if (DeserializeFlag.ContainsKey("mf") && !DeserializeFlag.ContainsKey("mfd"))
+                            Dictionary<string, string> cnt_alert = jsonSerializer.Deserialize<Dictionary<string, string>>(dwn_alert.Rows[0]["flags"].ToString());
+                            if (cnt_alert.ContainsKey("mf") && !cnt_alert.ContainsKey("mfd"))
                             {
-                                DeserializeFlag.Add("mfd", "");
+                                cnt_alert.Add("mfd", ""); // missing fees dissmised
                             }
 
-                            string Json = jsonSerializer.Serialize(DeserializeFlag);
-                            Dictionary<string, object> updateParameters = new Dictionary<string, object>();
-                            updateParameters.Add("flags", Json);
-                            updateParameters.Add("docid", FlaggedRow.Rows[0]["docid"]);
-                            dbc.update("transactions", ref updateParameters);
+                            string flag = jsonSerializer.Serialize(cnt_alert);
+                            Dictionary<string, object> dtr_alert_contnet = new Dictionary<string, object>();
+                            dtr_alert_contnet.Add("flags", flag);
+                            dtr_alert_contnet.Add("docid", dwn_alert.Rows[0]["docid"]);
+                            dbc.update("transactions", ref dtr_alert_contnet);
                         }
                     }
                 }
-                // Parameters was reused for the transaction lookups above, so the alert key is
-                // built again before the delete.
-                Parameters = new Dictionary<string, object>();
-                Parameters.Add("docid", alrt_docid);
-                dbc.db.Delete("userAlerts", ref Parameters);
-            }
+                Dictionary<string, object> alert_content = new Dictionary<string, object>();
+
+                alert_content.Add("docid", alrt_docid);
+                // The last argument of Delete is passed as false.
+                dbc.db.Delete("userAlerts", ref alert_content, false);
+            }    
+
         }
 
         /// <summary>
-        /// dltrns is a JSON object mapping a transaction docid to its accountID. For each entry,
-        /// the row just after it in newest-first order, which is the next older transaction, gets a
-        /// "del" marker; the named row itself is left unchanged.
+        /// dltrns is a JSON object that maps a transaction docid to its account id. For each pair,
+        /// the account's rows are read newest first ("dorder desc, sdo desc"). The row right after
+        /// the matched one, which is the next older row, gets a "del" marker added to its flags.
+        /// The fee scans read this marker when they compare balances around a removed transaction.
         /// </summary>
         public static void GetUpdNextTrans(string userName, string dltrns)
         {
-            Database.DataBaseCommands dbc = UsersData.getDBCommands(userName);
-            Dictionary<string, string> keyValues = jsonSerializer.Deserialize<Dictionary<string, string>>(dltrns);
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            foreach (string key in keyValues.Keys)
+            DataBaseCommands dbc = UsersData.getDBCommands(userName, "", "");
+
+            Dictionary<string, string> nextDltTrns = jsonSerializer.Deserialize<Dictionary<string, string>>(dltrns);
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+
+            foreach (string trnsid in nextDltTrns.Keys)
             {
-                Parameters.Clear();
-                Parameters.Add("accountID", keyValues[key]);
-                // This is the same newest-first order the gap walks use. "del" therefore lands on
-                // the row that holds the flags for the gap between these two transactions.
-                Parameters.Add("order", "dorder desc,sdo desc");
-                DataTable OneAlert = dbc.db.SelectWhere("transactions", Parameters);
-                if (OneAlert != null && OneAlert.Rows != null && OneAlert.Rows.Count != 0)
+                filters.Clear();
+                filters.Add("accountID", nextDltTrns[trnsid]);
+                filters.Add("order", "dorder desc,sdo desc");
+                DataTable dtr = dbc.db.SelectWhere("transactions", filters);
+                if (dtr != null && dtr.Rows != null && dtr.Rows.Count != 0)
                 {
-                    for (int i = 0; i < OneAlert.Rows.Count; i++)
+                    for(int i = 0; i < dtr.Rows.Count; ++i)
                     {
-                        if (OneAlert.Rows[i]["docid"].ToString() == key)
+                        if (dtr.Rows[i]["docid"].ToString() == trnsid)
                         {
-                            bool hasFlrgs = OneAlert.Rows[i].Table.Columns.Contains("flags");
-                            Dictionary<string, object> upParams = new Dictionary<string, object>();
-                            Dictionary<string, string> DeserializeFlag = new Dictionary<string, string>();
-                            if (!hasFlrgs && i + 1 < OneAlert.Rows.Count)
+                            bool found_flags = dtr.Rows[i].Table.Columns.Contains("flags");
+                            Dictionary<string, object> alert_content = new Dictionary<string, object>();
+                            Dictionary<string, string> flgs = new Dictionary<string, string>();
+
+                            if (!found_flags && i + 1 < dtr.Rows.Count)
                             {
-                                DeserializeFlag.Add("del", "");
-                                string Json = jsonSerializer.Serialize(DeserializeFlag);
-                                upParams.Add("flags", Json);
-                                upParams.Add("docid", OneAlert.Rows[i + 1]["docid"]);
-                                dbc.update("transactions", ref upParams);
+                                flgs.Add("del", "");
+                                string flag = jsonSerializer.Serialize(flgs);
+                                alert_content.Add("flags", flag);
+                                alert_content.Add("docid", dtr.Rows[i + 1]["docid"]);
+                                dbc.update("transactions", ref alert_content);
                             }
-                            else if (i + 1 < OneAlert.Rows.Count)
+                            else if (i + 1 < dtr.Rows.Count)
                             {
-                                // Empty flags start a new marker set; otherwise "del" is added to
-                                // the markers already there.
-                                if (OneAlert.Rows[i + 1]["flags"].ToString() != "")
+                                // Empty flags start from an empty dictionary. Existing flags are
+                                // kept and "del" is added to them. A row that already carries
+                                // "del" makes Add throw.
+                                if (dtr.Rows[i + 1]["flags"].ToString() != "")
                                 {
-                                    DeserializeFlag = jsonSerializer.Deserialize<Dictionary<string, string>>(OneAlert.Rows[i + 1]["flags"].ToString());
+                                    flgs = jsonSerializer.Deserialize<Dictionary<string, string>>(dtr.Rows[i + 1]["flags"].ToString());
                                 }
-                                upParams = new Dictionary<string, object>();
-                                DeserializeFlag.Add("del", "");
-                                string Json = jsonSerializer.Serialize(DeserializeFlag);
-                                upParams.Add("flags", Json);
-                                upParams.Add("docid", OneAlert.Rows[i + 1]["docid"]);
-                                dbc.update("transactions", ref upParams);
+
+                                alert_content = new Dictionary<string, object>();
+                                flgs.Add("del", "");
+                                string flag = jsonSerializer.Serialize(flgs);
+                                alert_content.Add("flags", flag);
+                                alert_content.Add("docid", dtr.Rows[i + 1]["docid"]);
+                                dbc.update("transactions", ref alert_content);
                             }
                         }
                     }
@@ -436,81 +491,80 @@ namespace Talremex.DataExtraction.Integration
             }
         }
 
-        /// <summary>
-        /// Always inserts a new row holding label, cr and the AlertDesc serialized to JSON as
-        /// value. Nothing is replaced or merged.
-        /// </summary>
-        public static void UpdateAlertsTable(Alert T, Database.DataBaseCommands dbc, string label)
+        //  Fuction that inserts alert to the database
+        public static void UpdateAlertsTable(Alert T, DataBaseCommands dbc, string label)
         {
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            Parameters.Add("label", label);
-            Parameters.Add("cr", T.cr);
-            Parameters.Add("value", jsonSerializer.Serialize(T.AlertDesc));
-            dbc.insert("userAlerts", ref Parameters);
+            #region updateGUIData
+            Dictionary<string, object> message_container = new Dictionary<string, object>();
+            message_container.Add("label", label);
+            message_container.Add("cr", T.cr);
+            message_container.Add("value", jsonSerializer.Serialize(T.AlertDesc));
+
+            dbc.insert("userAlerts", ref message_container);
+            #endregion
         }
 
-        /// <summary>
-        /// Writes one alert whose num is the count of transactions with no category and accas "e"
-        /// or "i", and none when that count is 0. Here num is stored as a number, while
-        /// UnlabeledProblem stores a string.
-        /// </summary>
-        public static void CheckUnlabeled(Database.DataBaseCommands dbc)
+        //  function that creates the unlabeled transactions alert
+        public static void CheckUnlabeled(DataBaseCommands dbc)
         {
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            Parameters.Add("categories", "");
-            Parameters.Add("accas", "e OR i");
-            Parameters.Add("order", "dorder desc,sdo desc, docid desc");
-            DataTable UnlabeledRows = dbc.db.SelectWhere("transactions", Parameters);
-            if (UnlabeledRows != null && UnlabeledRows.Rows.Count != 0)
+            Alert T = new Alert();
+
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+            // The filter keys combine with AND. The "OR" inside a value lets that one column match
+            // any of the listed codes.
+            filters.Add("categories", ""); // and
+            filters.Add("accas", "e OR i"); // or
+            filters.Add("order", "dorder desc,sdo desc, docid desc");
+            DataTable dtr = dbc.db.SelectWhere("transactions", filters);
+            if (dtr != null && dtr.Rows.Count != 0)
             {
-                Alert UnlabeledTransactions = new Alert();
-                UnlabeledTransactions.AlertName = "Unlabeled Transactions";
-                UnlabeledTransactions.AlertDesc.Add("num", UnlabeledRows.Rows.Count);
-                UpdateAlertsTable(UnlabeledTransactions, dbc, UnlabeledTransactions.AlertName);
+                T.AlertName = "Unlabeled Transactions";
+                T.AlertDesc.Add("num", dtr.Rows.Count);
+                UpdateAlertsTable(T, dbc, T.AlertName);
             }
         }
 
-        /// <summary>
-        /// Only accounts of type "ca" are checked. One alert is written per account whose balance
-        /// parses as negative and whose download is recent by DownloadSucc; a stale download or an
-        /// unparseable balance gives none.
-        /// </summary>
-        public static void CheckOverdraft(Database.DataBaseCommands dbc)
+        //  function that creates the overdraft alerts
+        public static void CheckOverdraft(DataBaseCommands dbc)
         {
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            Parameters.Add("accountType", "ca");
-            DataTable accounts = dbc.db.SelectWhere("moneyaccounts", Parameters);
-            if (accounts != null && accounts.Rows.Count != 0)
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+            filters.Add("accountType", "ca");
+            DataTable dtr = dbc.db.SelectWhere("moneyaccounts", filters);
+
+            if (dtr != null && dtr.Rows.Count != 0)
             {
-                foreach (DataRow account in accounts.Rows)
+                foreach (DataRow dd in dtr.Rows)
                 {
-                    double balance = 0;
-                    if (account["balance"] != null)
+                    double bal = 0;
+                    if (dd["balance"] != null)
                     {
-                        bool blnceParsed = WrapperNumber.TryParseDoubleInvariant(account["balance"].ToString(), out balance);
-                        if (blnceParsed && balance < 0 && DownloadSucc(dbc, System.Convert.ToInt64(account["docid"])))
+                        bool correct_format = WrapperNumber.TryParseDoubleInvariant(dd["balance"].ToString(), out bal);
+
+                        if (correct_format && bal < 0d && DownloadSucc(dbc, Convert.ToInt64(dd["docid"])))
                         {
-                            Parameters.Clear();
-                            Parameters.Add("accs", account["docid"]);
-                            DataTable website = dbc.db.SelectWhere("moneywebsites", Parameters);
-                            Alert oneAlert = new Alert();
-                            oneAlert.AlertName = "Overdraft";
-                            oneAlert.cr = account["docid"];
-                            oneAlert.AlertDesc.Add("labelacc", account["label"]);
-                            oneAlert.AlertDesc.Add("balance", account["balance"]);
-                            oneAlert.AlertDesc.Add("currencyCode", account["currencyCode"]);
-                            oneAlert.AlertDesc.Add("docid", account["docid"]);
-                            // The icon comes from the first website listing the account, or "" if
-                            // there is none.
-                            if (website != null && website.Rows != null && website.Rows.Count != 0)
+                            filters.Clear();
+                            filters.Add("accs", dd["docid"]);
+
+                            DataTable acc_icons = dbc.db.SelectWhere("moneywebsites", filters);
+                            Alert T = new Alert();
+                            T.AlertName = "Overdraft";
+                            // "cr" ties the alert to the account docid.
+                            T.cr = dd["docid"];
+                            T.AlertDesc.Add("labelacc", dd["label"]);
+                            T.AlertDesc.Add("balance", dd["balance"]);
+                            T.AlertDesc.Add("currencyCode", dd["currencyCode"]);
+                            T.AlertDesc.Add("docid", dd["docid"]);
+                            if (acc_icons != null && acc_icons.Rows != null && acc_icons.Rows.Count != 0)
                             {
-                                oneAlert.AlertDesc.Add("accicon", website.Rows[0]["icon"]);
+                                T.AlertDesc.Add("accicon", acc_icons.Rows[0]["icon"]);
                             }
                             else
                             {
-                                oneAlert.AlertDesc.Add("accicon", "");
+                                T.AlertDesc.Add("accicon", "");
                             }
-                            UpdateAlertsTable(oneAlert, dbc, oneAlert.AlertName);
+
+                            UpdateAlertsTable(T, dbc, T.AlertName);
+
                         }
                     }
                 }
@@ -518,1098 +572,1274 @@ namespace Talremex.DataExtraction.Integration
         }
 
         /// <summary>
-        /// Compares spending over last month up to today's day with spending over this month so
-        /// far, across all "ca" accounts. pperiod is two months back, period is last month and
-        /// tperiod is this month, all as "yyyy-MM"; AddMonths keeps the year right in January.
+        /// Compares spending from the first day of the month up to today's day with the same span
+        /// of the previous month, summed over all current accounts and converted to the main
+        /// currency. Any account that was not downloaded today, or has an "mf" flag in the last
+        /// three months, or has its newest transaction after the 1st of last month, ends the whole
+        /// check with no alert. This is because a partial total would give a false change.
         /// </summary>
-        public static void CheckSpendingIncrease(Database.DataBaseCommands dbc)
+        public static void CheckSpendingIncrease(DataBaseCommands dbc)
         {
-            Alert HighSpendingAlert = null;
-            double LastMonthSpending = 0;
-            double tempCurrentMonthSpending = 0;
-            double CurrentMonthSpending = 0;
-            string currencyCode = "";
-            double difference;
-            double chngpercentage = 0;
-            double ammount;
-            bool hasParent = true;
-            int tdate = 0;
-            System.DateTime end = System.DateTime.Today;
-            string pperiod = end.AddMonths(-2).ToString("yyyy-MM", CultureInfo.InvariantCulture);
-            string period = end.AddMonths(-1).ToString("yyyy-MM", CultureInfo.InvariantCulture);
-            string tperiod = end.ToString("yyyy-MM", CultureInfo.InvariantCulture);
-            System.DateTime lastMnth = new System.DateTime(end.AddMonths(-1).Year, end.AddMonths(-1).Month, 1);
+            Alert T = null;
+            double lastMonthSpendStackRep = 0d;
+            double carySpendAmntTrI = 0;
+            double curtMonthSpendStackRep = 0d;
+            string date_format = "";
+            double diff = 0;
+            double percentageDiff = 0;
+            double carySpendAmnt = 0;
+            bool transaction_out_of_range = true;
+            int today_next_m = 0;
+            DateTime curt_dt = DateTime.Today;
 
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            Parameters.Add("accountType", "ca");
-            DataTable accounts = dbc.db.SelectWhere("moneyaccounts", Parameters);
-            if (accounts == null || accounts.Rows.Count == 0)
+            // Three month keys are used. Example: on 2024-03-10 they are 2024-01 (latest_month),
+            // 2024-02 (prev_mnth) and 2024-03 (current_mnth). Rows from the older month only count
+            // toward the next month when flagged "cntnextmonth".
+            string latest_month = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM}", curt_dt.AddMonths(-2));
+            string prev_mnth = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM}", curt_dt.AddMonths(-1));
+            string current_mnth = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM}", curt_dt);
+
+            // get first day of last month
+            DateTime date_frst_last = new DateTime(curt_dt.AddMonths(-1).Year, curt_dt.AddMonths(-1).Month, 1);
+
+            // Take into consideration only current accounts
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+            filters.Add("accountType", "ca");
+
+            DataTable dtr_accs = dbc.db.SelectWhere("moneyaccounts", filters);
+
+            if (dtr_accs == null || dtr_accs.Rows.Count == 0)
             {
                 return;
             }
-            foreach (DataRow account in accounts.Rows)
+
+            foreach (DataRow acc_row in dtr_accs.Rows)
             {
-                string ld = account["ld"].ToString();
+                // Means that it already is downloaded / changed today
+                string ld = acc_row["ld"].ToString();
                 if (ld != "")
                 {
-                    // Each return in this loop leaves the whole check. One account downloaded on a
-                    // day other than today, with "mf" gaps in these months, or with too short a
-                    // history means no alert for any account.
-                    if (System.DateTime.Compare(System.Convert.ToDateTime(ld).Date, System.DateTime.Now.Date) != 0)
+                    DateTime ld_dt = Convert.ToDateTime(ld);
+
+                    if (DateTime.Compare(ld_dt.Date, DateTime.Now.Date) != 0)
                     {
+                        // Means that the account is not up to date
                         return;
                     }
                 }
-                Parameters.Clear();
-                Parameters.Add("accountID", account["docid"].ToString());
-                Parameters.Add("transactionDate", "\"" + period + "\" OR \"" + tperiod + "\" OR \"" + pperiod + "\"");
-                Parameters.Add("flags", "mf");
-                DataTable dates = dbc.db.SelectWhere("transactions", Parameters);
-                if (dates != null && dates.Rows != null && dates.Rows.Count != 0)
+
+                // check if there is a missing fee flag in the period
+                filters.Clear();
+                filters.Add("accountID", acc_row["docid"].ToString());
+                // The quoted month values are matched against transactionDate as prefixes of
+                // "yyyy-MM-dd".
+                filters.Add("transactionDate", "\"" + prev_mnth + "\" OR \"" + current_mnth + "\" OR \"" + latest_month + "\"");
+                filters.Add("flags", "mf");
+
+                DataTable mf_trans = dbc.db.SelectWhere("transactions", filters);
+                if (mf_trans != null && mf_trans.Rows != null && mf_trans.Rows.Count != 0)
                 {
                     return;
                 }
 
+                // check that the last transaction is at that date at least
                 if (ld != "")
                 {
-                    Parameters.Clear();
-                    Parameters.Add("accountID", account["docid"].ToString());
-                    Parameters.Add("order", "dorder,sdo");
-                    dates = dbc.db.SelectWhere("transactions", Parameters);
-                    if (dates != null && dates.Rows != null && dates.Rows.Count != 0)
+                    filters.Clear();
+                    filters.Add("accountID", acc_row["docid"].ToString());
+                    // Ascending order, so row 0 is the oldest by "dorder" and "sdo".
+                    filters.Add("order", "dorder,sdo");
+                    mf_trans = dbc.db.SelectWhere("transactions", filters);
+                    if (mf_trans != null && mf_trans.Rows != null && mf_trans.Rows.Count != 0)
                     {
-                        string fdate = dates.Rows[0]["transactionDate"].ToString();
-                        if (fdate == "")
+                        string latest_acc_trs_date = mf_trans.Rows[0]["transactionDate"].ToString();
+                        if (latest_acc_trs_date == "")
                         {
                             return;
                         }
-                        System.DateTime Ffdate = new System.DateTime(System.Convert.ToInt32(fdate.Substring(0, 4)), System.Convert.ToInt32(fdate.Substring(5, 2)), System.Convert.ToInt32(fdate.Substring(8, 2)));
-                        if (Ffdate.CompareTo(lastMnth) > 0)
+                        // transactionDate must be "yyyy-MM-dd". Shorter text throws in Substring.
+                        DateTime latest_trs_dt = new DateTime(Convert.ToInt32(latest_acc_trs_date.Substring(0, 4)), Convert.ToInt32(latest_acc_trs_date.Substring(5, 2)), Convert.ToInt32(latest_acc_trs_date.Substring(8, 2)));
+                        if (latest_trs_dt.CompareTo(date_frst_last) > 0)
                         {
                             return;
                         }
-
                     }
+
                 }
-                tempCurrentMonthSpending = 0;
-                currencyCode = account["currencyCode"].ToString();
-                Parameters.Clear();
-                Parameters.Add("accountID", account["docid"].ToString());
-                Parameters.Add("transactionDate", "\"" + period + "\" OR \"" + pperiod + "\"");
-                Parameters.Add("accas", "e OR i OR cc OR sp");
-                dates = dbc.db.SelectWhere("transactions", Parameters);
-                if (dates != null && dates.Rows != null && dates.Rows.Count != 0)
+
+                carySpendAmnt = 0;
+                date_format = acc_row["currencyCode"].ToString();
+
+                // last month
+                filters.Clear();
+                filters.Add("accountID", acc_row["docid"].ToString());
+                filters.Add("transactionDate", "\"" + prev_mnth + "\" OR \"" + latest_month + "\"");
+                filters.Add("accas", "e OR i OR cc OR sp");
+
+                DataTable dtr_trps = dbc.db.SelectWhere("transactions", filters);
+                if (dtr_trps != null && dtr_trps.Rows != null && dtr_trps.Rows.Count != 0)
                 {
 
-                    foreach (DataRow date in dates.Rows)
+                    foreach (DataRow dtrrow in dtr_trps.Rows)
                     {
-                        Dictionary<string, string> DeserializeFlag = jsonSerializer.Deserialize<Dictionary<string, string>>(date["flags"].ToString());
-                        // Transactions from two months back count only when flagged
-                        // "cntnextmonth", which moves them into the following month's total.
-                        if (date["transactionDate"].ToString().Contains(pperiod) && (DeserializeFlag == null || !DeserializeFlag.ContainsKey("cntnextmonth")))
+                        Dictionary<string, string> flags = jsonSerializer.Deserialize<Dictionary<string, string>>(dtrrow["flags"].ToString());
+                        // A row from two months back only counts when its flags carry
+                        // "cntnextmonth". It is then counted as part of the following month.
+                        if (dtrrow["transactionDate"].ToString().Contains(latest_month))
                         {
-                            continue;
+                            bool cntnextmonth = (flags != null && flags.ContainsKey("cntnextmonth"));
+                            if (!cntnextmonth)
+                                continue;
                         }
-                        ammount = System.Convert.ToDouble(date["ammount"].ToString().Replace(",", "."), WrapperNumber.nfi);
-                        // This is the day of month from "yyyy-MM-dd". Last month counts only up to
-                        // today's day, so both totals cover the same days.
-                        tdate = System.Convert.ToInt32(date["transactionDate"].ToString().Substring(8));
-                        // hasParent is true for rows with no parent_docid column or value, and
-                        // only those rows are summed.
-                        hasParent = (!date.Table.Columns.Contains("parent_docid")) || !(date["parent_docid"].ToString() != "") || date["parent_docid"] == null;
-                        if (ammount < 0 && !(tdate > end.Day) && hasParent)
+
+                        carySpendAmntTrI = Convert.ToDouble(dtrrow["ammount"].ToString().Replace(",", "."), WrapperNumber.nfi);
+                        // The day of the month from "yyyy-MM-dd". Rows later in the month than
+                        // today are left out, so both periods cover the same number of days.
+                        // Example: on the 10th, a row dated the 14th of last month is skipped.
+                        today_next_m = Convert.ToInt32(dtrrow["transactionDate"].ToString().Substring(8));
+                        // Only rows with no "parent_docid" count, so split children are not added
+                        // a second time next to their parent.
+                        transaction_out_of_range = (!dtrrow.Table.Columns.Contains("parent_docid") || dtrrow["parent_docid"].ToString() == "" || dtrrow["parent_docid"] == null);
+
+                        // Only negative amounts (outflows) are summed. Income does not reduce
+                        // spending.
+                        if (carySpendAmntTrI < 0 && !(today_next_m > curt_dt.Day) && transaction_out_of_range)
                         {
-                            tempCurrentMonthSpending += ammount;
+                            carySpendAmnt += carySpendAmntTrI;
                         }
                     }
                 }
-                // Each account's total is converted to the main currency before adding, so
-                // accounts in different currencies can be summed.
-                LastMonthSpending += CurrencyHandler.ConvertToMainCurrency(tempCurrentMonthSpending, currencyCode, dbc);
-                tempCurrentMonthSpending = 0;
-                Parameters.Clear();
-                Parameters.Add("accountID", account["docid"].ToString());
-                Parameters.Add("transactionDate", "\"" + tperiod + "\" OR \"" + period + "\"");
-                Parameters.Add("accas", "e OR i OR cc OR sp");
-                dates = dbc.db.SelectWhere("transactions", Parameters);
-                if (dates != null && dates.Rows != null && dates.Rows.Count != 0)
+                // Each account's sum is converted from its own currency before being added, so the
+                // totals are in the main currency.
+                lastMonthSpendStackRep += CurrencyHandler.ConvertToMainCurrency(carySpendAmnt, date_format, dbc);
+
+                /**** Current Month ***/
+                carySpendAmnt = 0;
+
+                // current month
+                filters.Clear();
+                filters.Add("accountID", acc_row["docid"].ToString());
+                filters.Add("transactionDate", "\"" + current_mnth + "\" OR \"" + prev_mnth + "\"");
+                filters.Add("accas", "e OR i OR cc OR sp");
+
+                dtr_trps = dbc.db.SelectWhere("transactions", filters);
+                if (dtr_trps != null && dtr_trps.Rows != null && dtr_trps.Rows.Count != 0)
                 {
-                    foreach (DataRow date in dates.Rows)
+
+                    foreach (DataRow dtrrow in dtr_trps.Rows)
                     {
-                        Dictionary<string, string> DeserializeFlag = jsonSerializer.Deserialize<Dictionary<string, string>>(date["flags"].ToString());
-                        if (date["transactionDate"].ToString().Contains(period) && (DeserializeFlag == null || !DeserializeFlag.ContainsKey("cntnextmonth")))
+                        Dictionary<string, string> flags = jsonSerializer.Deserialize<Dictionary<string, string>>(dtrrow["flags"].ToString());
+                        if (dtrrow["transactionDate"].ToString().Contains(prev_mnth))
                         {
-                            continue;
+                            bool cntnextmonth = (flags != null && flags.ContainsKey("cntnextmonth"));
+                            if (!cntnextmonth)
+                                continue;
                         }
-                        ammount = System.Convert.ToDouble(date["ammount"].ToString().Replace(",", "."), WrapperNumber.nfi);
-                        hasParent = (!date.Table.Columns.Contains("parent_docid")) || !(date["parent_docid"].ToString() != "") || date["parent_docid"] == null;
-                        if (ammount < 0 && hasParent)
+
+                        carySpendAmntTrI = Convert.ToDouble(dtrrow["ammount"].ToString().Replace(",", "."), WrapperNumber.nfi);
+                        transaction_out_of_range = (!dtrrow.Table.Columns.Contains("parent_docid") || dtrrow["parent_docid"].ToString() == "" || dtrrow["parent_docid"] == null);
+
+                        if (carySpendAmntTrI < 0 && transaction_out_of_range)
                         {
-                            tempCurrentMonthSpending += ammount;
+                            carySpendAmnt += carySpendAmntTrI;
                         }
                     }
                 }
-                CurrentMonthSpending += CurrencyHandler.ConvertToMainCurrency(tempCurrentMonthSpending, currencyCode, dbc);
+                curtMonthSpendStackRep += CurrencyHandler.ConvertToMainCurrency(carySpendAmnt, date_format, dbc);
             }
-            // Totals are negated so spending is positive. Example: last 800.00 and current 1000.00
-            // give a difference of 200.00 and a chngpercentage of 25.00.
-            LastMonthSpending = LastMonthSpending * -1;
-            CurrentMonthSpending = CurrentMonthSpending * -1;
-            LastMonthSpending = System.Math.Round(LastMonthSpending, 2);
-            CurrentMonthSpending = System.Math.Round(CurrentMonthSpending, 2);
-            difference = System.Math.Round(CurrentMonthSpending - LastMonthSpending, 2);
-            if (LastMonthSpending != 0) { chngpercentage = System.Math.Round((System.Math.Abs(difference) / LastMonthSpending) * 100, 2); }
-            int chng = 0;
-            // The threshold is 0 unless chngpercentage is set, and an alert needs a change
-            // strictly above it.
+
+            // Sums of outflows are negative. Flipping the sign makes spending positive. Example:
+            // -500 becomes 500.
+            lastMonthSpendStackRep *= -1;
+            curtMonthSpendStackRep *= -1;
+
+            lastMonthSpendStackRep = Math.Round(lastMonthSpendStackRep, 2);
+            curtMonthSpendStackRep = Math.Round(curtMonthSpendStackRep, 2);
+
+            diff = Math.Round(curtMonthSpendStackRep - lastMonthSpendStackRep, 2);
+
+            if (lastMonthSpendStackRep != 0)
+            {
+                // Example: last 500.00 and current 600.00 give diff 100.00 and 20.00 percent. When
+                // last month is 0, the percentage stays 0, which blocks both alerts.
+                percentageDiff = Math.Round((Math.Abs(diff) / lastMonthSpendStackRep * 100), 2);
+            }
+            int value = 0;
             if (user_settings != null && user_settings.ContainsKey("chngpercentage"))
             {
-                chng = user_settings.ContainsKey("chngpercentage") ? System.Convert.ToInt32(user_settings["chngpercentage"]) : 10;
+                // The threshold stays 0 unless "chngpercentage" is set. In that case any nonzero
+                // change above 0 percent passes.
+                value = (user_settings.ContainsKey("chngpercentage")) ? Convert.ToInt32(user_settings["chngpercentage"]) : 10;
             }
-
-            if (difference > 0) /// last month spend is less than current
+            if (diff > 0)
             {
-                HighSpendingAlert = new Alert();
-                HighSpendingAlert.AlertName = "High Spending";
-                HighSpendingAlert.cr = "";
-                HighSpendingAlert.AlertDesc.Add("LastMonthSpending", LastMonthSpending);
-                HighSpendingAlert.AlertDesc.Add("CurrentMonthSpending", CurrentMonthSpending);
-                HighSpendingAlert.AlertDesc.Add("currencyCode", CurrencyHandler.MainCurrencyCode);
-                HighSpendingAlert.AlertDesc.Add("difference", difference);
-                HighSpendingAlert.AlertDesc.Add("period", System.DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-                if (LastMonthSpending != 0 && chngpercentage > chng)
+                T = new Alert();
+                T.AlertName = "High Spending";
+                T.cr = "";
+                T.AlertDesc.Add("LastMonthSpending", lastMonthSpendStackRep);
+                T.AlertDesc.Add("CurrentMonthSpending", curtMonthSpendStackRep);
+                T.AlertDesc.Add("currencyCode", CurrencyHandler.MainCurrencyCode);
+                T.AlertDesc.Add("difference", diff);
+                T.AlertDesc.Add("period", string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd}", curt_dt));
+
+                // The percentage key is added only when the row is actually written.
+                if (lastMonthSpendStackRep != 0 && percentageDiff > value)
                 {
-                    HighSpendingAlert.AlertDesc.Add("percentage", chngpercentage);
-                    UpdateAlertsTable(HighSpendingAlert, dbc, HighSpendingAlert.AlertName);
+                    T.AlertDesc.Add("percentage", percentageDiff);
+                    UpdateAlertsTable(T, dbc, T.AlertName);
                 }
             }
-            else if (difference < 0 && chngpercentage > chng) //current month spend is less than last month
+            else if(diff < 0 && percentageDiff > value)
             {
-                HighSpendingAlert = new Alert();
-                HighSpendingAlert.AlertName = "Less Spending";
-                HighSpendingAlert.cr = "";
-                HighSpendingAlert.AlertDesc.Add("LastMonthSpending", LastMonthSpending);
-                HighSpendingAlert.AlertDesc.Add("CurrentMonthSpending", CurrentMonthSpending);
-                HighSpendingAlert.AlertDesc.Add("currencyCode", CurrencyHandler.MainCurrencyCode);
-                HighSpendingAlert.AlertDesc.Add("difference", difference);
-                HighSpendingAlert.AlertDesc.Add("percentage", chngpercentage);
-                HighSpendingAlert.AlertDesc.Add("period", System.DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-                UpdateAlertsTable(HighSpendingAlert, dbc, HighSpendingAlert.AlertName);
+                T = new Alert();
+                T.AlertName = "Less Spending";
+                T.cr = "";
+                T.AlertDesc.Add("LastMonthSpending", lastMonthSpendStackRep);
+                T.AlertDesc.Add("CurrentMonthSpending", curtMonthSpendStackRep);
+                T.AlertDesc.Add("currencyCode", CurrencyHandler.MainCurrencyCode);
+                T.AlertDesc.Add("difference", diff);
+                T.AlertDesc.Add("percentage", percentageDiff);
+                T.AlertDesc.Add("period", string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd}", curt_dt));
+                UpdateAlertsTable(T, dbc, T.AlertName);
             }
-            return;
         }
 
         /// <summary>
-        /// Positive top-level income in this month before the due day, plus last month's income
-        /// flagged "cntnextmonth", is compared with the minincome setting across all "ca" accounts.
+        /// Raises "Missing Income" when the positive, parentless transactions of the current
+        /// accounts add up to less than the user's "minincome". Only income dated before the due
+        /// day this month counts, plus last month's income flagged "cntnextmonth". With no
+        /// "minincome" the minimum is 0, so only a negative total could raise the alert.
         /// </summary>
-        public static void CheckMissedIncome(Database.DataBaseCommands dbc)
+        public static void CheckMissedIncome(DataBaseCommands dbc)
         {
-            Alert HighSpendingAlert = null;
-            System.DateTime end = System.DateTime.Today;
-            System.DateTime pmnth_end_date = new System.DateTime(end.Year, end.Month, 15);
-            System.DateTime smnth_start_date = new System.DateTime(end.Year, end.AddMonths(-1).Month, 1);
-            double TotalIncomeLM = 0;
-            double tempTotalIncomeLM = 0;
-            string currencyCode = "";
-            bool hasParent = true;
-            end = System.DateTime.Today;
-            pmnth_end_date = new System.DateTime(end.Year, end.Month, 15);
+            Alert T = null;
 
-            // The due day defaults to 15. In February a setting above 28 is reduced to 28.
-            int v_day = 15;
-            if (user_settings != null && user_settings.ContainsKey("dueday") && int.TryParse(user_settings["dueday"], out v_day))
+            DateTime date_due = DateTime.Today;
+            date_due = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 15);
+            // Recomputed below from the due day. This version keeps the current year even in
+            // January.
+            DateTime date_frst_last = new DateTime(DateTime.Today.Year, date_due.AddMonths(-1).Month, 1); // get first day of last month
+            double carySpendAmnt = 0;
+            double monthlyIncomeStackRepo = 0;
+            double minIncome = 0;
+            string date_format = "";
+            double monthlyIncomeTrI = 0;
+            bool transaction_out_of_range = true;
+
+            Dictionary<string, string> user_settings = AlertsHandler.user_settings ?? new Dictionary<string, string>();
+
+            date_due = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 15);
+            int due_day = 15;
+            if (user_settings.ContainsKey("dueday"))
             {
-                if (end.Month == 2 && v_day > 28) { v_day = 28; }
-                else if (v_day > System.DateTime.DaysInMonth(end.Year, end.Month)) { v_day = System.DateTime.DaysInMonth(end.Year, end.Month); }
-                pmnth_end_date = new System.DateTime(end.Year, end.Month, v_day);
+                if (int.TryParse(user_settings["dueday"], out due_day))
+                {
+                    // February is capped at 28 even in leap years. Then every month is capped at
+                    // its own length. Example: a due day of 31 in April gives the 30th.
+                    if (DateTime.Today.Month == 2 && due_day > 28)
+                    {
+                        due_day = 28;
+                    }
+                    due_day = Math.Min(due_day, DateTime.DaysInMonth(DateTime.Today.Year, DateTime.Today.Month));
+                    date_due = new DateTime(DateTime.Today.Year, DateTime.Today.Month, due_day);
+                }
             }
+            // The first day of the month before the due date, with the year carried back
+            // correctly. Example: a due date of 2024-01-15 gives 2023-12-01.
+            date_frst_last = new DateTime(date_due.AddMonths(-1).Year, date_due.AddMonths(-1).Month, 1); // get first day of last month
+            // The setting may use a comma as decimal sign. Example: "1500,50" is read as 1500.50.
+            minIncome = (user_settings.ContainsKey("minincome")) ? Convert.ToDouble(user_settings["minincome"].ToString().Replace(",", "."), WrapperNumber.nfi) : 0;
+            String need_format = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM}", date_due);
+            String prev_format = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM}", date_frst_last);
 
-            // Recomputed with the year of the previous month, so in January this is December 1 of
-            // the prior year.
-            smnth_start_date = new System.DateTime(end.AddMonths(-1).Year, end.AddMonths(-1).Month, 1);
-            // With no minincome setting the minimum is 0. Only positive amounts are summed, so no
-            // alert can be raised then.
-            double minincome = user_settings != null && user_settings.ContainsKey("minincome") ? System.Convert.ToDouble(((object)user_settings["minincome"]).ToString().Replace(",", "."), WrapperNumber.nfi) : 0;
-            string tperiod = pmnth_end_date.ToString("yyyy-MM", CultureInfo.InvariantCulture);
-            string period = smnth_start_date.ToString("yyyy-MM", CultureInfo.InvariantCulture);
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            Parameters.Add("accountType", "ca");
+            // Take into consideration only current accounts
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+            filters.Add("accountType", "ca");
 
-            DataTable accounts = dbc.db.SelectWhere("moneyaccounts", Parameters);
-            if (accounts == null || accounts.Rows.Count == 0)
+            DataTable dtr_accs = dbc.db.SelectWhere("moneyaccounts", filters);
+
+            if (dtr_accs == null || dtr_accs.Rows.Count == 0)
             {
                 return;
             }
+            
 
-            foreach (DataRow account in accounts.Rows)
+            foreach (DataRow acc_row in dtr_accs.Rows)
             {
-                string ld = account["ld"].ToString();
+                // Means that it already is downloaded ( not yet downloaded)
+                string ld = acc_row["ld"].ToString();
                 if (ld != "")
                 {
-                    System.DateTime sday;
-                    sday = System.Convert.ToDateTime(ld);
-                    // The whole check ends with no alert when any account's last download is
-                    // before this month's due day. An "mf" gap or too short a history below also
-                    // ends it.
-                    if (System.DateTime.Compare(sday.Date, pmnth_end_date) < 0)
+                    DateTime ld_dt = Convert.ToDateTime(ld);
+
+                    // An account last downloaded before the due date ends the whole check, so
+                    // income that may not be fetched yet does not raise the alert.
+                    if (DateTime.Compare(ld_dt.Date, date_due) < 0)
                     {
+                        // Means that the account is not up to date
                         return;
                     }
                 }
-                Parameters.Clear();
-                Parameters.Add("accountID", account["docid"].ToString());
-                Parameters.Add("transactionDate", "\"" + tperiod + "\" OR \"" + period + "\"");
-                Parameters.Add("flags", "mf");
-                DataTable dates = dbc.db.SelectWhere("transactions", Parameters);
-                if (dates != null && dates.Rows != null && dates.Rows.Count != 0)
+
+                // check if there is a missing fee flag in the period
+                filters.Clear();
+                filters.Add("accountID", acc_row["docid"].ToString());
+                filters.Add("transactionDate", "\"" + need_format + "\" OR \"" + prev_format + "\"");
+                filters.Add("flags", "mf");
+
+                DataTable mf_trans = dbc.db.SelectWhere("transactions", filters);
+                if (mf_trans != null && mf_trans.Rows != null && mf_trans.Rows.Count != 0)
                 {
+                    // A missing-fee flag on any account in the two months means the balances are
+                    // in doubt, and the check stops without an alert.
                     return;
                 }
 
-                Parameters.Clear();
-                Parameters.Add("accountID", account["docid"].ToString());
-                Parameters.Add("order", "dorder,sdo");
-                dates = dbc.db.SelectWhere("transactions", Parameters);
-
-                // check if accounts first transaction was made before last month
-                if (dates != null && dates.Rows != null && dates.Rows.Count != 0)
+                // check that the last transaction is at that date at least
+                filters.Clear();
+                filters.Add("accountID", acc_row["docid"].ToString());
+                filters.Add("order", "dorder,sdo");
+                mf_trans = dbc.db.SelectWhere("transactions", filters);
+                if (mf_trans != null && mf_trans.Rows != null && mf_trans.Rows.Count != 0)
                 {
                     try
                     {
-                        if (dates.Rows[0]["transactionDate"] == null) { return; }
-                        string fdate = dates.Rows[0]["transactionDate"].ToString();
-                        if (fdate == "")
+                        if (mf_trans.Rows[0]["transactionDate"] == null)
                         {
                             return;
                         }
-                        System.DateTime Ffdate = new System.DateTime(System.Convert.ToInt32(fdate.Substring(0, 4)), System.Convert.ToInt32(fdate.Substring(5, 2)), System.Convert.ToInt32(fdate.Substring(8, 2)));
-                        if (Ffdate.CompareTo(smnth_start_date) > 0)
+                        string latest_acc_trs_date = mf_trans.Rows[0]["transactionDate"].ToString();
+                        if (latest_acc_trs_date == "")
                         {
                             return;
                         }
-
+                        DateTime latest_trs_dt = new DateTime(Convert.ToInt32(latest_acc_trs_date.Substring(0, 4)), Convert.ToInt32(latest_acc_trs_date.Substring(5, 2)), Convert.ToInt32(latest_acc_trs_date.Substring(8, 2)));
+                        // Ascending order, so row 0 is the oldest. If even that row is after the
+                        // 1st of last month, the history is too short and the check stops.
+                        if (latest_trs_dt.CompareTo(date_frst_last) > 0)
+                        {
+                            return;
+                        }
                     }
-                    catch (System.Exception ex)
+                    catch (Exception ex)
                     {
-                        // A malformed first date is reported, and the account is still included.
+                        // A badly formed date is reported to support, and the account is then
+                        // still counted.
                         Email.sendMailToSupport("Error at CheckMissedIncome", ex.Message + "  at " + ex.StackTrace);
                     }
                 }
 
-                currencyCode = account["currencyCode"].ToString();
-                Parameters.Clear();
-                Parameters.Add("accountID", account["docid"].ToString());
-                Parameters.Add("accas", "e OR i OR cc OR sp");
-                Parameters.Add("transactionDate", "\"" + tperiod + "\" OR \"" + period + "\"");
-                dates = dbc.db.SelectWhere("transactions", Parameters);
-                if (dates != null && dates.Rows.Count != 0)
-                {
 
-                    foreach (DataRow date in dates.Rows)
+                date_format = acc_row["currencyCode"].ToString();
+
+                // check for paychecks
+                filters.Clear();
+                filters.Add("accountID", acc_row["docid"].ToString());
+                filters.Add("accas", "e OR i OR cc OR sp");
+                filters.Add("transactionDate", "\"" + need_format + "\" OR \"" + prev_format + "\"");
+
+
+                DataTable dtr_trps = dbc.db.SelectWhere("transactions", filters);
+                if (dtr_trps != null && dtr_trps.Rows.Count != 0)
+                {
+                    foreach (DataRow trn in dtr_trps.Rows)
                     {
-                        hasParent = date["parent_docid"] == null || !(date["parent_docid"].ToString() != "");
-                        if (date["ammount"] != null && date["ammount"].ToString() != "" && System.Convert.ToDouble(date["ammount"].ToString().Replace(",", "."), WrapperNumber.nfi) > 0 && hasParent)
+                        // only transactions without a parent are counted
+                        transaction_out_of_range = (trn["parent_docid"] == null || !(trn["parent_docid"].ToString() != ""));
+                        if (trn["ammount"] != null && trn["ammount"].ToString() != "" && (Convert.ToDouble(trn["ammount"].ToString().Replace(",", "."), WrapperNumber.nfi) > 0) && (transaction_out_of_range))
                         {
-                            Dictionary<string, string> DeserializeFlag = jsonSerializer.Deserialize<Dictionary<string, string>>(date["flags"].ToString());
-                            System.DateTime tdate = System.DateTime.ParseExact(date["transactionDate"].ToString(), "yyyy-MM-dd", CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
-                            // Months are compared without the year; the query already limits rows
-                            // to these two months.
-                            if (((tdate.Month == pmnth_end_date.Month) && (pmnth_end_date.CompareTo(tdate) > 0)) || (tdate.Month == smnth_start_date.Month) && (DeserializeFlag != null && DeserializeFlag.ContainsKey("cntnextmonth")))
+
+                            Dictionary<string, string> flags = jsonSerializer.Deserialize<Dictionary<string, string>>(trn["flags"].ToString());
+                            DateTime trnDt = DateTime.ParseExact(trn["transactionDate"].ToString(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None);
+                            // A row counts when it falls in the due month strictly before the due
+                            // date, or in last month with the "cntnextmonth" flag. Only month
+                            // numbers are compared, not years.
+                            if ((trnDt.Month == date_due.Month && date_due.CompareTo(trnDt) > 0) || (trnDt.Month == date_frst_last.Month && flags != null && flags.ContainsKey("cntnextmonth")))
                             {
-                                tempTotalIncomeLM += System.Convert.ToDouble(date["ammount"].ToString().Replace(",", "."), WrapperNumber.nfi);
+                                monthlyIncomeTrI = Convert.ToDouble(trn["ammount"].ToString().Replace(",", "."), WrapperNumber.nfi);
+                                carySpendAmnt += monthlyIncomeTrI;
                             }
                         }
                     }
-                    TotalIncomeLM += CurrencyHandler.ConvertToMainCurrency(tempTotalIncomeLM, currencyCode, dbc);
-                    tempTotalIncomeLM = 0;
+                    // Each account's income is converted from its own currency before being added.
+                    // carySpendAmnt is reset for the next account.
+                    monthlyIncomeStackRepo += CurrencyHandler.ConvertToMainCurrency(carySpendAmnt, date_format, dbc);
+                    carySpendAmnt = 0;
                 }
             }
-            TotalIncomeLM = System.Math.Round(TotalIncomeLM, 2);
-            minincome = System.Math.Round(minincome, 2);
-            // Example: a minincome of 2000.00 and income of 1500.00 raise the alert.
-            if (TotalIncomeLM < minincome)
-            {
-                HighSpendingAlert = new Alert();
-                HighSpendingAlert.AlertName = "Missing Income";
-                HighSpendingAlert.cr = "";
-                HighSpendingAlert.AlertDesc.Add("frst_last_m", smnth_start_date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-                HighSpendingAlert.AlertDesc.Add("due_day", pmnth_end_date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-                HighSpendingAlert.AlertDesc.Add("min_income", minincome);
-                HighSpendingAlert.AlertDesc.Add("income", TotalIncomeLM);
-                HighSpendingAlert.AlertDesc.Add("currencyCode", CurrencyHandler.MainCurrencyCode);
-                UpdateAlertsTable(HighSpendingAlert, dbc, HighSpendingAlert.AlertName);
-            }
-            return;
-        }
 
-        /// <summary>
-        /// Counts top-level transactions (empty parent_docid) marked "fup". The loop total always
-        /// equals the row count.
-        /// </summary>
-        public static void CheckFollowUp(Database.DataBaseCommands dbc)
-        {
-            Alert FollowUp = null;
-            int NumFollowUp = 0;
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            Parameters.Add("user_flag", "fup");
-            Parameters.Add("parent_docid", "");
-            DataTable Transactions = dbc.db.SelectWhere("transactions", Parameters);
-            if (Transactions != null && Transactions.Rows.Count != 0)
+            monthlyIncomeStackRepo = Math.Round(monthlyIncomeStackRepo, 2);
+            minIncome = Math.Round(minIncome, 2);
+
+
+            // Example: an income of 1200.00 against a minimum of 1500.00 raises the alert. 1500.00
+            // exactly does not.
+            if (monthlyIncomeStackRepo < minIncome)
             {
-                FollowUp = new Alert();
-                foreach (DataRow Trans in Transactions.Rows)
-                {
-                    NumFollowUp++;
-                }
-                if (NumFollowUp != 0)
-                {
-                    FollowUp.AlertName = "Follow Up";
-                    FollowUp.cr = "";
-                    FollowUp.AlertDesc.Add("funum", NumFollowUp);
-                    UpdateAlertsTable(FollowUp, dbc, FollowUp.AlertName);
-                }
+
+                T = new Alert();
+                T.AlertName = "Missing Income";
+                T.cr = "";
+                T.AlertDesc.Add("frst_last_m", string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd}", date_frst_last));
+                T.AlertDesc.Add("due_day", string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd}", date_due));
+                T.AlertDesc.Add("min_income", minIncome);
+                T.AlertDesc.Add("income", monthlyIncomeStackRepo);
+                T.AlertDesc.Add("currencyCode", CurrencyHandler.MainCurrencyCode);
+                UpdateAlertsTable(T, dbc, T.AlertName);
             }
         }
 
-        /// <summary>
-        /// Walks each "ca" account's transactions newest first and checks that consecutive balances
-        /// agree with the amounts. Flags are written on the older row of each pair.
-        /// </summary>
-        public static void CheckHiddenFees(Database.DataBaseCommands dbc)
+        //  function that creates the followup alert
+        public static void CheckFollowUp(DataBaseCommands dbc)
         {
-            Alert MissedTransaction = new Alert();
-            List<object> mTr = new List<object>();
-            List<object> pmTr = new List<object>();
-            List<object> accLabel = new List<object>();
+            Alert T = null;
+            int num_fup = 0;
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+            filters.Add("user_flag", "fup");
+            filters.Add("parent_docid", ""); // empty parent_docid
+            DataTable dtr = dbc.db.SelectWhere("transactions", filters);
+            if (dtr != null && dtr.Rows.Count != 0)
+            {
+                T = new Alert();
+                foreach (DataRow trn in dtr.Rows)
+                {
+                    num_fup++;
+                }
+
+                // adding alerts to the database
+                if (num_fup != 0)
+                {
+                    T.AlertName = "Follow Up";
+                    T.cr = "";
+                    T.AlertDesc.Add("funum", num_fup);
+                    UpdateAlertsTable(T, dbc, T.AlertName);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Walks each current account's transactions newest first and checks every balance against
+        /// the next older one. Example: an older balance of 100 and a newer amount of -20 give an
+        /// expected newer balance of 80. A recorded 75 gives diff_bal = 75 - 80 = -5. Gaps between
+        /// docids of up to 10000 become single "Hidden Transaction" (negative) or "Hidden Credit"
+        /// rows. Larger gaps are collected into one "Missing Transaction" row with parallel lists.
+        /// </summary>
+        public static void CheckHiddenFees(DataBaseCommands dbc)
+        {
+            Alert T = new Alert();
+            List<object> dtrrowdocid = new List<object>();
+            List<object> prevdocid = new List<object>();
+            List<object> labelacc = new List<object>();
             List<object> currencyCode = new List<object>();
-            List<object> accIcon = new List<object>();
-            List<object> accId = new List<object>();
-            List<object> Diffrns = new List<object>();
-            List<object> pmTrdesc = new List<object>();
-            List<object> mTrdesc = new List<object>();
-            List<object> pmTr_amm = new List<object>();
-            List<object> mTr_amm = new List<object>();
-            List<object> mTr_blnc = new List<object>();
-            List<object> pmTr_blnc = new List<object>();
-            List<object> mTr_balance = new List<object>();
-            List<object> pmTr_date = new List<object>();
-            List<object> mTr_date = new List<object>();
-            bool rightDir = true;
-            bool badDir = true;
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            object icon = new object();
-            double difference = 0;
-            double tMissingAmount = 0;
-            double thirdTrans = 0;
-            Parameters.Add("accountType", "ca");
-            DataTable accounts = dbc.db.SelectWhere("moneyaccounts", Parameters);
-            DataRow FirstTrans = null;
-            MissedTransaction.AlertName = "Missing Transaction";
-            if (accounts != null && accounts.Rows.Count != 0)
+            List<object> accicon = new List<object>();
+            List<object> docid = new List<object>();
+            List<object> difference = new List<object>();
+            List<object> prv_dscr = new List<object>();
+            List<object> dscror = new List<object>();
+            List<object> prv_amount = new List<object>();
+            List<object> amount = new List<object>();
+            List<object> missamt = new List<object>();
+            List<object> prv_blnc = new List<object>();
+            List<object> blnc = new List<object>();
+            List<object> prv_date = new List<object>();
+            List<object> date = new List<object>();
+
+            bool hiddenflag = true;
+            bool succ = true;
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+            object icon = new object(); // oeprator_icon
+            double hidden_fee = 0.0d;
+            double diff_bal = 0.0d;
+            double diff_ammount = 0; // the ammounts of all intermidiate transactions records to update with the missing ones
+            
+            // consider only current accounts
+            filters.Add("accountType", "ca");
+            DataTable dtr_accs = dbc.db.SelectWhere("moneyaccounts", filters);
+            DataRow prv_trns = null;
+            T.AlertName = "Missing Transaction";
+            if (dtr_accs != null && dtr_accs.Rows.Count != 0)
             {
-                foreach (DataRow account in accounts.Rows)
+                foreach (DataRow acc_rows in dtr_accs.Rows)
                 {
-                    Parameters.Clear();
-                    Parameters.Add("accs", account["docid"]);
-                    DataTable website = dbc.db.SelectWhere("moneywebsites", Parameters);
-                    if (website != null && website.Rows != null && website.Rows.Count != 0)
+                    // Check website icon
+                    filters.Clear();
+                    filters.Add("accs", acc_rows["docid"]);
+                    DataTable dtr_brand = dbc.db.SelectWhere("moneywebsites", filters);
+                    if (dtr_brand != null && dtr_brand.Rows != null && dtr_brand.Rows.Count != 0)
                     {
-                        icon = website.Rows[0]["icon"];
+                        icon = dtr_brand.Rows[0]["icon"];
                     }
                     else
                     {
                         icon = "";
                     }
-                    Parameters.Clear();
-                    Parameters.Add("accountID", account["docid"].ToString());
-                    Parameters.Add("order", "dorder desc,sdo desc");
-                    DataTable transactions = dbc.db.SelectWhere("transactions", Parameters);
-                    if (transactions != null && transactions.Rows != null && transactions.Rows.Count != 0)
+
+                    filters.Clear();
+                    filters.Add("accountID", acc_rows["docid"].ToString());
+                    filters.Add("order", "dorder desc,sdo desc");
+
+                    DataTable dtr = dbc.db.SelectWhere("transactions", filters);
+                    if (dtr != null && dtr.Rows != null && dtr.Rows.Count != 0)
                     {
-                        FirstTrans = null;
-                        thirdTrans = 0;
-                        foreach (DataRow transaction in transactions.Rows)
+                        prv_trns = null;
+                        diff_ammount = 0;
+                        foreach (DataRow dtrrow in dtr.Rows)
                         {
-                            if (FirstTrans != null && FirstTrans["balance"].ToString() != "" && !double.IsNaN(System.Convert.ToDouble(FirstTrans["balance"].ToString().Replace(",", "."), WrapperNumber.nfi)))
+                            // prv_trns is the newer row of the pair, because the rows come newest
+                            // first.
+                            if (prv_trns != null && prv_trns["balance"].ToString() != "" && !Double.IsNaN(Convert.ToDouble(prv_trns["balance"].ToString().Replace(",", "."), WrapperNumber.nfi)))
                             {
-                                if (transaction["balance"].ToString() == "" || double.IsNaN(System.Convert.ToDouble(transaction["balance"].ToString().Replace(",", "."), WrapperNumber.nfi)))
+                                if (dtrrow["balance"].ToString() == "" || Double.IsNaN(Convert.ToDouble(dtrrow["balance"].ToString().Replace(",", "."), WrapperNumber.nfi)))
                                 {
-                                    // A row with no usable balance can't be checked on its own.
-                                    // Its amount is carried in thirdTrans, and FirstTrans stays on
-                                    // the last row that had a balance, so the next balanced row is
-                                    // compared across the skipped ones.
-                                    thirdTrans += System.Convert.ToDouble(transaction["ammount"].ToString().Replace(",", "."), WrapperNumber.nfi);
+                                    // An older row with no balance cannot be checked. Its amount
+                                    // is carried into the next comparison, so the chain still adds
+                                    // up across it.
+                                    diff_ammount += Convert.ToDouble(dtrrow["ammount"].ToString().Replace(",", "."), WrapperNumber.nfi);
                                     continue;
                                 }
-                                // The older row's balance plus the newer row's amount, plus the
-                                // amounts of any balance-less rows skipped in between, should
-                                // equal the newer balance. Example: older balance 100.00, newer
-                                // amount -20.00 and newer balance 75.00 give an expected 80.00 and
-                                // a difference of -5.00. After rounding to cents, any gap of one
-                                // cent or more is recorded.
-                                tMissingAmount = System.Math.Round(System.Convert.ToDouble(transaction["balance"].ToString().Replace(",", "."), WrapperNumber.nfi) + System.Convert.ToDouble(FirstTrans["ammount"].ToString().Replace(",", "."), WrapperNumber.nfi) + thirdTrans, 2);
-                                thirdTrans = 0;
-                                if (System.Math.Abs(tMissingAmount - System.Convert.ToDouble(FirstTrans["balance"].ToString().Replace(",", "."), WrapperNumber.nfi)) > 0.001)
+
+                                // The expected newer balance: the older balance plus the newer
+                                // amount plus any amounts carried over rows without a balance.
+                                hidden_fee = Math.Round(((Convert.ToDouble(dtrrow["balance"].ToString().Replace(",", "."), WrapperNumber.nfi) + Convert.ToDouble(prv_trns["ammount"].ToString().Replace(",", "."), WrapperNumber.nfi)) + diff_ammount), 2);
+                                diff_ammount = 0; // reinitilize the diff counter
+                                // Differences up to 0.001 are treated as rounding and mean the
+                                // balances agree.
+                                if (Math.Abs(hidden_fee - Convert.ToDouble(prv_trns["balance"].ToString().Replace(",", "."), WrapperNumber.nfi)) > 0.001) // rounding error
                                 {
-                                    difference = System.Math.Round(System.Convert.ToDouble(FirstTrans["balance"].ToString().Replace(",", "."), WrapperNumber.nfi) - tMissingAmount, 2);
-                                    long docid_diff = System.Convert.ToInt64(FirstTrans["docid"]) - System.Convert.ToInt64(transaction["docid"]);
-                                    // Rows whose docids lie within 10000 of each other are flagged
-                                    // "hf" and get their own Hidden Transaction or Hidden Credit
-                                    // alert. Rows farther apart are flagged "mf" and go into the
-                                    // single grouped Missing Transaction alert.
-                                    rightDir = System.Math.Abs(docid_diff) <= 10000;
-                                    badDir = rightDir;
-                                    bool hasFlrgs = transaction.Table.Columns.Contains("flags");
-                                    if (!hasFlrgs)
+                                    diff_bal = Math.Round((Convert.ToDouble(prv_trns["balance"].ToString().Replace(",", "."), WrapperNumber.nfi) - hidden_fee), 2);
+                                    
+                                    // check the docid distance
+                                    // allow 10.000 transaction
+                                    long docid_diff = Convert.ToInt64(prv_trns["docid"]) - Convert.ToInt64(dtrrow["docid"]);
+
+                                    // succ starts from this test. The flag branches below may set
+                                    // it to false, which sends the gap into the grouped Missing
+                                    // Transaction alert.
+                                    hiddenflag = (Math.Abs(docid_diff) <= 10000);
+                                    succ = hiddenflag;
+
+                                    // remove missing fee flgs or add missing ones
+                                    bool found_flags = dtrrow.Table.Columns.Contains("flags");
+                                    if (!found_flags)
                                     {
-                                        Dictionary<string, object> upParams = new Dictionary<string, object>();
-                                        Dictionary<string, string> DeserializeFlag = new Dictionary<string, string>();
-                                        if (rightDir)
+                                        Dictionary<string, object> alert_content = new Dictionary<string, object>();
+                                        Dictionary<string, string> falses = new Dictionary<string, string>();
+
+                                        if (hiddenflag)
                                         {
-                                            badDir = true;
-                                            DeserializeFlag.Add("hf", difference.ToString());
+                                            succ = true;
+                                            falses.Add("hf", diff_bal.ToString());
                                         }
                                         else
                                         {
-                                            badDir = false;
-                                            DeserializeFlag.Add("mf", difference.ToString());
+                                            succ = false;
+                                            falses.Add("mf", diff_bal.ToString());
                                         }
-                                        string Json = jsonSerializer.Serialize(DeserializeFlag);
-                                        upParams.Add("flags", Json);
-                                        upParams.Add("docid", transaction["docid"]);
-                                        dbc.update("transactions", ref upParams);
+                                        string flag = jsonSerializer.Serialize(falses);
+                                        alert_content.Add("flags", flag);
+                                        alert_content.Add("docid", dtrrow["docid"]);
+                                        dbc.update("transactions", ref alert_content);
                                     }
                                     else
                                     {
-                                        Dictionary<string, string> DeserializeFlag = jsonSerializer.Deserialize<Dictionary<string, string>>(transaction["flags"].ToString());
-                                        if (DeserializeFlag == null)
+                                        Dictionary<string, string> flgs = jsonSerializer.Deserialize<Dictionary<string, string>>(dtrrow["flags"].ToString());
+                                        if (flgs == null)
                                         {
-                                            Dictionary<string, object> upParams = new Dictionary<string, object>();
-                                            Dictionary<string, string> dsrlFlag = new Dictionary<string, string>();
-                                            if (rightDir)
+                                            Dictionary<string, object> alert_content = new Dictionary<string, object>();
+                                            Dictionary<string, string> falses = new Dictionary<string, string>();
+
+                                            if (hiddenflag)
                                             {
-                                                dsrlFlag.Add("hf", difference.ToString());
-                                                badDir = true;
+
+                                                falses.Add("hf", diff_bal.ToString());
+                                                succ = true;
                                             }
                                             else
                                             {
-                                                dsrlFlag.Add("mf", difference.ToString());
-                                                badDir = false;
+                                                falses.Add("mf", diff_bal.ToString());
+                                                succ = false;
                                             }
-                                            string Json = jsonSerializer.Serialize(dsrlFlag);
-                                            upParams.Add("flags", Json);
-                                            upParams.Add("docid", transaction["docid"]);
-                                            dbc.update("transactions", ref upParams);
+                                            string flag = jsonSerializer.Serialize(falses);
+                                            alert_content.Add("flags", flag);
+                                            alert_content.Add("docid", dtrrow["docid"]);
+                                            dbc.update("transactions", ref alert_content);
                                         }
-                                        else if (DeserializeFlag.ContainsKey("del") && !DeserializeFlag.ContainsKey("hf") && !DeserializeFlag.ContainsKey("mf"))
+                                        else if (flgs.ContainsKey("del") && !flgs.ContainsKey("hf") && !flgs.ContainsKey("mf"))
                                         {
-                                            // A row marked "del" by GetUpdNextTrans and not yet
-                                            // flagged is always flagged "mf", in either direction,
-                                            // so its gap goes into the grouped alert.
-                                            Dictionary<string, object> upParams = new Dictionary<string, object>();
-                                            if (rightDir)
+                                            Dictionary<string, object> alert_content = new Dictionary<string, object>();
+
+                                            if (hiddenflag)
                                             {
-                                                DeserializeFlag.Add("mf", difference.ToString());
-                                                badDir = false;
+
+                                                flgs.Add("mf", diff_bal.ToString());
+                                                succ = false;
                                             }
                                             else
                                             {
-                                                DeserializeFlag.Add("mf", difference.ToString());
-                                                badDir = false;
+                                                flgs.Add("mf", diff_bal.ToString());
+                                                succ = false;
                                             }
-                                            string Json = jsonSerializer.Serialize(DeserializeFlag);
-                                            upParams.Add("flags", Json);
-                                            upParams.Add("docid", transaction["docid"]);
-                                            dbc.update("transactions", ref upParams);
+                                            string flag = jsonSerializer.Serialize(flgs);
+                                            alert_content.Add("flags", flag);
+                                            alert_content.Add("docid", dtrrow["docid"]);
+                                            dbc.update("transactions", ref alert_content);
                                         }
                                         else
                                         {
-                                            // A gap already dismissed by a discard ("hfd" set)
-                                            // whose stored difference is unchanged is passed over
-                                            // without an alert. FirstTrans must be set here
-                                            // because continue skips the assignment at the end of
-                                            // the loop.
-                                            if (!DeserializeFlag.ContainsKey("del") && DeserializeFlag.ContainsKey("hfd") && System.Convert.ToDouble(((object)DeserializeFlag["hf"]).ToString().Replace(",", "."), WrapperNumber.nfi) == difference)
+                                            // A hidden fee the user already dismissed, with the
+                                            // same amount, is left alone and raises no alert.
+                                            // prv_trns is advanced here because continue skips the
+                                            // assignment at the end of the loop.
+                                            if (!flgs.ContainsKey("del") && flgs.ContainsKey("hfd") && Convert.ToDouble(flgs["hf"].ToString().Replace(",", "."), WrapperNumber.nfi) == diff_bal)
                                             {
-                                                FirstTrans = transaction;
+                                                prv_trns = dtrrow;
                                                 continue;
                                             }
-                                            // On a "del" row that already has "hf", the dismissal
-                                            // is dropped first. Close docids turn the flag into
-                                            // "mf". Otherwise an unchanged amount keeps "hf" and
-                                            // only clears "del", and a changed amount becomes
-                                            // "mf".
-                                            if (DeserializeFlag.ContainsKey("del") && DeserializeFlag.ContainsKey("hf"))
+                                            else if (flgs.ContainsKey("del") && flgs.ContainsKey("hf"))
                                             {
-                                                Dictionary<string, object> upParams = new Dictionary<string, object>();
-                                                if (DeserializeFlag.ContainsKey("hfd"))
+                                                Dictionary<string, object> alert_content = new Dictionary<string, object>();
+
+                                                if (flgs.ContainsKey("hfd"))
                                                 {
-                                                    DeserializeFlag.Remove("hfd");
+                                                    flgs.Remove("hfd");
                                                 }
-                                                if (rightDir)
+
+                                                if (hiddenflag)
                                                 {
-                                                    DeserializeFlag.Remove("hf");
-                                                    DeserializeFlag.Add("mf", difference.ToString());
-                                                    badDir = false;
+                                                    flgs.Remove("hf");
+                                                    flgs.Add("mf", diff_bal.ToString());
+                                                    succ = false;
+                                                }
+                                                else if (Convert.ToDouble(flgs["hf"].ToString().Replace(",", "."), WrapperNumber.nfi) == diff_bal)
+                                                {
+                                                    flgs.Remove("del");
                                                 }
                                                 else
                                                 {
-                                                    if (System.Convert.ToDouble(((object)DeserializeFlag["hf"]).ToString().Replace(",", "."), WrapperNumber.nfi) == difference)
-                                                    {
-                                                        DeserializeFlag.Remove("del");
-                                                    }
-                                                    else
-                                                    {
-                                                        DeserializeFlag.Remove("hf");
-                                                        DeserializeFlag.Add("mf", difference.ToString());
-                                                    }
+                                                    flgs.Remove("hf");
+                                                    flgs.Add("mf", diff_bal.ToString());
                                                 }
-                                                string Json = jsonSerializer.Serialize(DeserializeFlag);
-                                                upParams.Add("flags", Json);
-                                                upParams.Add("docid", transaction["docid"]);
-                                                dbc.update("transactions", ref upParams);
+
+                                                string flag = jsonSerializer.Serialize(flgs);
+                                                alert_content.Add("flags", flag);
+                                                alert_content.Add("docid", dtrrow["docid"]);
+                                                dbc.update("transactions", ref alert_content);
                                             }
-                                            else
+                                            else if (!flgs.ContainsKey("del") && flgs.ContainsKey("mfd") && Convert.ToDouble(flgs["mf"].ToString().Replace(",", "."), WrapperNumber.nfi) == diff_bal)
                                             {
-                                                // Same dismissal rule as for "hfd": an "mfd" row
-                                                // with an unchanged "mf" amount is skipped and
-                                                // becomes the new FirstTrans.
-                                                if (!DeserializeFlag.ContainsKey("del") && DeserializeFlag.ContainsKey("mfd") && System.Convert.ToDouble(((object)DeserializeFlag["mf"]).ToString().Replace(",", "."), WrapperNumber.nfi) == difference)
+                                                prv_trns = dtrrow;
+                                                continue;
+                                            }
+                                            else if (flgs.ContainsKey("del") && flgs.ContainsKey("mf"))
+                                            {
+                                                // update the fee
+                                                Dictionary<string, object> alert_content = new Dictionary<string, object>();
+
+                                                if (flgs.ContainsKey("mfd"))
                                                 {
-                                                    FirstTrans = transaction;
-                                                    continue;
+                                                    flgs.Remove("mfd");
                                                 }
-                                                if (DeserializeFlag.ContainsKey("del") && DeserializeFlag.ContainsKey("mf"))
-                                                {
-                                                    Dictionary<string, object> upParams = new Dictionary<string, object>();
-                                                    if (DeserializeFlag.ContainsKey("mfd"))
-                                                    {
-                                                        DeserializeFlag.Remove("mfd");
-                                                    }
-                                                    DeserializeFlag["mf"] = difference.ToString();
-                                                    badDir = false;
-                                                    string Json = jsonSerializer.Serialize(DeserializeFlag);
-                                                    upParams.Add("flags", Json);
-                                                    upParams.Add("docid", transaction["docid"]);
-                                                    dbc.update("transactions", ref upParams);
-                                                }
+                                                // The amount is overwritten, so a changed gap
+                                                // replaces the old value and clears any earlier
+                                                // dismissal.
+                                                flgs["mf"] = diff_bal.ToString();
+                                                succ = false;
+                                                string flag = jsonSerializer.Serialize(flgs);
+                                                alert_content.Add("flags", flag);
+                                                alert_content.Add("docid", dtrrow["docid"]);
+                                                dbc.update("transactions", ref alert_content);
                                             }
                                         }
                                     }
 
-                                    // badDir decides the shape of the alert. False adds the gap to
-                                    // the grouped lists; true writes a per-gap Hidden alert. Rows
-                                    // whose existing flags match no branch above keep their flags
-                                    // and follow rightDir.
-                                    if (!badDir)
+                                    /**** Add to missing or hidden fee ****/
+                                    if (!succ)
                                     {
-                                        // These lists are parallel: index i in every one of them
-                                        // describes the same gap, so they must always be appended
-                                        // together.
-                                        mTr.Add(transaction["docid"]);
-                                        pmTr.Add(FirstTrans["docid"]);
-                                        accLabel.Add(account["label"]);
-                                        currencyCode.Add(account["currencyCode"]);
-                                        accIcon.Add(icon);
-                                        accId.Add(account["docid"]);
-                                        Diffrns.Add(difference);
-                                        pmTrdesc.Add(FirstTrans["description"]);
-                                        mTrdesc.Add(transaction["description"]);
-                                        pmTr_amm.Add(FirstTrans["ammount"]);
-                                        mTr_amm.Add(transaction["ammount"]);
-                                        // missamt is the newer balance plus the difference; with
-                                        // the numbers above, 75.00 + (-5.00) = 70.00.
-                                        mTr_blnc.Add(System.Math.Round(System.Convert.ToDouble(FirstTrans["balance"].ToString().Replace(",", "."), WrapperNumber.nfi) + difference, 2));
-                                        pmTr_blnc.Add(FirstTrans["balance"]);
-                                        mTr_balance.Add(transaction["balance"]);
-                                        pmTr_date.Add(FirstTrans["transactionDate"]);
-                                        mTr_date.Add(transaction["transactionDate"]);
+                                        // All the lists grow together, so index k in each one
+                                        // describes the same gap. Readers rely on equal lengths.
+                                        dtrrowdocid.Add(dtrrow["docid"]);
+                                        prevdocid.Add(prv_trns["docid"]);
+                                        labelacc.Add(acc_rows["label"]);
+                                        currencyCode.Add(acc_rows["currencyCode"]);
+                                        accicon.Add(icon);
+                                        docid.Add(acc_rows["docid"]);
+                                        difference.Add(diff_bal);
+                                        prv_dscr.Add(prv_trns["description"]);
+                                        dscror.Add(dtrrow["description"]);
+                                        prv_amount.Add(prv_trns["ammount"]);
+                                        amount.Add(dtrrow["ammount"]);
+                                        // missamt is the newer balance plus the gap. Example: a
+                                        // recorded 75 with a gap of -5 gives 70.
+                                        missamt.Add(Math.Round((Convert.ToDouble(prv_trns["balance"].ToString().Replace(",", "."), WrapperNumber.nfi) + diff_bal), 2));
+                                        prv_blnc.Add(prv_trns["balance"]);
+                                        blnc.Add(dtrrow["balance"]);
+                                        prv_date.Add(prv_trns["transactionDate"]);
+                                        date.Add(dtrrow["transactionDate"]);
                                     }
                                     else
                                     {
-                                        Alert oneAlert = new Alert();
-                                        oneAlert.AlertName = difference < 0 ? "Hidden Transaction" : "Hidden Credit";
-                                        oneAlert.cr = account["docid"];
-                                        oneAlert.AlertDesc.Add("dtrrowdocid", transaction["docid"]);
-                                        oneAlert.AlertDesc.Add("prevdocid", FirstTrans["docid"]);
-                                        oneAlert.AlertDesc.Add("labelacc", account["label"]);
-                                        oneAlert.AlertDesc.Add("currencyCode", account["currencyCode"]);
-                                        oneAlert.AlertDesc.Add("accicon", icon);
-                                        oneAlert.AlertDesc.Add("docid", account["docid"]);
-                                        oneAlert.AlertDesc.Add("difference", difference);
-                                        oneAlert.AlertDesc.Add("prv_dscr", FirstTrans["description"]);
-                                        oneAlert.AlertDesc.Add("dscr", transaction["description"]);
-                                        oneAlert.AlertDesc.Add("prv_amount", FirstTrans["ammount"]);
-                                        oneAlert.AlertDesc.Add("amount", transaction["ammount"]);
-                                        oneAlert.AlertDesc.Add("missamt", System.Math.Round(System.Convert.ToDouble(FirstTrans["balance"].ToString().Replace(",", "."), WrapperNumber.nfi) + difference, 2));
-                                        oneAlert.AlertDesc.Add("prv_blnc", FirstTrans["balance"]);
-                                        oneAlert.AlertDesc.Add("blnc", transaction["balance"]);
-                                        oneAlert.AlertDesc.Add("prv_date", FirstTrans["transactionDate"]);
-                                        oneAlert.AlertDesc.Add("date", transaction["transactionDate"]);
+                                        Alert T_S = new Alert();
 
-                                        UpdateAlertsTable(oneAlert, dbc, oneAlert.AlertName);
+                                        T_S.AlertName = (diff_bal < 0) ? "Hidden Transaction" : "Hidden Credit";
+                                        T_S.cr = acc_rows["docid"];
+
+                                        T_S.AlertDesc.Add("dtrrowdocid", dtrrow["docid"]);
+                                        T_S.AlertDesc.Add("prevdocid", prv_trns["docid"]);
+                                        T_S.AlertDesc.Add("labelacc", acc_rows["label"]);
+                                        T_S.AlertDesc.Add("currencyCode", acc_rows["currencyCode"]);
+                                        T_S.AlertDesc.Add("accicon", icon);
+                                        T_S.AlertDesc.Add("docid", acc_rows["docid"]);
+
+                                        T_S.AlertDesc.Add("difference", diff_bal);
+                                        T_S.AlertDesc.Add("prv_dscr", prv_trns["description"]);
+                                        T_S.AlertDesc.Add("dscr", dtrrow["description"]);
+                                        T_S.AlertDesc.Add("prv_amount", prv_trns["ammount"]);
+                                        T_S.AlertDesc.Add("amount", dtrrow["ammount"]);
+                                        T_S.AlertDesc.Add("missamt", Math.Round((Convert.ToDouble(prv_trns["balance"].ToString().Replace(",", "."), WrapperNumber.nfi) + diff_bal), 2));
+                                        T_S.AlertDesc.Add("prv_blnc", prv_trns["balance"]);
+                                        T_S.AlertDesc.Add("blnc", dtrrow["balance"]);
+                                        T_S.AlertDesc.Add("prv_date", prv_trns["transactionDate"]);
+                                        T_S.AlertDesc.Add("date", dtrrow["transactionDate"]);
+                                        UpdateAlertsTable(T_S, dbc, T_S.AlertName);
+                                        
                                     }
+
                                 }
-                                else if (transaction.Table.Columns.Contains("flags"))
+                                else if (dtrrow.Table.Columns.Contains("flags"))
                                 {
-                                    // When the balances agree, every gap marker on the older row
-                                    // is removed, dismissals and "del" included, so a later gap
-                                    // there is judged afresh.
-                                    Dictionary<string, string> DeserializeFlag = jsonSerializer.Deserialize<Dictionary<string, string>>(transaction["flags"].ToString());
-                                    bool hf = DeserializeFlag != null && DeserializeFlag.ContainsKey("hf");
-                                    bool hfd = DeserializeFlag != null && DeserializeFlag.ContainsKey("hfd");
-                                    bool mf = DeserializeFlag != null && DeserializeFlag.ContainsKey("mf");
-                                    bool mfd = DeserializeFlag != null && DeserializeFlag.ContainsKey("mfd");
-                                    bool del = DeserializeFlag != null && DeserializeFlag.ContainsKey("del");
-                                    if (DeserializeFlag != null && (hf || hfd || mf || mfd || del))
+                                    // remove flags because the transaction is problematic
+                                    Dictionary<string, string> flgs = jsonSerializer.Deserialize<Dictionary<string, string>>(dtrrow["flags"].ToString());
+                                    bool remove_hfee = flgs != null && flgs.ContainsKey("hf");
+                                    bool remove_hfeed = flgs != null && flgs.ContainsKey("hfd");
+                                    bool remove_mfee = flgs != null && flgs.ContainsKey("mf");
+                                    bool remove_mfeed = flgs != null && flgs.ContainsKey("mfd");
+                                    bool remove_delall = flgs != null && flgs.ContainsKey("del");
+
+                                    if (flgs != null && (remove_hfee || remove_hfeed || remove_mfee || remove_mfeed || remove_delall))
                                     {
-                                        if (hf) { DeserializeFlag.Remove("hf"); }
-                                        if (hfd) { DeserializeFlag.Remove("hfd"); }
-                                        if (mf) { DeserializeFlag.Remove("mf"); }
-                                        if (mfd) { DeserializeFlag.Remove("mfd"); }
-                                        if (del) { DeserializeFlag.Remove("del"); }
-                                        Dictionary<string, object> upParams = new Dictionary<string, object>();
-                                        string Json = jsonSerializer.Serialize(DeserializeFlag);
-                                        upParams.Add("flags", Json);
-                                        upParams.Add("docid", transaction["docid"]);
-                                        dbc.update("transactions", ref upParams);
+                                        if (remove_hfee)
+                                        {
+                                            flgs.Remove("hf");
+                                        }
+                                        if (remove_hfeed)
+                                        {
+                                            flgs.Remove("hfd");
+                                        }
+                                        if (remove_mfee)
+                                        {
+                                            flgs.Remove("mf");
+                                        }
+                                        if (remove_mfeed)
+                                        {
+                                            flgs.Remove("mfd");
+                                        }
+                                        if (remove_delall)
+                                        {
+                                            flgs.Remove("del");
+                                        }
+
+                                        Dictionary<string, object> tar = new Dictionary<string, object>();
+                                        string flag = jsonSerializer.Serialize(flgs);
+                                        tar.Add("flags", flag);
+                                        tar.Add("docid", dtrrow["docid"]);
+                                        dbc.update("transactions", ref tar);
                                     }
                                 }
                             }
-                            FirstTrans = transaction;
+                            prv_trns = dtrrow;
                         }
                     }
                 }
-                if (mTr.Count > 0)
+
+                // One grouped row for all accounts, written only when at least one gap was
+                // collected.
+                if (dtrrowdocid.Count > 0)
                 {
-                    MissedTransaction.AlertDesc.Add("dtrrowdocid", mTr);
-                    MissedTransaction.AlertDesc.Add("prevdocid", pmTr);
-                    MissedTransaction.AlertDesc.Add("labelacc", accLabel);
-                    MissedTransaction.AlertDesc.Add("currencyCode", currencyCode);
-                    MissedTransaction.AlertDesc.Add("accicon", accIcon);
-                    MissedTransaction.AlertDesc.Add("docid", accId);
-                    MissedTransaction.AlertDesc.Add("difference", Diffrns);
-                    MissedTransaction.AlertDesc.Add("prv_dscr", pmTrdesc);
-                    MissedTransaction.AlertDesc.Add("dscr", mTrdesc);
-                    MissedTransaction.AlertDesc.Add("prv_amount", pmTr_amm);
-                    MissedTransaction.AlertDesc.Add("amount", mTr_amm);
-                    MissedTransaction.AlertDesc.Add("missamt", mTr_blnc);
-                    MissedTransaction.AlertDesc.Add("prv_blnc", pmTr_blnc);
-                    MissedTransaction.AlertDesc.Add("blnc", mTr_balance);
-                    MissedTransaction.AlertDesc.Add("prv_date", pmTr_date);
-                    MissedTransaction.AlertDesc.Add("date", mTr_date);
-                    UpdateAlertsTable(MissedTransaction, dbc, MissedTransaction.AlertName);
+                    T.AlertDesc.Add("dtrrowdocid", dtrrowdocid);
+                    T.AlertDesc.Add("prevdocid", prevdocid);
+                    T.AlertDesc.Add("labelacc", labelacc);
+                    T.AlertDesc.Add("currencyCode", currencyCode);
+                    T.AlertDesc.Add("accicon", accicon);
+                    T.AlertDesc.Add("docid", docid);
+
+                    T.AlertDesc.Add("difference", difference);
+                    T.AlertDesc.Add("prv_dscr", prv_dscr);
+                    T.AlertDesc.Add("dscr", dscror);
+                    T.AlertDesc.Add("prv_amount", prv_amount);
+                    T.AlertDesc.Add("amount", amount);
+                    T.AlertDesc.Add("missamt", missamt);
+                    T.AlertDesc.Add("prv_blnc", prv_blnc);
+                    T.AlertDesc.Add("blnc", blnc);
+                    T.AlertDesc.Add("prv_date", prv_date);
+                    T.AlertDesc.Add("date", date);
+
+                    UpdateAlertsTable(T, dbc, T.AlertName);
                 }
             }
         }
 
         /// <summary>
-        /// The same balance-chain walk as CheckHiddenFees, but every gap is flagged "mf" and
-        /// reported in one grouped Missing Transaction alert, whatever the docid distance.
+        /// The same balance walk as CheckHiddenFees, but every gap counts as a missing transaction.
+        /// Existing "hf"/"hfd" markers are turned into "mf"/"mfd". One "Missing Transaction" row
+        /// with parallel lists is written when any gap is found.
         /// </summary>
-        public static void MissingTrans(Database.DataBaseCommands dbc)
+        public static void MissingTrans(DataBaseCommands dbc)
         {
-            Alert MissedTransaction = new Alert();
-            List<object> mTr = new List<object>();
-            List<object> pmTr = new List<object>();
-            List<object> accLabel = new List<object>();
+            Alert T = new Alert();
+            List<object> dtrrowdocid = new List<object>();
+            List<object> prevdocid = new List<object>();
+            List<object> labelacc = new List<object>();
             List<object> currencyCode = new List<object>();
-            List<object> accIcon = new List<object>();
-            List<object> accId = new List<object>();
-            List<object> Diffrns = new List<object>();
-            List<object> pmTrdesc = new List<object>();
-            List<object> mTrdesc = new List<object>();
-            List<object> pmTr_amm = new List<object>();
-            List<object> mTr_amm = new List<object>();
-            List<object> mTr_blnc = new List<object>();
-            List<object> pmTr_blnc = new List<object>();
-            List<object> mTr_balance = new List<object>();
-            List<object> pmTr_date = new List<object>();
-            List<object> mTr_date = new List<object>();
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            object icon = new object();
-            double difference = 0;
-            double tMissingAmount = 0;
-            double thirdTrans = 0;
-            Parameters.Add("accountType", "ca");
-            DataTable accounts = dbc.db.SelectWhere("moneyaccounts", Parameters);
-            DataRow FirstTrans = null;
-            MissedTransaction.AlertName = "Missing Transaction";
-            if (accounts != null && accounts.Rows.Count != 0)
+            List<object> accicon = new List<object>();
+            List<object> docid = new List<object>();
+            List<object> difference = new List<object>();
+            List<object> prv_dscr = new List<object>();
+            List<object> dscror = new List<object>();
+            List<object> prv_amount = new List<object>();
+            List<object> amount = new List<object>();
+            List<object> missamt = new List<object>();
+            List<object> prv_blnc = new List<object>();
+            List<object> blnc = new List<object>();
+            List<object> prv_date = new List<object>();
+            List<object> date = new List<object>();
+
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+            object icon = new object(); // oeprator_icon
+            double hidden_fee = 0.0d;
+            double diff_bal = 0.0d;
+            double diff_ammount = 0; // the ammounts of all intermidiate transactions records to update with the missing ones
+
+            // consider only current accounts
+            filters.Add("accountType", "ca");
+            DataTable dtr_accs = dbc.db.SelectWhere("moneyaccounts", filters);
+            DataRow prv_trns = null;
+            T.AlertName = "Missing Transaction";
+
+
+
+            if (dtr_accs != null && dtr_accs.Rows.Count != 0)
             {
-                foreach (DataRow account in accounts.Rows)
+                foreach (DataRow acc_rows in dtr_accs.Rows)
                 {
-                    Parameters.Clear();
-                    Parameters.Add("accs", account["docid"]);
-                    DataTable website = dbc.db.SelectWhere("moneywebsites", Parameters);
-                    if (website != null && website.Rows != null && website.Rows.Count != 0)
+                    // Check website icon
+                    filters.Clear();
+                    filters.Add("accs", acc_rows["docid"]);
+                    DataTable dtr_brand = dbc.db.SelectWhere("moneywebsites", filters);
+                    if (dtr_brand != null && dtr_brand.Rows != null && dtr_brand.Rows.Count != 0)
                     {
-                        icon = website.Rows[0]["icon"];
+                        icon = dtr_brand.Rows[0]["icon"];
                     }
                     else
                     {
                         icon = "";
                     }
-                    Parameters.Clear();
-                    Parameters.Add("accountID", account["docid"].ToString());
-                    Parameters.Add("order", "dorder desc,sdo desc");
-                    DataTable transactions = dbc.db.SelectWhere("transactions", Parameters);
-                    if (transactions != null && transactions.Rows != null && transactions.Rows.Count != 0)
+
+                    filters.Clear();
+                    filters.Add("accountID", acc_rows["docid"].ToString());
+                    filters.Add("order", "dorder desc,sdo desc");
+
+                    DataTable dtr = dbc.db.SelectWhere("transactions", filters);
+                    if (dtr != null && dtr.Rows != null && dtr.Rows.Count != 0)
                     {
-                        FirstTrans = null;
-                        thirdTrans = 0;
-                        foreach (DataRow transaction in transactions.Rows)
+                        prv_trns = null;
+                        diff_ammount = 0;
+                        foreach (DataRow dtrrow in dtr.Rows)
                         {
-                            // Rows come newest first. The walk stops at the first row with an
-                            // empty dorder, and rows after it are never compared.
-                            if (transaction["dorder"].ToString() == "")
-                            {
+                            // Rows are sorted by "dorder" descending, so rows without it come
+                            // last. The walk stops there for this account.
+                            if (dtrrow["dorder"].ToString() == "")
                                 break;
-                            }
-                            double ffftrans, blnce, secondtrans;
-                            if (FirstTrans != null && WrapperNumber.TryParseDoubleInvariant(FirstTrans["balance"].ToString(), out ffftrans) && !double.IsNaN(ffftrans))
+
+                            double prv_balance;
+                            if (prv_trns != null && WrapperNumber.TryParseDoubleInvariant(prv_trns["balance"].ToString(), out prv_balance) && !Double.IsNaN(prv_balance))
                             {
-                                bool blnceParsed = WrapperNumber.TryParseDoubleInvariant(transaction["balance"].ToString(), out blnce);
-                                if (!blnceParsed || double.IsNaN(blnce))
+
+                                double tmp_1;
+                                double tmp_2;
+                                bool succeded = WrapperNumber.TryParseDoubleInvariant(dtrrow["balance"].ToString(), out tmp_1);
+                                if (!succeded || Double.IsNaN(tmp_1))
                                 {
-                                    WrapperNumber.TryParseDoubleInvariant(transaction["ammount"].ToString(), out secondtrans);
-                                    thirdTrans += secondtrans;
+                                    // An amount that cannot be parsed adds 0 to the carried sum.
+                                    WrapperNumber.TryParseDoubleInvariant(dtrrow["ammount"].ToString(), out tmp_1);
+                                    diff_ammount += tmp_1;
                                     continue;
                                 }
-                                WrapperNumber.TryParseDoubleInvariant(FirstTrans["ammount"].ToString(), out secondtrans);
-                                // This is the expected newer balance: the older balance plus the
-                                // newer amount plus any skipped amounts. A difference under 0.001
-                                // after rounding to cents counts as a match.
-                                tMissingAmount = System.Math.Round(blnce + secondtrans + thirdTrans, 2);
-                                thirdTrans = 0;
 
-                                if (System.Math.Abs(tMissingAmount - ffftrans) > 0.001)
+                                WrapperNumber.TryParseDoubleInvariant(prv_trns["ammount"].ToString(), out tmp_2);
+
+                                hidden_fee = Math.Round((tmp_1 + tmp_2 + diff_ammount), 2);
+                                diff_ammount = 0; // reinitilize the diff counter
+                                if (Math.Abs(hidden_fee - prv_balance) > 0.001) // rounding error
                                 {
-                                    difference = System.Math.Round(ffftrans - tMissingAmount, 2);
-                                    bool hasFlrgs = transaction.Table.Columns.Contains("flags");
-                                    if (!hasFlrgs)
+                                    diff_bal = Math.Round((prv_balance - hidden_fee), 2);
+
+                                    // remove missing fee flgs or add missing ones
+                                    bool found_flags = dtrrow.Table.Columns.Contains("flags");
+                                    if (!found_flags)
                                     {
-                                        Dictionary<string, object> upParams = new Dictionary<string, object>();
-                                        Dictionary<string, string> DeserializeFlag = new Dictionary<string, string>();
-                                        DeserializeFlag.Add("mf", difference.ToString());
-                                        string Json = jsonSerializer.Serialize(DeserializeFlag);
-                                        upParams.Add("flags", Json);
-                                        upParams.Add("docid", transaction["docid"]);
-                                        dbc.update("transactions", ref upParams);
+                                        Dictionary<string, object> alert_content = new Dictionary<string, object>();
+                                        Dictionary<string, string> falses = new Dictionary<string, string>();
+
+                                        falses.Add("mf", diff_bal.ToString());
+                                        string flag = jsonSerializer.Serialize(falses);
+                                        alert_content.Add("flags", flag);
+                                        alert_content.Add("docid", dtrrow["docid"]);
+                                        dbc.update("transactions", ref alert_content);
                                     }
                                     else
                                     {
-                                        Dictionary<string, string> DeserializeFlag = jsonSerializer.Deserialize<Dictionary<string, string>>(transaction["flags"].ToString());
-                                        if (DeserializeFlag == null)
+                                        Dictionary<string, string> flgs = jsonSerializer.Deserialize<Dictionary<string, string>>(dtrrow["flags"].ToString());
+                                        if (flgs == null)
                                         {
-                                            Dictionary<string, object> upParams = new Dictionary<string, object>();
-                                            Dictionary<string, string> dsrlFlag = new Dictionary<string, string>();
-                                            dsrlFlag.Add("mf", difference.ToString());
-                                            string Json = jsonSerializer.Serialize(dsrlFlag);
-                                            upParams.Add("flags", Json);
-                                            upParams.Add("docid", transaction["docid"]);
-                                            dbc.update("transactions", ref upParams);
+                                            Dictionary<string, object> alert_content = new Dictionary<string, object>();
+                                            Dictionary<string, string> falses = new Dictionary<string, string>();
+
+                                            falses.Add("mf", diff_bal.ToString());
+                                            string flag = jsonSerializer.Serialize(falses);
+                                            alert_content.Add("flags", flag);
+                                            alert_content.Add("docid", dtrrow["docid"]);
+                                            dbc.update("transactions", ref alert_content);
                                         }
                                         else
                                         {
-                                            // Older hidden markers are moved into this scheme:
-                                            // "hf" becomes "mf" and "hfd" becomes "mfd". An "mf"
-                                            // added empty here never parses, so the check below
-                                            // fails and the row is reported again with the new
-                                            // difference.
-                                            if (DeserializeFlag.ContainsKey("hf"))
+                                            // remove fake label hidden fee missing fee 
+                                            if (flgs.ContainsKey("hf"))
                                             {
-                                                DeserializeFlag.Remove("hf");
-                                                if (!DeserializeFlag.ContainsKey("mf")) { DeserializeFlag.Add("mf", ""); }
+                                                flgs.Remove("hf");
+                                                if (!flgs.ContainsKey("mf"))
+                                                {
+                                                    flgs.Add("mf", "");
+                                                }
                                             }
-                                            if (DeserializeFlag.ContainsKey("hfd"))
+                                            if (flgs.ContainsKey("hfd"))
                                             {
-                                                DeserializeFlag.Remove("hfd");
-                                                if (!DeserializeFlag.ContainsKey("mfd")) { DeserializeFlag.Add("mfd", ""); }
+                                                flgs.Remove("hfd");
+                                                if (!flgs.ContainsKey("mfd"))
+                                                {
+                                                    flgs.Add("mfd", "");
+                                                }
                                             }
-                                            double existingMissingAmount;
-                                            // Only a dismissed gap ("mfd") whose stored amount
-                                            // equals the current difference is skipped, and
-                                            // FirstTrans is set here because continue bypasses the
-                                            // assignment at the end of the loop. Any other value
-                                            // clears "mfd" and raises the gap again.
-                                            if (DeserializeFlag.ContainsKey("mfd") && WrapperNumber.TryParseDoubleInvariant(((object)DeserializeFlag["mf"]).ToString(), out existingMissingAmount) && !double.IsNaN(existingMissingAmount) && existingMissingAmount == difference)
+
+                                            double tmp;
+                                            // A gap the user dismissed with the same amount is
+                                            // skipped and raises no alert. A different amount
+                                            // clears the dismissal below and alerts again.
+                                            if (flgs.ContainsKey("mfd") && WrapperNumber.TryParseDoubleInvariant(flgs["mf"].ToString(), out tmp) && !double.IsNaN(tmp) && tmp == diff_bal)
                                             {
-                                                FirstTrans = transaction;
+                                                    prv_trns = dtrrow;
                                                 continue;
                                             }
-                                            else
+
+                                            // update the fee
+                                            Dictionary<string, object> alert_content = new Dictionary<string, object>();
+
+                                            if (flgs.ContainsKey("mfd"))
                                             {
-                                                Dictionary<string, object> upParams = new Dictionary<string, object>();
-                                                if (DeserializeFlag.ContainsKey("mfd"))
-                                                {
-                                                    DeserializeFlag.Remove("mfd");
-                                                }
-                                                DeserializeFlag["mf"] = difference.ToString();
-                                                string Json = jsonSerializer.Serialize(DeserializeFlag);
-                                                upParams.Add("flags", Json);
-                                                upParams.Add("docid", transaction["docid"]);
-                                                dbc.update("transactions", ref upParams);
+                                                flgs.Remove("mfd");
                                             }
+                                            flgs["mf"] = diff_bal.ToString();
+                                            string flag = jsonSerializer.Serialize(flgs);
+                                            alert_content.Add("flags", flag);
+                                            alert_content.Add("docid", dtrrow["docid"]);
+                                            dbc.update("transactions", ref alert_content);
                                         }
                                     }
 
-                                    mTr.Add(transaction["docid"]);
-                                    pmTr.Add(FirstTrans["docid"]);
-                                    accLabel.Add(account["label"]);
-                                    currencyCode.Add(account["currencyCode"]);
-                                    accIcon.Add(icon);
-                                    accId.Add(account["docid"]);
-                                    Diffrns.Add(difference);
-                                    pmTrdesc.Add(FirstTrans["description"]);
-                                    mTrdesc.Add(transaction["description"]);
-                                    pmTr_amm.Add(FirstTrans["ammount"]);
-                                    mTr_amm.Add(transaction["ammount"]);
-                                    mTr_blnc.Add(System.Math.Round(System.Convert.ToDouble(FirstTrans["balance"].ToString().Replace(",", "."), WrapperNumber.nfi) + difference, 2));
-                                    pmTr_blnc.Add(FirstTrans["balance"]);
-                                    mTr_balance.Add(transaction["balance"]);
-                                    pmTr_date.Add(FirstTrans["transactionDate"]);
-                                    mTr_date.Add(transaction["transactionDate"]);
+                                    /**** Add to missing or hidden fee ****/
+                                    dtrrowdocid.Add(dtrrow["docid"]);
+                                    prevdocid.Add(prv_trns["docid"]);
+                                    labelacc.Add(acc_rows["label"]);
+                                    currencyCode.Add(acc_rows["currencyCode"]);
+                                    accicon.Add(icon);
+                                    docid.Add(acc_rows["docid"]);
+                                    difference.Add(diff_bal);
+                                    prv_dscr.Add(prv_trns["description"]);
+                                    dscror.Add(dtrrow["description"]);
+                                    prv_amount.Add(prv_trns["ammount"]);
+                                    amount.Add(dtrrow["ammount"]);
+                                    missamt.Add(Math.Round((Convert.ToDouble(prv_trns["balance"].ToString().Replace(",", "."), WrapperNumber.nfi) + diff_bal), 2));
+                                    prv_blnc.Add(prv_trns["balance"]);
+                                    blnc.Add(dtrrow["balance"]);
+                                    prv_date.Add(prv_trns["transactionDate"]);
+                                    date.Add(dtrrow["transactionDate"]);
                                 }
-                                else if (transaction.Table.Columns.Contains("flags"))
+                                else if (dtrrow.Table.Columns.Contains("flags"))
                                 {
-                                    // A matching balance clears all gap markers, so neither a
-                                    // dismissal nor "del" carries over to a later gap on this row.
-                                    Dictionary<string, string> DeserializeFlag = jsonSerializer.Deserialize<Dictionary<string, string>>(transaction["flags"].ToString());
-                                    bool hf = DeserializeFlag != null && DeserializeFlag.ContainsKey("hf");
-                                    bool hfd = DeserializeFlag != null && DeserializeFlag.ContainsKey("hfd");
-                                    bool mf = DeserializeFlag != null && DeserializeFlag.ContainsKey("mf");
-                                    bool mfd = DeserializeFlag != null && DeserializeFlag.ContainsKey("mfd");
-                                    bool del = DeserializeFlag != null && DeserializeFlag.ContainsKey("del");
-                                    if (DeserializeFlag != null && (hf || hfd || mf || mfd || del))
+                                    // remove flags because the transaction is problematic
+                                    Dictionary<string, string> flgs = jsonSerializer.Deserialize<Dictionary<string, string>>(dtrrow["flags"].ToString());
+                                    bool remove_hfee = flgs != null && flgs.ContainsKey("hf");
+                                    bool remove_hfeed = flgs != null && flgs.ContainsKey("hfd");
+                                    bool remove_mfee = flgs != null && flgs.ContainsKey("mf");
+                                    bool remove_mfeed = flgs != null && flgs.ContainsKey("mfd");
+                                    bool remove_delall = flgs != null && flgs.ContainsKey("del");
+
+                                    if (flgs != null && (remove_hfee || remove_hfeed || remove_mfee || remove_mfeed || remove_delall))
                                     {
-                                        if (hf) { DeserializeFlag.Remove("hf"); }
-                                        if (hfd) { DeserializeFlag.Remove("hfd"); }
-                                        if (mf) { DeserializeFlag.Remove("mf"); }
-                                        if (mfd) { DeserializeFlag.Remove("mfd"); }
-                                        if (del) { DeserializeFlag.Remove("del"); }
-                                        Dictionary<string, object> upParams = new Dictionary<string, object>();
-                                        string Json = jsonSerializer.Serialize(DeserializeFlag);
-                                        upParams.Add("flags", Json);
-                                        upParams.Add("docid", transaction["docid"]);
-                                        dbc.update("transactions", ref upParams);
+                                        if (remove_hfee)
+                                        {
+                                            flgs.Remove("hf");
+                                        }
+                                        if (remove_hfeed)
+                                        {
+                                            flgs.Remove("hfd");
+                                        }
+                                        if (remove_mfee)
+                                        {
+                                            flgs.Remove("mf");
+                                        }
+                                        if (remove_mfeed)
+                                        {
+                                            flgs.Remove("mfd");
+                                        }
+                                        if (remove_delall)
+                                        {
+                                            flgs.Remove("del");
+                                        }
+
+                                        Dictionary<string, object> tar = new Dictionary<string, object>();
+                                        string flag = jsonSerializer.Serialize(flgs);
+                                        tar.Add("flags", flag);
+                                        tar.Add("docid", dtrrow["docid"]);
+                                        dbc.update("transactions", ref tar);
                                     }
                                 }
                             }
-                            FirstTrans = transaction;
+                            prv_trns = dtrrow;
                         }
                     }
                 }
-                // One alert covers every account, and it is written only when at least one gap was
-                // found.
-                if (mTr.Count > 0)
+
+                if (dtrrowdocid.Count > 0)
                 {
-                    MissedTransaction.AlertDesc.Add("dtrrowdocid", mTr);
-                    MissedTransaction.AlertDesc.Add("prevdocid", pmTr);
-                    MissedTransaction.AlertDesc.Add("labelacc", accLabel);
-                    MissedTransaction.AlertDesc.Add("currencyCode", currencyCode);
-                    MissedTransaction.AlertDesc.Add("accicon", accIcon);
-                    MissedTransaction.AlertDesc.Add("docid", accId);
-                    MissedTransaction.AlertDesc.Add("difference", Diffrns);
-                    MissedTransaction.AlertDesc.Add("prv_dscr", pmTrdesc);
-                    MissedTransaction.AlertDesc.Add("dscr", mTrdesc);
-                    MissedTransaction.AlertDesc.Add("prv_amount", pmTr_amm);
-                    MissedTransaction.AlertDesc.Add("amount", mTr_amm);
-                    MissedTransaction.AlertDesc.Add("missamt", mTr_blnc);
-                    MissedTransaction.AlertDesc.Add("prv_blnc", pmTr_blnc);
-                    MissedTransaction.AlertDesc.Add("blnc", mTr_balance);
-                    MissedTransaction.AlertDesc.Add("prv_date", pmTr_date);
-                    MissedTransaction.AlertDesc.Add("date", mTr_date);
-                    UpdateAlertsTable(MissedTransaction, dbc, MissedTransaction.AlertName);
+                    T.AlertDesc.Add("dtrrowdocid", dtrrowdocid);
+                    T.AlertDesc.Add("prevdocid", prevdocid);
+                    T.AlertDesc.Add("labelacc", labelacc);
+                    T.AlertDesc.Add("currencyCode", currencyCode);
+                    T.AlertDesc.Add("accicon", accicon);
+                    T.AlertDesc.Add("docid", docid);
+
+                    T.AlertDesc.Add("difference", difference);
+                    T.AlertDesc.Add("prv_dscr", prv_dscr);
+                    T.AlertDesc.Add("dscr", dscror);
+                    T.AlertDesc.Add("prv_amount", prv_amount);
+                    T.AlertDesc.Add("amount", amount);
+                    T.AlertDesc.Add("missamt", missamt);
+                    T.AlertDesc.Add("prv_blnc", prv_blnc);
+                    T.AlertDesc.Add("blnc", blnc);
+                    T.AlertDesc.Add("prv_date", prv_date);
+                    T.AlertDesc.Add("date", date);
+
+                    UpdateAlertsTable(T, dbc, T.AlertName);
                 }
             }
         }
-        /// <summary>
-        /// Writes one alert for all websites, holding parallel domain, accicon and problem lists.
-        /// </summary>
-        public static void CheckDownloadProblems(Database.DataBaseCommands dbc)
-        {
-            Alert NavPronProblem = new Alert();
-            NavPronProblem.AlertName = "Download problem";
-            List<object> domain = new List<object>();
-            List<object> icon = new List<object>();
-            List<object> problem = new List<object>();
 
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            DataTable websites = dbc.db.SelectAll("moneywebsites", ref Parameters);
-            if (websites != null && websites.Rows.Count != 0)
+        /// <summary>
+        /// Reads each website's "dwnstatus" JSON, which must hold a "status" key. A "loginfailed"
+        /// status is listed once per website. "failed", "partiallysucceded" and "navigationfailed"
+        /// are listed once for every linked account not downloaded in the last 3 days. One grouped
+        /// row is written when anything is listed.
+        /// </summary>
+        public static void CheckDownloadProblems(DataBaseCommands dbc)
+        {
+            Alert T = new Alert();
+            T.AlertName = "Download problem";
+
+            List<object> domain = new List<object>();
+            List<object> accicon = new List<object>();
+            List<object> problem = new List<object> ();
+
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+            DataTable dtr = dbc.db.SelectAll("moneywebsites", ref filters);
+
+            //  Search the download status, detects if the last operation was sucessfull
+            if (dtr != null && dtr.Rows.Count != 0)
             {
-                foreach (DataRow website in websites.Rows)
+                foreach (DataRow dr_website in dtr.Rows)
                 {
-                    if (website["dwnstatus"] != null)
+                    if (dr_website["dwnstatus"] != null)
                     {
-                        string dwnstatus = website["dwnstatus"].ToString();
-                        if (dwnstatus.Length != 0)
+                        String status = dr_website["dwnstatus"].ToString();
+
+                        if (status.Length != 0)
                         {
-                            Dictionary<string, string> keyValues = jsonSerializer.Deserialize<Dictionary<string, string>>(((object)dwnstatus).ToString());
-                            // dwnstatus must be JSON with a "status" key. The status strings must
-                            // match the stored spellings exactly.
-                            string status = keyValues["status"];
-                            switch (status)
+                            Dictionary<string, string> dtr_web_content = jsonSerializer.Deserialize<Dictionary<string, string>>(status.ToString());
+
+                            switch (dtr_web_content["status"])
                             {
                                 case "succeded":
                                     break;
-                                // A login failure adds one entry per website.
                                 case "loginfailed":
-                                    domain.Add(website["domain"]);
-                                    icon.Add(website["icon"]);
+                                    domain.Add(dr_website["domain"]);
+                                    accicon.Add(dr_website["icon"]);
                                     problem.Add("Login failed.");
-                                    break;
-                                // These statuses add one entry per listed account whose download
-                                // is not recent by DownloadSucc. If every account downloaded
-                                // within 3 days, the website gets no entry. Empty parts of the
-                                // comma split are skipped.
+                                    break;                                
                                 case "failed":
                                 case "partiallysucceded":
                                 case "navigationfailed":
-                                    Parameters.Clear();
-                                    if (website["accs"] != null)
+                                    filters.Clear();
+                                    if (dr_website["accs"] == null)
                                     {
-                                        string[] accs = website["accs"].ToString().Split(',');
-                                        foreach (string acc in accs)
+                                        continue;
+                                    }
+                                    // "accs" is a comma-separated list of account docids. Empty
+                                    // entries are skipped, and a non-numeric entry throws.
+                                    String[] accs = dr_website["accs"].ToString().Split(new char[] { ',' });
+                                    
+                                    foreach (String account in accs)
+                                    {
+                                        if (account != "" && !DownloadSucc(dbc, Convert.ToInt64(account)))
                                         {
-                                            if (acc != "" && !DownloadSucc(dbc, System.Convert.ToInt64(acc)))
-                                            {
-                                                string NavProblem = keyValues["status"] == "failed" ?
-                                                    "Download failed." :
-                                                    keyValues["status"] == "partiallysucceded" ?
-                                                    "Some accounts failed to download or there was no data available." :
-                                                    "Connection attempt failed.";
-                                                domain.Add(website["domain"]);
-                                                icon.Add(website["icon"]);
-                                                problem.Add(NavProblem);
-                                            }
+                                            // The message follows the stored status spellings
+                                            // exactly, so the case labels and these comparisons
+                                            // must change together.
+                                            string prob_msg = (dtr_web_content["status"] == "failed")? "Download failed." : (dtr_web_content["status"] == "partiallysucceded")? "Some accounts failed to download or there was no data available." : "Connection attempt failed.";
+                                            domain.Add(dr_website["domain"]);
+                                            accicon.Add(dr_website["icon"]);
+                                            problem.Add(prob_msg);
                                         }
                                     }
                                     break;
-                                default:
-                                    break;
                             }
                         }
                     }
                 }
+
                 if (domain.Count > 0)
                 {
-                    NavPronProblem.AlertDesc.Add("domain", domain);
-                    NavPronProblem.AlertDesc.Add("accicon", icon);
-                    NavPronProblem.AlertDesc.Add("problem", problem);
-                    UpdateAlertsTable(NavPronProblem, dbc, NavPronProblem.AlertName);
+                    T.AlertDesc.Add("domain", domain);
+                    T.AlertDesc.Add("accicon", accicon);
+                    T.AlertDesc.Add("problem", problem);
+                    UpdateAlertsTable(T, dbc, T.AlertName);
                 }
             }
         }
 
         /// <summary>
-        /// Makes two passes over the labels, first for this month and then for next month, matched
-        /// by dorder. Labels with a zero or unparseable budget are skipped.
+        /// For every label with a nonzero budget, sums the negative transaction amounts in this
+        /// month and next month, converted to the main currency. A label goes into one grouped
+        /// "Overspending" row for each month in which its spending is above the budget. Example: a
+        /// budget of 300 and spending of -350 give exceed = 50.
         /// </summary>
         public static void CheckBudgetCompliance(DataBaseCommands dbc)
         {
-            Alert NavPronProblem = new Alert();
-            NavPronProblem.AlertName = "Overspending";
-            List<object> Label = new List<object>();
-            List<object> NewSpend = new List<object>();
-            List<object> Color = new List<object>();
-            List<object> Budget = new List<object>();
-            List<object> wich_mnth = new List<object>();
-            List<object> spnd_amnt = new List<object>();
-            double prevMonthSpend = 0;
-            double newMonthSpend = 0;
-            System.DateTime today = System.DateTime.Today;
-            string thisMonth = today.ToString("yyyy-MM", CultureInfo.InvariantCulture);
-            string nextMonth = today.AddMonths(1).ToString("yyyy-MM", CultureInfo.InvariantCulture);
-            Dictionary<string, object> Parameters = new Dictionary<string, object>();
-            DataTable labels = dbc.db.SelectAll("moneylabels", ref Parameters);
-            if (labels != null && labels.Rows.Count != 0)
+            Alert T = new Alert();
+            T.AlertName = "Overspending";
+            List<object> label = new List<object>();
+            List<object> spend = new List<object>();
+            List<object> color = new List<object>();
+            List<object> budget = new List<object>();
+            List<object> month = new List<object>();
+            List<object> exceed = new List<object>();
+
+            double carySpendAmntTr = 0;
+            double carySpendAmnt = 0;
+
+            DateTime curt_dt = DateTime.Today;
+            string current_month_format = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM}", curt_dt);
+            string next_month_format = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM}", curt_dt.AddMonths(1));
+
+            Dictionary<string, object> filters = new Dictionary<string, object>();
+            DataTable dtr = dbc.db.SelectAll("moneylabels", ref filters);
+            if (dtr != null && dtr.Rows.Count != 0)
             {
-                for (int i = 0; i < 2; i++)
+                // checks this month and next month
+
+                for (int i = 0; i < 2; ++i)
                 {
-                    foreach (DataRow label in labels.Rows)
+                    foreach (DataRow dd in dtr.Rows)
                     {
-                        prevMonthSpend = 0;
-                        if ((label["budget"] != null) && !WrapperNumber.TryParseDoubleInvariant(label["budget"].ToString(), out prevMonthSpend))
-                            prevMonthSpend = 0;
-                        prevMonthSpend = System.Math.Round(prevMonthSpend, 2);
-                        if (prevMonthSpend != 0)
+                        carySpendAmnt = 0;
+                        // A budget that cannot be parsed counts as 0, and such labels are skipped.
+                        if (dd["budget"] != null && !WrapperNumber.TryParseDoubleInvariant(dd["budget"].ToString(), out carySpendAmnt))
                         {
-                            double trnAmount = 0;
-                            newMonthSpend = 0;
-                            string smonth = (i == 0) ? thisMonth : nextMonth;
-                            Parameters.Clear();
-                            Parameters.Add("categories", label["docid"]);
-                            Parameters.Add("dorder", "\"" + smonth + "\"");
-                            DataTable transactions = dbc.db.SelectWhere("transactions", Parameters);
-                            if (transactions != null && transactions.Rows.Count != 0)
+                            carySpendAmnt = 0;
+                        }
+                        carySpendAmnt = Math.Round(carySpendAmnt, 2);
+
+                        if (carySpendAmnt != 0)
+                        {
+                            double carySpendAmntTr2 = 0;
+                            string month_filter = (i == 0) ? current_month_format : next_month_format;
+
+                            filters.Clear();
+                            filters.Add("categories", dd["docid"]);
+                            // Months are matched on "dorder", not on transactionDate.
+                            filters.Add("dorder", "\"" + month_filter + "\"");
+
+                            DataTable dtrtrs = dbc.db.SelectWhere("transactions", filters);
+
+                            if (dtrtrs != null && dtrtrs.Rows.Count != 0)
                             {
-                                foreach (DataRow transaction in transactions.Rows)
+                                foreach (DataRow dd2 in dtrtrs.Rows)
                                 {
-                                    trnAmount = System.Convert.ToDouble(transaction["ammount"].ToString().Replace(",", "."), WrapperNumber.nfi);
-                                    if (trnAmount < 0)
+                                    carySpendAmntTr = Convert.ToDouble(dd2["ammount"].ToString().Replace(",", "."), WrapperNumber.nfi);
+                                    if (carySpendAmntTr < 0)
                                     {
-                                        // Only negative amounts count, each converted to the main
-                                        // currency using the transaction's own currency.
-                                        newMonthSpend += CurrencyHandler.ConvertToMainCurrency(trnAmount, transaction["currencyCode"].ToString(), dbc);
+                                        carySpendAmntTr2 += CurrencyHandler.ConvertToMainCurrency(carySpendAmntTr, dd2["currencyCode"].ToString(), dbc);
                                     }
+
                                 }
-                                // Compared by magnitude, so the sign of the stored budget does not
-                                // matter. Example: a budget of 300 and spend of -350.25 give an
-                                // exceed of 50.25. A label can appear twice, once for each month.
-                                if (System.Math.Abs(newMonthSpend) > System.Math.Abs(prevMonthSpend))
+
+                                // Means that we are overspending
+                                if (Math.Abs(carySpendAmntTr2) > Math.Abs(carySpendAmnt))
                                 {
-                                    Label.Add(label["label"]);
-                                    NewSpend.Add(System.Math.Round(newMonthSpend, 2));
-                                    Color.Add(label["color"]);
-                                    Budget.Add(label["budget"]);
-                                    wich_mnth.Add((i == 0) ? "this month" : "next month");
-                                    spnd_amnt.Add(System.Math.Abs(newMonthSpend) - System.Math.Abs(prevMonthSpend));
+                                    label.Add(dd["label"]);
+                                    spend.Add(Math.Round(carySpendAmntTr2, 2));
+                                    color.Add(dd["color"]);
+                                    budget.Add(dd["budget"]);
+                                    month.Add(i == 0 ? "this month" : "next month");
+                                    exceed.Add(Math.Abs(carySpendAmntTr2) - Math.Abs(carySpendAmnt));
                                 }
+
                             }
                         }
                     }
                 }
-                if (Label.Count > 0)
-                {
-                    NavPronProblem.AlertDesc.Add("label", Label);
-                    NavPronProblem.AlertDesc.Add("spend", NewSpend);
-                    NavPronProblem.AlertDesc.Add("color", Color);
-                    NavPronProblem.AlertDesc.Add("budget", Budget);
-                    NavPronProblem.AlertDesc.Add("month", wich_mnth);
-                    NavPronProblem.AlertDesc.Add("exceed", spnd_amnt);
-                    UpdateAlertsTable(NavPronProblem, dbc, NavPronProblem.AlertName);
-                }
+            }
+
+            if (label.Count > 0)
+            {
+                T.AlertDesc.Add("label", label);
+                T.AlertDesc.Add("spend", spend);
+                T.AlertDesc.Add("color", color);
+                T.AlertDesc.Add("budget", budget);
+                T.AlertDesc.Add("month", month);
+                T.AlertDesc.Add("exceed", exceed);
+
+                UpdateAlertsTable(T, dbc, T.AlertName);
             }
         }
 
         /// <summary>
-        /// Raised while alert_dblsread is "unread" or when this scan finds duplicates. Nothing here
-        /// sets the setting back, so the alert repeats on each full scan until it changes. The
-        /// alert carries no description data.
+        /// Removes duplicates and raises one "PossibleDuplicate" row. The row is raised when
+        /// duplicates were removed now, or when earlier ones are still marked "unread" in the
+        /// settings. That setting keeps the alert coming back on each full scan until something
+        /// else changes it.
         /// </summary>
-        public static void PossibleDuplicateTransactions(Database.DataBaseCommands dbc, string userName)
+        public static void PossibleDuplicateTransactions(DataBaseCommands dbc, string userName)
         {
-            bool flag = false;
+            bool alert = false;
             if (user_settings != null && user_settings.ContainsKey("alert_dblsread") && user_settings["alert_dblsread"] == "unread")
             {
-                flag = true;
+                alert = true;
             }
-            // The setting is written after user_settings was read, which is why flag is also set
-            // directly here.
             if (DataIntegrator.recognizeAndRemoveDuplicatetransaction(userName) > 0)
             {
-                flag = true;
+                alert = true;
+                // update user settings
                 GUICommandHandler.UpdateUserSetting(dbc, "alert_dblsread", "unread");
             }
-            if (flag)
+
+            if(alert)
             {
-                Alert dupl = new Alert();
-                dupl.AlertName = "PossibleDuplicate";
-                UpdateAlertsTable(dupl, dbc, dupl.AlertName);
+                Alert T = new Alert();
+                T.AlertName = "PossibleDuplicate";
+                UpdateAlertsTable(T, dbc, T.AlertName);
             }
+            
         }
+
     }
+
 }
