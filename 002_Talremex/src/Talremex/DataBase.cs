@@ -481,6 +481,14 @@
 			return string.Format("insert into {0} ({1}) values ({2});", tableName, cols, vals);
 		}
 
+		// Insert may change data before it fails; a failed try gives data back as it was, for the next try.
+		private string InsertKeepingDataOnFailure(string tableName, ref Dictionary<string, object> data) {
+			var backup = new Dictionary<string, object>(data);
+			string inserted = Insert(tableName, ref data);
+			if (inserted == "") foreach (var kv in backup) data[kv.Key] = kv.Value;
+			return inserted;
+		}
+
 		public enum DBActionResult { None, Inserted, Updated }
 
 		public virtual int UpdateOrInsert(string tableName, ref Dictionary<string, object> data) {
@@ -522,9 +530,7 @@
 						if (updated) return data;
 					}
 
-					var backup = new Dictionary<string, object>(data);
-					if (Insert(tableName, ref data) != "") return data;
-					foreach (var kv in backup) data[kv.Key] = kv.Value;
+					if (InsertKeepingDataOnFailure(tableName, ref data) != "") return data;
 
 					Thread.Sleep(500);
 					counter++;
@@ -548,9 +554,7 @@
 					}
 				}
 
-				var backup = new Dictionary<string, object>(data);
-				if (!updated && Insert(tableName, ref data) != "") return (false, data);
-				foreach (var kv in backup) data[kv.Key] = kv.Value;
+				if (!updated && InsertKeepingDataOnFailure(tableName, ref data) != "") return (false, data);
 
 				Thread.Sleep(500);
 				counter++;
@@ -574,9 +578,7 @@
                         }
                     }
 					
-					var backup = new Dictionary<string, object>(data);
-					if (!updated && Insert(tableName, ref data) != "") return (false, data);
-					foreach (var kv in backup) data[kv.Key] = kv.Value;
+					if (!updated && InsertKeepingDataOnFailure(tableName, ref data) != "") return (false, data);
 
 					Thread.Sleep(500);
 					counter++;
