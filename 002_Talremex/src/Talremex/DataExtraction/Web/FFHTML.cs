@@ -164,7 +164,7 @@ namespace Talremex.DataExtraction.Web
             if (str.Length == 0)
                 return " ";
 
-            return str.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&apos;", "'").Replace("&amp;", "&");
+            return Talremex.Tools.FFFiles.XMLUnEscape(str);
         }
 
         /// <summary>
