@@ -34,6 +34,13 @@ namespace Talremex.Tests
             Assert.Equal("signin1@example.com", ServerStandInHost.Current().email);
             Assert.Equal("signin1@example.com", ProgramHost.Command("getLastUser"));
             Assert.Contains("signin1@example.com", File.ReadAllText(ServerStandInHost.Server.Data("users.json")));
+
+            // no password, no account
+            ProgramHost.Command("signOut");
+            Assert.Equal("wait", ProgramHost.Command("signUp", Arg("signin-nopass@example.com", "")));
+            Flush();
+            Assert.Null(ServerStandInHost.Current());
+            Assert.DoesNotContain("signin-nopass@example.com", File.ReadAllText(ServerStandInHost.Server.Data("users.json")));
         }
 
         [Fact]

@@ -49,7 +49,8 @@ public class FFUser
 			string encEmail = getEncEmail(sii.email);
 			sii.encemail = encEmail;
 		}
-		if (sii.encpass == null || sii.encpass == "")
+		// No password gives no encpass, so a sign-up or sign-in without one fails validation.
+		if ((sii.encpass == null || sii.encpass == "") && !string.IsNullOrEmpty(sii.pass))
 		{
 			sii.encpass = FFUser.passEncrypt(sii);
 		}

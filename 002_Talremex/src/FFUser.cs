@@ -150,7 +150,8 @@ public class FFUser
             sii.encemail = encemail;
         }
 
-        if (sii.encpass == null || sii.encpass == "")
+        // No password gives no encpass, so a sign-up or sign-in without one fails validation.
+        if ((sii.encpass == null || sii.encpass == "") && !string.IsNullOrEmpty(sii.pass))
         {
             sii.encpass = passEncrypt(sii);
         }
