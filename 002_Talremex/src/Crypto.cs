@@ -322,7 +322,7 @@ public class Crypto
                     outStrAES = Convert.ToBase64String(msEncryptAES.ToArray());
                     if (queryKey.Length>8)
                     {
-                        outStrAES = queryKey.Substring(0, 8) + outStrAES; //sending the salt, so don't need the key
+                        outStrAES = Guid.NewGuid().ToString("N").Substring(0, 8) + outStrAES; //eight random characters in the place DecryptPublicQuery strips, so no part of the key is sent
                     }
                 }
             }
@@ -361,7 +361,7 @@ public class Crypto
         try
         {
             if (queryKey.Length > 8 && queryString.Length > 8) {
-                queryString = queryString.Substring(8); //strip out key if passed in case using server side salt default
+                queryString = queryString.Substring(8); //strip the eight characters EncryptPublicQuery puts in front
             }
 
             //generate the key from the shared secret and the salt
