@@ -180,7 +180,7 @@ class SQLiteDatabase : DataBase
         string limit = "";
         if(data.ContainsKey("docid"))
         {
-            final = "select " + parameters + " from " + tableName + " " + string.Format("WHERE docid = '{0}'", (data["docid"].ToString()));
+            final = "select " + parameters + " from " + tableName + " " + string.Format("WHERE docid = '{0}'", data["docid"].ToString().Replace("'", "''"));
             return final;
         }
 
