@@ -6,6 +6,7 @@ using System.IO;
 using System;
 using Talremex.Database;
 using System.Collections.Generic;
+using System.Globalization;
 
 /// BASE DE ARQUIVOS .MDB
 public class AccessDataBase : DataBase, IDisposable
@@ -254,7 +255,8 @@ public class AccessDataBase : DataBase, IDisposable
         var limit = "";
         if (data.ContainsKey("docid"))
         {
-            return "select " + parameters + " from " + tableName + string.Format(" WHERE [docid] = {0}", data["docid"].ToString().Trim('\''));
+            decimal docid = Convert.ToDecimal(data["docid"].ToString().Trim('\'').Trim(), CultureInfo.InvariantCulture);
+            return "select " + parameters + " from " + tableName + string.Format(CultureInfo.InvariantCulture, " WHERE [docid] = {0}", docid);
         }
         else
         {
