@@ -87,7 +87,7 @@ namespace ICSharpCode.SharpZipLib.Zip
         /// <summary>
         /// The Burrows-Wheeler transform is a reversible transform of sequences of bytes
         /// </summary>
-        BZip2 = 11,
+        BZip2 = 12,
         /// <summary>
         /// WinZip special for AES encryption.
         /// </summary>
