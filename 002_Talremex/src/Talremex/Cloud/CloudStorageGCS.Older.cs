@@ -126,24 +126,24 @@ namespace Talremex.Cloud
 
         public override void deleteFile(string path, FFUser.signInInfo sii)
         {
-            // Runs in the background; DeleteAsync is not awaited, so this returns before deletion
-            // and reports no errors.
+            // Waits for the deletion; it reports no errors.
             var downloadUrlTask = Task.Run(() =>
             {
                 try
                 {
                     var dirRef = getPathReference(path, sii);
-                    dirRef.DeleteAsync();
+                    dirRef.DeleteAsync().Wait();
                 }
                 catch (Exception)
                 {
                 }
             });
+            downloadUrlTask.Wait();
         }
 
         public override void deleteFolder(string path, FFUser.signInInfo sii)
         {
-            // Same as deleteFile, applied to the folder's own path.
+            // Runs in the background for the folder's own path and reports no errors.
             var downloadUrlTask = Task.Run(() =>
             {
                 try

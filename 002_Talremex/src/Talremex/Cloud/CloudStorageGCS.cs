@@ -226,18 +226,15 @@ namespace Talremex.Cloud
         public override void deleteFile(string path, signInInfo sii)
         {
             var res = Task.Run(async () => {
-                try
-                {
-                    var dirRef = getPathReference(path, sii);
-                    await dirRef.DeleteAsync();
-                }
-                catch (Exception) { }
+                var dirRef = getPathReference(path, sii);
+                await dirRef.DeleteAsync();
                 return;
             });
+            Task.WhenAny(res).Wait();
             try
             {
                 if (res.IsFaulted || res.IsCanceled)
-                { throw new Exception("firebase connection error"); }
+                { throw res.Exception ?? new Exception("firebase connection error"); }
                 return;
             }
             catch (Exception e)
