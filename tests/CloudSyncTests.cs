@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Talremex.Cloud;
 using Talremex.Database;
@@ -95,6 +97,29 @@ namespace Talremex.Tests
                 GlobalData.AppDataDir = first;
                 UsersData.init();
             }
+        }
+
+        [Fact]
+        public void AnArchivedLogThatIsMissingIsPassedOverBySyncAndDestroy()
+        {
+            const string email = "sync-archive@example.com";
+            string folder = Storages() + "-archive";
+            string root = Directory.CreateDirectory(Path.Combine(ProgramHost.Home, "clouds", "firebase")).FullName;
+            Func<string[]> indexes = () => Directory.GetFiles(root, "index.json", SearchOption.AllDirectories);
+            var before = indexes();
+            ServerStandInHost.SignIn(email, "pw");
+            ProgramHost.Command("saveUserSettings", "{\"cloud\":\"gglcloud\",\"syncfolder\":\"" + folder + "\",\"syncchk\":\"True\",\"goalammt\":\"1\"}");
+            SyncNow();
+            string index = indexes().Except(before).Single(), dir = Path.GetDirectoryName(index);
+            // the current log's entry is newer than the client's stamp, and the archive that lastindex.txt names is lost
+            File.Copy(Path.Combine(dir, "0"), Path.Combine(dir, "1"));
+            File.WriteAllText(index, "[\"1\"]");
+            File.WriteAllText(Path.Combine(dir, "lastindex.txt"), "1");
+            var cs = CloudService.getNewServiceInstance("gglcloud", folder);
+
+            Assert.True(Task.Run(() => Sync(cs, "0", email)).Wait(60000));
+            Assert.True(Task.Run(() => cs.DestroyAllSyncData(Sii(email), (c, a, r, n) => { })).Wait(60000));
+            Assert.False(File.Exists(index));
         }
 
         [Fact]

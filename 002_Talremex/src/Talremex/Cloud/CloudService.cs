@@ -319,6 +319,8 @@ namespace Talremex.Cloud
                             else
                                 break;
                         }
+                        else
+                            lastfileIndex--; // a missing or empty archived log is passed over
                     } while (lastfileIndex >= 0);
 
                     //read all new files downloading simultaneousy as parallel
@@ -593,6 +595,8 @@ namespace Talremex.Cloud
                         }
 
                     }
+                    else
+                        lastfileIndex--; // a missing or empty archived log is passed over
                 } while (lastfileIndex >= 0);
 
 
