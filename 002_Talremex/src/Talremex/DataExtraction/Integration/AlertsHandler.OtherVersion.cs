@@ -20,6 +20,8 @@ namespace Talremex.DataExtraction.Integration
     public class AlertsHandler
     {
         private static CBJSONSerializer jsonSerializer = new CBJSONSerializer();
+        // per thread, so concurrent scans of two users don't read each other's settings
+        [ThreadStatic]
         private static Dictionary<string, string> user_settings = new Dictionary<string, string>();
 
         /// <summary>

@@ -17,16 +17,19 @@ namespace Talremex.DataExtraction.Integration
     /// Builds the alert rows in the userAlerts table from the accounts, transactions, labels and
     /// website data of one user's database. It also updates the transaction flags ("hf", "mf",
     /// "hfd", "mfd", "del") that the balance-gap checks read back on the next scan. All state is
-    /// static, so the settings read by one call are seen by every method until the next read.
+    /// static; the settings read by one call are seen by every method on that thread until the
+    /// next read.
     /// </summary>
     public class AlertsHandler
     {
         private static CBJSONSerializer jsonSerializer = new CBJSONSerializer();
         /// <summary>
-        /// Shared across calls and threads. ReadUserSettings replaces it, and it is null when the
-        /// user has no settings at all. Every reader must therefore handle null, and the "Enabled"
-        /// checks treat null as "all alerts on".
+        /// Kept per thread, so concurrent scans of two users don't read each other's settings.
+        /// ReadUserSettings replaces it, and it is null when the user has no settings at all or on
+        /// a thread that has not read them yet. Every reader must therefore handle null, and the
+        /// "Enabled" checks treat null as "all alerts on".
         /// </summary>
+        [ThreadStatic]
         private static Dictionary<string, string> user_settings = new Dictionary<string, string>();
 
         /// <summary>
