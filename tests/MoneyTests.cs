@@ -61,13 +61,19 @@ namespace Talremex.Tests
             Assert.Equal("77,", early.categories);
             Assert.False(early.hasFlag("cntnextmonth"));
 
-            // a label name from the imported file becomes one stored label shared by its rows
+            // the user's only account is enough to label from its history
+            var again = new MoneyTransaction(-900, "RENT PAYMENT", "2026-12-28", "2026-12-28", double.NaN, "") { accas = "e" };
+            AutoLabeler.labelData(new List<MoneyTransaction> { again }, u);
+            Assert.Equal("77,", again.categories);
+
+            // a label name from the imported file becomes one stored label shared by its rows, also when
+            // another portfolio has a label of that name
+            new MoneyLabel("Groceries", 0) { prt = "other" }.Save(UsersData.getDBCommands(u));
             var g1 = new MoneyTransaction(-5, "MARKET", "2026-12-06", "2026-12-06") { categories = "Groceries" };
             var g2 = new MoneyTransaction(-6, "MARKET", "2026-12-07", "2026-12-07") { categories = "Groceries" };
             AutoLabeler.labelUnlabeledTransactionsWithImportedLabels(acc, new List<MoneyTransaction> { g1, g2 }, new List<string>(), u);
-            var stored = Select(u, "moneylabels", "label", "Groceries");
-            Assert.Equal(1, stored.Rows.Count);
-            Assert.Equal(stored.Rows[0]["docid"] + ",", g1.categories);
+            var stored = Assert.Single(Select(u, "moneylabels", "label", "Groceries").Rows.Cast<DataRow>(), r => r["prt"].ToString() != "other");
+            Assert.Equal(stored["docid"] + ",", g1.categories);
             Assert.Equal(g1.categories, g2.categories);
         }
 

@@ -44,9 +44,9 @@ namespace Talremex.DataExtraction.Integration
                 if (!gotFilled)//first time - fill transResult we don't know if the next will be needed
                 {
                     transResult = DBCmd.db.SelectWhere("moneyaccounts", whereQuery);
-                    // A moneyaccounts result with exactly one row makes the method return with
-                    // nothing labeled; an empty or missing table does the same.
-                    if (transResult == null || transResult.Rows == null || transResult.Rows.Count == 1)
+                    // An empty or missing moneyaccounts table makes the method return with
+                    // nothing labeled.
+                    if (transResult == null || transResult.Rows == null || transResult.Rows.Count == 0)
                     {
                         return unlabeledDescriptions;
                     }

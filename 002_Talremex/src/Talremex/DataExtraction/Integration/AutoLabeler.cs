@@ -427,11 +427,11 @@ namespace Talremex.DataExtraction.Integration
                         lb.Save(dbc);
                         if (!string.IsNullOrEmpty(lb.docid))
                         {
-                            var emptyList = new List<MoneyLabel>();
                             // Registers the new label so that later transactions with the same
                             // name in this batch reuse it.
-                            labels.Add(categname, emptyList);
-                            emptyList.Add(lb);
+                            if (!labels.ContainsKey(categname))
+                                labels[categname] = new List<MoneyLabel>();
+                            labels[categname].Add(lb);
 
                             if (missingDic == null)
                                 missingDic = missingLabelsDesc.ToDictionary((m) => { return m; });
