@@ -493,10 +493,11 @@ namespace Talremex.Database
                             }
                             else
                             {
+                                string parentTable = tableName;
                                 if (tableName.Length > 0) tableName += ".";
                                 tableName += entry.Key;
                                 UsersData.syncIn(entry.Value, ref userName, db, tableName);
-                                tableName = "";
+                                tableName = parentTable;
                             }
                             break;
                         }
