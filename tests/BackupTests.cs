@@ -36,6 +36,13 @@ namespace Talremex.Tests
             Assert.Equal("9001,9002", Docids("bkdamaged"));
             Assert.Equal("invalid", UserBackup.restore(bad, sii));
             Assert.Equal("9001,9002", Docids("bkdamaged"));
+
+            // no copy of the current database can be made (folders hold its ".old" name): nothing is touched
+            string old = Path.Combine(UsersData.getUserLocalDir("bkdamaged", true), "userdata.cb.old");
+            Directory.CreateDirectory(Path.Combine(old, "userdata.cb"));
+            Assert.Equal("invalid", UserBackup.restore(bad, sii));
+            Directory.Delete(old, true);
+            Assert.Equal("9001,9002", Docids("bkdamaged"));
         }
 
         [Fact]

@@ -131,7 +131,8 @@ namespace Talremex.Scheduler
                 }
 
                 // The current database is kept as ".old" until a restore path succeeds. It is then
-                // deleted, or moved back on failure.
+                // deleted, or moved back on failure. Without that copy the restore stops here and
+                // the current database stays.
                 try
                 {
                     File.Copy(p, p + ".old", true);
@@ -139,7 +140,8 @@ namespace Talremex.Scheduler
                 catch (Exception e)
                 {
                     GUICommandHandler.getInstance().clickLog("restore error - copy to old: " + e.Message);
-
+                    if (File.Exists(p))
+                        return "invalid";
                 }
 
                 try
@@ -158,17 +160,22 @@ namespace Talremex.Scheduler
                 // of row objects.
                 try
                 {
-                    if (!goAhead)
+                    try
                     {
-                        File.Copy(oldDbPath, p, true);
-                        DataBaseCommands dbc2 = UsersData.getDBCommands(sii.encemail);
-                        dbc2.db.uncompressDatabase();
-                        List<string> dt = dbc2.db.getTables();
-                        if (dt.Contains("moneylabels"))
+                        if (!goAhead)
                         {
-                            goAhead = true;
+                            File.Copy(oldDbPath, p, true);
+                            DataBaseCommands dbc2 = UsersData.getDBCommands(sii.encemail);
+                            dbc2.db.uncompressDatabase();
+                            List<string> dt = dbc2.db.getTables();
+                            if (dt.Contains("moneylabels"))
+                            {
+                                goAhead = true;
+                            }
                         }
                     }
+                    catch (Exception)
+                    { }
 
                     // the copied file is no database: the JSON formats go into a new one
                     if (!goAhead)
