@@ -77,28 +77,28 @@ public sealed class FFMailMessage : IDisposable
     public bool send(bool throwex = false, bool queue_on_failed=true)
     {
         MailMessage mail = new MailMessage();
-        string[] to = toAddress.Split(new Char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-        foreach (string t in to)
-            mail.To.Add(t);
-        to = bccAddress.Split(new Char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-        foreach (string t in to)
-            mail.Bcc.Add(t);
-
-        if (fromAddress == null || fromAddress == "")
-        {
-            mail.From = new MailAddress(Crypto.CryptoString_Decrypt("ENCRYPTED_SENDER_ADDRESS_PLACEHOLDER"), "Renvavik");
-        }
-        else
-        {
-            mail.From = new MailAddress(fromAddress, fromDisplayName);
-        }
-        mail.Body = body;
-        mail.BodyEncoding = Encoding.UTF8;
-        mail.IsBodyHtml = true;
-        mail.Subject = subject;
-        mail.SubjectEncoding = System.Text.Encoding.UTF8;
         try
         {
+            string[] to = toAddress.Split(new Char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (string t in to)
+                mail.To.Add(t);
+            to = bccAddress.Split(new Char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (string t in to)
+                mail.Bcc.Add(t);
+
+            if (fromAddress == null || fromAddress == "")
+            {
+                mail.From = new MailAddress(Crypto.CryptoString_Decrypt("ENCRYPTED_SENDER_ADDRESS_PLACEHOLDER"), "Renvavik");
+            }
+            else
+            {
+                mail.From = new MailAddress(fromAddress, fromDisplayName);
+            }
+            mail.Body = body;
+            mail.BodyEncoding = Encoding.UTF8;
+            mail.IsBodyHtml = true;
+            mail.Subject = subject;
+            mail.SubjectEncoding = System.Text.Encoding.UTF8;
             serv.Credentials = cred;
            serv.Timeout = 100000;
             serv.Send(mail);
