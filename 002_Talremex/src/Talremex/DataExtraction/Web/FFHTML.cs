@@ -452,7 +452,7 @@ namespace Talremex.DataExtraction.Web
 
             for (int i = bigStrings.Length - 1; i >= 0; i--)
             {
-                if (j > 0 && bigStrings[i] == smallStrings[j])
+                if (j >= 0 && bigStrings[i] == smallStrings[j])
                 {
                     matchingStringsCounter++;
 
