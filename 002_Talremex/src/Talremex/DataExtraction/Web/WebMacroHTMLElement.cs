@@ -560,23 +560,24 @@ namespace Talremex.DataExtraction.Web
                                     int suminputs = 0;//counting
                                     bool wasidStringPosition = false; //one could set the input by position text, e.g. 'first_digit_input' (currently constant 'first' and the '_digit_input' is variable?)
                                     bool WasFirstLetterIdCapitalized = false; //a specail case, currently only checking that when the id was by text, one could determine whether it was capitalized such as 'First_'...
+                                    string idPattern = id;
                                     foreach (var npos in numericPositions_en)
-                                        if (id.ToLower().Contains(npos))
+                                        if (idPattern.ToLower().Contains(npos))
                                         {
                                             wasidStringPosition = true;
-                                            WasFirstLetterIdCapitalized = id[id.ToLower().IndexOf(npos)] != npos[0];
-                                            id = id.Replace(npos, "XXX");
+                                            WasFirstLetterIdCapitalized = idPattern[idPattern.ToLower().IndexOf(npos)] != npos[0];
+                                            idPattern = idPattern.Replace(npos, "XXX");
                                         }
                                     for (int i = 1; i <= value.Length; i++)
                                     {
                                         string _id = "";
                                         if (!wasidStringPosition )
-                                            _id = id.Replace("XXX", "" + i.ToString()); //assuming the id has position string in it as a replaceable constant 'XXX'
+                                            _id = idPattern.Replace("XXX", "" + i.ToString()); //assuming the id has position string in it as a replaceable constant 'XXX'
                                         else
                                             if (!WasFirstLetterIdCapitalized)
-                                                _id = id.Replace("XXX", numericPositions_en[i % numericPositions_en.Length]); 
+                                                _id = idPattern.Replace("XXX", numericPositions_en[i % numericPositions_en.Length]); 
                                             else
-                                                _id = id.Replace("XXX", FFHTML.FirstCharToUpper(numericPositions_en[i % numericPositions_en.Length]));
+                                                _id = idPattern.Replace("XXX", FFHTML.FirstCharToUpper(numericPositions_en[i % numericPositions_en.Length]));
                                         char ch = value[i - 1];
                                         string el_state = ch.ToString();
 
