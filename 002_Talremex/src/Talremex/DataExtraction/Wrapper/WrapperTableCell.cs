@@ -95,10 +95,10 @@ namespace Talremex.DataExtraction.Wrapper
                 contentType = getContentType(innerText);
             }
 
-            // TryParse writes its out argument even when parsing fails, so the default of 1 is
-            // replaced by whatever the attribute yields.
-            Int32.TryParse(cell.GetAttribute("colspan"), out colSpan);
-            Int32.TryParse(cell.GetAttribute("rowspan"), out rowSpan);
+            // TryParse writes 0 to its out argument when parsing fails, so a cell without the
+            // attribute gets the default of 1 back.
+            if (!Int32.TryParse(cell.GetAttribute("colspan"), out colSpan)) colSpan = 1;
+            if (!Int32.TryParse(cell.GetAttribute("rowspan"), out rowSpan)) rowSpan = 1;
 
             init();
         }
