@@ -64,6 +64,11 @@ namespace Talremex.Tests
                 var sent = ser.Deserialize<Dictionary<string, object>>(stats);
                 Assert.Equal(sii.encemail, sent["encemail"]);
                 Assert.Equal(GUICommandHandler.getMachineID(), sent["machineID"]);
+
+                // a finished download tells of its new transactions in the popup
+                Insert(UsersData.getDBCommands(sii.encemail), "transactions", "docid", "1030001", "accountID", "1", "transactionDate", "2026-12-01", "ammount", "-5", "description", "BREAD");
+                ProgramHost.Command("stopPlay");
+                Assert.True(Until(() => ProgramHost.OnUi(() => Application.OpenForms.OfType<NotifyForm>().Where(f => f.Visible).SelectMany(f => f.Controls.OfType<Label>()).Any(l => l.Text == "1 new transaction"))));
             }
             finally
             {

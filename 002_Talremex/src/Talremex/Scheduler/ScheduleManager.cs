@@ -284,7 +284,7 @@ namespace Talremex.Scheduler
                     if (sii_str != "")
                     {
                         sii = cbjs.Deserialize<FFUser.signInInfo>(sii_str);
-                        defaultUILanguage = sii.lng;
+                        defaultUILanguage = sii.lng ?? defaultUILanguage;
                         ci = new CultureInfo(defaultUILanguage);
 
                         { //Check remainder preferences
@@ -340,6 +340,8 @@ namespace Talremex.Scheduler
                         }
                         
                     }
+                    if (msg.Length > 0)
+                        notificationManger.notify(new Notification(msg, "", "", "", reslngs.GetString("open", ci)));
                     gch.handleCommand("websites_stats", "", out response);
                     send_ustats(sii);
                 }
