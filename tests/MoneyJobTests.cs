@@ -165,16 +165,16 @@ namespace Talremex.Tests
         [Fact]
         public void SavingsGoalChartAndGraphTotalsComeFromTheUsersData()
         {
-            string lastMonth = DateTime.Now.AddMonths(-1).ToString("yyyy-MM-05"), thisMonth = DateTime.Now.ToString("yyyy-MM-01");
+            string lastMonth = DateTime.Now.AddMonths(-1).ToString("yyyy-MM-05"), lastMonthLater = DateTime.Now.AddMonths(-1).ToString("yyyy-MM-15"), thisMonth = DateTime.Now.ToString("yyyy-MM-01");
             SignInWith("jobsav@example.com", ("moneyaccounts", new[] { Account("100", "Main", "ca", "1000", Today) }),
-                ("transactions", new[] { Trans("101", "100", lastMonth, "300", "SALARY", "", "i"), Trans("102", "100", thisMonth, "-100", "RENT") }),
+                ("transactions", new[] { Trans("101", "100", lastMonth, "300", "SALARY", "", "i"), Trans("103", "100", lastMonthLater, "-50", "SHOP"), Trans("102", "100", thisMonth, "-100", "RENT") }),
                 ("userSettings", new[] { new Dictionary<string, object> { { "label", "goalstartdt" }, { "value", DateTime.Now.AddMonths(-2).ToString("yyyy-MM-dd") } },
                     new Dictionary<string, object> { { "label", "goalperiod" }, { "value", "threemnth" } } }),
                 ("graphs", new[] { new Dictionary<string, object> { { "dt", "2026-11" }, { "source", "7" }, { "pd", "m" }, { "total", "-100" } },
                     new Dictionary<string, object> { { "dt", "2026-12" }, { "source", "7" }, { "pd", "m" }, { "total", "-30" } } }));
-            Assert.Contains("\"sum\":\"200\"", ProgramHost.Command("RecalcSavings"));
-            // balance 1000 after this month's rent, 1100 after last month's salary
-            Assert.Equal("{\"total\":[1100,1000],\"x\":[\"" + lastMonth + "\",\"" + thisMonth + "\"]}", ProgramHost.Command("getAllAccChart", "{\"mode\":\"month\"}"));
+            Assert.Contains("\"sum\":\"150\"", ProgramHost.Command("RecalcSavings"));
+            // balance 1000 after this month's rent, 1100 at the end of last month (1150 after its salary)
+            Assert.Equal("{\"total\":[1100,1000],\"x\":[\"" + lastMonthLater + "\",\"" + thisMonth + "\"]}", ProgramHost.Command("getAllAccChart", "{\"mode\":\"month\"}"));
             Assert.Equal(" |2026-11,-100|2026-12,-30", ProgramHost.Command("loadGraph", "{\"source\":\"7\",\"pd\":\"m\"}"));
         }
 

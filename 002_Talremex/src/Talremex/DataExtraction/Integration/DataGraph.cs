@@ -207,8 +207,6 @@ namespace Talremex.DataExtraction.Integration
                     case GraphMode.Day: break;
                 }
 
-                MoneyTransaction nextTransaction = (i == 0) ? null : trans[i - 1];
-
                 // Difference from the account's previous running balance; the first transaction of
                 // an account counts in full because the baseline was reset to 0 above.
                 double balanceDifference = t.balance - lastTransactions[transactionAccountId].balance;
@@ -221,16 +219,15 @@ namespace Talremex.DataExtraction.Integration
                 // be summed into one total.
                 double balanceDifferenceInMainCurrency = CurrencyHandler.ConvertToMainCurrency(balanceDifference, t.currencyCode, dbCommands);
                 total += balanceDifferenceInMainCurrency;
-                // A new bucket adds a point with the total so far. Within the same bucket nothing
-                // is added, except that the very last transaction overwrites the final point so
-                // the series ends on the current total.
+                // A new bucket adds a point with the total so far. Each later transaction in the
+                // same bucket overwrites that point, so it ends on the bucket's last total.
                 if (transactionDate != prevDate)
                 {
                     ((System.Collections.Generic.List<double>)res["total"]).Add(Math.Round(total, 2));
                     ((System.Collections.Generic.List<string>)res["x"]).Add(t.dorder);
                     numiter++;
                 }
-                else if (nextTransaction == null) 
+                else
                 {
                     ((System.Collections.Generic.List<double>)res["total"])[numiter - 1] = Math.Round(total, 2);
                     ((System.Collections.Generic.List<string>)res["x"])[numiter - 1] = t.dorder;
