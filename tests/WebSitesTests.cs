@@ -326,6 +326,20 @@ namespace Talremex.Tests
             // the same field seen again is equal to its match, another field is not
             Assert.True(userMatch.isEqual(new WebMacroHTMLElement(userMatch.element)));
             Assert.False(userMatch.isEqual(passMatch));
+            // a path that is the whole tail of another matches in every token
+            float percent;
+            Assert.Equal(2, FFHTML.ComparePathsFromRightToLeft("FORM[1]\\BODY[1]", "INPUT[1]\\FORM[1]\\BODY[1]", out percent));
+        }
+
+        [Fact]
+        public void ASeparatedDigitPasswordFindsItsInputsEachTimeItIsSet()
+        {
+            var page = new AgilityDocument("<html><body><input type='password' id='first_digit' value=''><input type='password' id='second_digit' value=''></body></html>");
+            var digits = new WebMacroHTMLElement(page.getElementById("first_digit"));
+            Assert.True(digits.setValue("12", "sepdigitspass"));
+            Assert.Equal("2", FFHTML.getAttribute(page.getElementById("second_digit"), "value"));
+            digits.setValue("34", "sepdigitspass");
+            Assert.Equal("3", FFHTML.getAttribute(page.getElementById("first_digit"), "value"));
         }
 
         [Fact]
