@@ -685,7 +685,7 @@ namespace Talremex.DataExtraction.Web
                         return "";
                     }
 
-                    string urlAbsolutePath = parentFileUriO.Scheme + "://" + parentFileUriO.Host;
+                    string urlAbsolutePath = parentFileUriO.Scheme + "://" + parentFileUriO.Authority;
                     string tmpPath = "";
                     if (src.StartsWith(@".."))
                     {
@@ -704,15 +704,15 @@ namespace Talremex.DataExtraction.Web
 
                         // Uri.Segments keeps trailing slashes, for example "/", "a/", "b/",
                         // "page.html"; a last segment without one is a file name, not a directory,
-                        // and changes the count of levels to climb.
+                        // and is one more segment to drop.
                         if (!parentFileUriO.Segments[parentFileUriO.Segments.Length - 1].EndsWith("/"))
-                            diffs--;
+                            diffs++;
 
                         if (diffs >= parentFileUriO.Segments.Length)
                             return "";
 
 
-                        for (int i = 0; i <= diffs; i++)
+                        for (int i = 0; i < parentFileUriO.Segments.Length - diffs; i++)
                             urlAbsolutePath += parentFileUriO.Segments[i];
 
                         if (urlAbsolutePath.EndsWith("/"))
@@ -726,7 +726,7 @@ namespace Talremex.DataExtraction.Web
                     }
                     else
                     {
-                        urlAbsolutePath += parentFileUriO.AbsolutePath.Replace(parentFileUriO.Segments[parentFileUriO.Segments.Length - 1], src);
+                        urlAbsolutePath += parentFileUriO.AbsolutePath.Substring(0, parentFileUriO.AbsolutePath.LastIndexOf('/') + 1) + src;
                     }
 
                     return urlAbsolutePath;
