@@ -329,6 +329,9 @@ namespace Talremex.Tests
             // a path that is the whole tail of another matches in every token
             float percent;
             Assert.Equal(2, FFHTML.ComparePathsFromRightToLeft("FORM[1]\\BODY[1]", "INPUT[1]\\FORM[1]\\BODY[1]", out percent));
+            // a hidden element between a field and its label is passed over
+            var hidden = new AgilityDocument("<html><body><form>User name<span style='display:none'>x</span><input type='text' id='u9'></form></body></html>");
+            Assert.Equal("User name", new WebMacroHTMLElement(hidden.getElementById("u9")).title);
         }
 
         [Fact]
@@ -340,6 +343,10 @@ namespace Talremex.Tests
             Assert.Equal("2", FFHTML.getAttribute(page.getElementById("second_digit"), "value"));
             digits.setValue("34", "sepdigitspass");
             Assert.Equal("3", FFHTML.getAttribute(page.getElementById("first_digit"), "value"));
+            // ids whose position word is capitalized
+            page = new AgilityDocument("<html><body><input type='password' id='First_digit' value=''><input type='password' id='Second_digit' value=''></body></html>");
+            new WebMacroHTMLElement(page.getElementById("First_digit")).setValue("56", "sepdigitspass");
+            Assert.Equal("6", FFHTML.getAttribute(page.getElementById("Second_digit"), "value"));
         }
 
         [Fact]

@@ -394,6 +394,7 @@ namespace Talremex.DataExtraction.Web
 
                         if (cur != null && cur.nodeType == 1 && FFHTML.isTextHidden((IHTMLElement)cur) && FFHTML.isHiddenRecurseUp((IHTMLElement)cur))
                         {
+                            prevnode = cur;
                             continue;
                         }
                         if (cur == null)
@@ -566,7 +567,7 @@ namespace Talremex.DataExtraction.Web
                                         {
                                             wasidStringPosition = true;
                                             WasFirstLetterIdCapitalized = idPattern[idPattern.ToLower().IndexOf(npos)] != npos[0];
-                                            idPattern = idPattern.Replace(npos, "XXX");
+                                            idPattern = System.Text.RegularExpressions.Regex.Replace(idPattern, npos, "XXX", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                                         }
                                     for (int i = 1; i <= value.Length; i++)
                                     {
