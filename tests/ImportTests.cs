@@ -294,6 +294,7 @@ namespace Talremex.Tests
         [InlineData("\u221212.50", -12.5, "")]
         [InlineData("12.50 DR", -12.5, "")]
         [InlineData("-\u00a312", -12, "\u00a3")]
+        [InlineData(".125", 0.125, "")]
         public void AmountsReadWithCurrencySignsAndEachMinusForm(string text, double number, string currency)
         {
             var n = new WrapperNumber(text);

@@ -305,8 +305,8 @@ namespace Talremex.DataExtraction.Wrapper
                     if (splitted.Length == 2) //x,x or x.x
                     {
                         // Exactly three digits after one separator are read as thousands, so
-                        // "1,234" becomes 1234.
-                        if (splitted[1].Length == 3)
+                        // "1,234" becomes 1234, unless a lone 0 stands before them (".125" is 0.125).
+                        if (splitted[1].Length == 3 && splitted[0] != "0")
                         {
                             sb = sb + splitted[0] + splitted[1];
                             _format = "000.000";
