@@ -100,7 +100,7 @@ namespace Talremex.Tests
         }
 
         [Fact]
-        public void AnArchivedLogThatIsMissingIsPassedOverBySyncAndDestroy()
+        public void AnArchivedLogThatIsMissingIsPassedOverBySyncAndDestroyButAMissingChangeFailsTheSync()
         {
             const string email = "sync-archive@example.com";
             string folder = Storages() + "-archive";
@@ -118,6 +118,9 @@ namespace Talremex.Tests
             var cs = CloudService.getNewServiceInstance("gglcloud", folder);
 
             Assert.True(Task.Run(() => Sync(cs, "0", email)).Wait(60000));
+            // a listed change that can't be downloaded fails the sync
+            File.WriteAllText(index, "[\"1\",\"2\"]");
+            Assert.Contains("error", Sync(cs, "0", email));
             Assert.True(Task.Run(() => cs.DestroyAllSyncData(Sii(email), (c, a, r, n) => { })).Wait(60000));
             Assert.False(File.Exists(index));
         }

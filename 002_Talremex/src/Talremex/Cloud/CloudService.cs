@@ -388,6 +388,8 @@ namespace Talremex.Cloud
                                 dlSuccess = (data != null);
                                 if (dlSuccess)
                                     downloaded[fname] = Encoding.UTF8.GetString(data);
+                                else
+                                    exceptions.Enqueue(new System.IO.FileNotFoundException("sync/" + fname));
                             }
 
                         }
