@@ -140,10 +140,21 @@ namespace Talremex.Tests
             Assert.Equal(1, Count(u, "userAlerts"));
             // the short count leaves the clearing setting as it was: repeated scans give the same alerts
             Assert.Equal(ProgramHost.Command("Alerts", "none"), ProgramHost.Command("Alerts", "none"));
+            // no count at all is the full scan
+            ProgramHost.Command("Alerts", null);
+            Assert.Equal(1, Select(u, "userAlerts", "label", "Overdraft").Rows.Count);
             ProgramHost.Command("DiscardAllAlerts");
             Assert.Equal(0, Count(u, "userAlerts"));
             ProgramHost.Command("GetUpdNextTrans", "{\"102\":\"100\"}");
             Assert.Contains("del", Row(u, "transactions", "101")["flags"].ToString());
+            // a row already marked is marked again without an error
+            Assert.NotEqual("error", ProgramHost.Command("GetUpdNextTrans", "{\"102\":\"100\"}"));
+            // a failed download is a download problem, not a failed login
+            var card = Account("200", "Card", "ca", "10", Today); card["ld"] = DateTime.Now.AddDays(-10).ToString("yyyy-MM-dd HH:mm:ss");
+            Insert(u, "moneyaccounts", card);
+            Insert(u, "moneywebsites", new Dictionary<string, object> { { "docid", "300" }, { "domain", "bank.example" }, { "icon", "" }, { "accs", "200" }, { "dwnstatus", "{\"status\":\"failed\"}" } });
+            Assert.Contains("\"loginFailed\":\"\"", ProgramHost.Command("Alerts", "none"));
+            Assert.Equal(1, Select(u, "userAlerts", "label", "Download problem").Rows.Count);
         }
 
         [Fact]

@@ -26,7 +26,7 @@ namespace Talremex.DataExtraction.Integration
 
         /// <summary>
         /// Takes one of two paths: a short update of the unlabeled count when numUnlabeled holds a
-        /// number (any value but "" or "none", null included), or a full scan. Either way it
+        /// number (any value but null, "" or "none"), or a full scan. Either way it
         /// returns JSON with numOfAlerts and loginFailed. It returns "" for an empty user name, and
         /// also when any check throws, after mailing support; a failing check stops every check
         /// after it.
@@ -59,7 +59,7 @@ namespace Talremex.DataExtraction.Integration
                 // Short path. With deltall on, the table is cleared and a fresh Unlabeled
                 // Transactions alert holds only this count; otherwise the count is added to the
                 // existing one.
-                if (numUnlabeled != "" && numUnlabeled != "none")
+                if (!string.IsNullOrEmpty(numUnlabeled) && numUnlabeled != "none")
                 {
                     if (delete_all)
                     {
@@ -207,8 +207,8 @@ namespace Talremex.DataExtraction.Integration
         }
 
         /// <summary>
-        /// Returns the first domain of the first Download problem alert, whatever problem text goes
-        /// with it, or "" when there is no such alert.
+        /// Returns the first domain of the first Download problem alert whose problem is a failed
+        /// login, or "" when there is none.
         /// </summary>
         public static string loginFailedAlert(Database.DataBaseCommands dbc)
         {
@@ -218,7 +218,8 @@ namespace Talremex.DataExtraction.Integration
             if (FailDownLoadProblems != null && FailDownLoadProblems.Rows.Count != 0)
             {
                 Dictionary<string, ArrayList> DeserializeJsonAlertFailed = jsonSerializer.Deserialize<Dictionary<string, ArrayList>>(FailDownLoadProblems.Rows[0]["value"].ToString());
-                return DeserializeJsonAlertFailed["domain"][0].ToString();
+                int i = DeserializeJsonAlertFailed["problem"].IndexOf("Login failed.");
+                return i >= 0 ? DeserializeJsonAlertFailed["domain"][i].ToString() : "";
             }
             return "";
         }
@@ -426,7 +427,7 @@ namespace Talremex.DataExtraction.Integration
                                     DeserializeFlag = jsonSerializer.Deserialize<Dictionary<string, string>>(OneAlert.Rows[i + 1]["flags"].ToString());
                                 }
                                 upParams = new Dictionary<string, object>();
-                                DeserializeFlag.Add("del", "");
+                                DeserializeFlag["del"] = "";
                                 string Json = jsonSerializer.Serialize(DeserializeFlag);
                                 upParams.Add("flags", Json);
                                 upParams.Add("docid", OneAlert.Rows[i + 1]["docid"]);

@@ -72,7 +72,7 @@ namespace Talremex.DataExtraction.Integration
                 bool delete_all = (user_settings == null || !user_settings.ContainsKey("deltall") || Convert.ToBoolean(user_settings["deltall"]));
 
                 // a number of unlabeled transactions was passed: only update the unlabeled alert and the user settings
-                if (numUnlabeled != "" && numUnlabeled != "none")
+                if (!string.IsNullOrEmpty(numUnlabeled) && numUnlabeled != "none")
                 {
                     // delete all previous alerts
                     if (delete_all)
@@ -247,7 +247,8 @@ namespace Talremex.DataExtraction.Integration
             if (dwn_alert != null && dwn_alert.Rows.Count != 0)
             {
                 Dictionary<string, ArrayList> content = jsonSerializer.Deserialize<Dictionary<string, ArrayList>>(dwn_alert.Rows[0]["value"].ToString());
-                return content["domain"][0].ToString();
+                int i = content["problem"].IndexOf("Login failed.");
+                return i >= 0 ? content["domain"][i].ToString() : "";
             }
             return "";
         }
@@ -474,15 +475,14 @@ namespace Talremex.DataExtraction.Integration
                             else if (i + 1 < dtr.Rows.Count)
                             {
                                 // Empty flags start from an empty dictionary. Existing flags are
-                                // kept and "del" is added to them. A row that already carries
-                                // "del" makes Add throw.
+                                // kept and "del" is added to them, or kept when already there.
                                 if (dtr.Rows[i + 1]["flags"].ToString() != "")
                                 {
                                     flgs = jsonSerializer.Deserialize<Dictionary<string, string>>(dtr.Rows[i + 1]["flags"].ToString());
                                 }
 
                                 alert_content = new Dictionary<string, object>();
-                                flgs.Add("del", "");
+                                flgs["del"] = "";
                                 string flag = jsonSerializer.Serialize(flgs);
                                 alert_content.Add("flags", flag);
                                 alert_content.Add("docid", dtr.Rows[i + 1]["docid"]);
