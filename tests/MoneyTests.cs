@@ -75,6 +75,12 @@ namespace Talremex.Tests
             var stored = Assert.Single(Select(u, "moneylabels", "label", "Groceries").Rows.Cast<DataRow>(), r => r["prt"].ToString() != "other");
             Assert.Equal(stored["docid"] + ",", g1.categories);
             Assert.Equal(g1.categories, g2.categories);
+
+            // the labelling service's label reaches the rows whose description its key was cut from
+            System.IO.File.WriteAllText(ServerStandInHost.Start().Data("tags.json"), "{\"store\":\"Shops\"}");
+            Insert(u, "transactions", Trans("7104", "7100", "2026-12-02", "-7", "STORE4412"));
+            AutoLabeler.labelDataML(acc, new List<MoneyTransaction>(), new List<string> { "STORE" }, u).Wait();
+            Assert.NotEqual("", Select(u, "transactions", "docid", "7104").Rows[0]["categories"].ToString());
         }
 
         [Fact]

@@ -569,9 +569,9 @@ namespace Talremex.DataExtraction.Integration
 
                                 var wheretmp = new Dictionary<string, object>();
                                 var descriptionSql = "'\"" + label.Key + "\"";  // notice apostrophe and fixed (not optional) quote (as oppose to the v suffic filters symbol)
-                                // Matches the exact description: no wrapping quotes and no
-                                // trailing *.
-                                wheretmp.Add("description", label.Key);
+                                // Each word of the key matches as a prefix, because the key was
+                                // cut to 20 characters and stripped of digits.
+                                wheretmp.Add("description", string.Join(" ", label.Key.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(w => w + "*")));
                                 var data = db.db.SelectWhere("transactions", wheretmp);
                                 if (data != null && data.Rows != null && data.Rows.Count > 0)
                                 {
