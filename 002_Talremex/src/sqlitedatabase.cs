@@ -256,14 +256,15 @@ class SQLiteDatabase : DataBase
                     {
                         if (InjectionInColumnName(entry2.Key)) continue;
                         val = get_value(entry2);
+                        string[] op2 = entry2.Key.Split(opsep, StringSplitOptions.RemoveEmptyEntries);
                         if (final.Length > 0)
                         {
                             final = final + (theOp == "and" ? " INTERSECT " : " UNION "); 
                         }
-                        if (entry2.Key == "docid" || val.Length == 0 || op.Length > 1)
-                            final = final + query + string.Format("WHERE {0} {2} '{1}'", entry2.Key, val, theSymbol); 
+                        if (entry2.Key == "docid" || val.Length == 0 || op2.Length > 1)
+                            final = final + query + string.Format("WHERE {0} {2} '{1}'", op2[0], val, op2.Length > 1 ? op2[1] : theSymbol); 
                         else
-                            final = final + query + string.Format("WHERE {0} "+like, entry2.Key, val);
+                            final = final + query + string.Format("WHERE {0} "+like, op2[0], val);
                     }
                     break;
                 }
@@ -274,7 +275,7 @@ class SQLiteDatabase : DataBase
                         final = final + (!use_union ? " INTERSECT " : " UNION "); 
                     }
                     if (theOp == "docid" || val.Length == 0 || op.Length > 1)
-                        final = final + query + string.Format("WHERE {0} " + theSymbol + " '{1}'", entry.Key, val); 
+                        final = final + query + string.Format("WHERE {0} " + theSymbol + " '{1}'", theOp, val); 
                     else
                         final = final + query + string.Format("WHERE {0} " + like, entry.Key, val);
                     break;
