@@ -56,7 +56,7 @@ internal class AccessDataBase : DataBase, IDisposable
 
             string passinit = pass;
             pass = "temppass";
-            changeDataBasePassword(fullfilename, passinit, pass);
+            changeDataBasePassword(fullfilename, passinit, "");
             string passpart = "";
             if (pass.Length > 0) passpart = "Jet OLEDB:Database Password=" + pass + ";";
             dbConnection = string.Format(connectionStringBase + "Data source={0};{1}", dbfile, passpart);

@@ -66,7 +66,7 @@ public class AccessDataBase : DataBase, IDisposable
 
             var temppasss = pass;
             pass = "temppass";
-            changeDataBasePassword(fullfilename, temppasss, pass);
+            changeDataBasePassword(fullfilename, temppasss, "");
             var options = "";
             if (pass.Length > 0)
                 options = "Jet OLEDB:Database Password=" + pass + ";";
@@ -88,7 +88,7 @@ public class AccessDataBase : DataBase, IDisposable
             var options = "";
             if (pass != null && pass.Length > 0)
                 options = "Jet OLEDB:Database Password=" + pass + ";";
-            cnn = new OleDbConnection(string.Format("Provider=Microsoft.Jet.OLEDB.4.0; Data source={0};Mode= Share Deny None;{1}", this.dbfile, options));
+            cnn = new OleDbConnection(string.Format("Provider=Microsoft.Jet.OLEDB.4.0; Data source={0};Mode={2};{1}", this.dbfile, options, newpass.Length > 0 ? "Share Exclusive" : "Share Deny None"));
             cnn.Open();
             cnn.Close();
             if (newpass.Length > 0)
@@ -217,6 +217,8 @@ public class AccessDataBase : DataBase, IDisposable
         }
         catch (Exception)
         {
+            cnn.Close();
+            throw;
         }
         cnn.Close();
 
@@ -332,7 +334,7 @@ public class AccessDataBase : DataBase, IDisposable
                         if (swhere.Length > 0)
                         {
                             if (okey == "or")
-                                where = where + " (" + swhere + ")";
+                                where = where + (where.Length > 0 ? (isOR ? " OR" : " AND") : "") + " (" + swhere + ")";
                             else
                                 where = (where.Length > 0) ? " (" + swhere + ") AND (" + where + ")" : " (" + swhere + ")";
                         }

@@ -433,7 +433,7 @@ public class SQLiteDatabase : DataBase //Talremex's DataBase
 
             });
         }
-        catch { }
+        catch { throw; }
         finally
         {
             cnn.Close();
