@@ -93,9 +93,9 @@ namespace Talremex.Tests
         [Fact]
         public void DemoWritesTheDemoResultAndGbaPrintsWhatRenvavikWrote()
         {
-            string file = Out("demo.json");
+            string file = Out("demo - Copy.json");
             string output;
-            RunGbaProcess(out output, "-url:bank.example", "-demo", "-devID:agg-demo@example.com", "-out:" + file);
+            RunGbaProcess(out output, "-url:bank.example", "-demo", "-devID:agg-demo@example.com", "\"-out:" + file + "\"");
 
             Assert.Contains("Autodownload finished. Status: ok", output);
             Assert.Contains("Finished.", output);

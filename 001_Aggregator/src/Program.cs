@@ -5,6 +5,7 @@ using System.IO;
 using System.Diagnostics;
 using System.Globalization;
 using System.Threading;
+using System.Text.RegularExpressions;
 
 namespace Aggregator
 {
@@ -48,8 +49,8 @@ namespace Aggregator
                 string ss = "";
                 int  c=0;
 
-                // Arguments are joined with single spaces and passed on unchanged; any quoting of
-                // arguments that contain spaces is lost.
+                // Arguments are joined with single spaces; one with a space or a quote in it is
+                // quoted again, so that the client reads it as one argument.
                 foreach (string arg in args)
                 {
                     foreach (string s in options)
@@ -67,7 +68,7 @@ namespace Aggregator
                         ss += " ";
                     }
 
-                    ss += arg;
+                    ss += arg.IndexOfAny(new[] { ' ', '\t', '"' }) < 0 ? arg : "\"" + Regex.Replace(Regex.Replace(arg, "(\\\\*)\"", "$1$1\\\""), "(\\\\+)$", "$1$1") + "\"";
                 }
 
                 // No arguments, a single character, or no known option all fall back to the usage
