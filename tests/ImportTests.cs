@@ -154,6 +154,11 @@ namespace Talremex.Tests
                 Assert.Single(ts.Select(t => t["accountID"]).Distinct());
             }
 
+            // an import that fails on its own task (here on an argument that is no list) is logged
+            ProgramHost.Command("do_impobj", "x");
+            string log = ServerStandInHost.Server.Data("reports", "logError.log");
+            Assert.True(ServerStandInHost.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("Command=do_impobj")));
+
             string noTable = Temp(".csv"), unknown = Temp(".xyz"), gseq = Temp(".gseq");
             File.WriteAllText(noTable, "hello\nworld\n");
             File.WriteAllText(unknown, "a,b\n1,2\n");

@@ -107,6 +107,11 @@ namespace Talremex.Tests
             // the password is kept only inside the encrypted sequence, which hides the user name too
             Assert.DoesNotContain("s3cret", StoredRow(sii, "moneywebsites", docid) + StoredRow(sii, "sequences", docid));
             Assert.DoesNotContain("alice", StoredRow(sii, "sequences", docid));
+            // a frequency chosen after the site's login is played again is kept with the site
+            ProgramHost.Command("Autologin", docid);
+            Assert.Equal(docid, ProgramHost.Command("setWebSequence", ",,weekly"));
+            Assert.Equal("weekly", new MoneyWebSite(docid, sii).freq);
+            ProgramHost.Command("web_close_all");
 
             string dic = "{\"domain\":\"mybank.example\",\"loginNum\":\"0\",\"desc\":\"My Bank\",\"credArr\":[{\"type\":\"text\",\"value\":\"bob\"},{\"type\":\"password\",\"value\":\"pw2\"}]}";
             Assert.Equal("ok", ProgramHost.Command("saveAutodwn", dic));

@@ -315,19 +315,19 @@ namespace Talremex.GUI
 
                     case "do_impobj":
                         {
-                            try
+                            Task.Run(() =>
                             {
-                                Task.Run(() =>
+                                try
                                 {
                                     importObject.DoImport(Argument, sii.encemail, new GUIManager.ProgressReport());
                                     guimanager.callGUIFunction("do_importDone", "ok");
-                                });
-                            }
-                            catch (Exception exc)
-                            {
-                                ErrorLogger.logError("handleCommand in GUICommandHandler Import File Task", "Command=" + Command, exc);
-                                guimanager.callGUIFunction("do_importDone", "error");
-                            }
+                                }
+                                catch (Exception exc)
+                                {
+                                    ErrorLogger.logError("handleCommand in GUICommandHandler Import File Task", "Command=" + Command, exc);
+                                    guimanager.callGUIFunction("do_importDone", "error");
+                                }
+                            });
                             break;
                         }
 
@@ -1451,7 +1451,7 @@ namespace Talremex.GUI
                                 nxtval = argParts[2];
                                 if (nxtval.Length > 0)
                                 {
-                                    this.website.freq = nxtval;
+                                    (this.website ?? this.website_play).freq = nxtval;
                                 }
                             }
 
@@ -2249,11 +2249,12 @@ namespace Talremex.GUI
                                 };
                                 Process p = new Process();
                                 p.StartInfo = info;
+                                // The printing program reads the file after Start returns, so it is deleted when that program ends.
+                                p.EnableRaisingEvents = true;
+                                p.Exited += (sender, args) => { try { File.Delete(tmpFile); } catch { } };
                                 p.Start();
                             }
                             catch (Exception ex)
-                            { }
-                            finally
                             {
                                 try
                                 {
