@@ -55,8 +55,8 @@ internal class AccessDataBase : DataBase, IDisposable
             Talremex.FileEmbedder.lib_blank_psw_mdb.DecodeFile(fi.DirectoryName, fi.Name);
 
             string passinit = pass;
-            pass = "temppass";
-            changeDataBasePassword(fullfilename, passinit, "");
+            pass = "";
+            changeDataBasePassword(fullfilename, passinit, pass);
             string passpart = "";
             if (pass.Length > 0) passpart = "Jet OLEDB:Database Password=" + pass + ";";
             dbConnection = string.Format(connectionStringBase + "Data source={0};{1}", dbfile, passpart);

@@ -65,8 +65,8 @@ public class AccessDataBase : DataBase, IDisposable
             lib_blank_psw_mdb.DecodeFile(finfo.DirectoryName, finfo.Name);
 
             var temppasss = pass;
-            pass = "temppass";
-            changeDataBasePassword(fullfilename, temppasss, "");
+            pass = "";
+            changeDataBasePassword(fullfilename, temppasss, pass);
             var options = "";
             if (pass.Length > 0)
                 options = "Jet OLEDB:Database Password=" + pass + ";";
