@@ -309,8 +309,8 @@ namespace Talremex.DataExtraction.Web
         }
 
         /// <summary>
-        /// Requires the same trimmed length and the same character at every position; blank or null
-        /// input is never equal.
+        /// Requires the same trimmed length, a digit (any digit) where the other has a digit and the
+        /// same character at every other position; blank or null input is never equal.
         /// </summary>
         public static bool areStringsEqualIgnoreNumbers(string s1, string s2)
         {
@@ -333,7 +333,7 @@ namespace Talremex.DataExtraction.Web
                 if (isNumber1 != isNumber2)
                     return false;
 
-                if (c1 != c2)
+                if (!isNumber1 && c1 != c2)
                     return false;
             }
 
