@@ -69,6 +69,26 @@ namespace Talremex.Tests
             Assert.Equal(7, run.Exit(7));
         }
 
+        [Fact]
+        public void TheEmbedderNamesEachFileByAnIdentifier()
+        {
+            // makeCSharpEmbed clears the program's list of embedded files, so it runs in an application domain of its own
+            string src = Path.Combine(ProgramHost.Home, "embed-src");
+            Directory.CreateDirectory(Path.Combine(src, "img"));
+            File.WriteAllText(Path.Combine(src, "img", "a-b.png"), "x");
+            File.WriteAllText(Path.Combine(src, "my file (1).txt"), "y");
+            AppDomain domain = AppDomain.CreateDomain("embed", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("src", src);
+            domain.SetData("dst", src + ".cs");
+            domain.DoCallBack(Embed);
+            AppDomain.Unload(domain);
+            var names = System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(src + ".cs"), "static public EmbeddedFile (.+?)= ").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal(2, names.Count);
+            Assert.All(names, name => Assert.True(System.CodeDom.Compiler.CodeGenerator.IsValidLanguageIndependentIdentifier(name), name));
+        }
+
+        static void Embed() => FileEmbedder.makeCSharpEmbed((string)AppDomain.CurrentDomain.GetData("src"), (string)AppDomain.CurrentDomain.GetData("dst"));
+
         public class SecondStart : MarshalByRefObject
         {
             Thread ui;

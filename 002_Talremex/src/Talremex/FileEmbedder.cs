@@ -59,9 +59,10 @@ namespace Talremex
             {
                 // Strips the source folder's full path to build a field name, so
                 // "C:\res\img\a-b.png" under "C:\res" becomes "_img_a_b_png", a valid C#
-                // identifier.
+                // identifier; any other character that no identifier takes (a space, "&") becomes "_" too.
                 String name = ef.fileName.Replace(di.FullName, "");
                 name = name.Replace("\\", "_").Replace("/", "_").Replace("/", "_").Replace("-", "_").Replace(".", "_");
+                name = System.Text.RegularExpressions.Regex.Replace(name, @"\W", "_");
 
                 String fileName = ef.fileName.Replace(di.FullName, "").Replace("/", "\\");
                 // Backslashes are doubled so the relative path survives inside a generated C#
