@@ -337,6 +337,18 @@ namespace Talremex.Tests
             // a hidden element between a field and its label is passed over
             var hidden = new AgilityDocument("<html><body><form>User name<span style='display:none'>x</span><input type='text' id='u9'></form></body></html>");
             Assert.Equal("User name", new WebMacroHTMLElement(hidden.getElementById("u9")).title);
+            // a date is recorded as days from today, and played back as the same date on a machine whose decimal separator is "/"
+            string date = DateTime.Today.AddDays(3).ToString("yyyy-MM-dd");
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fa-IR");
+            try
+            {
+                var recorded = new WebMacroHTMLElement(new AgilityDocument("<html><body><input type='text' id='d1' value='" + date + "'></body></html>").getElementById("d1"));
+                var played = new AgilityDocument("<html><body><input type='text' id='d1' value='2000-01-01'></body></html>");
+                new WebMacroHTMLElement(played.getElementById("d1")).setValue(recorded.value, recorded.valueType);
+                Assert.Equal(date, FFHTML.getAttribute(played.getElementById("d1"), "value"));
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         [Fact]

@@ -850,7 +850,7 @@ namespace Talremex.DataExtraction.Web
                         else
                         {
                             TimeSpan dif = wdt.date - DateTime.Now;
-                            valueType = "date:" + dif.TotalDays;
+                            valueType = "date:" + dif.TotalDays.ToString(System.Globalization.CultureInfo.InvariantCulture);
                         }
                     }
                     else
