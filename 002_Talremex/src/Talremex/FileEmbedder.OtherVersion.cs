@@ -65,8 +65,8 @@ namespace Talremex
             foreach (EmbeddedFile efile in embedded_files)
             {
                 // Stripping the root path, then turning separators, '-', '.' and any other character
-                // that no identifier takes into '_' makes the field name, so "a-b.txt" and "a_b.txt" in one folder would produce the same
-                // field name twice.
+                // that no identifier takes into '_' makes the field name, so "a-b.txt" and "a_b.txt"
+                // in one folder would produce the same field name twice.
                 String shortName = efile.fileName.Replace(d.FullName, "").Replace(@"\", "_").Replace("/", "_").Replace("/", "_").Replace("-", "_").Replace(".", "_");
                 shortName = System.Text.RegularExpressions.Regex.Replace(shortName, @"\W", "_");
                 String efile_name = efile.fileName.Replace(d.FullName, "").Replace(@"\", @"\\");
