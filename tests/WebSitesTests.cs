@@ -345,6 +345,7 @@ namespace Talremex.Tests
             {
                 var recorded = new WebMacroHTMLElement(new AgilityDocument("<html><body><input type='text' id='d1' value='" + date + "'></body></html>").getElementById("d1"));
                 var played = new AgilityDocument("<html><body><input type='text' id='d1' value='2000-01-01'></body></html>");
+                Thread.Sleep(2); // playback comes after recording; AddDays rounds the offset to the millisecond
                 new WebMacroHTMLElement(played.getElementById("d1")).setValue(recorded.value, recorded.valueType);
                 Assert.Equal(date, FFHTML.getAttribute(played.getElementById("d1"), "value"));
             }
